@@ -1,0 +1,1 @@
+namespace Zenratro.Shared.Protocol;
