@@ -35,7 +35,7 @@ public static class Keybinds
 		new("naprzod", "Naprzód",         "Panel", [K.D, K.Right]),
 		new("duzy", "Duży krok",        "Panel", [K.X, K.Kp4, (Key)KeyModifierMask.MaskShift | K.R, K.Delete]),
 		new("w_tyl", "W tył",           "Panel", [K.Down]),
-		new("zastoj", "Zastój",         "Panel", [K.D2, K.Down]),
+		new("zastoj", "Zastój",         "Panel", [K.Key2, K.Down]),
 		new("bron", "Główna broda",    "Panel", [K.F3]),
 
 		// WALKA

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
@@ -49,7 +50,7 @@ namespace Zenratro.Client
                 // Queued options are sent one at a time, at least 900 ms apart, only while the
                 // dialog is shown.
                 _nextAutoTalkAt = now + 900;
-                _net?.Send(new PacketWriter(ClientOp.TalkReply).I32(_dialog.NpcId).U8((byte)_autoTalkOptions.Dequeue()));
+                _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(_dialog.NpcId).U8((byte)_autoTalkOptions.Dequeue()));
             }
 
             if (_pendingGround is var (pgx, pgy, then))
@@ -107,7 +108,7 @@ namespace Zenratro.Client
                     && Math.Max(Math.Abs(o.X - me.X), Math.Abs(o.Y - me.Y)) <= 1);
                 if (other != null)
                 {
-                    _net?.Send(new PacketWriter(ClientOp.MoveThing).I32(other.Id).U16((ushort)(other.X + dx)).U16((ushort)(other.Y + dy)));
+                    _net?.Send(new PacketWriter(ClientOp.PushPlayer).I32(other.Id).U16((ushort)(other.X + dx)).U16((ushort)(other.Y + dy)));
                     _autoPush = null;
                 }
             }
@@ -140,7 +141,7 @@ namespace Zenratro.Client
             if (d <= 3 && me.Remaining(now) <= 0)
             {
                 StopWalking();
-                _net?.Send(new PacketWriter(ClientOp.TalkReply).I32(npcE.Id).U8(0xFF));
+                _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(npcE.Id).U8(0xFF));
                 _pendingTalkId = 0;
             }
             else if (_walkGoal == null && me.Remaining(now) <= 0)
@@ -181,7 +182,7 @@ namespace Zenratro.Client
             var defs = TileDefs.Default;
             // Players and summons are left out, so paths may go through them; every other entity
             // blocks its tile.
-            var occupied = _world.Entities.Values.Where(e => e != me && e.Kind is not (EntityKind.Player or EntityKind.Summon)).Select(e => (e.X, e.Y)).ToHashSet();
+            var occupied = _world.Entities.Values.Where(e => e != me && e.Kind is not (EntityKind.Player or EntityKind.Pet)).Select(e => (e.X, e.Y)).ToHashSet();
             // Goal: the exact tile if walkable, otherwise any walkable neighbour (e.g. NPC on a shop counter).
             bool reachable = map.IsWalkable(gx, gy, defs) && !occupied.Contains((gx, gy));
             // Each step must stay within 60 tiles of the start on both axes.
@@ -231,7 +232,7 @@ namespace Zenratro.Client
                 // Casts at most once every 2.5 s while a target is set, even if the player is
                 // still walking up.
                 _nextAutoCastAt = now + 2500;
-                _net?.Send(new PacketWriter(ClientOp.Cast).Str(_autoCast));
+                _net?.Send(new PacketWriter(ClientOp.Say).Str(_autoCast));
             }
             if (!_world.Entities.TryGetValue(_world.TargetId, out var target))
             {
@@ -249,7 +250,7 @@ namespace Zenratro.Client
                 return null;
             }
             var walls = _world.Map;
-            var wpn = GameData.Default.Item(_world.Equipment[(int)Slot.Hand].Id);
+            var wpn = GameData.Default.Item(_world.Equipment[(int)EquipSlot.Weapon].Id);
             // Attack range: wands reach at least 4, ranged weapons use their range, anything else
             // is melee 1. Example: a wand with range 2 gives 4.
             int have = wpn != null && wpn.IsWand ? Math.Max(wpn.Range, 4) : wpn != null && wpn.IsRanged ? wpn.Range : 1;
@@ -267,7 +268,7 @@ namespace Zenratro.Client
             _followPlayerId = id;
             _renderer.FollowId = id;
             StopWalking();
-            AddChatLine(ChatChannel.Crafting, "", $"Śledzisz: {name}. Ruch, klik na mapie albo Esc przerywa.");
+            AddChatLine(ChatChannel.System, "", $"Śledzisz: {name}. Ruch, klik na mapie albo Esc przerywa.");
         }
 
         private void StopFollowPlayer(string why = null)
@@ -275,7 +276,7 @@ namespace Zenratro.Client
             if (_followPlayerId == 0) return;
             _followPlayerId = 0;
             _renderer.FollowId = 0;
-            if (why != null) AddChatLine(ChatChannel.Crafting, "", why);
+            if (why != null) AddChatLine(ChatChannel.System, "", why);
         }
 
         private Direction? FollowPlayerDirection(Entity me)
@@ -291,7 +292,7 @@ namespace Zenratro.Client
         private Direction? FollowDirection(Entity me)
         {
             if (!_follow || !_world.Entities.TryGetValue(_world.TargetId, out var target) || !_world.OnMyFloor(target)) return null;
-            var wpn = GameData.Default.Item(_world.Equipment[(int)Slot.Hand].Id);
+            var wpn = GameData.Default.Item(_world.Equipment[(int)EquipSlot.Weapon].Id);
             // Keeps one tile inside attack range, never less than 1. Example: ranged weapon with
             // range 5 keeps 4; wand with range 2 keeps max(2,4)-1=3.
             int keep = wpn != null && wpn.IsWand ? Math.Max(1, Math.Max(wpn.Range, 4) - 1) : wpn != null && wpn.IsRanged ? Math.Max(1, wpn.Range - 1) : 1;
@@ -318,7 +319,7 @@ namespace Zenratro.Client
             var map = _world.Map;
             if (map == null) return null;
             var defs = TileDefs.Default;
-            var occupied = _world.Entities.Values.Where(e => e != me && e.Kind is not (EntityKind.Player or EntityKind.Summon)).Select(e => (e.X, e.Y)).ToHashSet();
+            var occupied = _world.Entities.Values.Where(e => e != me && e.Kind is not (EntityKind.Player or EntityKind.Pet)).Select(e => (e.X, e.Y)).ToHashSet();
             // Unlike `FindPathDirect`, there is no 60-tile box. Arrival means any tile next to the
             // target at the target's elevation.
             var path = Pathfinder.Find(me.X, me.Y, (fx, fy, x, y) => map.CanStep(fx, fy, x, y, defs) && !occupied.Contains((x, y)) && !LavaBlocked(fx, fy, x, y),
@@ -327,7 +328,7 @@ namespace Zenratro.Client
             if (path == null || path.Count == 0) return null;
             // Only the first step is used; the search runs again on every call, so it follows a
             // moving target.
-            return DirectionExtensions.FromOffset(path[0].X - me.X, path[0].Y - me.Y);
+            return DirectionExtensions.FromOffset(path[0].x - me.X, path[0].y - me.Y);
         }
 
         /// <summary>Kolejkuje symulowane przeciągnięcie myszą między dwoma slotami.</summary>
@@ -336,12 +337,12 @@ namespace Zenratro.Client
             // Maps viewport coordinates to screen coordinates for the injected events.
             Godot.Vector2 Screen(Godot.Vector2 v) => GetViewport().GetScreenTransform() * v;
             Godot.Vector2 from, to;
-            // Negative indices are buffer positions; a slot that cannot be found cancels the drag
+            // Negative indices are ground tiles next to the player; a slot that cannot be found cancels the drag
             // before any event is queued.
-            if (drag.from < 0) from = BufferPos(drag.from);
-            else if (FindSlot(_hud, drag.from) is { } fs) from = fs.GetGlobalRect().GetCenter(); else return;
-            if (drag.to < 0) to = BufferPos(drag.to);
-            else if (FindSlot(_hud, drag.to) is { } ts) to = ts.GetGlobalRect().GetCenter(); else return;
+            if (drag.from < 0) from = GroundScreenPos(drag.from);
+            else if (FindItemSlot(_hud, drag.from) is { } fs) from = fs.GetGlobalRect().GetCenter(); else return;
+            if (drag.to < 0) to = GroundScreenPos(drag.to);
+            else if (FindItemSlot(_hud, drag.to) is { } ts) to = ts.GetGlobalRect().GetCenter(); else return;
             _fakeInput.Enqueue(new InputEventMouseMotion { Position = Screen(from), GlobalPosition = Screen(from) });
             _fakeInput.Enqueue(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = Screen(from), GlobalPosition = Screen(from) });
             // Six motion events with the left button held move the cursor from 1/6 to the full
@@ -356,8 +357,8 @@ namespace Zenratro.Client
 
         public override void _ExitTree()
         {
-            // The minimap is saved with flush before the network connection is disposed.
-            _minimap?.Save(flush: true);
+            // The minimap is saved with force before the network connection is disposed.
+            _minimap?.Save(force: true);
             _net?.Dispose();
         }
 

@@ -24,26 +24,34 @@ public partial class Main : Node2D
     /// </summary>
     private float Zoom = 2f;
     private readonly ClientWorld _world = new();
+    /// <summary>
+    /// _pendingPassword starts as an empty string rather than null, unlike the test strings, so code
+    /// can use it directly without a null check.
+    /// </summary>
     private string _pendingName = "", _pendingPassword = "", _lastCharacter = "";
     /// <summary>
     /// Character list for the selection panel; it starts empty and is replaced rather than mutated,
     /// since the field is not readonly.
     /// </summary>
     private List<CharacterSelectPanel.Entry> _charEntries = new();
+    /// <summary>
+    /// Starts at -1 rather than the int default of 0, so index 0 is an ordinary value here and not
+    /// the unset state.
+    /// </summary>
     private int _charSelectTest = -1;
     private string _pendingCode = "";
     private readonly Updater _updater = new();
-    private float _nightLevel = -1f;
-    private int _uiStatusH = -1;
-    private int _uiVipH = -1;
-    private int _uiHuntH = -1;
-    private bool _uiVipOn = true;
+    private float _nightLevel = -1f;              // 0 amanhecer .. 1 noite cheia
+    private int _uiStatusH = -1;               // altura do HP/MP/VIP/Rec (arrastável)
+    private int _uiVipH = -1;                  // altura da lista VIP (arrastável)
+    private int _uiHuntH = -1;                 // altura do Cyclopedia (arrastável)
+    private bool _uiVipOn = true;              // o jogador liga/desliga cada quadro
     private bool _uiHuntOn = true;
-    private bool _uiShowKeys = true;
-    private bool _uiTrackOn = true;
-    private bool _uiBattleOn = true;
+    private bool _uiShowKeys = true;           // mostrar teclas sob os itens
+    private bool _uiTrackOn = true;            // painel de rastreio visível
+    private bool _uiBattleOn = true;           // painel de batalha visível
     private readonly List<DockWin> _docks = new();
-    private ConfigFile _uiCfg = new();
+    private ConfigFile _uiCfg = new();         // persistência do layout
     private string _playerMenuName = "";
     private readonly Queue<Key> _autoPress = new();
     /// <summary>
@@ -77,9 +85,17 @@ public partial class Main : Node2D
     /// <summary>
     /// Private-message tabs as (name, label) pairs in a list, so a lookup by name is a linear scan.
     /// </summary>
-    private readonly List<(string, RichTextLabel)> _pmTabs = new();
+    private readonly List<(string Name, RichTextLabel Log)> _pmTabs = new();
+    /// <summary>
+    /// Starts at -1 rather than 0, so slot 0 stays a valid slot and cannot be mistaken for "no
+    /// slot".
+    /// </summary>
     private int _aimSlot = -1;
     private double _spellSentAt = -10000d;
+    /// <summary>
+    /// Starts at -1, which no applied height can equal, so the first comparison against a real
+    /// height, even 0, always shows a difference.
+    /// </summary>
     private int _appliedBottomH = -1;
 
     /// <summary>
@@ -184,7 +200,7 @@ public partial class Main : Node2D
     };
 
     /// <summary>
-    /// Four column labels indexed 0 to 3; DockWin.Col defaults to 3, the last index here.
+    /// Four column labels indexed 0 to 3, one per DockWin.Col.
     /// </summary>
     private static readonly string[] ColNames = { "lewy pasek", "dodatkowy lewy pasek", "dodatkowy prawy pasek", "prawy pasek" };
 
@@ -286,39 +302,5 @@ public partial class Main : Node2D
                 }
         // If no tested point maps to the target tile, the unrefined projection is returned as is.
         return guess;
-    }
-
-    /// <summary>
-    /// Layout record for one dockable panel.
-    /// </summary>
-    private sealed class DockWin
-    {
-        /// <summary>
-        /// Panel, Handle and Grip start as null despite the non-null types and must be assigned
-        /// before use.
-        /// </summary>
-        public Control Panel = null!;
-        public ResizeHandle Handle = null!;
-        public DockGrip Grip = null!;
-        public float Order;
-        /// <summary>
-        /// Optional callback for the preferred height, used by DockHeight only when H is negative.
-        /// </summary>
-        public Func<float>? Pref;
-        public bool Dynamic;
-        public string Id = "";
-        public string Name = "";
-        /// <summary>
-        /// Defaults report the dock as always on and ignore toggles, so a dock built without them
-        /// cannot be switched off.
-        /// </summary>
-        public Func<bool> IsOn = () => true;
-        public Action<bool> SetOn = _ => { };
-        public int Col = 3;
-        /// <summary>
-        /// -1 means no fixed height; see DockHeight.
-        /// </summary>
-        public int H = -1;
-        public float Weight = 1f;
     }
 }

@@ -19,7 +19,6 @@ using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
-using Zenratro.Shared.IO;
 using Zenratro.Shared.Protocol;
 
 namespace Zenratro.Client;
@@ -135,13 +134,13 @@ public partial class Main : Node2D
         _inventory = new InventoryPanel { OffsetLeft = 6, OffsetTop = 6, OffsetRight = 194 };
         _inventory.ActionRequested += InventoryAct;
         // The main bag is opened by passing -1 to OpenBag.
-        _inventory.MainBagRequested += () => OpenBag(-1);
+        _inventory.MainBagRequested += () => OpenBag(-1, null);
         _inventory.QuiverToggleRequested += ToggleQuiverDock;
         // Following is a local flag only; the toggle sends nothing and just prints an info line.
         _inventory.FollowToggled += on =>
         {
             _follow = on;
-            AddChatLine(ChatChannel.Informacyjny, "", on ? "Podążanie za celem włączone." : "Podążanie za celem wyłączone.");
+            AddChatLine(ChatChannel.System, "", on ? "Podążanie za celem włączone." : "Podążanie za celem wyłączone.");
         };
         _inventory.LookRequested += Look;
         _inventory.MoveRequested += MoveItem;
@@ -152,8 +151,8 @@ public partial class Main : Node2D
             // The widget is updated before sending, so the new mode shows at once; the name comes
             // from Rules.FightModeNames indexed by the mode.
             _inventory.FightModes.SetMode(mode);
-            _net?.Send(new PacketWriter(ClientOp.SetFightMode).U8((byte)mode));
-            AddChatLine(ChatChannel.Informacyjny, "", $"Tryb walki: {Rules.FightModeNames[mode]}.");
+            _net?.Send(new PacketWriter(ClientOp.FightMode).U8((byte)mode));
+            AddChatLine(ChatChannel.System, "", $"Tryb walki: {Rules.FightModeNames[mode]}.");
         };
         _minimap = new Minimap { World = _world, AnchorLeft = 1, AnchorRight = 1, OffsetLeft = -202, OffsetRight = -10, OffsetTop = 8 };
         // A minimap walk zeroes _pendingTalkId and clears _pendingOpen and _mineTarget before
@@ -194,7 +193,7 @@ public partial class Main : Node2D
             OffsetLeft = -202, OffsetRight = -10, OffsetTop = 358 + 182, OffsetBottom = -BottomH - 6,
         };
         // Sends action byte 1 when adding and 2 when removing, followed by the name.
-        _vip.Changed += (name, add) => _net?.Send(new PacketWriter(ClientOp.VipEdit).U8(add ? (byte)1 : (byte)2).Str(name));
+        _vip.Changed += (name, add) => _net?.Send(new PacketWriter(ClientOp.Vip).U8(add ? (byte)1 : (byte)2).Str(name));
         _vip.InviteRequested += InviteToParty;
         // Wiadomość do gracza z listy — jak prywatna z paska otwiera zakładkę i robi do niej miejsce.
         _vip.PrivateRequested += n => OpenPrivateTab(n, true);
@@ -210,8 +209,8 @@ public partial class Main : Node2D
         _tracker = new BestiaryTrackerPanel();
         // Untracking sends the same command text as the bestiary window's track toggle, with the
         // creature key appended.
-        _tracker.Untrack += key => _net?.Send(new PacketWriter(ClientOp.Command).Str("/bestiariusz sledz " + key));
-        _tracker.OpenBestiary += () => _net?.Send(new PacketWriter(ClientOp.Command).Str("/bestiariusz"));
+        _tracker.Untrack += key => _net?.Send(new PacketWriter(ClientOp.Say).Str("/bestiariusz sledz " + key));
+        _tracker.OpenBestiary += () => _net?.Send(new PacketWriter(ClientOp.Say).Str("/bestiariusz"));
         _hud.AddChild(_tracker);
         _battle = new BattlePanel();
         _battle.EntityClicked += BattleClick;
@@ -236,9 +235,9 @@ public partial class Main : Node2D
             switch (id)
             {
                 case 0: Look(name); break;
-                case 1: _net?.Send(new PacketWriter(ClientOp.VipEdit).U8(1).Str(name)); break;
+                case 1: _net?.Send(new PacketWriter(ClientOp.Vip).U8(1).Str(name)); break;
                 case 2: InviteToParty(name); break;
-                case 3: _net?.Send(new PacketWriter(ClientOp.Command).Str("/druzyna dolacz " + name)); break;
+                case 3: _net?.Send(new PacketWriter(ClientOp.Say).Str("/druzyna dolacz " + name)); break;
                 case 4: StartFollowPlayer(_playerMenuId, name); break;
                 case 5: OpenPrivateTab(name, true); break;
             }
@@ -247,12 +246,12 @@ public partial class Main : Node2D
         _selfMenu = new PopupMenu();
         _selfMenu.AddItem("Opuść drużynę", 0);
         // The self menu has a single item, and only id 0 sends the leave-party command.
-        _selfMenu.IdPressed += id => { if (id == 0) _net?.Send(new PacketWriter(ClientOp.Command).Str("/druzyna opusc")); };
+        _selfMenu.IdPressed += id => { if (id == 0) _net?.Send(new PacketWriter(ClientOp.Say).Str("/druzyna opusc")); };
         _hud.AddChild(_selfMenu);
         // _status is placed in _statusClip below; as a container child, its rect is laid out by
         // the ScrollContainer, not by these anchors and offsets.
         _status = new StatusPanel { AnchorLeft = 1, AnchorRight = 1, OffsetLeft = -202, OffsetRight = -10, OffsetTop = 214 };
-        _status.AchievementsRequested += () => _net?.Send(new PacketWriter(ClientOp.Command).Str("/osiagniecia"));
+        _status.AchievementsRequested += () => _net?.Send(new PacketWriter(ClientOp.Say).Str("/osiagniecia"));
         // The outfit window is toggled purely locally; no request is sent.
         _status.OutfitRequested += () => _outfits.Visible = !_outfits.Visible;
         _status.BestiaryRequested += () =>
@@ -261,35 +260,35 @@ public partial class Main : Node2D
             // and nothing here makes the window visible. The news, recipe book, weekly, talents
             // and reputation buttons follow the same pattern.
             if (_bestiary.Visible) _bestiary.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.Command).Str("/bestiariusz"));
+            else _net?.Send(new PacketWriter(ClientOp.Say).Str("/bestiariusz"));
         };
         _status.LogoutRequested += RequestLogout;
         _status.NewsRequested += () =>
         {
             if (_whatsNew.Visible) _whatsNew.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.Command).Str("/conowego"));
+            else _net?.Send(new PacketWriter(ClientOp.Say).Str("/conowego"));
         };
         // The status button opens settings with argument 1, while the hotkey bar's request uses 0.
         _status.SettingsRequested += () => _settingsPanel?.Toggle(1);
         _status.RecipeBookRequested += () =>
         {
             if (_recipeBook.Visible) _recipeBook.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.CraftOpen).U8(0));
+            else _net?.Send(new PacketWriter(ClientOp.Craft).U8(0));
         };
         _status.WeeklyRequested += () =>
         {
             if (_weekly.Visible) _weekly.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.WeeklyOpen).U8(1));
+            else _net?.Send(new PacketWriter(ClientOp.Weekly).U8(1));
         };
         _status.TalentsRequested += () =>
         {
             if (_talents.Visible) _talents.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.TalentBook).U8(0));
+            else _net?.Send(new PacketWriter(ClientOp.Talent).U8(0));
         };
         _status.ReputationRequested += () =>
         {
             if (_reputation.Visible) _reputation.Visible = false;
-            else _net?.Send(new PacketWriter(ClientOp.Command).Str("/reputacja"));
+            else _net?.Send(new PacketWriter(ClientOp.Say).Str("/reputacja"));
         };
         _status.QuestLogRequested += () =>
         {
@@ -321,17 +320,17 @@ public partial class Main : Node2D
             // opened as a nested container from the Depot source instead of being moved.
             if (_world.Storage is { } st && i < st.Length && IsContainer(st[i]))
             {
-                _net?.Send(new PacketWriter(ClientOp.OpenNestedContainer).U8((byte)ContainerSource.Depot).U16((ushort)i));
+                _net?.Send(new PacketWriter(ClientOp.OpenBag).U8((byte)ContainerSource.Depot).U16((ushort)i));
                 return;
             }
             // Otherwise the first empty backpack slot is the target: for a backpack of [full,
             // empty, empty] free is 1. With no empty slot only a local chat line is shown and
             // nothing is sent.
             int free = Array.FindIndex(_world.Backpack, s => s.IsEmpty);
-            if (free < 0) { AddChatLine(ChatChannel.Informacyjny, "", "Plecak jest pełny."); return; }
+            if (free < 0) { AddChatLine(ChatChannel.System, "", "Plecak jest pełny."); return; }
             // The depot index is sent as 3000 + i, so slot 2 becomes 3002; the bag view uses 4000
             // + i, so the same index from the two sources gives different values.
-            _net?.Send(new PacketWriter(ClientOp.MoveItem).U8(5).U16((ushort)(3000 + i)).U16((ushort)free));
+            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(3000 + i)).U16((ushort)free));
         };
         _storage.QuickRequested += QuickMove;
         // Closing the depot only hides it and clears _world.Storage locally; nothing is sent,
@@ -347,20 +346,20 @@ public partial class Main : Node2D
             if (i >= _bagView.Items.Length || _bagView.Items[i].IsEmpty) return;
             if (IsContainer(_bagView.Items[i]))
             {
-                _net?.Send(new PacketWriter(ClientOp.OpenNestedContainer)
+                _net?.Send(new PacketWriter(ClientOp.OpenBag)
                     .U8((byte)ContainerSource.ViewedContainer).U16((ushort)i));
                 return;
             }
             int free = Array.FindIndex(_world.Backpack, s => s.IsEmpty);
-            if (free < 0) { AddChatLine(ChatChannel.Informacyjny, "", "Plecak jest pełny."); return; }
-            _net?.Send(new PacketWriter(ClientOp.MoveItem).U8(5).U16((ushort)(4000 + i)).U16((ushort)free));
+            if (free < 0) { AddChatLine(ChatChannel.System, "", "Plecak jest pełny."); return; }
+            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(4000 + i)).U16((ushort)free));
         };
         // Going up sends sub-code 3 and closing sends sub-code 4, both with no slot index.
-        _bagView.UpRequested += () => _net?.Send(new PacketWriter(ClientOp.OpenNestedContainer).U8(3));
+        _bagView.UpRequested += () => _net?.Send(new PacketWriter(ClientOp.OpenBag).U8(3));
         _bagView.CloseRequested += () =>
         {
             _bagView.Visible = false;
-            _net?.Send(new PacketWriter(ClientOp.OpenNestedContainer).U8(4));
+            _net?.Send(new PacketWriter(ClientOp.OpenBag).U8(4));
         };
         _bagView.LookRequested += Look;
         _hud.AddChild(_bagView);
@@ -469,7 +468,7 @@ public partial class Main : Node2D
         // A negative quantity is sent as 0 (for example -3 becomes 0), along with the dialog's
         // NpcId, the option index as a byte and the typed text.
         _dialog.OptionChosen += (i, qty, text) =>
-            _net?.Send(new PacketWriter(ClientOp.NpcChoice).I32(_dialog.NpcId).U8((byte)i).I32(Math.Max(0, qty)).Str(text));
+            _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(_dialog.NpcId).U8((byte)i).I32(Math.Max(0, qty)).Str(text));
         _hud.AddChild(_dialog);
         _countDialog = new CountDialog
         {
@@ -485,10 +484,10 @@ public partial class Main : Node2D
             if (_pendingMove is { } m) { _pendingMove = null; DoMoveItem(m.Item1, m.Item2, n); return; }
             if (_pendingThrow is { } w)
             {
-                // A ground source goes through MoveGround; any other source sends MoveItem
+                // A ground source goes through MoveGround; any other source sends Inventory
                 // sub-code 6 with the three slot values and the count.
                 if (ItemSlot.IsGround(w.Item1)) MoveGround(w.Item1, w.Item2, w.Item3, n);
-                else _net?.Send(new PacketWriter(ClientOp.MoveItem)
+                else _net?.Send(new PacketWriter(ClientOp.Inventory)
                     .U8(6).U16((ushort)w.Item1).U16((ushort)w.Item2).U16((ushort)w.Item3).U16((ushort)n));
             }
             _pendingThrow = null;
@@ -525,12 +524,12 @@ public partial class Main : Node2D
             Me = () => _world.Entities.GetValueOrDefault(_world.MyId),
         };
         // Sends the first four colour values, so the array passed in must hold at least four.
-        _outfits.ColorsChanged += c => _net?.Send(new PacketWriter(ClientOp.SetOutfit).I32(c[0]).I32(c[1]).I32(c[2]).I32(c[3]));
-        _outfits.Chosen += i => _net?.Send(new PacketWriter(ClientOp.Command).Str($"/wyglad {i}"));
+        _outfits.ColorsChanged += c => _net?.Send(new PacketWriter(ClientOp.OutfitColors).I32(c[0]).I32(c[1]).I32(c[2]).I32(c[3]));
+        _outfits.Chosen += i => _net?.Send(new PacketWriter(ClientOp.Say).Str($"/wyglad {i}"));
         _hud.AddChild(_outfits);
         _emailBind = new EmailBindPanel();
         // The three strings are sent in the order they are received.
-        _emailBind.Submit += (e, p, r) => _net?.Send(new PacketWriter(ClientOp.AccountOp).Str(e).Str(p).Str(r));
+        _emailBind.Submit += (e, p, r) => _net?.Send(new PacketWriter(ClientOp.BindEmail).Str(e).Str(p).Str(r));
         _hud.AddChild(_emailBind);
         _bestiary = new BestiaryPanel
         {
@@ -538,7 +537,7 @@ public partial class Main : Node2D
             OffsetLeft = -446, OffsetRight = 434, OffsetTop = -300, OffsetBottom = 240,
             Visible = false,
         };
-        _bestiary.TrackToggled += key => _net?.Send(new PacketWriter(ClientOp.Command)
+        _bestiary.TrackToggled += key => _net?.Send(new PacketWriter(ClientOp.Say)
             .Str("/bestiariusz sledz " + key));
         _hud.AddChild(_bestiary);
         _questLog = new QuestLogPanel
@@ -557,8 +556,8 @@ public partial class Main : Node2D
         };
         // Sub-code 1 crafts a recipe key with a count cast to ushort; sub-code 2 upgrades the item
         // in a slot.
-        _craft.CraftRequested += (key, n) => _net?.Send(new PacketWriter(ClientOp.CraftOpen).U8(1).Str(key).U16((ushort)n));
-        _craft.UpgradeRequested += slot => _net?.Send(new PacketWriter(ClientOp.CraftOpen).U8(2).U16((ushort)slot));
+        _craft.CraftRequested += (key, n) => _net?.Send(new PacketWriter(ClientOp.Craft).U8(1).Str(key).U16((ushort)n));
+        _craft.UpgradeRequested += slot => _net?.Send(new PacketWriter(ClientOp.Craft).U8(2).U16((ushort)slot));
         _hud.AddChild(_craft);
         _build = new BuildPanel
         {
@@ -566,7 +565,7 @@ public partial class Main : Node2D
             OffsetLeft = -236, OffsetRight = 224, OffsetTop = -230, OffsetBottom = 200,
             Visible = false,
         };
-        _build.BuildRequested += () => _net?.Send(new PacketWriter(ClientOp.Housing).U8(1));
+        _build.BuildRequested += () => _net?.Send(new PacketWriter(ClientOp.Build).U8(1));
         _hud.AddChild(_build);
         _beehive = new BeehivePanel
         {
@@ -575,7 +574,7 @@ public partial class Main : Node2D
             Visible = false,
         };
         // The coordinates are sent as ushort and the actor as a byte.
-        _beehive.Take += (x, y, actor) => _net?.Send(new PacketWriter(ClientOp.BeehiveTake).U16((ushort)x).U16((ushort)y).U8((byte)actor));
+        _beehive.Take += (x, y, actor) => _net?.Send(new PacketWriter(ClientOp.Beehive).U16((ushort)x).U16((ushort)y).U8((byte)actor));
         _hud.AddChild(_beehive);
         // World and Hotkeys are delegates, so the recipe book reads the current objects whenever
         // it calls them.
@@ -596,7 +595,7 @@ public partial class Main : Node2D
         {
             // The reputation window is closed right after the travel command is sent, without
             // waiting for a reply.
-            _net?.Send(new PacketWriter(ClientOp.Command).Str("/podroz " + key));
+            _net?.Send(new PacketWriter(ClientOp.Say).Str("/podroz " + key));
             _reputation.Visible = false;
         };
         _hud.AddChild(_reputation);
@@ -606,9 +605,9 @@ public partial class Main : Node2D
             OffsetLeft = -266, OffsetRight = 254, OffsetTop = -290, OffsetBottom = 250,
             Visible = false,
         };
-        // TalentBook sub-codes are 0 to open, 1 to spend on a key and 2 to reset.
-        _talents.SpendRequested += key => _net?.Send(new PacketWriter(ClientOp.TalentBook).U8(1).Str(key));
-        _talents.ResetRequested += () => _net?.Send(new PacketWriter(ClientOp.TalentBook).U8(2));
+        // Talent sub-codes are 0 to open, 1 to spend on a key and 2 to reset.
+        _talents.SpendRequested += key => _net?.Send(new PacketWriter(ClientOp.Talent).U8(1).Str(key));
+        _talents.ResetRequested += () => _net?.Send(new PacketWriter(ClientOp.Talent).U8(2));
         _hud.AddChild(_talents);
         _weekly = new WeeklyPanel
         {
@@ -616,8 +615,8 @@ public partial class Main : Node2D
             OffsetLeft = -296, OffsetRight = 284, OffsetTop = -360, OffsetBottom = 290,
             Visible = false,
         };
-        // WeeklyOpen sub-codes are 1 to open and 2 to reroll a key.
-        _weekly.RerollRequested += key => _net?.Send(new PacketWriter(ClientOp.WeeklyOpen).U8(2).Str(key));
+        // Weekly sub-codes are 1 to open and 2 to reroll a key.
+        _weekly.RerollRequested += key => _net?.Send(new PacketWriter(ClientOp.Weekly).U8(2).Str(key));
         _hud.AddChild(_weekly);
         _whatsNew = new WhatsNewPanel
         {
@@ -670,7 +669,7 @@ public partial class Main : Node2D
             _pendingName = _charEntries.Find(e => e.Id == id)?.Name ?? _pendingName;
             _charSelect.SetBusy(true);
             _charSelect.ShowError("Wchodzę do gry…");
-            _net?.Send(new PacketWriter(ClientOp.PlayCharacter).I32(id));
+            _net?.Send(new PacketWriter(ClientOp.SelectCharacter).I32(id));
         };
         _charSelect.CreateRequested += name =>
         {

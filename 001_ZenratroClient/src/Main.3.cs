@@ -318,7 +318,7 @@ public partial class Main : Node2D
         }
         if (_pendingAccount)
         {
-            var acc = new PacketWriter(_pendingCreate ? ClientOp.AccountCreate : ClientOp.AccountLogin, 64)
+            var acc = new PacketWriter(_pendingCreate ? ClientOp.CreateAccount : ClientOp.AccountLogin, 64)
                 .U16(24).Str(_pendingName!).Str(_pendingPassword!);
             // The authenticator code is added only for an account login, and only when one was
             // entered; account creation never carries it.

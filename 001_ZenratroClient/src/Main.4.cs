@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
@@ -55,7 +56,7 @@ public partial class Main : Node2D
                     }
                     // Clears all per-session bag, area and minimap state. Without this, the new
                     // character would inherit the previous one's saved bag layout, and the minimap
-                    // guard in EntitySpawn would never load the new map.
+                    // guard in EntityAdd would never load the new map.
                     _bagsOpened = false;
                     _savedBags = null;
                     _bagsSendAt = 0;
@@ -97,7 +98,7 @@ public partial class Main : Node2D
                     }
                     if (_aimTest is not null)
                     {
-                        StartAim(_aimTest);
+                        StartAim(_aimTest, -1);
                         // The marker shows where the cursor is, so move it.
                         var sc = GetViewport().GetVisibleRect();
                         // The centre of the play field is the viewport centre, shifted sideways by
@@ -141,9 +142,9 @@ public partial class Main : Node2D
                 ShowLogin(r.Str());
                 break;
 
-            case ServerOp.NeedCode:
+            case ServerOp.TwoFactorRequired:
                 {
-                    // NeedCode carries one string. When it is non-empty it is shown as the
+                    // TwoFactorRequired carries one string. When it is non-empty it is shown as the
                     // message. An empty string means a plain request for the code and also clears
                     // any code typed before.
                     string need = r.Str();
@@ -159,7 +160,7 @@ public partial class Main : Node2D
                         "Zgubiłeś telefon? Wpisz jeden z kodów zapasowych.";
                     _codeEdit.GrabFocus();
                     // _codeTest is consumed once: it fills the field, is set to null so a second
-                    // NeedCode does not loop, and then reconnects to submit the code.
+                    // TwoFactorRequired does not loop, and then reconnects to submit the code.
                     if (_codeTest is not null)
                     {
                         _codeEdit.Text = _codeTest;
@@ -228,19 +229,19 @@ public partial class Main : Node2D
                     }
                     break;
                 }
-            case ServerOp.EmailAsk:
+            case ServerOp.AskEmail:
                 // The panel receives the server's prompt string.
                 _emailBind.Ask(r.Str());
                 if (_bindEmailTest != null)
                 {
                     // _bindEmailTest is expected as two comma-separated values. It is cleared and
                     // applied only when the split yields exactly two parts; otherwise it stays set
-                    // for a later EmailAsk.
+                    // for a later AskEmail.
                     string[] p = _bindEmailTest.Split(',');
                     if (p.Length == 2) { _bindEmailTest = null; _emailBind.AutoFill(p[0], p[1]); }
                 }
                 break;
-            case ServerOp.EmailResult:
+            case ServerOp.BindEmailResult:
                 int code = r.U8();
                 string txt = r.Str();
                 _emailBind.SetResult(code, txt);
@@ -272,8 +273,8 @@ public partial class Main : Node2D
                 _world.ApplyChunk(cx, cy, ground, objects, floors);
                 break;
 
-            case ServerOp.EntitySpawn:
-                // EntitySpawn always starts with id, kind, look, name, position, direction and hp
+            case ServerOp.EntityAdd:
+                // EntityAdd always starts with id, kind, look, name, position, direction and hp
                 // percent. Kind-dependent optional fields follow.
                 var e = new Entity
                 {
@@ -286,7 +287,7 @@ public partial class Main : Node2D
                 // place with no walk animation.
                 e.Teleport(r.U16(), r.U16(), (Direction)r.U8());
                 e.HpPercent = r.U8();
-                if (e.Kind is EntityKind.Player or EntityKind.Stand)
+                if (e.Kind is EntityKind.Player or EntityKind.Statue)
                 {
                     // Colors are optional (older servers omit them)
                     if (r.Remaining >= 16)
@@ -362,7 +363,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.EntityDespawn:
+            case ServerOp.EntityRemove:
                 int gone = r.I32();
                 _world.Entities.Remove(gone);
                 // A despawned creature cannot stay targeted, so the target id falls back to 0.
@@ -432,7 +433,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.OutfitUnlocks:
+            case ServerOp.Outfits:
                 {
                     // One byte per outfit, and only the value 1 counts as unlocked. The array
                     // length follows the count sent.
@@ -462,7 +463,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Party:
+            case ServerOp.PartyList:
                 {
                     // Party is rebuilt from scratch each time, so members left out of the packet
                     // disappear. Each member id maps to a flag that is true only for the byte 1.
@@ -486,7 +487,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.SelfMoveRejected:
+            case ServerOp.MoveDenied:
                 {
                     int rx = r.U16(), rry = r.U16();
                     var rdir = (Direction)r.U8();
@@ -558,7 +559,7 @@ public partial class Main : Node2D
                     {
                         // Same tile = a failed step: A* around it.
                         _awaitingMove = false;
-                        // A refused step is handled like SelfMoveRejected: a 150 ms block, a fresh
+                        // A refused step is handled like MoveDenied: a 150 ms block, a fresh
                         // path and the same fifth-failure stop.
                         _moveBlockedUntil = now + 150;
                         if (_walkGoal.HasValue)
@@ -572,7 +573,7 @@ public partial class Main : Node2D
 
             // Talk layout: speaker id, speaker name, text, channel byte. Private messages may add
             // a trailing tab name.
-            case ServerOp.Talk:
+            case ServerOp.Chat:
                 int who = r.I32();
                 string speaker = r.Str();
                 string said = r.Str();
@@ -599,7 +600,7 @@ public partial class Main : Node2D
                 }
                 // Only local speech from a known entity becomes a speech bubble. Other channels go
                 // to the chat log only.
-                if (channel == ChatChannel.Local && _world.Entities.TryGetValue(who, out Entity? talker))
+                if (channel == ChatChannel.Say && _world.Entities.TryGetValue(who, out Entity? talker))
                 {
                     // Spell incantations are recognised by their words, also with a trailing argument.
                     string low = said.Trim().TrimEnd('!', '.').ToLowerInvariant();
@@ -637,7 +638,7 @@ public partial class Main : Node2D
                         _audio.OnHit(struck, dmg, amount);
                         // Blood is only placed for positive blood-kind damage on monsters, players
                         // or NPCs. The pool sits on the struck entity's current tile.
-                        if (amount == HitKind.Blood && dmg > 0 && struck.Kind is EntityKind.Monster
+                        if (amount == HitKind.Physical && dmg > 0 && struck.Kind is EntityKind.Monster
                             or EntityKind.Player or EntityKind.Npc)
                         {
                             _world.AddBlood(struck.X, struck.Y, false, Godot.Time.GetTicksMsec());
@@ -652,7 +653,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.Stats:
+            case ServerOp.PlayerStats:
                 var s = _world.Stats;
                 // Stats order on the wire: hp, max hp, level, three I64 experience values, attack,
                 // armor, mana, max mana, vocation, then optional promotion and talent points.
@@ -753,9 +754,9 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.TileItems:
+            case ServerOp.GroundItems:
                 {
-                    // TileItems: tile, a U8 item count, the items, then an optional corpse marker.
+                    // GroundItems: tile, a U8 item count, the items, then an optional corpse marker.
                     int tx = r.U16(), ty = r.U16();
                     int count = r.U8();
                     var items = new List<ItemSlotData>(count);
@@ -870,7 +871,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.QuestLogData:
+            case ServerOp.QuestLog:
                 {
                     var quests = new List<QuestLogPanel.Entry>();
                     int qCount = r.U16();
@@ -916,7 +917,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.MapInfo:
+            case ServerOp.Areas:
                 // The area list is rebuilt from scratch. Each area is a name, four U16 values and
                 // a flag that is true only for 1.
                 _world.Areas.Clear();
@@ -946,7 +947,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.FieldState:
+            case ServerOp.Field:
                 {
                     int fx = r.U16(), fy = r.U16();
                     var ftype = (FieldType)r.U8();
@@ -979,7 +980,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Sound:
+            case ServerOp.MonsterSound:
                 {
                     int actorId = r.I32();
                     string sound = r.Str();
@@ -1015,13 +1016,13 @@ public partial class Main : Node2D
                     _market.ShowList(slots);
                     if (_autoMarketItem != 0)
                     {
-                        _net?.Send(new PacketWriter(ClientOp.MarketBrowse, 64).U8(1).U16(_autoMarketItem));
+                        _net?.Send(new PacketWriter(ClientOp.Market, 64).U8(1).U16(_autoMarketItem));
                         _autoMarketItem = 0;
                     }
                     break;
                 }
 
-            case ServerOp.MarketOffers:
+            case ServerOp.MarketItem:
                 {
                     ushort moItem = r.U16();
                     int moTotal = r.U16();
@@ -1056,12 +1057,12 @@ public partial class Main : Node2D
             case ServerOp.Weather:
                 _world.Weather = (Weather)r.U8();
                 break;
-            case ServerOp.Fightmode:
+            case ServerOp.FightMode:
                 // The fight-mode byte is passed to the inventory's mode selector as it is.
                 _inventory.FightModes.SetMode(r.U8());
                 break;
 
-            case ServerOp.Vip:
+            case ServerOp.VipList:
                 {
                     int vipCount = r.U8();
                     var vipEntries = new List<(string, bool)>(vipCount);
@@ -1074,7 +1075,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Build:
+            case ServerOp.BuildWindow:
                 {
                     // All stages are read even when the flag says closed, because the packet
                     // always carries them. Closing just hides the panel.
@@ -1108,7 +1109,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Beehive:
+            case ServerOp.BeehiveWindow:
                 {
                     bool devOpen = r.U8() == 1;
                     int devX = r.U16();
@@ -1131,9 +1132,9 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Craft:
+            case ServerOp.CraftWindow:
                 {
-                    // The Craft packet's header mode and the Recipes packet's per-recipe
+                    // The CraftWindow packet's header mode and the RecipeBook packet's per-recipe
                     // profession share the same CraftRecipe slot, so every recipe here gets cMode.
                     int cMode = r.U8();
                     int cQty = r.U16();
@@ -1154,7 +1155,7 @@ public partial class Main : Node2D
                             ing.Add((r.U16(), r.U16()));
                         }
                         // These recipes are always marked available with no facility. The price
-                        // goes into the argument position that the Recipes case fills with the
+                        // goes into the argument position that the RecipeBook case fills with the
                         // minimum skill.
                         cRecipes.Add(new CraftRecipe(cTitle, cMode, true, out_, outN, price, bonus, mana, "", ing));
                     }
@@ -1236,7 +1237,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Ability:
+            case ServerOp.SpellCooldown:
             {
                 string name = r.Str();
                 int lastSec = r.I32();
@@ -1269,7 +1270,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Factions:
+            case ServerOp.Reputation:
             {
                 int n = r.U8();
                 var factions = new List<FactionRep>(n);
@@ -1291,7 +1292,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Recipes:
+            case ServerOp.RecipeBook:
             {
                 // One (level, progress) pair per craft skill, then the recipes.
                 var skills = new (int, int)[Rules.CraftSkills.Length];
@@ -1324,7 +1325,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.SavedBags:
+            case ServerOp.OpenBags:
             {
                 int n = r.U8();
                 _savedBags = new List<(int, int, int)>(n);
@@ -1337,7 +1338,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Tracked:
+            case ServerOp.BestiaryTrack:
             {
                 int n = r.U8();
                 var list = new List<(ushort, int)>(n);
@@ -1357,7 +1358,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.CreatureLog:
+            case ServerOp.Bestiary:
             {
                 int n = r.U16();
                 var kills = new List<(ushort, int)>();
@@ -1371,7 +1372,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Readable:
+            case ServerOp.ShowText:
             {
                 string itemName = r.Str();
                 string body = r.Str();
@@ -1379,7 +1380,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.SpellFx:
+            case ServerOp.TileEffect:
             {
                 int sx = r.U16(), sy = r.U16();
                 var kind = (SpellFx)r.U8();
@@ -1392,7 +1393,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.CreatureFx:
+            case ServerOp.SpellEffect:
             {
                 int fxId = r.I32();
                 var kind = (SpellFx)r.U8();
@@ -1431,7 +1432,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Dialog:
+            case ServerOp.NpcDialog:
             {
                 int npcId = r.I32();
                 string npcName = r.Str();
@@ -1474,7 +1475,7 @@ public partial class Main : Node2D
                 else
                 {
                     _dialog.ShowDialog(npcId, npcName, intro, buttons, actions, colors);
-                    AddChatLine(ChatChannel.Local, npcName, intro); // appears in the chat log once
+                    AddChatLine(ChatChannel.Say, npcName, intro); // appears in the chat log once
                 }
                 break;
             }
@@ -1500,7 +1501,7 @@ public partial class Main : Node2D
                 }
                 break;
 
-            case ServerOp.Refused:
+            case ServerOp.Logout:
             {
                 string why = r.Str();
                 // A trailing flag of 1 keeps the connection and returns to a busy character select
@@ -1536,7 +1537,7 @@ public partial class Main : Node2D
                 break;
             }
 
-            case ServerOp.Day:
+            case ServerOp.TimeOfDay:
                 _world.Night = r.U8() == 1;
                 // The seconds until the next day/night change become an absolute tick time: 90
                 // gives now + 90000. It is stored both locally and on the world.
@@ -1588,7 +1589,7 @@ public partial class Main : Node2D
                     break;
                 }
 
-            case ServerOp.Dead:
+            case ServerOp.Death:
                 // Death closes every container, dialog and target before showing the death screen
                 // with the server's text.
                 _bagView.Visible = false; // an open remote container dies with its owner

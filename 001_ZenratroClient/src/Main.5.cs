@@ -225,14 +225,14 @@ public partial class Main : Node2D
 		// slash commands are not interpreted. On the main tab, "/fps" and "/lag" toggle the
 		// readout locally and are never sent.
 		if (!string.IsNullOrWhiteSpace(text) && tab > 0 && tab <= _pmTabs.Count)
-			_net?.Send(new PacketWriter(ClientOp.Private).Str(_pmTabs[tab - 1].Name).Str(text));
+			_net?.Send(new PacketWriter(ClientOp.PrivateMessage).Str(_pmTabs[tab - 1].Name).Str(text));
 		else
 		{
 			string trimmed = text.Trim();
 			if (trimmed == "/fps" || trimmed == "/lag")
 				ToggleFps();
 			else if (!string.IsNullOrWhiteSpace(text))
-				_net?.Send(new PacketWriter(ClientOp.Chat).Str(text));
+				_net?.Send(new PacketWriter(ClientOp.Say).Str(text));
 		}
 		// The input is cleared and unfocused after every submit, including a blank one.
 		_chatInput!.Clear();
@@ -280,19 +280,20 @@ public partial class Main : Node2D
 	// Skrót: tekst do czatu, czar albo przedmiot z plecaka; aim – przez celownik.
 	private void RunHotkey(string action, bool aim)
 	{
+		_spellSentAt = Entity.Now;   // a rejection line within 1.5 s cancels the cooldown bar
 		// The prefixes are five or six characters long, and each slice drops exactly its prefix.
 		if (action.StartsWith("text:"))
 		{
 			string text = action[5..];
 			// Typed text can be spell words, so it gets the same cooldown check.
 			if (SpellTired(text)) return;
-			_net?.Send(new PacketWriter(ClientOp.Chat).Str(text));
+			_net?.Send(new PacketWriter(ClientOp.Say).Str(text));
 		}
 		else if (action.StartsWith("spell:"))
 		{
 			if (SpellTired(action[6..])) return;
 			if (aim) StartAim(action[6..], -1);
-			else _net?.Send(new PacketWriter(ClientOp.Chat).Str(action[6..]));
+			else _net?.Send(new PacketWriter(ClientOp.Say).Str(action[6..]));
 		}
 		else if (action.StartsWith("item:"))
 		{
@@ -315,7 +316,7 @@ public partial class Main : Node2D
 			else
 			{
 				_audio!.OnUseItem(def);
-				_net?.Send(new PacketWriter(ClientOp.UseItem).U8(1).U16((ushort)slot));
+				_net?.Send(new PacketWriter(ClientOp.Inventory).U8(1).U16((ushort)slot));
 			}
 		}
 	}
@@ -357,7 +358,7 @@ public partial class Main : Node2D
 	}
 
 	/// <summary>Cel: pole klikniętej postaci albo potwora, inaczej płytka pod kursorem.</summary>
-	private (int x, int y) AimTile(Vector2 mouse)
+	private (int X, int Y) AimTile(Vector2 mouse)
 	{
 		// A player or monster under the cursor takes priority over the bare tile.
 		var pl = _renderer!.EntityAt(mouse);
@@ -379,8 +380,9 @@ public partial class Main : Node2D
 
 	private void AimClick(Vector2 mouse)
 	{
+		_spellSentAt = Entity.Now;
 		var (x, y) = AimTile(mouse);
-		var w = new PacketWriter(ClientOp.Cast);
+		var w = new PacketWriter(ClientOp.CastAt);
 		// Heal aim is checked first. Only a clicked player is passed on; anything else passes
 		// null, which casts on oneself.
 		if (IsHealAim())
@@ -399,7 +401,7 @@ public partial class Main : Node2D
 				target = _world.Entities.Values.FirstOrDefault(e => e.Kind == EntityKind.Player && e.X == mx && e.Y == my && _world.OnMyFloor(e));
 			}
 			if (target is null) { AddChatLine(ChatChannel.Event, "", "Kliknij postać: swoją albo innego gracza."); return; }
-			// The Cast packet is byte 1 followed by the slot and the target coordinates. Byte 0
+			// The CastAt packet is byte 1 followed by the slot and the target coordinates. Byte 0
 			// would instead be followed by spell words.
 			_net?.Send(w.U8(1).U16((ushort)_aimSlot).U16((ushort)target.X).U16((ushort)target.Y));
 			if (GameData.Default.Item(_world.Backpack[_aimSlot].Id) is { } d) _audio!.OnUseItem(d);
@@ -423,7 +425,7 @@ public partial class Main : Node2D
 		// The target's name is appended only when the target is another player. A null target or
 		// oneself sends the bare words.
 		string words = pl != null && pl.Id != _world.MyId ? _aimWords + " " + PlainName(pl.Name) : _aimWords;
-		_net?.Send(new PacketWriter(ClientOp.Chat).Str(words));
+		_net?.Send(new PacketWriter(ClientOp.Say).Str(words));
 		EndAim();
 	}
 
@@ -482,7 +484,7 @@ public partial class Main : Node2D
 			// attack.
 			if (Aiming && !IsHealAim())
 			{
-				var wc = new PacketWriter(ClientOp.Cast);
+				var wc = new PacketWriter(ClientOp.CastAt);
 				if (_aimWords != null) _net?.Send(wc.U8(0).Str(_aimWords).U16((ushort)e.X).U16((ushort)e.Y));
 				else _net?.Send(wc.U8(1).U16((ushort)_aimSlot).U16((ushort)e.X).U16((ushort)e.Y));
 				EndAim();
@@ -496,7 +498,7 @@ public partial class Main : Node2D
 		if (IsHealAim()) { HealAimAt(e); return; }
 		if (PotionAim)
 		{
-			_net?.Send(new PacketWriter(ClientOp.Cast).U8(1).U16((ushort)_aimSlot).U16((ushort)e.X).U16((ushort)e.Y));
+			_net?.Send(new PacketWriter(ClientOp.CastAt).U8(1).U16((ushort)_aimSlot).U16((ushort)e.X).U16((ushort)e.Y));
 			EndAim();
 			return;
 		}

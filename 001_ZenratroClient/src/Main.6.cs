@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
@@ -55,7 +56,7 @@ public partial class Main : Node2D
                 || ev is InputEventKey { Pressed: true, Keycode: Key.Escape })
             {
                 EndAim();
-                AddChatLine(ChatChannel.Status, "", "Anulowano.");
+                AddChatLine(ChatChannel.System, "", "Anulowano.");
                 GetViewport().SetInputAsHandled();
                 return;
             }
@@ -92,11 +93,11 @@ public partial class Main : Node2D
                 {
                     var (dtx, dty) = _renderer.TileAt(EventWorld(pr));
                     // Chebyshev distance 1 allows diagonals and excludes the player's own tile.
-                    // Example: player at (10,10), drop at (11,9) gives max(1,1)=1 and FOpen is
+                    // Example: player at (10,10), drop at (11,9) gives max(1,1)=1 and PushPlayer is
                     // sent; (12,10) gives 2 and nothing is sent, as when the player has left
                     // Entities.
                     if (System.Math.Max(System.Math.Abs(dtx - dp.X), System.Math.Abs(dty - dp.Y)) == 1)
-                        _net?.Send(new PacketWriter(ClientOp.FOpen, 64).I32(did).U16((ushort)dtx).U16((ushort)dty));
+                        _net?.Send(new PacketWriter(ClientOp.PushPlayer, 64).I32(did).U16((ushort)dtx).U16((ushort)dty));
                 }
             }
             return;
@@ -210,7 +211,7 @@ public partial class Main : Node2D
     private void InviteToParty(string name)
         => _net?.Send(new PacketWriter(ClientOp.Say, 64).Str("/druzyna zapros " + name));
 
-    private void Look(string text) => AddChatLine(ChatChannel.Status, "", "Patrzysz na: " + text);
+    private void Look(string text) => AddChatLine(ChatChannel.System, "", "Patrzysz na: " + text);
 
     /// <summary>On a player the server is asked to describe them (by id); on anything else the
     /// tile under the cursor is looked at locally, without the menus.</summary>
@@ -221,7 +222,7 @@ public partial class Main : Node2D
         var ent = _renderer.EntityAt(mouse);
         if (ent != null && ent.Kind == EntityKind.Player)
         {
-            _net?.Send(new PacketWriter(ClientOp.Look, 64).I32(ent.Id));
+            _net?.Send(new PacketWriter(ClientOp.Inspect, 64).I32(ent.Id));
             return;
         }
         LookAtWorld(mouse, false);
@@ -271,14 +272,14 @@ public partial class Main : Node2D
     /// straight into a bag; anything else shows the pile panel.</summary>
     private void OpenPile(int x, int y)
     {
-        // Example: one container and no corpse sends OpenSub with index 0; two items, or a corpse
+        // Example: one container and no corpse sends the Ground source with index 0; two items, or a corpse
         // on the tile, shows the pile panel instead.
         if (!_world.Corpses.ContainsKey((x, y))
             && _world.Ground.TryGetValue((x, y), out var stack) && stack.Count == 1
             && IsContainer(stack[0]))
         {
-            _net?.Send(new PacketWriter(ClientOp.FEgw, 64)
-                .U8((byte)FEgw.OpenSub).U16((ushort)x).U16((ushort)y).U8(0));
+            _net?.Send(new PacketWriter(ClientOp.OpenBag, 64)
+                .U8((byte)ContainerSource.Ground).U16((ushort)x).U16((ushort)y).U8(0));
             return;
         }
         ShowCorpse(x, y);
@@ -299,18 +300,18 @@ public partial class Main : Node2D
         {
             // Once eight are open, the oldest panel, first in the list, is closed before a new one
             // is made.
-            if (_corpses.Count >= 8) _corpses[0].Close(); // cap open corpse panels
-            panel = new CorpsePanel { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            if (_corpses.Count >= MaxOpenCorpses) _corpses[0].Close(); // cap open corpse panels
+            panel = new CorpsePanel { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
             // The handler reads the ground stack when Take fires, not when the panel was built. An
-            // index past the current stack, or a non-container, sends TakeItem.
+            // index past the current stack, or a non-container, sends PickUp.
             panel.Take += (px, py, i) =>
             {
                 // A container opens into a bag; anything else is taken.
                 if (_world.Ground.TryGetValue((px, py), out var s) && i < s.Count && IsContainer(s[i]))
-                    _net?.Send(new PacketWriter(ClientOp.FEgw, 64)
-                        .U8((byte)FEgw.OpenSub).U16((ushort)px).U16((ushort)py).U8((byte)i));
+                    _net?.Send(new PacketWriter(ClientOp.OpenBag, 64)
+                        .U8((byte)ContainerSource.Ground).U16((ushort)px).U16((ushort)py).U8((byte)i));
                 else
-                    _net?.Send(new PacketWriter(ClientOp.TakeItem, 64)
+                    _net?.Send(new PacketWriter(ClientOp.PickUp, 64)
                         .U16((ushort)px).U16((ushort)py).U8((byte)i));
             };
             panel.Looked += Look;
@@ -392,7 +393,7 @@ public partial class Main : Node2D
         if (ent != null)
         {
             Look(ent.Kind == EntityKind.Monster ? $"{ent.Name} (życie {ent.HpPercent}%)"
-                : ent.Kind == EntityKind.Sleeping ? ent.Name + " – śpi" : ent.Name);
+                : ent.Kind == EntityKind.Sleeper ? ent.Name + " – śpi" : ent.Name);
             return;
         }
         var (tx, ty) = _renderer.TileAt(mouse);
@@ -466,8 +467,8 @@ public partial class Main : Node2D
             _pendingThrow = (from, tx, ty);
             _countDialog.Ask(same.Name, it.Count, "Ile wyrzucić");
         }
-        else _net?.Send(new PacketWriter(ClientOp.BackpackItems, 64)
-            .U8((byte)BagOp.Send).U16((ushort)from).U16((ushort)tx).U16((ushort)ty).U16(it.Count));
+        else _net?.Send(new PacketWriter(ClientOp.Inventory, 64)
+            .U8((byte)InventoryAction.Throw).U16((ushort)from).U16((ushort)tx).U16((ushort)ty).U16(it.Count));
     }
 
     private static bool IsContainer(ItemSlotData s)
@@ -523,14 +524,14 @@ public partial class Main : Node2D
         if (page >= 0)
         {
             int slot = _world.FreeSlotIn(page);
-            if (slot < 0) { AddChatLine(ChatChannel.Status, "", "Ten plecak jest pełny."); return; }
+            if (slot < 0) { AddChatLine(ChatChannel.System, "", "Ten plecak jest pełny."); return; }
             // Moving into the slot the item already holds does nothing.
             if (slot == from) return;
             to = slot;
         }
         if (!Zenratro.Client.UI.ItemSlot.IsGround(from))
         {
-            var pw = new PacketWriter(ClientOp.BackpackItems, 64).U8((byte)BagOp.Move).U16((ushort)from).U16((ushort)to);
+            var pw = new PacketWriter(ClientOp.Inventory, 64).U8((byte)InventoryAction.Move).U16((ushort)from).U16((ushort)to);
             // A count of 0 leaves the count field off the packet.
             if (count > 0) pw.U16((ushort)count);
             _net?.Send(pw);
@@ -544,8 +545,8 @@ public partial class Main : Node2D
         if (count <= 0) count = st[i].Count;
         // The packet is built when run is called, so a pick-up after walking still sends the tile
         // and index read here.
-        NearGround(sx, sy, () => _net?.Send(new PacketWriter(ClientOp.BackpackItems, 64)
-            .U8((byte)BagOp.PickUp).U16((ushort)sx).U16((ushort)sy).U8((byte)i)
+        NearGround(sx, sy, () => _net?.Send(new PacketWriter(ClientOp.Inventory, 64)
+            .U8((byte)InventoryAction.PickTo).U16((ushort)sx).U16((ushort)sy).U8((byte)i)
             .U16(target).U16((ushort)count)));
     }
 
@@ -553,8 +554,8 @@ public partial class Main : Node2D
     {
         var (sx, sy, i) = Zenratro.Client.UI.ItemSlot.FromGround(from);
         // Like the pick-up, the move waits until you stand on or next to the source tile.
-        NearGround(sx, sy, () => _net?.Send(new PacketWriter(ClientOp.BackpackItems, 64)
-            .U8((byte)BagOp.MoveGround).U16((ushort)sx).U16((ushort)sy).U8((byte)i)
+        NearGround(sx, sy, () => _net?.Send(new PacketWriter(ClientOp.Inventory, 64)
+            .U8((byte)InventoryAction.MoveGround).U16((ushort)sx).U16((ushort)sy).U8((byte)i)
             .U16((ushort)tx).U16((ushort)ty).U16((ushort)count)));
     }
 

@@ -15,7 +15,6 @@ using System.Linq;
 using Zenratro.Client.Audio;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
-using Zenratro.Client.Vfx;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
@@ -178,7 +177,7 @@ public partial class Main : Node2D
                 // Nothing to loot: return without marking the key handled.
                 if (tiles.Count == 0) return;
                 foreach (var (tx, ty) in tiles)
-                    _net?.Send(new PacketWriter(ClientOp.ContainerMove).U16((ushort)tx).U16((ushort)ty).U8(0xFF));
+                    _net?.Send(new PacketWriter(ClientOp.PickUp).U16((ushort)tx).U16((ushort)ty).U8(0xFF));
                 break;
             case "esc":
                 // Each press undoes only one thing, in this order: top corpse window, following,
@@ -207,7 +206,7 @@ public partial class Main : Node2D
         // Flipping ButtonPressed fires the Toggled handler from BuildPanelResizers, which stores
         // the flag and saves the layout.
         if (toggle != null) { toggle.ButtonPressed = !toggle.ButtonPressed; return true; }
-        if (id == "settings") { _settingsPanel?.Toggle(); return true; }   // ustawienia: osobny panel
+        if (id == "settings") { _settingsPanel?.Toggle(1); return true; }   // ustawienia: osobny panel
         if (id == "logout") { RequestLogout(); return true; }
         string? btnName = id switch
         {
@@ -236,7 +235,7 @@ public partial class Main : Node2D
     {
         if (!_storage.Visible || _world.Storage == null) return;   // Ctrl+klik: bez skrzyni nic nie rób
         // The slot reference is narrowed to 16 bits.
-        _net?.Send(new PacketWriter(ClientOp.InventoryAction).U8((byte)InventoryAction.MoveStack).U16((ushort)slotRef));
+        _net?.Send(new PacketWriter(ClientOp.Inventory).U8((byte)InventoryAction.QuickMove).U16((ushort)slotRef));
     }
 
     /// <summary>Skróty paneli (Keybinds) działają w grze — poza pisaniem w czacie lub polu tekstowym,
@@ -474,17 +473,17 @@ public partial class Main : Node2D
     private void InventoryAct(InventoryAction action, int slot)
     {
         // A rune or potion in a valid backpack slot starts aiming instead of sending the action.
-        if (action == InventoryAction.Use && slot < _world.Backpack.Length &&
+        if (action == InventoryAction.UseBackpack && slot < _world.Backpack.Length &&
             GameData.Default.Item(_world.Backpack[slot].Id) is { } r && (r.Rune != null || IsPotion(r)))
         {
             StartAim(null, slot);   // runa/mikstura na cel
             return;
         }
         // Other usable items play their sound before the same packet is sent.
-        if (action == InventoryAction.Use && slot < _world.Backpack.Length &&
+        if (action == InventoryAction.UseBackpack && slot < _world.Backpack.Length &&
             GameData.Default.Item(_world.Backpack[slot].Id) is { } itm)
             _audio.OnUseItem(itm);
-        _net?.Send(new PacketWriter(ClientOp.InventoryAction).U8((byte)action).U16((ushort)slot));
+        _net?.Send(new PacketWriter(ClientOp.Inventory).U8((byte)action).U16((ushort)slot));
     }
 
     // ================================================================== plecaki jako otwierane kontenery

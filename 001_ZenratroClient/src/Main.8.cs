@@ -10,11 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Zenratro.Client.Content;
 using Zenratro.Client.Net;
-using Zenratro.Client.State;
 using Zenratro.Client.UI;
-using Zenratro.Client.Web;
 using Zenratro.Client.World;
 using Zenratro.Shared.Protocol;
 using static Godot.Key;
@@ -251,11 +248,11 @@ public partial class Main : Node2D
 
         // Each enabled dock reserves 6 px for its handle strip below it.
         float avail = Math.Max(0, bottom - y - on.Count * 6);
-        var pinned = on.Where(d => lx(d) >= 0).ToList();
-        var rest = on.Where(d => lx(d) < 0).ToList();
-        float pinH = pinned.Sum(lx);
+        var pinned = on.Where(d => DockHeight(d) >= 0).ToList();
+        var rest = on.Where(d => DockHeight(d) < 0).ToList();
+        float pinH = pinned.Sum(DockHeight);
         float scale = 1;
-        // Example: 582 px available, one dock with lx 600 and two without. 600 + 124 exceeds 582,
+        // Example: 582 px available, one dock with DockHeight 600 and two without. 600 + 124 exceeds 582,
         // so scale = (582 − 124) / 600 ≈ 0.76, giving about 458 px. The 124 px left is split by
         // weight, 62 each. The scale never drops below 0.15, and each scaled dock still gets at
         // least 40 px.
@@ -265,7 +262,7 @@ public partial class Main : Node2D
         float restWeights = rest.Sum(d => d.Weight);
         foreach (var d in on)
         {
-            float dh = lx(d);
+            float dh = DockHeight(d);
             // Weights are divided by at least 0.01, so zero total weight cannot divide by zero.
             float h = dh >= 0 ? Math.Max(40, dh * scale) : Math.Max(62, restBudget * d.Weight / Math.Max(0.01f, restWeights));
             d.Panel.Visible = d.Grip.Visible = true;
@@ -296,7 +293,7 @@ public partial class Main : Node2D
         c.OffsetBottom = bottom;
     }
 
-    private static void Place(Control h, float y, bool visible)
+    private static void Place(Control h, float y, bool visible = true)
     {
         h.Visible = visible;
         // The handle strip spans from 1 px above y to 6 px below it, matching the 6 px gap

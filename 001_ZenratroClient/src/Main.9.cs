@@ -15,7 +15,6 @@ using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
-using Zenratro.Shared.Net;
 using Zenratro.Shared.Protocol;
 using Zenratro.Shared.World;
 
@@ -104,7 +103,7 @@ public partial class Main : Node2D
                 var chord = _autoPress.Dequeue();
                 // Masking with Key.Unknown keeps only the keycode bits, and the chord's Ctrl
                 // modifier bit sets CtrlPressed. Only a press event is sent.
-                Input.ParseInputEvent(new InputEventKey { Keycode = chord & Key.Unknown, CtrlPressed = ((long)chord & (long)KeyModifierMask.Ctrl) != 0, Pressed = true });
+                Input.ParseInputEvent(new InputEventKey { Keycode = chord & Key.Unknown, CtrlPressed = ((long)chord & (long)KeyModifierMask.MaskCtrl) != 0, Pressed = true });
             }
             UpdateMining(me, now);
             // PixelPos is interpolated during a step; adding 16 centres the camera on the 32-pixel
@@ -284,7 +283,7 @@ public partial class Main : Node2D
                 && o.Kind is not (EntityKind.Corpse or EntityKind.Field)))
         {
             if (_predicted.Count > 0 || (_awaitingMove && now - _awaitingSince < 600)) return;
-            _net?.Send(new PacketWriter(ClientOp.Walk).U8((byte)d));
+            _net?.Send(new PacketWriter(ClientOp.Move).U8((byte)d));
             _awaitingMove = true;
             _awaitingSince = now;
             if (_autoWalk!.Length > 0) _autoWalk = _autoWalk[1..];
@@ -301,7 +300,7 @@ public partial class Main : Node2D
         me.StartMove(nx, ny, d, d.StepDuration((int)Math.Round(_predStepMs)), now, chain);
         _predicted.Enqueue((nx, ny));
         _lastPredictAt = now;
-        _net?.Send(new PacketWriter(ClientOp.Walk).U8((byte)d));
+        _net?.Send(new PacketWriter(ClientOp.Move).U8((byte)d));
         if (_autoWalk!.Length > 0) _autoWalk = _autoWalk[1..];
     }
 
@@ -319,7 +318,7 @@ public partial class Main : Node2D
         _path = FindPath(me, x, y);
         if (_path is null)
         {
-            AddChatLine(ChatChannel.Server, "", "Nie da się tam dojść.");
+            AddChatLine(ChatChannel.System, "", "Nie da się tam dojść.");
             StopWalking();
         }
         else
@@ -334,7 +333,7 @@ public partial class Main : Node2D
         var me = _world.Me;
         if (me is null) return;
         if (Math.Max(Math.Abs(npc.X - me.X), Math.Abs(npc.Y - me.Y)) <= 3)
-            _net?.Send(new PacketWriter(ClientOp.Talk).I32(npc.Id).U8(0xFF));
+            _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(npc.Id).U8(0xFF));
         else { _pendingTalkId = npc.Id; WalkTo(npc.X, npc.Y); }
     }
 
@@ -360,6 +359,13 @@ public partial class Main : Node2D
     private bool HasAxe() => _world.Equipment.Concat(_world.Backpack).Any(s => !s.IsEmpty && GameData.Default.Item(s.Id)?.WeaponType == "axe");
 
     /// <summary>
+    /// A water tile while a rod sits in one of the two tool slots.
+    /// </summary>
+    private bool IsFishingWater(int x, int y) =>
+        _world.Map is { } map && TileDefs.Default.Ground.TryGetValue(map.GroundAt(x, y), out var g) && g.Name == "water"
+        && (HasRodIn(EquipSlot.Tool1) || HasRodIn(EquipSlot.Tool2));
+
+    /// <summary>
     /// Fishing water can be used from four tiles away; other targets need to be adjacent. A target
     /// out of reach is kept while walking and dropped once there is no walk goal and the player
     /// stands still. Fishing keeps its target and repeats every 3100 ms, while other targets are
@@ -378,7 +384,7 @@ public partial class Main : Node2D
         StopWalking();
         if (IsFishingWater(mx, my))
         {
-            _net?.Send(new PacketWriter(ClientOp.Use).U16((ushort)mx).U16((ushort)my));
+            _net?.Send(new PacketWriter(ClientOp.UseTile).U16((ushort)mx).U16((ushort)my));
             _nextMineAt = now + 3000 + 100;
             _overlay.StartCooldown(3000);
             return;
@@ -387,7 +393,7 @@ public partial class Main : Node2D
         _mineTarget = null;
         if (UsableObjects.Contains(obj!) || obj is "tree" or "pine")
         {
-            _net?.Send(new PacketWriter(ClientOp.Use).U16((ushort)mx).U16((ushort)my));
+            _net?.Send(new PacketWriter(ClientOp.UseTile).U16((ushort)mx).U16((ushort)my));
             // The cooldown bar and gather sound play only for iron ore, trees, pines and objects
             // listed in Rules.Ores.
             if (obj is "iron_ore" or "tree" or "pine" || Rules.Ores.ContainsKey(obj!)) { _overlay.StartCooldown(MineMs(obj!)); _audio.OnGather(obj!); }

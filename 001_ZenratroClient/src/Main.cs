@@ -13,11 +13,7 @@ using KeyCode = Godot.Key;
 using Zenratro.Client.Audio;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
-using Zenratro.Client.Update;
 using Zenratro.Client.World;
-using Zenratro.Shared.Data;
-using Zenratro.Shared.Logic;
-using Zenratro.Shared.Map;
 using Zenratro.Shared.Protocol;
 
 namespace Zenratro.Client;
@@ -33,14 +29,18 @@ public partial class Main : Node2D
     private NetClient _net;
     private System.Threading.Tasks.Task _connectTask;
     private bool _pendingCreate;
-    private bool _pendingAccount;
-    private Control _loginForm;
-    private CharacterSelectPanel _charSelect;
+    private bool _pendingAccount;               // login por conta com senha (sem personagem)
+    private Control _loginForm;                 // holder do bloco de login (nome/senha/criar) — escondido na tela de conta
+    private CharacterSelectPanel _charSelect;   // tela "escolha seu personagem"
     private EmailBindPanel _emailBind;
-    private string _newCharTest;
-    private string _bindEmailTest;
-    private string _codeTest;
-    private Label _codeLabel;
+    /// <summary>
+    /// These test strings start as null, not empty, so a null check and an empty-string check give
+    /// different answers for them.
+    /// </summary>
+    private string _newCharTest = null;
+    private string _bindEmailTest = null;
+    private string _codeTest = null;
+    private Label _codeLabel;                   // campo "código recebido"
     private LineEdit _codeEdit;
     /// <summary>Strona internetowa (zakładanie kont, regulaminy, pomoc).</summary>
     public const string SiteUrl = "https://portal.example";
@@ -50,7 +50,11 @@ public partial class Main : Node2D
     private Control _login;
     private LineEdit _nameEdit, _passwordEdit, _hostEdit;
     private Label _loginError, _updateLabel;
-    private double _updateRetryAt;
+    /// <summary>
+    /// Starts at -1, like _nightChangeAt and _screenshotAt, which keeps it apart from a real time
+    /// value of 0.
+    /// </summary>
+    private double _updateRetryAt = -1;
     private bool _updateApplied;
     private Button _loginButton, _createButton;
     private LineEdit _repeatEdit;
@@ -59,7 +63,7 @@ public partial class Main : Node2D
     private Label _nameLabel;
     private bool _createMode;
     // zmiana pory dnia: czas, w ktorym niebo zaczyna sciemnienie/rozjasnienie
-    private double _nightChangeAt;
+    private double _nightChangeAt = -1;        // quando o estado noturno (rede) mudou
     /// <summary>
     /// The sky change that starts at _nightChangeAt takes 90000 ms, so 90 seconds.
     /// </summary>
@@ -82,31 +86,39 @@ public partial class Main : Node2D
     private const int LeftW = 200, RightW = 212, ExtraW = 200;
     private bool _extraLeft, _extraRight;
     private (bool L, bool R)? _appliedSides;
-    private WorldDropZone _dropZone;
-    private CountDialog _countDialog;
+    private WorldDropZone _dropZone;      // arrastar item até o grid = largar no chão
+    private CountDialog _countDialog;     // diálogo de quantidade (stack listado/removido)
+    // _textPanel: livro aberto (ler, digitar, salvar); _market: balcão do mercado
     private TextPanel _textPanel;    private MarketPanel _market;
-    private OutfitPanel _outfits;
-    private BestiaryPanel _bestiary;
-    private QuestLogPanel _questLog;
-    private CraftPanel _craft;
-    private BuildPanel _build;
-    private BeehivePanel _beehive;
-    private RecipeBookPanel _recipeBook;
-    private ReputationPanel _reputation;
-    private TalentPanel _talents;
-    private WeeklyPanel _weekly;
-    private WhatsNewPanel _whatsNew;
+    private OutfitPanel _outfits;         // guarda-roupa (menu Outfit)
+    private BestiaryPanel _bestiary;      // Bestiário de monstros
+    private QuestLogPanel _questLog;      // diário de missões
+    private CraftPanel _craft;            // estação de criação
+    private BuildPanel _build;            // utilitário de construção
+    private BeehivePanel _beehive;        // gestão da colmeia
+    private RecipeBookPanel _recipeBook;  // receitas conhecidas
+    private ReputationPanel _reputation;  // reputação com facções
+    private TalentPanel _talents;         // árvore de talentos
+    private WeeklyPanel _weekly;          // recompensa semanal
+    private WhatsNewPanel _whatsNew;      // novidades da versão instalada
+    /// <summary>
+    /// Both flags start false; _bagsSendAt starts at 0, not -1, so its "unset" value differs from
+    /// the -1 fields above.
+    /// </summary>
     private bool _bagsOpened;
-    private List<(int Cid, int ItemId, int Depth)> _savedBags;
+    private List<(int Link, int Col, int Ord)> _savedBags;
     private bool _restoringBags;
     private double _bagsSendAt;
-    private AudioManager _audio;
+    private AudioManager _audio;          // UI/weather sounds + music
     private (int FromIndex, int Count, int Item)? _pendingThrow;
     /// <summary>
     /// Limit on how many corpse containers may be open at once.
     /// </summary>
     private const int MaxOpenCorpses = 8;
-    private int _corpseSeq;
+    /// <summary>
+    /// The explicit 0 is the same as the int default, so removing the initialiser changes nothing.
+    /// </summary>
+    private int _corpseSeq = 0;
     private (int X, int Y)? _mineTarget;
     private double _nextMineAt;
     private string _autoTalk;
@@ -117,25 +129,28 @@ public partial class Main : Node2D
     /// </summary>
     private const int DefaultBottomH = 196, MinBottomH = 84, MaxBottomH = 520;
     private const string UiCfgPath = "user://interfejs.cfg";
-    private float _dragBase;
+    private float _dragBase = -1;
     private Button _btnVip, _btnHunt;
-    private ScrollContainer _statusClip;
-    private ResizeHandle _hMinimap, _hStatus, _hChat;
+    private ScrollContainer _statusClip;  // recorte do lado esquerdo
+    /// <summary>
+    /// One declaration gives three fields of the same type; each starts null until it is assigned.
+    /// </summary>
+    private ResizeHandle _hMinimap, _hStatus, _hChat; // zoom-aware drag to resize
     private VBoxContainer _panelToggles;
     private Control _leftBg, _rightBg, _bottomBg;
-    private Control _gameFrame;
-    private Control _hotkeyDock;
-    private Control _bottomBox;
+    private Control _gameFrame;           // invisível: define onde a cena fica (fora da barra inferior)
+    private Control _hotkeyDock;          // dock arrastável das hotkeys
+    private Control _bottomBox;           // faixa da barra inferior (quadrada na base)
     private DockWin _dragDock;
-    private Vector2 _dragDockOffset;
+    private Vector2 _dragDockOffset;      // grab point while dragging an extra panel
     private PopupMenu _dockMenu;
     private DockWin _menuDock;
-    private VipPanel _vip;
-    private HuntPanel _hunt;
+    private VipPanel _vip;                // painel de amigos
+    private HuntPanel _hunt;              // Cyclopedia
     private const int VipH = 132;
 
     private int _uiCellIndex;
-    private int _uiActionButton;
+    private int _uiActionButton;          // 0 Esquerdo · 1 Direito · 2 Do meio
     private SettingsPanel _settingsPanel;
     private DeathPanel _death;
     private DialogPanel _dialog;
@@ -143,21 +158,21 @@ public partial class Main : Node2D
     private Vector2? _minimapPanTest;
     private DayClock _dayClock;
     private NoticeFeed _notices;
-    private NoticeFeed _pmNotices;
+    private NoticeFeed _pmNotices;        // DMs em espelho na área dos outros avisos
     private int _worldEvent;
     private double _eclipseEnd;
     private string _pmNoticeTest;
-    private LevelBanner _banner;
-    private BestiaryTrackerPanel _tracker;
-    private BattlePanel _battle;
+    private LevelBanner _banner;          // aviso de level up
+    private BestiaryTrackerPanel _tracker; // bestiary tracker (sidebar)
+    private BattlePanel _battle;          // lista de batalha
     private Button _btnBattle;
     private double _battleRefreshAt;
-    private Button _btnTrack;
+    private Button _btnTrack;             // atalho do rastreio na barra de builds
     private double _nextTurnAt;
-    private PopupMenu _playerMenu;
+    private PopupMenu _playerMenu;        // right-click menu on another player
     private int _playerMenuId;
-    private PopupMenu _selfMenu;
-    private ColorRect _darkness;
+    private PopupMenu _selfMenu;          // right-click menu on yourself
+    private ColorRect _darkness;          // dim overlay behind the UI but under the HUD
     private ShaderMaterial _darknessMat;
     private HotkeyBar _hotkeys;
     /// <summary>
@@ -213,6 +228,9 @@ void fragment() {
     private (int X, int Y)? _autoPush;
     private int _fakeCorpses;
     private (int X, int Y)? _autoClick;
+    /// <summary>
+    /// Starts null; a non-null array is the only thing that sets it apart from the unset state.
+    /// </summary>
     private float[] _dockDragTest;
     private double _nextUiClickAt;
     private bool _openFurs, _openOutfits, _fxDemo, _showHotkeys, _showQuestLog, _bannerTest;
@@ -227,7 +245,7 @@ void fragment() {
     /// The left field width is 200 normally and 400 with the extra left column. FieldR works the
     /// same way, giving 212 or 412.
     /// </summary>
-    private float FieldL => 200 + (_extraLeft ? ExtraW : 0);
+    private float FieldL => LeftW + (_extraLeft ? ExtraW : 0);
     private float FieldR => RightW + (_extraRight ? ExtraW : 0);
     /// <summary>
     /// The hotkey dock is one cell tall plus 10 pixels of padding. Before the hotkey bar exists,
@@ -247,10 +265,13 @@ void fragment() {
     private double _nextAutoFightAt;
     private const string ServerDownText =
         "Serwer jest niedostępny. Poczekaj chwilę i spróbuj ponownie lub skontaktuj się z Administratorem.";
-    private TabBar _chatTabs;
-    private Control _chatLogs;
-    private Texture2D _tabCloseIcon;
+    private TabBar _chatTabs;             // abas da caixa de chat
+    private Control _chatLogs;            // pilha só com a visível; cada aba guarda o texto dela
+    private Texture2D _tabCloseIcon;      // ícone para fechar abas extras
     private Label _fpsLabel;
+    /// <summary>
+    /// Three doubles share this declaration and three more follow; all six start at 0.
+    /// </summary>
     private double _fpsWorst, _fpsWorstShown, _fpsResetAt;
     private double _gcPauseLast;
     private double _gcWorst, _gcWorstShown;
@@ -263,8 +284,11 @@ void fragment() {
     private ColorRect[] _extraSep;
     private DockWin _quiverDock;
     private bool _quiverRestored;
-    private TextureRect _dragGhost;
+    private TextureRect _dragGhost;       // ghost seguindo o mouse ao arrastar um item
     private ColorRect _dropMarker;
+    /// <summary>
+    /// Starts null like the other material fields and holds nothing until it is assigned.
+    /// </summary>
     private ShaderMaterial _pixelAaMat;
     /// <summary>
     /// Works in texel units and snaps each sample to the nearest texel seam. Within about one

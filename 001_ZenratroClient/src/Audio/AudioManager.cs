@@ -304,7 +304,7 @@ public partial class AudioManager : Node
         switch (kind)
         {
             // Melee hits that dealt no damage make no sound.
-            case HitKind.Melee when amount > 0:
+            case HitKind.Physical when amount > 0:
                 if (self) Play("player_hurt", 0.8f);
                 else PlayAt("hit", e.X, e.Y, fighting ? 0.9f : 0.55f, 40);
                 break;
@@ -407,28 +407,28 @@ public partial class AudioManager : Node
         if (Godot.Time.GetTicksMsec() < _breathUntil) return;  // pod czyimś oddechem smoka nie
         string? sfx = fx switch
         {
-            SpellFx.AreaHeal or SpellFx.ThunderbolttAura or SpellFx.RestorationAura
-                or SpellFx.DrainHeal or SpellFx.DrainSerpentHeal or SpellFx.DrainSpiderHeal
+            SpellFx.HealRain or SpellFx.ThunderbolttAura or SpellFx.Bloom
+                or SpellFx.Drain or SpellFx.DrainSerpentHeal or SpellFx.DrainSpiderHeal
                 or SpellFx.DrainWormHeal => "spell_heal",
-            SpellFx.Light or SpellFx.Thunderbolt or SpellFx.ThunderGround or SpellFx.FireBarrier
-                or SpellFx.HasteTornado or SpellFx.TornadoGround or SpellFx.TerrifyMonster => "spell_strike",
-            SpellFx.FirewallPersistent or SpellFx.SpikeTrap or SpellFx.TremorPersistent
-                or SpellFx.AntidoteSpread or SpellFx.FireRain => "spell_earth",
-            SpellFx.Fireball or SpellFx.ComboFire or SpellFx.FieryWeapon
-                or SpellFx.WallField or SpellFx.FireAura => "spell_fire",
-            SpellFx.IceFieldPersistent or SpellFx.IceBarrier
-                or SpellFx.BlueBubbles or SpellFx.ChillingSnow => "spell_ice",
-            SpellFx.Hailstorm or SpellFx.Hailstone => "spell_energy",
-            SpellFx.Annihilation or SpellFx.DeadHead or SpellFx.ManaDrainMonster
-                or SpellFx.TriggerDarkSphere
-                or SpellFx.DarkWeapon => "spell_death",
+            SpellFx.Light or SpellFx.Arc or SpellFx.ThunderGround or SpellFx.FireBarrier
+                or SpellFx.HasteTornado or SpellFx.Whirl or SpellFx.Taunt => "spell_strike",
+            SpellFx.FirewallPersistent or SpellFx.StoneSpike or SpellFx.Quake
+                or SpellFx.Cleanse or SpellFx.FireRain => "spell_earth",
+            SpellFx.FireBurst or SpellFx.ComboFire or SpellFx.FieryWeapon
+                or SpellFx.WallField or SpellFx.FireRing => "spell_fire",
+            SpellFx.Frost or SpellFx.IceBlock
+                or SpellFx.PoisonBubbles or SpellFx.Blizzard => "spell_ice",
+            SpellFx.Hail or SpellFx.Hailstone => "spell_energy",
+            SpellFx.DeathHand or SpellFx.DeathMist or SpellFx.ManaDrainMonster
+                or SpellFx.ShadowCloud
+                or SpellFx.Curse => "spell_death",
             SpellFx.BloodyField or SpellFx.ToxicField => "spell_poison",
             SpellFx.EnergyRing or SpellFx.HealAura or SpellFx.ManaFountain
-                or SpellFx.GazillionBubbles or SpellFx.BlueAura
-                or SpellFx.IdentifyMonster or SpellFx.ReleaseBlock
+                or SpellFx.GazillionBubbles or SpellFx.Shield
+                or SpellFx.TargetMark or SpellFx.ReleaseBlock
                 or SpellFx.Lifted => "spell_buff",
             SpellFx.Arrow => "arrow",
-            SpellFx.WaterSplash => "splash",
+            SpellFx.Splash => "splash",
             _ => null,
         };
         if (sfx is not null) PlayAt(sfx, x, y, 0.75f, 150);
@@ -778,7 +778,7 @@ public partial class AudioManager : Node
         string weather = dark ? "" : w.Weather switch
         {
             Zenratro.Shared.Protocol.Weather.Rain => "rain",
-            Zenratro.Shared.Protocol.Weather.Thunderstorm => "storm",
+            Zenratro.Shared.Protocol.Weather.Storm => "storm",
             Zenratro.Shared.Protocol.Weather.Sandstorm => "desert",
             _ => "",
         };

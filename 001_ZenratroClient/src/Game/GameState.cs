@@ -2,7 +2,6 @@
  * Plain data records for timed conditions, corpses and blood splats, each carrying a timestamp
  * (EndsAt, Since or Start) that decides when it ends, how long it has lain, or when it began.
  */
-using Zenratro.Client.Network;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;

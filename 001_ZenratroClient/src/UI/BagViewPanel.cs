@@ -6,6 +6,7 @@
  */
 using System;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;

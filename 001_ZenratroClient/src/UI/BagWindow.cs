@@ -7,6 +7,7 @@
  */
 using System;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
@@ -121,7 +122,7 @@ public partial class BagWindow : PanelContainer
                 if (_world != null && _world.ChildPage(absolute) > 0)
                     BagClicked?.Invoke(absolute);
                 else
-                    ActionRequested?.Invoke(InventoryAction.Use, absolute);
+                    ActionRequested?.Invoke(InventoryAction.UseBackpack, absolute);
             };
             _slots[i] = slot;
             grid.AddChild(slot);

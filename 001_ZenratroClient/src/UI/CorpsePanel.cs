@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.World;
 
 namespace Zenratro.Client.UI;
@@ -100,7 +101,7 @@ public partial class CorpsePanel : PanelContainer
             _slots[i].Visible = i < n;
             if (i >= n) continue;
             // Reached only when n > 0, which requires items to be non-null.
-            _slots[i].SetItem(items![i]);
+            _slots[i].SetItem(items![i], null);
             _slots[i].SlotRef = ItemSlot.GroundRef(x, y, i);
         }
 

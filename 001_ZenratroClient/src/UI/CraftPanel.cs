@@ -13,7 +13,6 @@ using Godot;
 using Zenratro.Client.Net;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
-using Zenratro.Shared.Network;
 
 namespace Zenratro.Client.UI;
 

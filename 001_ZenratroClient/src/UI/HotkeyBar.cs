@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 using Rules = Zenratro.Shared.Game.Rules;
@@ -551,6 +552,17 @@ public partial class HotkeyBar : VBoxContainer
     }
 
     // ---- plik skrotow (per postac) ----
+
+    /// <summary>Domyslne skroty: klawisze 1–9 i 0 na polach pierwszej strony, wszystkie bez akcji.</summary>
+    private void SetDefaults()
+    {
+        for (int i = 0; i < Count; i++)
+        {
+            _entries[i].Key = i < 9 ? Key.Key1 + i : i == 9 ? Key.Key0 : Key.None;
+            _entries[i].Action = "";
+            _entries[i].Aim = false;
+        }
+    }
 
     public void Load(string host, string character)
     {

@@ -49,14 +49,14 @@ public partial class InventoryPanel : PanelContainer
 
     /// <summary>
     /// EquipSlotControl looks a slot up here, so a slot with no entry throws KeyNotFoundException.
-    /// Tool and ToolB share one icon.
+    /// Tool1 and Tool2 share one icon.
     /// </summary>
     static readonly System.Collections.Generic.Dictionary<EquipSlot, string> SlotIcons = new()
     {
-        [EquipSlot.Head] = "slot_head", [EquipSlot.Armor] = "slot_body", [EquipSlot.Legs] = "slot_legs",
+        [EquipSlot.Head] = "slot_head", [EquipSlot.Body] = "slot_body", [EquipSlot.Legs] = "slot_legs",
         [EquipSlot.Feet] = "slot_feet", [EquipSlot.Weapon] = "slot_weapon", [EquipSlot.Shield] = "slot_shield",
-        [EquipSlot.FingerL] = "slot_ring", [EquipSlot.Amulet] = "slot_amulet", [EquipSlot.Ammo] = "slot_ammo",
-        [EquipSlot.Backpack] = "slot_backpack", [EquipSlot.Tool] = "slot_tool", [EquipSlot.ToolB] = "slot_tool",
+        [EquipSlot.Ring] = "slot_ring", [EquipSlot.Amulet] = "slot_amulet", [EquipSlot.Ammo] = "slot_ammo",
+        [EquipSlot.Backpack] = "slot_backpack", [EquipSlot.Tool1] = "slot_tool", [EquipSlot.Tool2] = "slot_tool",
         [EquipSlot.FurHead] = "slot_furhead", [EquipSlot.FurBody] = "slot_furbody", [EquipSlot.FurFeet] = "slot_furfeet",
     };
 
@@ -141,15 +141,15 @@ public partial class InventoryPanel : PanelContainer
             {
                 (EquipSlot.Amulet, "Amulet"),
                 (EquipSlot.Head, "He\u0142m"), (EquipSlot.Backpack, "Plecak"),
-                (EquipSlot.Weapon, "Bro\u0144"), (EquipSlot.Armor, "Zbroja"), (EquipSlot.Shield, "Tarcza"),
-                (EquipSlot.FingerL, "Pier\u015Bcie\u0144"), (EquipSlot.Legs, "Spodnie"), (EquipSlot.Ammo, "Amunicja"),
-                (EquipSlot.Tool, "Narz\u0119dzie (kilof, w\u0119dka, ko\u0142czan\u2026)"), (EquipSlot.Feet, "Buty"), (EquipSlot.ToolB, "Narz\u0119dzie (kilof, w\u0119dka, ko\u0142czan\u2026)"),
+                (EquipSlot.Weapon, "Bro\u0144"), (EquipSlot.Body, "Zbroja"), (EquipSlot.Shield, "Tarcza"),
+                (EquipSlot.Ring, "Pier\u015Bcie\u0144"), (EquipSlot.Legs, "Spodnie"), (EquipSlot.Ammo, "Amunicja"),
+                (EquipSlot.Tool1, "Narz\u0119dzie (kilof, w\u0119dka, ko\u0142czan\u2026)"), (EquipSlot.Feet, "Buty"), (EquipSlot.Tool2, "Narz\u0119dzie (kilof, w\u0119dka, ko\u0142czan\u2026)"),
             })
         {
             var cell = EquipSlotControl(es, label);
             // Copying the slot into a local gives each click handler its own value.
             var cellSlot = (int)es;
-            if (es is EquipSlot.Tool or EquipSlot.ToolB)
+            if (es is EquipSlot.Tool1 or EquipSlot.Tool2)
             {
                 cell.Clicked += _ =>
                 {
@@ -162,13 +162,13 @@ public partial class InventoryPanel : PanelContainer
                         ToggleQuiverWindow(cell);   // a quiver opens its window
                         return;
                     }
-                    ActionRequested?.Invoke(InventoryAction.EquipToggle, cellSlot);
+                    ActionRequested?.Invoke(InventoryAction.UseEquipped, cellSlot);
                 };
             }
             else if (es == EquipSlot.Backpack)
                 cell.Clicked += _ => MainBagRequested?.Invoke();
             else
-                cell.Clicked += _ => ActionRequested?.Invoke(InventoryAction.Equip, cellSlot);
+                cell.Clicked += _ => ActionRequested?.Invoke(InventoryAction.Unequip, cellSlot);
             doll.AddChild(cell);
         }
 
@@ -229,7 +229,7 @@ public partial class InventoryPanel : PanelContainer
             // along with the doll.
             var cell = EquipSlotControl(es, label!);
             var cellSlot = (int)es;
-            cell.Clicked += _ => ActionRequested?.Invoke(InventoryAction.Equip, cellSlot);
+            cell.Clicked += _ => ActionRequested?.Invoke(InventoryAction.Unequip, cellSlot);
             row.AddChild(cell);
         }
         pad.AddChild(row);
@@ -319,7 +319,7 @@ public partial class InventoryPanel : PanelContainer
             // then the remove hint for every other slot.
             var slotTip = tabDef?.Key == "torch"
                 ? "Prawy klik \u2013 zapal. Przeci\u0105gnij do plecaka, \u017ceby zdj\u0105\u0107."
-                : i is (int)EquipSlot.Tool or (int)EquipSlot.ToolB
+                : i is (int)EquipSlot.Tool1 or (int)EquipSlot.Tool2
                     ? "Przeci\u0105gnij do plecaka, \u017ceby zdj\u0105\u0107."
                     : i == (int)EquipSlot.Backpack
                         ? "G\u0142\u00f3wny plecak \u2013 prawy klik otwiera jego okno. Upu\u015B\u0107 na nim przedmiot, \u017ceby go w\u0142o\u017cy\u0107.\nPrzeci\u0105gnij go na inny plecak, \u017ceby si\u0119 nimi zamieni\u0107."
@@ -331,7 +331,7 @@ public partial class InventoryPanel : PanelContainer
         }
         // Skips to the Tool index and takes two entries, so it checks Tool and the slot that
         // follows it.
-        HasQuiver = world.Equipment.Skip((int)EquipSlot.Tool).Take(2)
+        HasQuiver = world.Equipment.Skip((int)EquipSlot.Tool1).Take(2)
             .Any(s => !s.IsEmpty && GameData.Default.Item(s.Id)?.Tool == "quiver");
         // Counts filled quiver cells for the title, so three filled cells show "3/5".
         var loaded = 0;

@@ -8,6 +8,7 @@
  */
 using System;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Client.World;
 using Zenratro.Shared.Game;
 

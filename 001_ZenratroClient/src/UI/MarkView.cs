@@ -12,7 +12,7 @@ namespace Zenratro.Client.UI;
 /// </summary>
 public partial class MarkView : Control
 {
-    public System.Func<Vector2, string>? TooltipFor;
+    public System.Func<Vector2, string?>? TooltipFor;
 
     public override string _GetTooltip(Vector2 atPosition) => TooltipFor?.Invoke(atPosition) ?? TooltipText;
 }

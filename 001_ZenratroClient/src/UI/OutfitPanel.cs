@@ -78,7 +78,7 @@ public partial class OutfitPanel : PanelContainer
             btn.Modulate = unlocked[i] ? Colors.White : new Color(1, 1, 1, 0.35f);
             var name = Rules.Outfits[i].Name;
             // Locked cells add the unlock hint for their sprite key to the tooltip.
-            btn.TooltipText = unlocked[i] ? name : $"{name} – {HowToGet(Rules.Outfits[i].Sprite)}";
+            btn.TooltipText = unlocked[i] ? name : $"{name} – {HowToGet(Rules.Outfits[i].Key)}";
             lbl.Text = unlocked[i] ? name : $"🔒 {name}";
         }
     }
@@ -343,7 +343,7 @@ public partial class OutfitPanel : PanelContainer
     private void UpdatePreview()
     {
         if (_look < 0) return;
-        var sprite = Rules.Outfits[_look].Sprite;
+        var sprite = Rules.Outfits[_look].Key;
         var sheet = World.SpriteBank.ByKey(sprite);
         if (sheet == null) return;
         // Uses the same row-2 first frame as the grid icons, recoloured with the current colours.

@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zenratro.Client.World;
-using Zenratro.Client.Gameplay;
 using Zenratro.Shared.Game;
 
 namespace Zenratro.Client.UI;

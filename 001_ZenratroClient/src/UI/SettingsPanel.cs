@@ -214,10 +214,10 @@ public static class SoundSettings
         Slider("Muzyka", a.Music, x => a.Music = x);
         Slider("Otoczenie", a.Ambient, x => a.Ambient = x);
         Slider("Efekty", a.Effects, x => a.Effects = x);
-        var steps = new CheckBox { Text = "Odgłosy kroków", ButtonPressed = a.Footsteps, FocusMode = FocusModeEnum.None };
+        var steps = new CheckBox { Text = "Odgłosy kroków", ButtonPressed = a.Footsteps, FocusMode = Control.FocusModeEnum.None };
         steps.Toggled += on => a.Footsteps = on;
         page.AddChild(steps);
-        var mute = new CheckBox { Text = "Wycisz wszystko", ButtonPressed = a.Muted, FocusMode = FocusModeEnum.None };
+        var mute = new CheckBox { Text = "Wycisz wszystko", ButtonPressed = a.Muted, FocusMode = Control.FocusModeEnum.None };
         // Mute reapplies volumes immediately; the footsteps toggle only stores its flag.
         mute.Toggled += on => { a.Muted = on; a.ApplyVolumes(); };
         page.AddChild(mute);
@@ -234,8 +234,8 @@ public static class SoundSettings
                 Step = 1,
                 Value = value * 100f,
                 CustomMinimumSize = new Vector2(260, 24),
-                FocusMode = FocusModeEnum.None,
-                SizeFlagsVertical = SizeFlags.ShrinkCenter,
+                FocusMode = Control.FocusModeEnum.None,
+                SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
             };
             // The cast truncates, so a stored 0.357 is labelled 35%.
             var val = Ui.Label($"{(int)(value * 100f)}%", 13, new Color(1, 1, 1, 0.7f));

@@ -18,7 +18,7 @@ namespace Zenratro.Client.UI;
 public partial class StoragePanel : PanelContainer
 {
     public event Action<int, int> MoveRequested;
-    public event Action<int> TakeRequested;        // index 0..Size-1 w skrzyni
+    public event Action<int> TakeRequested;        // index 0..SlotCount-1 w skrzyni
     public event Action<int> QuickRequested;
     public event Action CloseRequested;
     public event Action<string> LookRequested;
@@ -27,9 +27,9 @@ public partial class StoragePanel : PanelContainer
     /// Base for slot references: chest slot i gets Ref + i, so slot 5 carries 3005.
     /// </summary>
     public const int Ref = 3000;
-    public const int Size = 200;
+    public const int SlotCount = 200;
 
-    private readonly ItemSlot[] _slots = new ItemSlot[Size];
+    private readonly ItemSlot[] _slots = new ItemSlot[SlotCount];
     private Label _title;
 
     public override void _Ready()
@@ -55,7 +55,7 @@ public partial class StoragePanel : PanelContainer
         grid.AddThemeConstantOverride("h_separation", 4);
         grid.AddThemeConstantOverride("v_separation", 4);
         scroll.AddChild(grid);
-        for (var i = 0; i < Size; i++)
+        for (var i = 0; i < SlotCount; i++)
         {
             // The loop variable is copied on each pass because all the lambdas share the for
             // variable; without the copy every slot would report 200.
@@ -83,12 +83,12 @@ public partial class StoragePanel : PanelContainer
         var used = 0;
         for (var i = 0; i < _slots.Length; i++)
         {
-            // Storage shorter than Size fills the remaining slots with the default value; 37
+            // Storage shorter than SlotCount fills the remaining slots with the default value; 37
             // non-empty entries give the title "(37/200)".
             var data = i < items.Length ? items[i] : default;
             if (!data.IsEmpty) used++;
             _slots[i].SetItem(data, "Lewy klik – weź do plecaka (dołoży się do takiego samego stosu).");
         }
-        _title.Text = $"Skrzynia domowa ({used}/{Size})";
+        _title.Text = $"Skrzynia domowa ({used}/{SlotCount})";
     }
 }

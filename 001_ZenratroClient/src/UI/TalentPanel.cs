@@ -84,7 +84,7 @@ public partial class TalentPanel : PanelContainer
     {
         var panel = new PanelContainer();
         panel.AddThemeStyleboxOverride("panel", UiTheme.Box(new Color(1f, 0.85f, 0.4f, 0.07f),
-            new Color(1f, 0.85f, 0.4f, 0.35f), radius: 6, borderWidth: 1, margins: 6));
+            new Color(1f, 0.85f, 0.4f, 0.35f), radius: 6, borderW: 1, margin: 6));
         var hb = new HBoxContainer();
         hb.AddThemeConstantOverride("separation", 8);
         panel.AddChild(hb);

@@ -130,7 +130,7 @@ internal static class Ui
         var bar = new ProgressBar { ShowPercentage = false, CustomMinimumSize = new Vector2(0, 12) };
         var bg = UiTheme.Box(new Color(0, 0, 0, 0.5f), UiTheme.Line, 3);
         bg.AntiAliasing = false;
-        var fg = UiTheme.Box(fill, fill.Lightened(0.3f), 3, border: 0);
+        var fg = UiTheme.Box(fill, fill.Lightened(0.3f), 3, borderW: 0);
         fg.AntiAliasing = false;
         fg.BorderWidthTop = 1;
         bar.AddThemeStyleboxOverride("background", bg);
@@ -316,9 +316,9 @@ public partial class StatusPanel : PanelContainer
         }
         Bonused("Miecz", Zenratro.Shared.Game.SkillType.Sword);
         Bonused("Topór", Zenratro.Shared.Game.SkillType.Axe);
-        Bonused("Obrona", Zenratro.Shared.Game.SkillType.Shield);
+        Bonused("Obrona", Zenratro.Shared.Game.SkillType.Defense);
         Bonused("Magia", Zenratro.Shared.Game.SkillType.Magic);
-        Bonused("Dystans", Zenratro.Shared.Game.SkillType.Ranged);
+        Bonused("Dystans", Zenratro.Shared.Game.SkillType.Distance);
         // profesja, wolne punkty talentów, atak i obrona
         _combat.Text = $"{Zenratro.Shared.Game.Rules.VocationName(s.Vocation, s.Promoted)}" +
             (s.TalentPoints > 0 ? $"   ·   ✦ {s.TalentPoints} pkt talentów" : "")
@@ -331,7 +331,7 @@ public partial class StatusPanel : PanelContainer
         world.Conditions.RemoveAll(c => c.EndsAt <= now);
         _conditions.Text = string.Join("   ", world.Conditions.Select(c =>
         {
-            string cname = c.Type == Zenratro.Shared.Game.ConditionType.Food
+            string cname = c.Type == Zenratro.Shared.Game.ConditionType.Fed
                 ? "Sytość"
                 : Zenratro.Shared.Game.GameData.Default.Conditions[c.Type].Name;
             // The remaining time is rounded up, so 1500 ms left shows as 2 s and 1 ms left shows

@@ -82,6 +82,28 @@ public static partial class UiTheme
         return box;
     }
 
+    /// <summary>Ikona pola wyboru rysowana w kodzie: ramka 16×16, a po zaznaczeniu złoty ptaszek.</summary>
+    private static Texture2D CheckIcon(bool on)
+    {
+        const int s = 16;
+        var img = Image.CreateEmpty(s, s, false, Image.Format.Rgba8);
+        // A 1-pixel border with its corners left out, over the slot colour.
+        for (int y = 0; y < s; y++)
+            for (int x = 0; x < s; x++)
+            {
+                bool edgeX = x == 0 || x == s - 1, edgeY = y == 0 || y == s - 1;
+                if (edgeX && edgeY) continue;
+                img.SetPixel(x, y, edgeX || edgeY ? (on ? Accent : LineHi) : Slot);
+            }
+        if (on)
+        {
+            // Two strokes two pixels thick: down to (6, 11), then up to (12, 4).
+            for (int i = 0; i < 4; i++) { img.SetPixel(3 + i, 7 + i, Accent); img.SetPixel(3 + i, 8 + i, Accent); }
+            for (int i = 0; i < 6; i++) { img.SetPixel(7 + i, 9 - i, Accent); img.SetPixel(7 + i, 10 - i, Accent); }
+        }
+        return ImageTexture.CreateFromImage(img);
+    }
+
     /// <summary>Lekko przezroczysty panel na zblurowanym tle rozgrywki.</summary>
     public static StyleBoxFlat Glass(float alpha = 0.93f)
     {

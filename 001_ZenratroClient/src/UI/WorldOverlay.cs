@@ -115,13 +115,13 @@ public partial class WorldOverlay : Godot.Control
             HitKind.Player => ($"{amount}", new Color("6fdc4a")),
             HitKind.Monster => ($"{amount}", new Color("e0a050")),
             HitKind.Heal => ($"+{amount}", new Color("7af0a8")),
-            HitKind.Experience => ($"+{amount} dośw.", Colors.White),
+            HitKind.Exp => ($"+{amount} dośw.", Colors.White),
             HitKind.Mana => ($"+{amount} many", new Color("6fa8ff")),
             HitKind.Fire => ($"{amount}", new Color("ff9a2a")),
             HitKind.Energy => ($"{amount}", new Color("8fdcff")),
             HitKind.Poison => ($"{amount}", new Color("c890ff")),
             HitKind.Death => ($"{amount}", new Color("b05cd8")),
-            HitKind.Holy => ($"{amount}", new Color("9ccf3a")),
+            HitKind.Earth => ($"{amount}", new Color("9ccf3a")),
             HitKind.Block => ("blok", new Color("d8d8d8")),
             _ => ($"{amount}", new Color("ff4a3a")),
         };
@@ -133,9 +133,9 @@ public partial class WorldOverlay : Godot.Control
         {
             WorldPos = e.PixelPos(now), Text = text, Color = color, Start = now - stagger * 250
         });
-        // The Fire..Holy range depends on the order of the HitKind values. Damage kinds flag the
+        // The Fire..Earth range depends on the order of the HitKind values. Damage kinds flag the
         // entity as hurt for 150 ms, while misses, blocks, heals, mana and experience do not.
-        if (kind is HitKind.Physical or HitKind.Player or HitKind.Monster or (>= HitKind.Fire and <= HitKind.Holy))
+        if (kind is HitKind.Physical or HitKind.Player or HitKind.Monster or (>= HitKind.Fire and <= HitKind.Earth))
             e.HurtUntil = now + 150;
     }
 
@@ -197,7 +197,7 @@ public partial class WorldOverlay : Godot.Control
             // NPCs, then everyone else.
             var nameColor = e.Id == World.MyId ? MyName
                 : e.Kind == EntityKind.Monster ? (e.Rare ? RareName : MonsterName)
-                : e.Kind == EntityKind.NpcPeaceful ? NpcName : OtherName;
+                : e.Kind == EntityKind.Npc ? NpcName : OtherName;
 
             // Objects get only a name and no bars, speech or marks.
             if (e.Kind == EntityKind.Object)
@@ -209,10 +209,10 @@ public partial class WorldOverlay : Godot.Control
 
             // Peaceful NPCs and pets get a name without bars. Only peaceful NPCs can carry a quest
             // mark.
-            if (e.Kind is EntityKind.NpcPeaceful or EntityKind.Pet)
+            if (e.Kind is EntityKind.Npc or EntityKind.Pet)
             {
                 DrawLabel(font, center + new Vector2(0, -6), e.Name, 13, nameColor);
-                if (e.Kind == EntityKind.NpcPeaceful
+                if (e.Kind == EntityKind.Npc
                     && World.QuestMarks.TryGetValue(e.Id, out var mark))
                     DrawQuestMark(font, center + new Vector2(0, -30), mark, now);
             }
@@ -225,7 +225,7 @@ public partial class WorldOverlay : Godot.Control
                 // Rank 0 gets no title, and ranks beyond the FameRanks table are skipped.
                 if (e.Kind == EntityKind.Player && e.FameRank > 0 && e.FameRank < Zenratro.Shared.Game.Rules.FameRanks.Length)
                     DrawLabel(font, center + new Vector2(0, cooling ? -32 : -26),
-                        "✦ " + Zenratro.Shared.Game.Rules.FameRanks[e.FameRank].Name + " ✦", 10,
+                        "✦ " + Zenratro.Shared.Game.Rules.FameRanks[e.FameRank].Title + " ✦", 10,
                         FameColors[Math.Min(e.FameRank, FameColors.Length - 1)]);
                 // DrawLabel's returned text width puts the shield just left of the name. The
                 // dictionary value says whether that member leads.
@@ -307,8 +307,8 @@ public partial class WorldOverlay : Godot.Control
         var pos = new Vector2(Mathf.Round(bottom.X - w / 2 - .5f), Mathf.Round(bottom.Y - hover + 4));
         var outline = new Color(.08f, .05f, .02f);
         // Drawing twice, 1 px apart, thickens the glyph.
-        DrawStringOutline(font, pos, text, fontSize: 30, outlineSize: 5, modulate: outline);
-        DrawStringOutline(font, pos + new Vector2(1, 0), text, fontSize: 30, outlineSize: 5, modulate: outline);
+        DrawStringOutline(font, pos, text, fontSize: 30, size: 5, modulate: outline);
+        DrawStringOutline(font, pos + new Vector2(1, 0), text, fontSize: 30, size: 5, modulate: outline);
         DrawString(font, pos, text, fontSize: 30, modulate: color);
         DrawString(font, pos + new Vector2(1, 0), text, fontSize: 30, modulate: color);
     }
@@ -363,7 +363,7 @@ public partial class WorldOverlay : Godot.Control
         var w = font.GetStringSize(text, fontSize: size).X;
         var pos = new Vector2(Mathf.Round(center.X - w / 2), Mathf.Round(center.Y));
         var outline = new Color(0, 0, 0, color.A);
-        DrawStringOutline(font, pos, text, fontSize: size, outlineSize: 4, modulate: outline);
+        DrawStringOutline(font, pos, text, fontSize: size, size: 4, modulate: outline);
         DrawString(font, pos, text, fontSize: size, modulate: color);
         return w;
     }
@@ -374,7 +374,7 @@ public partial class WorldOverlay : Godot.Control
         var font = UiTheme.Body;
         var w = font.GetStringSize(text, fontSize: 11).X;
         var pos = new Vector2(Mathf.Round(center.X - w / 2), Mathf.Round(center.Y));
-        DrawStringOutline(font, pos, text, fontSize: 11, outlineSize: 3, modulate: new Color(0, 0, 0, .5f));
+        DrawStringOutline(font, pos, text, fontSize: 11, size: 3, modulate: new Color(0, 0, 0, .5f));
         DrawString(font, pos, text, fontSize: 11, modulate: new Color(SpeechColor, .7f));
     }
 
@@ -385,8 +385,8 @@ public partial class WorldOverlay : Godot.Control
         var w = font.GetStringSize(text, fontSize: 13).X + 1;
         var pos = new Vector2(Mathf.Round(center.X - w / 2), Mathf.Round(center.Y));
         var outline = new Color(0, 0, 0, .95f);
-        DrawStringOutline(font, pos, text, fontSize: 13, outlineSize: 5, modulate: outline);
-        DrawStringOutline(font, pos + new Vector2(1, 0), text, fontSize: 13, outlineSize: 5, modulate: outline);
+        DrawStringOutline(font, pos, text, fontSize: 13, size: 5, modulate: outline);
+        DrawStringOutline(font, pos + new Vector2(1, 0), text, fontSize: 13, size: 5, modulate: outline);
         DrawString(font, pos, text, fontSize: 13, modulate: SpeechColor);
         DrawString(font, pos + new Vector2(1, 0), text, fontSize: 13, modulate: SpeechColor);
     }

@@ -7,6 +7,7 @@
  * Map, so entity elevation lookups follow whichever map is currently loaded.
  */
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Shared.World;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
@@ -48,11 +49,11 @@ public sealed class ClientWorld
     /// </summary>
     public double SpellLeft(string words) => SpellReady.TryGetValue(words, out var r) ? Math.Max(0, r.Ready - Entity.Now) : 0;
     public List<Building> Buildings { get; } = new();
-    public List<(int X, int Y, int W, int H)> PlainWallPlots { get; } = new();
+    public List<(int x0, int y0, int x1, int y1)> PlainWallPlots { get; } = new();
 
     // ===== visual features state (drawing only) =====
     public Dictionary<(int, int), List<ItemSlotData>> Ground { get; } = new();   // items lying on the ground
-    public Dictionary<(int, int), Corpse> Corpses { get; } = new();    // bodies
+    public Dictionary<(int X, int Y), Corpse> Corpses { get; } = new();    // bodies
     public Dictionary<(int, int), FieldType> Fields { get; } = new();  // spell fields
     public List<(Vector2 From, Vector2 To, double T0, int Kind)> Projectiles { get; } = new();  // (from, to, t0, kind)
     public List<(int Id, SpellFx Fx, double T0, Vector2 At)> SpellEffects { get; } = new();
@@ -93,7 +94,7 @@ public sealed class ClientWorld
     public Zenratro.Shared.World.MapArea? AreaOverride { get; set; }
     /// <summary>All map areas.</summary>
     public List<MapArea> Areas { get; } = new();
-    public (int, int)[] Skills { get; } = new (int, int)[5];
+    public (int Level, int Progress)[] Skills { get; } = new (int, int)[5];
     public int[] SkillBonus { get; } = new int[5];
 
     public void LoadMap(WorldMap map)
@@ -108,7 +109,7 @@ public sealed class ClientWorld
     {
         MyId = myId; StepMs = stepMs;
         // The new map starts blank, and tiles appear only once ApplyChunk writes them.
-        Map = new WorldMap(width, height);
+        LoadMap(new WorldMap(width, height));
         Entities.Clear(); Party.Clear(); QuestMarks.Clear(); BoardMark = 0; KnownSpells = null;
         Ground.Clear(); Corpses.Clear(); Blood.Clear(); Fields.Clear();
         Projectiles.Clear(); SpellEffects.Clear(); Conditions.Clear();

@@ -55,6 +55,8 @@ public sealed class Entity
     /// Falls back to the engine's millisecond tick count while no frame time has been stored.
     /// </summary>
     public static double Now => FrameMs > 0 ? FrameMs : Godot.Time.GetTicksMsec();
+    /// <summary>One tile, in pixels.</summary>
+    public const int TileSize = Zenratro.Shared.GameConstants.TileSize;
     public Vector2 TilePixel => new(X * 32, Y * 32);
 
     /// <summary>Snap every drawn position to this many points per pixel.</summary>

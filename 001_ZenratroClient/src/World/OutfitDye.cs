@@ -35,13 +35,13 @@ public static class OutfitDye
     /// <summary>Texture for an entity: the dyed outfit for a player with custom colors, otherwise the sheet's own.</summary>
     public static Texture2D TextureFor(Entity e, SpriteBank.Sheet s)
         => e.Kind == EntityKind.Player && e.Look < Rules.Outfits.Length && AnyDyed(e.Colors)
-            ? Tinted(Rules.Outfits[e.Look].lib, s, e.Colors)
+            ? Tinted(Rules.Outfits[e.Look].Key, s, e.Colors)
             : s.Texture;
     /// <summary>Monochrome stone version of the figure: the head row is remapped onto a gray scale that keeps only the shading. Cached by outfit and colors.</summary>
     public static Texture2D Stone(Entity e, SpriteBank.Sheet s)
     {
         // A look past the outfit list falls back to the "player" key.
-        string lib = e.Look < Rules.Outfits.Length ? Rules.Outfits[e.Look].lib : "player";
+        string lib = e.Look < Rules.Outfits.Length ? Rules.Outfits[e.Look].Key : "player";
         // The colors are part of the key, and the "stone:" prefix keeps these entries apart from
         // Tinted entries in the shared cache.
         string key = "stone:" + lib + ":" + string.Join(':', e.Colors);

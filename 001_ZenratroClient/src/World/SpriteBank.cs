@@ -116,10 +116,10 @@ public static class SpriteBank
     public static Sheet? MountFor(Entity e)
         => e.Kind == EntityKind.Player && e.Mount > 0 && e.Mount <= Rules.Mounts.Length
            && RiderFor(e) != null
-           && Sheets.TryGetValue(Rules.Mounts[e.Mount - 1].lib + "_bare", out var s) && s.Saddle != null ? s : null;
+           && Sheets.TryGetValue(Rules.Mounts[e.Mount - 1].Key + "_bare", out var s) && s.Saddle != null ? s : null;
     /// <summary>Riding sheet <c>&lt;outfit&gt;_ride</c> (with seat points) of the entity's outfit, or null.</summary>
     public static Sheet? RiderFor(Entity e)
-        => e.Look < Rules.Outfits.Length && Sheets.TryGetValue(Rules.Outfits[e.Look].lib + "_ride", out var s) && s.Seat != null ? s : null;
+        => e.Look < Rules.Outfits.Length && Sheets.TryGetValue(Rules.Outfits[e.Look].Key + "_ride", out var s) && s.Seat != null ? s : null;
 
     /// <summary>
     /// Mount is 1-based into Rules.Mounts. A mounted player without a usable rider and mount pair
@@ -129,11 +129,11 @@ public static class SpriteBank
     /// </summary>
     static string? KeyFor(Entity e) => e.Kind switch
     {
-        EntityKind.NonPlayerCharacter => $"npc_{e.Look}",
+        EntityKind.Npc => $"npc_{e.Look}",
         EntityKind.Monster or EntityKind.PlayerCorpse => Zenratro.Shared.Game.GameData.Default.Monster(e.Look) is { } m ? m.Sprite ?? m.Key : null,
-        EntityKind.Player when e.Mount > 0 && e.Mount <= Rules.Mounts.Length && MountFor(e) == null => Rules.Mounts[e.Mount - 1].lib,
-        EntityKind.Player or EntityKind.Mannequin => e.Look < Rules.Outfits.Length ? Rules.Outfits[e.Look].lib
-            : e.Look - Rules.Outfits.Length < Rules.Mounts.Length ? Rules.Mounts[e.Look - Rules.Outfits.Length].lib
+        EntityKind.Player when e.Mount > 0 && e.Mount <= Rules.Mounts.Length && MountFor(e) == null => Rules.Mounts[e.Mount - 1].Key,
+        EntityKind.Player or EntityKind.Statue => e.Look < Rules.Outfits.Length ? Rules.Outfits[e.Look].Key
+            : e.Look - Rules.Outfits.Length < Rules.Mounts.Length ? Rules.Mounts[e.Look - Rules.Outfits.Length].Key
             : "player",
         _ => e.Look == 0 ? "player" : null,
     };

@@ -155,6 +155,9 @@ public partial class WorldRenderer : Node2D
     void DrawWallGate(float X, float Y, float ox, float oy, float wh,
         bool vertical, bool open, bool n, bool s, bool w, bool e, Texture2D[] bs)
     {
+        // Up(u, v, w) below places points on this gate's visible face: the south face of a
+        // horizontal wall, the east face of a vertical one.
+        _gateFrame = (vertical ? new Vector2(X + ox + 8, Y) : new Vector2(X, Y + oy + 8), vertical);
         // The wall itself runs through the gate's tile.
         const float half = 11f; // radius of the arch
         const float mid = 16f; // screen x of the tile's centre
@@ -505,7 +508,7 @@ public partial class WorldRenderer : Node2D
                 if ((int)(now / 600) % 3 == 0)
                     DrawCircle(c + new Vector2(4, -3), 1.5f, new Color(1, 1, 0.85f, 0.9f));
             }
-            else if (type == FieldType.Fire)
+            else if (type == FieldType.FireBig)
             {
                 // The pulse runs from 0 to 1, with a phase offset per tile so neighbouring fires
                 // don't beat together.
@@ -532,4 +535,91 @@ public partial class WorldRenderer : Node2D
             }
         }
     }
+
+    /// Lift of a height in pixels: up by h and left by half of it, the shear of Entity.Lift.
+    Vector2 Up(float h) => new(-h * Entity.Shear, -h);
+
+    /// A point on the face of the gate DrawWallGate is drawing: u along the wall from the tile's
+    /// edge, v up from the ground, w into the wall's thickness.
+    Vector2 Up(float u, float v, float w = 0) =>
+        _gateFrame.At + (_gateFrame.Vertical ? new Vector2(-w, u) : new Vector2(u, -w)) + Up(v);
+
+    /// A gate colour, faded together with the wall it stands in.
+    Color Ncol(float r, float g, float b) => new(r, g, b, _wallTint.A);
+
+    void DrawPoly(IEnumerable<Vector2> points, Color color) => DrawColoredPolygon(points.ToArray(), color);
+
+    /// The gate's opening of radius r at depth w: piers up to 18 px, then a half circle over them
+    /// centred on the tile's middle.
+    Vector2[] GateBlock(float r, float w)
+    {
+        var pts = new List<Vector2> { Up(T / 2f - r, 0, w) };
+        for (int i = 0; i <= 12; i++)
+        {
+            float a = MathF.PI - i * MathF.PI / 12;
+            pts.Add(Up(T / 2f + r * MathF.Cos(a), 18 + r * MathF.Sin(a), w));
+        }
+        pts.Add(Up(T / 2f + r, 0, w));
+        return pts.ToArray();
+    }
+
+    /// Height of the shaft's top at dx from the gate's centre: the arch of radius 11 over 18 px piers.
+    float PiersY(float dx) => 18 + MathF.Sqrt(MathF.Max(0, 11 * 11 - dx * dx));
+
+    /// A block over r: its top lifted by h, a south face from hSouth up to h and an east face from
+    /// hEast up to h, each only where it shows. The top takes tint, the faces tint2 when given.
+    void DrawPrism(Rect2 r, float h, float hSouth, float hEast, Texture2D top, Texture2D south, Texture2D east,
+        Color tint, Color? tint2 = null)
+    {
+        Color side = tint2 ?? tint;
+        float x0 = r.Position.X, y0 = r.Position.Y, x1 = r.End.X, y1 = r.End.Y;
+        if (h > hSouth)
+            DrawQuad(south, new Vector2(x0, y1) + Up(hSouth), new Vector2(x1, y1) + Up(hSouth),
+                new Vector2(x1, y1) + Up(h), new Vector2(x0, y1) + Up(h), side);
+        if (h > hEast)
+            DrawQuad(east, new Vector2(x1, y1) + Up(hEast), new Vector2(x1, y0) + Up(hEast),
+                new Vector2(x1, y0) + Up(h), new Vector2(x1, y1) + Up(h), side);
+        DrawQuad(top, new Vector2(x0, y1) + Up(h), new Vector2(x1, y1) + Up(h),
+            new Vector2(x1, y0) + Up(h), new Vector2(x0, y0) + Up(h), tint);
+    }
+
+    /// A textured quad whose corners run bottom-left, bottom-right, top-right, top-left, as QuadUv.
+    void DrawQuad(Texture2D tex, Vector2 a, Vector2 b, Vector2 c, Vector2 d, Color tint) =>
+        DrawPolygon(new[] { a, b, c, d }, new[] { tint, tint, tint, tint }, QuadUv, tex);
+
+    /// A neighbour that closes a tomb wall's side: sandstone, or a gate set in it.
+    bool TombSolid(WorldMap map, int x, int y) =>
+        IsBlock(map, x, y, out int k) && k == KSandstone || IsTombGate(map, x, y);
+
+    /// A one-tile wall drawn by DrawThinWall: a wall, a door, a gate not set in tomb walls, or a
+    /// mount or edge furniture standing on a building's edge (WorldMap.IsEdgeWall).
+    bool IsThinWall(WorldMap map, int x, int y)
+    {
+        ushort o = map.ObjectAt(x, y);
+        if (o == 0) return false;
+        TileDefs defs = TileDefs.Default;
+        return o == defs.WallId || IsDoor(o) || (o == _gateClosed || o == _gateOpen) && !IsTombGate(map, x, y)
+            || map.IsEdgeWall(x, y, defs);
+    }
+
+    /// Doors are the objects named "…_door" (house, locked and open doors).
+    bool IsDoor(ushort o) => TileDefs.Default.Object(o)?.Name.EndsWith("_door") == true;
+
+    /// Wooden piles under a raised bridge, from the ground up to its deck at top, along the south
+    /// and east sides that drop to the ground.
+    void DrawPilings(float x, float y, float top, bool south, bool east)
+    {
+        var bs = _blockTex[9];
+        void Pile(float px, float py) => DrawPrism(new Rect2(px, py, 4, 4), top, 0, 0, bs[0], bs[1], bs[2], Colors.White);
+        if (south) { Pile(x + 3, y + T - 5); Pile(x + T - 7, y + T - 5); }
+        if (east) { Pile(x + T - 5, y + 3); Pile(x + T - 5, y + T - 7); }
+    }
+
+    /// One of four sheet variants, from a hash of the tile and a salt, so a face keeps its look.
+    int CliffVariant(int x, int y, int salt) => (int)(Hash(x, y, (uint)salt) % 4);
+
+    /// A cliff sheet cell for the face at a level (32 px each); snow and kind-10 rock take the
+    /// sheet's second row.
+    void DrawCliffCell(int x, int y, int level, bool mt, int cell) => DrawCliffCellAt(x, y, level * T, mt, cell);
+    void DrawCliffCell(int x, int y, int level, int snow, int cell) => DrawCliffCell(x, y, level, snow != 0, cell);
 }

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Zenratro.Client.Game;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
 using Zenratro.Shared.World;
@@ -637,4 +638,44 @@ public partial class WorldRenderer : Node2D
         if (Land(x, y + 1))
             DrawRect(new Rect2(x * T, y * T + T - 2, T, 2), Shore);
     }
+
+    /// <summary>
+    /// Borders of the neighbouring grounds that outrank this tile's ground, lowest priority first,
+    /// each along the sides and outer corners where it lies; match filters the neighbours.
+    /// </summary>
+    private void DrawBorders(WorldMap map, int x, int y, ushort ground, Func<int, int, bool> match)
+    {
+        _borderTypes.Clear();
+        for (var i = 0; i < 8; i++)
+        {
+            var (dx, dy) = i < 4 ? Sides[i] : Corners[i - 4];
+            var g = map.GroundAt(x + dx, y + dy);
+            if (g != ground && _priority[g] > _priority[ground] && match(x + dx, y + dy) && !_borderTypes.Contains(g))
+                _borderTypes.Add(g);
+        }
+        _borderTypes.Sort((a, b) => _priority[a].CompareTo(_priority[b]));
+        foreach (var t in _borderTypes)
+            DrawEdgePieces(new Rect2(x * T, y * T, T, T), x, y, t, (nx, ny) => map.GroundAt(nx, ny) == t && match(nx, ny));
+    }
+
+    /// <summary>Decor in the wind: its top is shifted sideways by sway pixels, its foot stays.</summary>
+    private void DrawDecorSwaying(Texture2D tex, Rect2 dst, Rect2 src, float sway)
+    {
+        var size = tex.GetSize();
+        var pts = new[]
+        {
+            new Vector2(dst.Position.X, dst.End.Y), dst.End,
+            new Vector2(dst.End.X + sway, dst.Position.Y), dst.Position + new Vector2(sway, 0),
+        };
+        var uvs = new[]
+        {
+            new Vector2(src.Position.X, src.End.Y) / size, src.End / size,
+            new Vector2(src.End.X, src.Position.Y) / size, src.Position / size,
+        };
+        DrawPolygon(pts, new[] { Colors.White, Colors.White, Colors.White, Colors.White }, uvs, tex);
+    }
+
+    /// <summary>Sideways sway of decor at a tile: a slow sine up to 1.5 px, out of step from tile to tile.</summary>
+    private static float Sway(int x, int y, double now) =>
+        1.5f * MathF.Sin((float)(now / 650.0) + (Hash(x, y, 11) & 0xFF) / 40f);
 }

@@ -356,15 +356,15 @@ namespace Zenratro.Client.World
         private static double FallbackDuration(SpellFx fx) => fx switch
         {
             SpellFx.Heal => 750,
-            SpellFx.GreatHeal => 950,
-            SpellFx.Hit => 380,
-            SpellFx.Explosion => 560,
-            SpellFx.Slash => 600,
+            SpellFx.HealBig => 950,
+            SpellFx.Strike => 380,
+            SpellFx.StrikeBig => 560,
+            SpellFx.Wound => 600,
             SpellFx.Bleed => 500,
-            SpellFx.Whirlwind => 520,
+            SpellFx.Whirl => 520,
             SpellFx.Quake => 700,
             SpellFx.UltimateBeam => 1500,
-            SpellFx.Holy => 650,
+            SpellFx.Light => 650,
             SpellFx.Shield => 750,
             _ => 450,
         };
@@ -431,9 +431,9 @@ namespace Zenratro.Client.World
                 switch (fx)
                 {
                     case SpellFx.Heal:
-                    case SpellFx.GreatHeal:
+                    case SpellFx.HealBig:
                     {
-                        bool great = fx == SpellFx.GreatHeal;
+                        bool great = fx == SpellFx.HealBig;
                         if (great)
                         {
                             // Two ground rings expand under the target, gold from 10 to 36 px and
@@ -459,10 +459,10 @@ namespace Zenratro.Client.World
                         }
                         break;
                     }
-                    case SpellFx.Hit:
-                    case SpellFx.Explosion:
+                    case SpellFx.Strike:
+                    case SpellFx.StrikeBig:
                     {
-                        bool big = fx == SpellFx.Explosion;
+                        bool big = fx == SpellFx.StrikeBig;
                         // The radius grows linearly: Hit from 5 to 19 px, Explosion from 8 to 34
                         // px.
                         float radius = (big ? 8 : 5) + t * (big ? 26 : 14);
@@ -483,7 +483,7 @@ namespace Zenratro.Client.World
                         }
                         break;
                     }
-                    case SpellFx.Slash:
+                    case SpellFx.Wound:
                     {
                         for (int k = 0; k < 3; k++)
                         {
@@ -512,7 +512,7 @@ namespace Zenratro.Client.World
                                        new Color(0.75f, 0.02f, 0.02f, fade));
                         break;
                     }
-                    case SpellFx.Whirlwind:
+                    case SpellFx.Whirl:
                     {
                         float reach = 33.6f;
                         for (int arm = 0; arm < 3; arm++)
@@ -568,7 +568,7 @@ namespace Zenratro.Client.World
                         }
                         break;
                     }
-                    case SpellFx.Holy:
+                    case SpellFx.Light:
                         // Two discs expand, a wide faint one from 6 to 36 px and a bright one from
                         // 4 to 14 px.
                         DrawCircle(chest, 6 + t * 30, new Color(1, 0.95f, 0.6f, fade * 0.35f));
@@ -585,7 +585,7 @@ namespace Zenratro.Client.World
                     // Two growing discs plus seven sparks fanned from −1.05 to +1.05 rad around
                     // straight up. The sparks move out from 6 to 28 px while shrinking from 3 to
                     // 0.5 px.
-                    case SpellFx.Fire:
+                    case SpellFx.FireBig:
                     {
                         DrawCircle(chest, 6 + t * 18, new Color(1, 0.45f, 0.1f, fade * 0.6f));
                         DrawCircle(chest, 3 + t * 9, new Color(1, 0.85f, 0.3f, fade * 0.9f));

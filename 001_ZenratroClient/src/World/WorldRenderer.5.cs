@@ -13,7 +13,6 @@ using Godot;
 using Zenratro.Client.Game;
 using Zenratro.Shared.Protocol;
 using Zenratro.Shared.World;
-using PB = Zenratro.Shared.Protocol.Packets;
 
 namespace Zenratro.Client.World;
 
@@ -39,11 +38,11 @@ public partial class WorldRenderer : Node2D
     }
 
     /// <summary>Encja, na której jest ten tile, albo null.</summary>
-    public Zenratro.Shared.World.Entity? EntityOnTile(Vector2 worldPos)
+    public Entity? EntityOnTile(Vector2 worldPos)
     {
         // With no world loaded, both lookups return null instead of throwing.
         if (World == null) return null;
-        double now = Zenratro.Shared.World.Entity.Now;
+        double now = Entity.Now;
         foreach (var e in World.Entities.Values)
         {
             var p = e.PixelPos(now);
@@ -56,11 +55,11 @@ public partial class WorldRenderer : Node2D
     }
 
     /// <summary>Istota, której sprite jest pod worldPos – prawo‑klik kojarzony z nim, nie z podłogą.</summary>
-    public Zenratro.Shared.World.Entity? EntityAt(Vector2 worldPos)
+    public Entity? EntityAt(Vector2 worldPos)
     {
         if (World == null) return null;
-        double now = Zenratro.Shared.World.Entity.Now;
-        Zenratro.Shared.World.Entity? best = null;
+        double now = Entity.Now;
+        Entity? best = null;
         foreach (var e in World.Entities.Values)
         {
             var p = e.PixelPos(now);

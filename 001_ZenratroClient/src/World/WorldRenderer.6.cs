@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using Godot;
-using Zenratro.Shared.Sprites;
 using Zenratro.Shared.World;
 
 namespace Zenratro.Client.World;
@@ -15,6 +14,11 @@ public partial class WorldRenderer : Node2D
 {
     public float Zoom { get; set; } = 2f;
     public List<(Vector2 At, float Radius)> Lights { get; } = new();
+    /// <summary>
+    /// Glow of light-giving ground (lava) in the last drawn window, read by Main's darkness shader
+    /// together with Lights.
+    /// </summary>
+    public IEnumerable<(Vector2 At, float Radius)> LavaLights => _lavaLights;
     private int[] _priority = System.Array.Empty<int>();
     private readonly List<(Vector2 At, float Radius)> _lavaLights = new();
     private readonly System.Diagnostics.Stopwatch[] _prof = { new(), new(), new(), new() };
@@ -76,7 +80,7 @@ public partial class WorldRenderer : Node2D
     /// Negative y is north because screen y grows downward. Index order is shared with the tables
     /// below, so index 0 means north or north-east in each.
     /// </summary>
-    private static readonly (int, int)[] Sides = { (0, -1), (1, 0), (0, 1), (-1, 0) }; // N E S W
+    private static readonly (int dx, int dy)[] Sides = { (0, -1), (1, 0), (0, 1), (-1, 0) }; // N E S W
     private static readonly (int, int)[] Corners = { (1, -1), (1, 1), (-1, 1), (-1, -1) }; // NE SE SW NW
 
     /// <summary>
@@ -89,4 +93,45 @@ public partial class WorldRenderer : Node2D
     /// These are pixel corners of a 32 by 32 square. Index 0 is (32,0), the top-right corner.
     /// </summary>
     private static readonly Godot.Vector2[] SquareCorner = { new(32, 0), new(32, 32), new(0, 32), new(0, 0) }; // NE SE SW NW
+
+    /// <summary>Tile size in world pixels; map coordinates are multiplied by it.</summary>
+    private const int T = Zenratro.Shared.GameConstants.TileSize;
+    /// <summary>Block set of sandstone: tomb walls, desert counters and pyramid ramps.</summary>
+    private const int KSandstone = 4;
+    /// <summary>Block sets in blocks.png; set 10 (snow rock) is the highest index the drawers use.</summary>
+    private const int BlockSets = 11;
+    /// <summary>
+    /// Radius of rounded corners: RoundCenter lies 14 px from both edges of its corner. Counters use
+    /// it as their height too.
+    /// </summary>
+    private const float RoundR = 14f;
+    /// <summary>Height of a counter beside another one; equal to the counter's own, so the faces between them stay hidden.</summary>
+    private const float CounterH = RoundR;
+    /// <summary>Width of a cliff, tomb or pyramid sheet cell; the cells are 112 px tall.</summary>
+    private const int CliffW = 96;
+    /// <summary>
+    /// Border sheet columns per set. Cliff cells come in groups of four variants, so column 36 is the
+    /// cliff sheet's tile 9 (landNWE) that DrawMountainTop asks for.
+    /// </summary>
+    private const int BorderCols = 36;
+    /// <summary>Height of one terrace step of a non-mountain block (RockHeight); also the first west-drop cliff cell.</summary>
+    private const int TerraceH = 20;
+    /// <summary>How long a footprint stays on the ground, in ms.</summary>
+    private const double FootprintMs = 20000;
+
+    /// <summary>
+    /// Ids looked up by name in LoadInterior, LoadTown and LoadTiles; a name with no definition
+    /// leaves 0 (the chapel carpet falls back to 65535).
+    /// </summary>
+    private ushort _blocker, _lanternPost, _streetLamp, _stoneLamp, _elfLamp, _elfFloor, _hedgeId, _marbleId, _carpetId, _chapelCarpetId;
+    private ushort _stairsUp, _fence, _caveMouth, _lockedDoor, _openDoor, _rockStairs, _pierLadder, _mastBig, _mastFore, _pewId;
+    private ushort _pyramidId, _cliffEdge, _bridge, _deckId, _snowId, _water, _grassId, _rockFloorId;
+    /// <summary>Sheets; each stays null while its file is missing.</summary>
+    private Texture2D? _objects, _bigObjects, _animObjects, _ground, _borders, _cliffs, _tombWalls, _pyramid, _fields, _decor;
+    private Texture2D? _townWalls, _townRoofs, _items, _creatures, _big, _npcs, _knight;
+    /// <summary>Size of one town-wall cell and where a tile sits in it, from town_walls.json.</summary>
+    private Vector2 _townCell, _townOrigin;
+    private HashSet<ushort>? _tallPlantsSet;
+    /// <summary>Face of the gate DrawWallGate is drawing, for Up(u, v, w): its along-the-wall origin and direction.</summary>
+    private (Vector2 At, bool Vertical) _gateFrame;
 }

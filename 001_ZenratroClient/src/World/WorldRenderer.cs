@@ -304,7 +304,7 @@ public partial class WorldRenderer : Node2D {
 		// Counters on desert floor use the sandstone block textures; all others use texture set 9.
 		Texture2D[] blk = _blockTex[sand ? KSandstone : 9];
 		Rect2 ct = new Rect2(rx0, ry0, rx1 - rx0, ry1 - ry0);
-		if (!SouthC) DrawShadow(new Rect2(rx0, ry1, rx1 - rx0, 5), upper: true);   // góra liczy się od krawędzi ct
+		if (!SouthC) DrawShadow(new Rect2(rx0, ry1, rx1 - rx0, 5), down: true);   // góra liczy się od krawędzi ct
 		DrawPrism(ct, RoundR, SouthC ? CounterH : 0, EastC ? CounterH : 0,
 			blk[0], blk[1], blk[2], Colors.White, new Color(0.85f, 0.8f, 0.75f));
 		// Cień na górze krawędzi blatu.
@@ -370,8 +370,8 @@ public partial class WorldRenderer : Node2D {
 		// and the east shadow at 12 px; for example, h=20 gives a south shadow min(12,16) = 12.
 		for (int x = x0; x <= x1; x++) if (IsMountain(map, x, y, out _) && Visible(x, y) && map.ElevationAt(x, y) == 0) {
 			int h = RockHeight(map, x, y), s = RockHeight(map, x, y + 1), e = RockHeight(map, x + 1, y);
-			if (s == 0) DrawShadow(new Rect2(x * T, (y + 1) * T, T, Math.Min(h * 0.6f, 16f)), upper: true);
-			if (e == 0) DrawShadow(new Rect2((x + 1) * T, y * T, Math.Min(h * 0.4f, 12f), T), upper: false);
+			if (s == 0) DrawShadow(new Rect2(x * T, (y + 1) * T, T, Math.Min(h * 0.6f, 16f)), down: true);
+			if (e == 0) DrawShadow(new Rect2((x + 1) * T, y * T, Math.Min(h * 0.4f, 12f), T), down: false);
 			// The tallest rock in the row sets how many level passes follow.
 			maxTerrace = Math.Max(maxTerrace, h / step);
 		}
@@ -457,5 +457,146 @@ public partial class WorldRenderer : Node2D {
 			if (_cliffEdge != 0) DrawRoundedEdge(shape, clip, x, y, (nx, ny) => RockHeight(map, nx, ny) < h);
 		}
 		DrawSetTransform(Vector2.Zero);
+	}
+	// A tile's variant 0..3, from a hash of its position, so it is the same every frame.
+	int Variant(int x, int y) => (int)(Hash(x, y, 3) % 4);
+	// An object's cell in objects.png: its row is the object id, its column the variant, 2T by 2T.
+	Rect2 ObjSrc(ushort o, int variant) => new Rect2(variant * T * 2, o * T * 2, T * 2, T * 2);
+	bool IsIndoor(ushort ground) => TileDefs.Default.IsIndoor(ground);
+	// A block is an object that blocks.json gives a block set; kind is that set (its _blockTex row).
+	bool IsBlock(WorldMap map, int x, int y, out int kind) => _blockKind.TryGetValue(map.ObjectAt(x, y), out kind);
+	int RawMountainLevel(WorldMap map, int x, int y) {
+		// Level 1 at the mountain's rim, one more for each full ring of mountain around the tile, at
+		// most 3. RockHeight then lowers lone peaks by one.
+		if (!IsBlock(map, x, y, out int kind) || kind is not (1 or 2 or 10)) return 0;
+		int level = 1;
+		for (int r = 1; r < 3; r++) {
+			bool full = true;
+			for (int dy = -r; dy <= r && full; dy++)
+				for (int dx = -r; dx <= r && full; dx++)
+					if (!IsBlock(map, x + dx, y + dy, out int k) || k is not (1 or 2 or 10)) full = false;
+			if (!full) break;
+			level++;
+		}
+		return level;
+	}
+	// A gate set in a sandstone wall, between two sandstone blocks, once the tomb sheet is loaded.
+	bool IsTombGate(WorldMap map, int x, int y) {
+		ushort o = map.ObjectAt(x, y);
+		if (_tombWalls == null || (o != _gateClosed && o != _gateOpen)) return false;
+		bool Sand(int nx, int ny) => IsBlock(map, nx, ny, out int k) && k == KSandstone;
+		return Sand(x - 1, y) && Sand(x + 1, y) || Sand(x, y - 1) && Sand(x, y + 1);
+	}
+	void DrawCliffCellAt(int x, int y, float lift, bool mt, int cell) {
+		// A 96x112 cell placed like the tomb walls and raised by lift pixels; snow and kind-10 rock
+		// use the sheet's second row.
+		DrawTextureRectRegion(_cliffs, new Rect2(new Vector2(x * T - 40, y * T - 56) + Up(lift), new Vector2(CliffW, 112)),
+			new Rect2(cell * CliffW, mt ? 112 : 0, CliffW, 112));
+	}
+	// A pier ladder: two poles and rungs up to the highest neighbouring pier.
+	void DrawPierLadder(WorldMap map, int x, int y) {
+		int top = 0;
+		foreach (var (dx, dy) in Sides) top = Math.Max(top, map.ElevationAt(x + dx, y + dy));
+		// At least one level tall, so a ladder beside no raised pier still shows.
+		float h = Math.Max(1, top - map.ElevationAt(x, y)) * Entity.ElevH;
+		Vector2 l = new Vector2(x * T + 10, y * T + T - 4), r = l + new Vector2(12, 0);
+		Color wood = new Color(0.45f, 0.3f, 0.16f);
+		DrawLine(l, l + Up(h), wood, 2);
+		DrawLine(r, r + Up(h), wood, 2);
+		for (float s = 4; s < h; s += 6)
+			DrawLine(l + Up(s), r + Up(s), wood, 1.5f);
+	}
+	// A mast: a pole up from the deck, a yard and a sail; the main mast is taller than the fore mast.
+	void DrawMast(int x, int y, ushort o) {
+		bool big = o == _mastBig;
+		float h = big ? T * 4 : T * 3, w = big ? 30 : 22;
+		Vector2 foot = new Vector2(x * T + T / 2f, y * T + T - 6);
+		DrawLine(foot, foot + Up(h), new Color(0.36f, 0.24f, 0.13f), 4);
+		// The yard sits at 80% of the height; the sail hangs from it down to 30%.
+		Vector2 yard = foot + Up(h * 0.8f), low = foot + Up(h * 0.3f);
+		DrawColoredPolygon(new[] { yard + new Vector2(-w + 2, 2), yard + new Vector2(w - 2, 2),
+			low + new Vector2(w - 6, 0), low + new Vector2(-w + 6, 0) }, new Color(0.93f, 0.9f, 0.8f, 0.95f));
+		DrawLine(yard - new Vector2(w, 0), yard + new Vector2(w, 0), new Color(0.3f, 0.2f, 0.1f), 3);
+	}
+	void LoadTiles() {
+		TileDefs d = TileDefs.Default;
+		// Ids the drawers compare against, looked up by name like LoadInterior's. A missing name
+		// leaves 0; the gates keep their 65535.
+		ushort Obj(string name) => d.Objects.Values.FirstOrDefault(t => t.Name == name)?.Id ?? 0;
+		ushort Gnd(string name) => d.Ground.Values.FirstOrDefault(t => t.Name == name)?.Id ?? 0;
+		_stairsUp = Obj("stairs_up");
+		_fence = Obj("fence");
+		_caveMouth = Obj("cave_mouth");
+		_lockedDoor = Obj("locked_door");
+		_openDoor = Obj("open_door");
+		_rockStairs = Obj("rock_stairs");
+		_pierLadder = Obj("pier_ladder");
+		_mastBig = Obj("ship_mast_big");
+		_mastFore = Obj("ship_mast_fore");
+		_pewId = Obj("pew");
+		_gateClosed = d.Objects.Values.FirstOrDefault(t => t.Name == "gate_closed")?.Id ?? 65535;
+		_gateOpen = d.Objects.Values.FirstOrDefault(t => t.Name == "gate_open")?.Id ?? 65535;
+		_pyramidId = Gnd("pyramid_stone");
+		_cliffEdge = Gnd("cliff_edge");
+		_bridge = Gnd("bridge");
+		_deckId = Gnd("deck");
+		_snowId = Gnd("snow");
+		_water = Gnd("water");
+		_grassId = Gnd("grass");
+		_rockFloorId = Gnd("rock_floor");
+		// Ground that keeps footprints.
+		_printGrounds = new[] { "sand", "snow", "mud" }.Select(Gnd).Where(g => g != 0).ToArray();
+	}
+	void LoadSheets() {
+		// Sheets no other loader reads. A missing file leaves its field null.
+		Texture2D? Sheet(string file) => ResourceLoader.Exists("res://assets/" + file) ? GD.Load<Texture2D>("res://assets/" + file) : null;
+		_objects = Sheet("objects.png");
+		_ground = Sheet("ground.png");
+		_cliffs = Sheet("cliffs.png");
+		_tombWalls = Sheet("tomb_walls.png");
+		_pyramid = Sheet("pyramid.png");
+		_fields = Sheet("fields.png");
+		_items = Sheet("items.png");
+		_creatures = Sheet("creatures.png");
+		_big = Sheet("creatures_big.png");
+		_npcs = Sheet("npcs.png");
+		_knight = Sheet("knight.png");
+		_borders = Sheet("borders.png");
+		// Border priority per ground id (borders.json: ground name -> priority). A ground overlaps
+		// its lower-priority neighbours; -1, the default, takes no borders.
+		_priority = Enumerable.Repeat(-1, 256).ToArray();
+		if (_borders == null || !FileAccess.FileExists("res://assets/borders.json")) return;
+		using var f = FileAccess.Open("res://assets/borders.json", FileAccess.ModeFlags.Read);
+		using var doc = System.Text.Json.JsonDocument.Parse(f.GetAsText());
+		foreach (var p in doc.RootElement.EnumerateObject()) {
+			TileDef? g = TileDefs.Default.Ground.Values.FirstOrDefault(t => t.Name == p.Name);
+			if (g != null && g.Id < _priority.Length) _priority[g.Id] = p.Value.GetInt32();
+		}
+	}
+	void LoadBlocks() {
+		// blocks.png holds one row per block set: top, south face and east face, T by T each.
+		// roofs.png holds the three fallback roof tiles in one row. Without a file the textures
+		// stay null and the prisms are drawn untextured.
+		Image? Img(string file) {
+			if (!ResourceLoader.Exists("res://assets/" + file)) return null;
+			Image? img = GD.Load<Texture2D>("res://assets/" + file)?.GetImage();
+			if (img != null && img.IsCompressed()) img.Decompress();
+			return img;
+		}
+		ImageTexture? Cell(Image? img, int col, int row) =>
+			img == null ? null : ImageTexture.CreateFromImage(img.GetRegion(new Rect2I(col * T, row * T, T, T)));
+		Image? blocks = Img("blocks.png"), roofs = Img("roofs.png");
+		_blockTex = new ImageTexture[BlockSets][];
+		for (int k = 0; k < BlockSets; k++)
+			_blockTex[k] = new[] { Cell(blocks, 0, k), Cell(blocks, 1, k), Cell(blocks, 2, k) };
+		_roofTex = new[] { Cell(roofs, 0, 0), Cell(roofs, 1, 0), Cell(roofs, 2, 0) };
+		// blocks.json: object name -> block set. Only these objects count as blocks.
+		if (!FileAccess.FileExists("res://assets/blocks.json")) return;
+		using var f = FileAccess.Open("res://assets/blocks.json", FileAccess.ModeFlags.Read);
+		using var doc = System.Text.Json.JsonDocument.Parse(f.GetAsText());
+		foreach (var p in doc.RootElement.EnumerateObject()) {
+			TileDef? td = TileDefs.Default.Objects.Values.FirstOrDefault(t => t.Name == p.Name);
+			if (td != null && td.Id != 0) _blockKind[td.Id] = p.Value.GetInt32();
+		}
 	}
 }

@@ -142,7 +142,7 @@ public sealed class ItemDef
         "weapon" => EquipSlot.Weapon,
         "shield" => EquipSlot.Shield,
         "amulet" => EquipSlot.Amulet,
-        _ when Tool is not null => EquipSlot.Tool,
+        _ when Tool is not null => EquipSlot.Tool1,
         _ => null,
     };
     /// <summary>Short description for tooltips/inspect.</summary>

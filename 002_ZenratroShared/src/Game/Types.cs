@@ -41,7 +41,7 @@ public enum EquipSlot : byte
     FurHead, FurBody, FurFeet, Backpack,
 }
 
-/// <summary>Conditions shown as HUD icons; a bitmask of them is sent to the client.</summary>
+/// <summary>Conditions shown as HUD icons; the Conditions message lists each with its seconds left.</summary>
 public enum ConditionType : byte
 {
     Fleas = 1,          // irritating random damage
@@ -60,4 +60,5 @@ public enum ConditionType : byte
     OilFire = 14,       // item buff: -5% fire damage received
     OilIce = 15,        // item buff: -5% ice damage received
     Stoneskin = 16,     // flat hit reduction
+    Immunity = 17,      // lava can be entered safely
 }

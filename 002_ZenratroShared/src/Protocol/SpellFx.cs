@@ -4,9 +4,6 @@
  */
 namespace Zenratro.Shared.Protocol;
 
-// Efekty wizualne zaklec.
-public enum SpellFx { Blizzard, Wave, Rain }
-
 // Klucze tekstowe efektow zaklec w snake_case (np. Blizzard -> "blizzard").
 public static class SpellFxNames
 {
