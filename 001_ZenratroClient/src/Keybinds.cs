@@ -22,25 +22,52 @@ public static class Keybinds
 	/// <summary>Akcje — stały katalog z domyślnymi skrótami.</summary>
 	public static readonly Def[] All =
 	[
-		// PANEL
-		new("interakcja", "Interakcja", "Panel",
+		// RUCH (the actions Main asks for come first: ActionFor gives the first action bound to a key)
+		new("move_n", "Idź na północ",   "Ruch", [K.W, K.Up]),
+		new("move_e", "Idź na wschód",   "Ruch", [K.D, K.Right]),
+		new("move_s", "Idź na południe", "Ruch", [K.S, K.Down]),
+		new("move_w", "Idź na zachód",   "Ruch", [K.A, K.Left]),
+		new("move_nw", "Idź na północny zachód", "Ruch", [K.Kp7]),
+		new("move_ne", "Idź na północny wschód", "Ruch", [K.Kp9]),
+		new("move_sw", "Idź na południowy zachód", "Ruch", [K.Kp1]),
+		new("move_se", "Idź na południowy wschód", "Ruch", [K.Kp3]),
+
+		// GRA
+		new("chat", "Mów (czat)", "Gra",
 			[K.Enter]),
+		new("target", "Zmiana celu", "Gra", [K.Tab]),
+		new("loot", "Zabierz łup", "Gra", [K.E]),
+
+		// OKNA
+		new("settings", "Ustawienia", "Okna", [C | K.K]),
+		new("logout", "Wyloguj", "Okna", [C | K.Q, C | K.L]),
+		new("vip", "Lista VIP", "Okna", []),
+		new("hunt", "Analizator polowania", "Okna", []),
+		new("track", "Śledzone stworzenia", "Okna", []),
+		new("battle", "Walka", "Okna", []),
+		new("quests", "Zadania", "Okna", []),
+		new("bestiary", "Bestiariusz", "Okna", []),
+		new("achievements", "Osiągnięcia", "Okna", []),
+		new("outfit", "Wygląd", "Okna", []),
+		new("recipes", "Receptury", "Okna", []),
+		new("reputation", "Reputacja", "Okna", []),
+		new("talents", "Talenty", "Okna", []),
+		new("weekly", "Wyzwania", "Okna", []),
+		new("news", "Co nowego", "Okna", []),
+
+		// PANEL
 		new("next_field", "Kolejne pole",   "Panel", [K.Tab]),
 		new("prev_field", "Poprzednie pole", "Panel", [(Key)KeyModifierMask.MaskShift | K.Tab, K.F5]),
 		new("potwierdz", "Potwierdź",     "Panel", [K.S, K.Kp8, K.Kp2]),
 		new("powrot", "Powrót",         "Panel", [K.Space, K.Backspace]),
-		new("przed", "Przeciwny",       "Panel", [K.W, K.Up]),
 		new("bacz", "Baczność",         "Panel", [K.Q, K.Delete]),
 		new("uciekaj", "Codo przodu (ucieczka)", "Panel", [K.Tab, K.F5]),
-		new("naprzod", "Naprzód",         "Panel", [K.D, K.Right]),
 		new("duzy", "Duży krok",        "Panel", [K.X, K.Kp4, (Key)KeyModifierMask.MaskShift | K.R, K.Delete]),
-		new("w_tyl", "W tył",           "Panel", [K.Down]),
 		new("zastoj", "Zastój",         "Panel", [K.Key2, K.Down]),
 		new("bron", "Główna broda",    "Panel", [K.F3]),
 
 		// WALKA
 		new("walka_glowna", "Uderzenie", "Walka", [K.Space, K.Enter]),
-		new("walka_cel", "Zmiana celu", "Walka", [K.Tab]),
 
 		// STRUNY
 		new("strun_1", "Filar numer raz", "Struny", [K.F1]),

@@ -154,6 +154,7 @@ public partial class Main : Node2D
 
     private void LoadSettings()
     {
+        Keybinds.Load();
         var cfg = new ConfigFile();
         // When there is no settings file or it cannot be loaded, all fields keep their current
         // values.

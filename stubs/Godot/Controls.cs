@@ -15,7 +15,7 @@ public class ButtonGroup : Resource
 
 public class BaseButton : Control
 {
-    public new class SignalName
+    public class SignalName
     {
         public static readonly StringName Pressed = "pressed";
     }
@@ -741,8 +741,10 @@ public class ColorPicker : VBoxContainer
 
     public delegate void ColorChangedEventHandler(Color color);
 
-    /// <summary>Emitted when the user picks a colour (never by setting Color).</summary>
+    /// <summary>Emitted when the user picks a colour (never by setting Color; nothing is picked here).</summary>
+#pragma warning disable CS0067
     public event ColorChangedEventHandler? ColorChanged;
+#pragma warning restore CS0067
 
     public Color Color { get; set; } = Colors.White;
     public bool EditAlpha { get; set; } = true;

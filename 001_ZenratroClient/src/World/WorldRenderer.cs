@@ -23,7 +23,7 @@ public partial class WorldRenderer : Node2D {
 	/// </summary>
 	HashSet<ushort> _tallPlants => _tallPlantsSet ??= new HashSet<ushort>(
 		new[] { "tree", "pine", "swamp_tree", "snow_pine", "palm", "elf_tree", "cactus" }
-			.Select(n => TileDefs.Default.ObjectId(n)).Where(id => id != 0));
+			.Select(n => TileDefs.Default.Objects.Values.FirstOrDefault(t => t.Name == n)?.Id ?? 0).Where(id => id != 0));
 	// Wejście do groty: schodki w górę przylegające do skały albo do wnęki w skale.
 	bool IsCaveMouth(WorldMap map, int x, int y) {
 		// Only stairs-up tiles qualify, and only when cliff textures are loaded. IsRockNotch never
