@@ -7,11 +7,11 @@ namespace Godot;
 
 public class Control : CanvasItem
 {
-    public const long NotificationResized = 40;
+    internal const long NotificationResized = 40;
     public const long NotificationMouseEnter = 41;
     public const long NotificationMouseExit = 42;
-    public const long NotificationFocusEnter = 43;
-    public const long NotificationFocusExit = 44;
+    internal const long NotificationFocusEnter = 43;
+    internal const long NotificationFocusExit = 44;
 
     [Flags]
     public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }

@@ -673,6 +673,7 @@ public class HSlider : Range
     public HSlider()
     {
         FocusMode = FocusModeEnum.All;
+        SizeFlagsVertical = SizeFlags.ShrinkBegin;
     }
 
     internal override Vector2 GetMinimumSize() => new(StyleMinSize("slider").X, Math.Max(StyleMinSize("slider").Y, 16));
@@ -722,6 +723,7 @@ public class ProgressBar : Range
 {
     public ProgressBar()
     {
+        SizeFlagsVertical = SizeFlags.ShrinkBegin;
         Step = 0.01;
     }
 

@@ -65,7 +65,6 @@ public class InputEventWithModifiers : InputEvent
 {
     public bool ShiftPressed { get; set; }
     public bool AltPressed { get; set; }
-    public bool MetaPressed { get; set; }
     public bool CtrlPressed { get; set; }
 }
 
@@ -81,7 +80,6 @@ public class InputEventKey : InputEventWithModifiers
         long k = (long)Keycode;
         if (ShiftPressed) k |= (long)KeyModifierMask.MaskShift;
         if (AltPressed) k |= (long)KeyModifierMask.MaskAlt;
-        if (MetaPressed) k |= (long)KeyModifierMask.MaskMeta;
         if (CtrlPressed) k |= (long)KeyModifierMask.MaskCtrl;
         return (Key)k;
     }

@@ -8,9 +8,9 @@ namespace Godot;
 
 public class Node : GodotObject
 {
-    public const long NotificationEnterTree = 10;
-    public const long NotificationExitTree = 11;
-    public const long NotificationReady = 13;
+    internal const long NotificationEnterTree = 10;
+    internal const long NotificationExitTree = 11;
+    internal const long NotificationReady = 13;
     public const long NotificationDragBegin = 21;
     public const long NotificationDragEnd = 22;
     internal const int NotificationPostEnterTree = 27;
@@ -67,8 +67,6 @@ public class Node : GodotObject
         node._parent = null;
         ChildrenChanged();
     }
-
-    public int GetChildCount(bool includeInternal = false) => _children.Count;
 
     public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? idx + _children.Count : idx];
 

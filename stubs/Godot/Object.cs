@@ -1,5 +1,5 @@
 // Plain stand-in of the Godot API for building and running the client without the engine:
-// GodotObject, StringName, NodePath and Callable. Deferred calls wait in a queue that
+// GodotObject, StringName and Callable. Deferred calls wait in a queue that
 // SceneTree.ProcessFrame flushes; method and signal names are Godot's snake_case names, found
 // on the C# type by reflection.
 using System.Reflection;
@@ -97,27 +97,13 @@ public sealed class StringName : IEquatable<StringName>
     public static implicit operator StringName(string from) => new(from);
     public static implicit operator string(StringName from) => from?._name ?? "";
 
-    public bool IsEmpty => _name.Length == 0;
+    internal bool IsEmpty => _name.Length == 0;
     public bool Equals(StringName? other) => other is not null && other._name == _name;
     public override bool Equals(object? obj) => obj is StringName s && Equals(s);
     public override int GetHashCode() => _name.GetHashCode();
     public override string ToString() => _name;
     public static bool operator ==(StringName? left, StringName? right) => left is null ? right is null : left.Equals(right);
     public static bool operator !=(StringName? left, StringName? right) => !(left == right);
-}
-
-public sealed class NodePath
-{
-    private readonly string _path;
-
-    public NodePath() : this("") { }
-    public NodePath(string path) { _path = path ?? ""; }
-
-    public static implicit operator NodePath(string from) => new(from);
-    public static implicit operator string(NodePath from) => from?._path ?? "";
-
-    public bool IsEmpty => _path.Length == 0;
-    public override string ToString() => _path;
 }
 
 public readonly struct Callable

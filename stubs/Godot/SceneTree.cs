@@ -103,7 +103,7 @@ public class SceneTreeTimer : RefCounted
     /// <summary>Emitted when the time runs out.</summary>
     public event Action? Timeout;
 
-    public double TimeLeft { get; set; }
+    internal double TimeLeft { get; set; }
 
     internal void EmitTimeout() => Timeout?.Invoke();
 }

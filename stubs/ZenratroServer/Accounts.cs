@@ -52,6 +52,11 @@ public sealed class Character
     public HashSet<string> Outfits { get; } = new();
     /// <summary>Bag windows as the client last reported them (OpenBags); null until it does.</summary>
     public List<(int Link, int Col, int Order)>? SavedBags { get; set; }
+    /// <summary>The house chest (opened with a click on it).</summary>
+    public List<(ushort Id, ushort Count)> Storage { get; } = new();
+    /// <summary>Kills per monster id, for the bestiary, and the monster ids tracked.</summary>
+    public Dictionary<ushort, int> Kills { get; } = new();
+    public List<ushort> Tracked { get; } = new();
 }
 
 public sealed class Accounts
@@ -95,7 +100,11 @@ public sealed class Accounts
         return null;
     }
 
-    /// <summary>A new level-1 character with the starting kit, on an account or (password set) legacy.</summary>
+    /// <summary>
+    /// A new level-1 character with the starting kit, on an account or (password set) legacy. The kit
+    /// holds the gathering tools (a fishing rod and a pickaxe in the tool slots, an axe in the
+    /// backpack), so mining, woodcutting and fishing can be tried at once.
+    /// </summary>
     public Character CreateCharacter(string name, Account? account, string? password)
     {
         var c = new Character { Id = _nextCharacterId++, Name = name.Trim(), Password = password, Account = account };
@@ -107,6 +116,9 @@ public sealed class Accounts
         // The first food in the item list (an item that heals over time), StarterMeat pieces.
         if (data.Items.Values.Where(i => i.HealSec > 0).OrderBy(i => i.Id).FirstOrDefault() is { } food)
             c.Backpack[0] = (food.Id, (ushort)Rules.StarterMeat);
+        c.Equipment[(int)EquipSlot.Tool1] = (data.ItemsByKey["fishing_rod"].Id, 1);
+        c.Equipment[(int)EquipSlot.Tool2] = (data.ItemsByKey["pickaxe"].Id, 1);
+        c.Backpack[1] = (data.ItemsByKey["hand_axe"].Id, 1);
         _byName[c.Name] = c;
         account?.Characters.Add(c);
         return c;

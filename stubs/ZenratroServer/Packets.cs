@@ -77,6 +77,51 @@ public static class Packets
     public static PacketWriter MoveDenied(Creature c) =>
         new PacketWriter(ServerOp.MoveDenied).U16((ushort)c.X).U16((ushort)c.Y).U8(c.Dir);
 
+    /// <summary>A jump to the tile (links) or, on the same tile, a turn.</summary>
+    public static PacketWriter EntityTeleport(Creature c) =>
+        new PacketWriter(ServerOp.EntityTeleport).I32(c.Id).U16((ushort)c.X).U16((ushort)c.Y).U8(c.Dir);
+
+    /// <summary>A chat line; partner names the private tab (PrivateReceive only).</summary>
+    public static PacketWriter Chat(int speakerId, string name, string text, ChatChannel channel, string? partner = null)
+    {
+        var w = new PacketWriter(ServerOp.Chat).I32(speakerId).Str(name).Str(text).U8((byte)channel);
+        if (partner is not null) w.Str(partner);
+        return w;
+    }
+
+    public static PacketWriter TileUpdate(WorldMap map, int x, int y) =>
+        new PacketWriter(ServerOp.TileUpdate).U16((ushort)x).U16((ushort)y).U16(map.GroundAt(x, y)).U16(map.ObjectAt(x, y));
+
+    public static PacketWriter ShowText(string title, string body) => new PacketWriter(ServerOp.ShowText).Str(title).Str(body);
+
+    public static PacketWriter MapReveal(int x, int y, int w, int h) =>
+        new PacketWriter(ServerOp.MapReveal).U16((ushort)x).U16((ushort)y).U16((ushort)w).U16((ushort)h);
+
+    /// <summary>kind 1 = blood moon, 2 = eclipse; the time left in ms.</summary>
+    public static PacketWriter WorldEvent(byte kind, int durationMs) => new PacketWriter(ServerOp.WorldEvent).U8(kind).I32(durationMs);
+
+    public static PacketWriter Storage(bool open, List<(ushort Id, ushort Count)> items)
+    {
+        var w = new PacketWriter(ServerOp.Storage).U8((byte)(open ? 1 : 0)).U16((ushort)items.Count);
+        foreach (var (id, count) in items) w.U16(id).U16(count);
+        return w;
+    }
+
+    /// <summary>Kills per monster id (Bestiary: U16 count; BestiaryTrack: U8 count).</summary>
+    public static PacketWriter Bestiary(Character c)
+    {
+        var w = new PacketWriter(ServerOp.Bestiary).U16((ushort)c.Kills.Count);
+        foreach (var (id, kills) in c.Kills) w.U16(id).I32(kills);
+        return w;
+    }
+
+    public static PacketWriter BestiaryTrack(Character c)
+    {
+        var w = new PacketWriter(ServerOp.BestiaryTrack).U8((byte)c.Tracked.Count);
+        foreach (ushort id in c.Tracked) w.U16(id).I32(c.Kills.GetValueOrDefault(id));
+        return w;
+    }
+
     public static PacketWriter PlayerStats(Character c)
     {
         var items = GameData.Default;

@@ -33,6 +33,9 @@ public static class Program
 /// <summary>The listener, the shared state and the log of requests received.</summary>
 public sealed class GameServer : IDisposable
 {
+    /// <summary>How often the world's clock (WorldClock.cs) runs.</summary>
+    private const int TickMs = 250;
+
     private TcpListener? _listener;
     private readonly CancellationTokenSource _cts = new();
     private readonly List<Session> _sessions = new();
@@ -66,6 +69,7 @@ public sealed class GameServer : IDisposable
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         _ = AcceptLoop(_listener, _cts.Token);
+        _ = TickLoop(_cts.Token);
         return ((IPEndPoint)_listener.LocalEndpoint).Port;
     }
 
@@ -81,6 +85,19 @@ public sealed class GameServer : IDisposable
             }
         }
         catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException) { }
+    }
+
+    private async Task TickLoop(CancellationToken ct)
+    {
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                await Task.Delay(TickMs, ct);
+                lock (Sync) World.Tick(Environment.TickCount64);
+            }
+        }
+        catch (OperationCanceledException) { }
     }
 
     internal void Remove(Session session)

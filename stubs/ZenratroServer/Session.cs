@@ -4,6 +4,8 @@
  * of its ClientOp, under the server's single lock (all state is shared and in memory). The login
  * requests (Login, AccountLogin, CreateAccount) come first; after CharacterList the client picks
  * or creates a character on the same connection; after LoginOk the player is in the world.
+ * The handlers of the world requests are here; using map objects is in Objects.cs, chat, private
+ * messages, VIP list, party and slash commands in Chat.cs.
  */
 using System.Net.Sockets;
 using Zenratro.Shared;
@@ -13,7 +15,7 @@ using Zenratro.Shared.World;
 
 namespace Zenratro.Server;
 
-internal sealed class Session
+internal sealed partial class Session
 {
     private readonly GameServer _server;
     private readonly TcpClient _tcp;
@@ -32,6 +34,9 @@ internal sealed class Session
         _tcp.NoDelay = true;
         _stream = tcp.GetStream();
     }
+
+    /// <summary>The player's creature while it is in the world.</summary>
+    public Creature? Me => _me;
 
     private World World => _server.World;
     private Accounts Accounts => _server.Accounts;
@@ -83,6 +88,13 @@ internal sealed class Session
             case ClientOp.BindEmail: OnBindEmail(ref r); break;
             case ClientOp.Move: OnMove(ref r); break;
             case ClientOp.OpenBags: OnOpenBags(ref r); break;
+            case ClientOp.Turn: OnTurn(ref r); break;
+            case ClientOp.PushPlayer: OnPushPlayer(ref r); break;
+            case ClientOp.Inspect: OnInspect(ref r); break;
+            case ClientOp.UseTile: OnUseTile(ref r); break;
+            case ClientOp.Say: OnSay(ref r); break;
+            case ClientOp.PrivateMessage: OnPrivateMessage(ref r); break;
+            case ClientOp.Vip: OnVip(ref r); break;
             case ClientOp.Logout: Close(); break;
         }
     }
@@ -205,7 +217,7 @@ internal sealed class Session
 
     private bool Online(Character c) => World.Creatures.Values.Any(x => x.Character == c);
 
-    // ===== world (B1, B2) =====
+    // ===== world (B1, B2, B4, B6, B10) =====
 
     /// <summary>B1: the player appears at its last tile (new characters at the map's spawn).</summary>
     private void Enter(Character c)
@@ -232,6 +244,7 @@ internal sealed class Session
         var (night, toChange) = World.DayPhase();
         Send(Packets.TimeOfDay(night, toChange));
         Send(Packets.Weather(World.Weather));
+        if (World.Event.Kind != 0) Send(Packets.WorldEvent(World.Event.Kind, (int)(World.Event.EndsAt - Environment.TickCount64)));
         Send(Packets.Areas(map));
         Send(Packets.FightMode(c));
         Send(Packets.VipList(c.Vip.Select(n => (n, World.Creatures.Values.Any(p => p.Character?.Name.Equals(n, StringComparison.OrdinalIgnoreCase) == true)))));
@@ -243,16 +256,19 @@ internal sealed class Session
             if (World.InView(c.X, c.Y, tile.X, tile.Y)) Send(Packets.GroundItems(tile.X, tile.Y, items));
         UpdateView();
         foreach (var other in Others()) other.ShowCreature(_me);
+        TellVipOwners();
     }
 
     /// <summary>The player leaves the world when its connection ends.</summary>
     private void Leave()
     {
         if (_me is null) return;
+        LeaveParty();
         World.Creatures.Remove(_me.Id);
         foreach (var other in Others()) other.HideCreature(_me.Id);
         Console.WriteLine($"{_me.Name} wychodzi z gry.");
         _me = null;
+        TellVipOwners();
     }
 
     /// <summary>B2: one step, or the rejection with the tile the player keeps.</summary>
@@ -275,7 +291,78 @@ internal sealed class Session
         SendChunks();
         UpdateView();
         foreach (var other in Others()) other.MoveCreature(_me, stepMs);
+        if (World.Teleports.TryGetValue((tx, ty), out var to)) Teleport(to.X, to.Y);
     }
+
+    /// <summary>B7: a link moves the player to the free tile nearest its destination.</summary>
+    private void Teleport(int x, int y)
+    {
+        (_me!.X, _me.Y) = World.FreeTileNear(x, y);
+        (_character!.X, _character.Y) = (_me.X, _me.Y);
+        Send(Packets.EntityTeleport(_me));
+        SendChunks();
+        UpdateView();
+        foreach (var other in Others()) other.TeleportCreature(_me);
+    }
+
+    /// <summary>B4: a new facing on the same tile, shown as a teleport in place.</summary>
+    private void OnTurn(ref PacketReader r)
+    {
+        byte dir = r.U8();
+        if (_me is null || _character is null || !DirectionExtensions.IsValid(dir)) return;
+        _me.Dir = _character.Dir = dir;
+        Send(Packets.EntityTeleport(_me));
+        foreach (var other in Others()) other.TeleportCreature(_me);
+    }
+
+    /// <summary>
+    /// B6: moves another player standing next to this one onto a free tile next to it, where the
+    /// map lets it step; else a System line.
+    /// </summary>
+    private void OnPushPlayer(ref PacketReader r)
+    {
+        int id = r.I32();
+        int tx = r.U16(), ty = r.U16();
+        if (_me is null) return;
+        var other = World.Creatures.GetValueOrDefault(id);
+        if (other?.Session is null || other == _me) { SystemLine("Tego nie da się przesunąć."); return; }
+        if (Math.Max(Math.Abs(other.X - _me.X), Math.Abs(other.Y - _me.Y)) > 1) { SystemLine("Podejdź bliżej, żeby przesunąć " + other.Name + "."); return; }
+        if (DirectionExtensions.FromOffset(tx - other.X, ty - other.Y) is not { } dir
+            || Math.Max(Math.Abs(tx - other.X), Math.Abs(ty - other.Y)) != 1
+            || !World.Map.CanStep(other.X, other.Y, tx, ty, World.Defs) || World.CreatureAt(tx, ty) is not null)
+        {
+            SystemLine("Nie możesz tam przesunąć " + other.Name + ".");
+            return;
+        }
+        other.Session.Pushed(dir, tx, ty);
+    }
+
+    /// <summary>This player is pushed one step: it and everyone who sees it get the move.</summary>
+    private void Pushed(Direction dir, int tx, int ty)
+    {
+        (_me!.X, _me.Y, _me.Dir) = (tx, ty, (byte)dir);
+        (_character!.X, _character.Y, _character.Dir) = (tx, ty, (byte)dir);
+        int stepMs = dir.StepDuration(Rules.PlayerStepMs(_character.Level));
+        Send(Packets.EntityMove(_me, stepMs));
+        SendChunks();
+        UpdateView();
+        foreach (var other in Others()) other.MoveCreature(_me, stepMs);
+        if (World.Teleports.TryGetValue((tx, ty), out var to)) Teleport(to.X, to.Y);
+    }
+
+    /// <summary>B10: a player looked at is described in a System line.</summary>
+    private void OnInspect(ref PacketReader r)
+    {
+        int id = r.I32();
+        if (_me is null || World.Creatures.GetValueOrDefault(id) is not { } c) return;
+        if (c.Character is { } ch)
+            SystemLine((c == _me ? "Patrzysz na siebie: " : "Patrzysz na: ") + $"{ch.Name}, poziom {ch.Level}, {Rules.VocationName(ch.Vocation, ch.Promoted)}"
+                + ".");
+        else
+            SystemLine("Patrzysz na: " + c.Name + ".");
+    }
+
+    private void SystemLine(string text) => Send(Packets.Chat(0, "", text, ChatChannel.System));
 
     /// <summary>The bag windows the client has open; sent back (ServerOp.OpenBags) at the next entry.</summary>
     private void OnOpenBags(ref PacketReader r)
@@ -309,21 +396,36 @@ internal sealed class Session
         }
     }
 
-    private void ShowCreature(Creature c)
+    internal void ShowCreature(Creature c)
     {
         if (_me is not null && World.InView(_me.X, _me.Y, c.X, c.Y) && _seen.Add(c.Id)) Send(Packets.EntityAdd(c));
     }
 
-    private void HideCreature(int id)
+    internal void HideCreature(int id)
     {
         if (_seen.Remove(id)) Send(Packets.EntityRemove(id));
     }
 
-    private void MoveCreature(Creature c, int stepMs)
+    internal void MoveCreature(Creature c, int stepMs)
     {
         if (_me is null) return;
         if (!World.InView(_me.X, _me.Y, c.X, c.Y)) HideCreature(c.Id);
         else if (_seen.Add(c.Id)) Send(Packets.EntityAdd(c));
         else Send(Packets.EntityMove(c, stepMs));
+    }
+
+    internal void TeleportCreature(Creature c)
+    {
+        if (_me is null) return;
+        if (!World.InView(_me.X, _me.Y, c.X, c.Y)) HideCreature(c.Id);
+        else if (_seen.Add(c.Id)) Send(Packets.EntityAdd(c));
+        else Send(Packets.EntityTeleport(c));
+    }
+
+    /// <summary>A changed tile, for a player whose client holds its chunk.</summary>
+    internal void TileChanged(int x, int y)
+    {
+        int n = GameConstants.ChunkSize;
+        if (_sentChunks.Contains((x / n, y / n))) Send(Packets.TileUpdate(World.Map, x, y));
     }
 }

@@ -2,7 +2,8 @@
  * A plain stand-in of the game server, for running and testing the client: the world. The map is
  * map.json beside the program, read through WorldMap.LoadJson and TileDefs.Default; the same file
  * also lists the NPCs, monsters and ground items placed at start ("npcs", "monsters", "items",
- * keys WorldMap does not read). Creatures are held by id; players join and leave with sessions.
+ * keys WorldMap does not read, and "teleports": tiles that move whoever steps on or uses them).
+ * Creatures are held by id; players join and leave with sessions. WorldClock.cs runs its timers.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -26,6 +27,10 @@ public sealed class Creature
     public int Hp { get; set; }
     public int MaxHp { get; set; }
     public bool Rare { get; init; }
+    /// <summary>Monsters and NPCs: the spawn tile they roam around, their step time, their next stroll.</summary>
+    public (int X, int Y) Home { get; init; }
+    public int StepMs { get; init; }
+    public long NextMoveAt { get; set; }
     /// <summary>The character and its connection, for players.</summary>
     public Character? Character { get; init; }
     internal Session? Session { get; init; }
@@ -34,7 +39,7 @@ public sealed class Creature
 /// <summary>A house: inclusive tile bounds of one block of indoor ground.</summary>
 public sealed record House(int X0, int Y0, int X1, int Y1, int Storeys, int Roof);
 
-public sealed class World
+public sealed partial class World
 {
     public WorldMap Map { get; }
     public TileDefs Defs { get; } = TileDefs.Default;
@@ -42,6 +47,8 @@ public sealed class World
     public Dictionary<(int X, int Y), List<(ushort Id, ushort Count)>> GroundItems { get; } = new();
     public List<House> Houses { get; } = new();
     public Weather Weather { get; set; } = Weather.Clear;
+    /// <summary>Tile → destination of the links read from the map file.</summary>
+    public Dictionary<(int X, int Y), (int X, int Y)> Teleports { get; } = new();
     private readonly long _startedAt = Environment.TickCount64;
     private int _nextId = 1000;
 
@@ -51,18 +58,36 @@ public sealed class World
         var extra = JsonSerializer.Deserialize<Placements>(File.ReadAllText(mapPath)) ?? new Placements();
         var data = GameData.Default;
         foreach (var n in extra.Npcs ?? [])
-            Add(new Creature { Id = _nextId++, Kind = EntityKind.Npc, Look = n.Look, Name = n.Name, X = n.X, Y = n.Y, Hp = 100, MaxHp = 100 });
+            Add(new Creature { Id = _nextId++, Kind = EntityKind.Npc, Look = n.Look, Name = n.Name, X = n.X, Y = n.Y, Hp = 100, MaxHp = 100,
+                Home = (n.X, n.Y), StepMs = Rules.NpcStepMs });
         foreach (var m in extra.Monsters ?? [])
         {
             var def = data.MonstersByKey[m.Key];
-            Add(new Creature { Id = _nextId++, Kind = EntityKind.Monster, Look = def.Id, Name = def.Name, X = m.X, Y = m.Y, Hp = def.Hp, MaxHp = def.Hp });
+            Add(new Creature { Id = _nextId++, Kind = EntityKind.Monster, Look = def.Id, Name = def.Name, X = m.X, Y = m.Y, Hp = def.Hp, MaxHp = def.Hp,
+                Home = (m.X, m.Y), StepMs = def.StepMs });
         }
         foreach (var i in extra.Items ?? [])
             DropItem(i.X, i.Y, data.ItemsByKey[i.Key].Id, i.Count);
+        foreach (var t in extra.Teleports ?? [])
+            Teleports[(t.X, t.Y)] = (t.ToX, t.ToY);
         FindHouses();
     }
 
     public void Add(Creature c) => Creatures[c.Id] = c;
+
+    /// <summary>The players in the world, each with its connection.</summary>
+    internal List<Session> Sessions => Creatures.Values.Where(c => c.Session is not null).Select(c => c.Session!).ToList();
+
+    /// <summary>The online player of that character name (any case), or null.</summary>
+    public Creature? Player(string name) =>
+        Creatures.Values.FirstOrDefault(c => c.Character?.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase) == true);
+
+    /// <summary>Sets a tile's object and tells every player who holds that tile's chunk.</summary>
+    public void SetObject(int x, int y, ushort obj)
+    {
+        Map.Objects[y * Map.Width + x] = obj;
+        foreach (var s in Sessions) s.TileChanged(x, y);
+    }
 
     public int NextId() => _nextId++;
 
@@ -131,7 +156,8 @@ public sealed class World
     private sealed record Placements(
         [property: JsonPropertyName("npcs")] List<NpcPlace>? Npcs = null,
         [property: JsonPropertyName("monsters")] List<MonsterPlace>? Monsters = null,
-        [property: JsonPropertyName("items")] List<ItemPlace>? Items = null);
+        [property: JsonPropertyName("items")] List<ItemPlace>? Items = null,
+        [property: JsonPropertyName("teleports")] List<TeleportPlace>? Teleports = null);
 
     private sealed record NpcPlace(
         [property: JsonPropertyName("name")] string Name,
@@ -143,6 +169,12 @@ public sealed class World
         [property: JsonPropertyName("key")] string Key,
         [property: JsonPropertyName("x")] int X,
         [property: JsonPropertyName("y")] int Y);
+
+    private sealed record TeleportPlace(
+        [property: JsonPropertyName("x")] int X,
+        [property: JsonPropertyName("y")] int Y,
+        [property: JsonPropertyName("toX")] int ToX,
+        [property: JsonPropertyName("toY")] int ToY);
 
     private sealed record ItemPlace(
         [property: JsonPropertyName("key")] string Key,

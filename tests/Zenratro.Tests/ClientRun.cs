@@ -32,4 +32,22 @@ public static class ClientRun
         Until(done, maxSeconds, [.. args, $"--port={server.Start(0)}"]);
 
     public static bool Shows(SceneTree tree, string text) => Screen(tree).Contains(text);
+
+    /// <summary>A left click at the middle of the visible control showing exactly this text.</summary>
+    public static void Click(SceneTree tree, string text)
+    {
+        var control = Find(tree.Root, text) ?? throw new InvalidOperationException($"No visible control shows \"{text}\"");
+        var at = control.GetGlobalRect().GetCenter();
+        foreach (bool down in new[] { true, false })
+            Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at });
+    }
+
+    private static Control? Find(Node node, string text)
+    {
+        if (node is CanvasItem { Visible: false }) return null;
+        if (node is Control c && c.GetType().GetProperty("Text")?.GetValue(c) as string == text) return c;
+        foreach (var child in node.GetChildren())
+            if (Find(child, text) is { } found) return found;
+        return null;
+    }
 }
