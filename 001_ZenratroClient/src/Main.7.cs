@@ -326,7 +326,7 @@ public partial class Main : Node2D
         // rząd przełączników paneli
         Button Toggle(string icon, string text, string tip, bool on, Action<bool> set)
         {
-            var b = Ui.IconButton(icon, text, text + "\n" + tip, 22);
+            var b = Ui.IconButton(icon, text, text + "\n" + tip, 22, true);
             b.ButtonPressed = on;
             // Each toggle stores its flag, saves the layout and keeps the settings panel in sync.
             b.Toggled += v => { set(v); SaveUiCfg(); _settingsPanel?.SyncInterface(); };

@@ -62,11 +62,7 @@ public partial class AudioStreamPlayer : Node
         set { Stop(); _stream = value; }
     }
 
-    public bool Playing
-    {
-        get => _playing;
-        set { if (value) Play(); else Stop(); }
-    }
+    public bool Playing => _playing;
 
     public void Play(float fromPosition = 0f)
     {

@@ -29,7 +29,7 @@ public class CanvasItem : Node
         {
             if (_visible == value) return;
             _visible = value;
-            if (IsInsideTree() && (GetParentItem()?.IsVisibleInTree() ?? true)) PropagateVisibilityChanged();
+            if (IsInsideTree() && ((GetParent() as CanvasItem)?.IsVisibleInTree() ?? true)) PropagateVisibilityChanged();
             if (value) QueueRedraw();
         }
     }
@@ -53,11 +53,8 @@ public class CanvasItem : Node
     public bool IsVisibleInTree()
     {
         if (!IsInsideTree()) return false;
-        for (Node? n = this; n != null; n = n.GetParent())
-        {
-            if (n is CanvasItem ci && !ci._visible) return false;
-            if (n is CanvasItem { _topLevel: true } or CanvasLayer or Viewport) break;
-        }
+        for (var ci = this; ci != null; ci = ci.GetParent() as CanvasItem)
+            if (!ci._visible) return false;
         return true;
     }
 
@@ -123,7 +120,7 @@ public class CanvasItem : Node
         OnVisibilityChanged();
         VisibilityChanged?.Invoke();
         foreach (var c in Children)
-            if (c is CanvasItem { _visible: true, _topLevel: false } ci) ci.PropagateVisibilityChanged();
+            if (c is CanvasItem { _visible: true } ci) ci.PropagateVisibilityChanged();
     }
 
     internal override void OnNotification(int what)

@@ -11,7 +11,6 @@ public sealed class Array<T> : IList<T>
     private readonly List<T> _items = new();
 
     public Array() { }
-    public Array(IEnumerable<T> collection) => _items.AddRange(collection);
 
     public T this[int index] { get => _items[index]; set => _items[index] = value; }
     public int Count => _items.Count;

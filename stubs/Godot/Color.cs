@@ -40,15 +40,14 @@ public struct Color : IEquatable<Color>
         }
     }
 
-    public int R8 { readonly get => (int)Math.Round(R * 255f); set => R = value / 255f; }
-    public int G8 { readonly get => (int)Math.Round(G * 255f); set => G = value / 255f; }
-    public int B8 { readonly get => (int)Math.Round(B * 255f); set => B = value / 255f; }
-    public int A8 { readonly get => (int)Math.Round(A * 255f); set => A = value / 255f; }
+    public readonly int R8 => (int)Math.Round(R * 255f);
+    public readonly int G8 => (int)Math.Round(G * 255f);
+    public readonly int B8 => (int)Math.Round(B * 255f);
 
     /// <summary>Hue in [0, 1).</summary>
-    public float H
+    public readonly float H
     {
-        readonly get
+        get
         {
             float max = Math.Max(R, Math.Max(G, B)), min = Math.Min(R, Math.Min(G, B));
             float delta = max - min;
@@ -61,24 +60,18 @@ public struct Color : IEquatable<Color>
             if (h < 0) h += 1f;
             return h;
         }
-        set => this = FromHsv(value, S, V, A);
     }
 
-    public float S
+    public readonly float S
     {
-        readonly get
+        get
         {
             float max = Math.Max(R, Math.Max(G, B)), min = Math.Min(R, Math.Min(G, B));
             return max == 0 ? 0 : (max - min) / max;
         }
-        set => this = FromHsv(H, value, V, A);
     }
 
-    public float V
-    {
-        readonly get => Math.Max(R, Math.Max(G, B));
-        set => this = FromHsv(H, S, value, A);
-    }
+    public readonly float V => Math.Max(R, Math.Max(G, B));
 
     public static Color FromHsv(float hue, float saturation, float value, float alpha = 1f)
     {
@@ -105,11 +98,6 @@ public struct Color : IEquatable<Color>
         Mathf.Lerp(R, to.R, weight), Mathf.Lerp(G, to.G, weight), Mathf.Lerp(B, to.B, weight), Mathf.Lerp(A, to.A, weight));
 
     public readonly Color Lightened(float amount) => new(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
-
-    public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
-    public static Color operator *(Color c, float s) => new(c.R * s, c.G * s, c.B * s, c.A * s);
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
 
     public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
     public override readonly bool Equals(object obj) => obj is Color c && Equals(c);

@@ -214,7 +214,7 @@ public class Control : CanvasItem
     /// <summary>The override of that name, else the default theme's box for the type (or this control's class chain).</summary>
     public StyleBox GetThemeStylebox(StringName name, StringName? themeType = null)
     {
-        if ((themeType == null || themeType.IsEmpty || themeType == ThemeTypeName()) && _styleboxOverrides.TryGetValue(name, out var own)) return own;
+        if ((themeType == null || themeType.IsEmpty || themeType == ClassName()) && _styleboxOverrides.TryGetValue(name, out var own)) return own;
         var theme = ThemeDB.GetDefaultTheme();
         IEnumerable<string> types = themeType == null || themeType.IsEmpty ? ThemeTypes() : new[] { (string)themeType };
         foreach (var t in types)
@@ -224,8 +224,6 @@ public class Control : CanvasItem
 
     // ---- internals: theme look-ups used by the layout ----
 
-    /// <summary>The class name Godot uses as the theme type: the nearest Godot class of this control.</summary>
-    private string ThemeTypeName() => ThemeTypes().First();
 
     private IEnumerable<string> ThemeTypes()
     {

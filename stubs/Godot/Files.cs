@@ -50,7 +50,6 @@ public partial class ConfigFile : RefCounted
         string text;
         try { text = File.ReadAllText(file, Encoding.UTF8); }
         catch (IOException) { return Error.FileCantOpen; }
-        _values.Clear();
         return Parse(text, path);
     }
 
@@ -262,13 +261,11 @@ public partial class FileAccess : RefCounted, IDisposable
         return true;
     }
 
-    public void Close()
+    public void Dispose()
     {
         _stream?.Dispose();
         _stream = null;
     }
-
-    public void Dispose() => Close();
 }
 
 public partial class DirAccess : RefCounted

@@ -11,9 +11,7 @@ public enum Error : long
     Failed = 1,
     FileNotFound = 7,
     FileCantOpen = 12,
-    FileCantWrite = 13,
     CantCreate = 20,
-    InvalidData = 30,
     ParseError = 43,
 }
 
@@ -46,14 +44,14 @@ public static class ResourceLoader
     /// <summary>True if a file exists at the path.</summary>
     public static bool Exists(string path, string typeHint = "") => File.Exists(ProjectSettings.GlobalizePath(path));
 
-    public static T Load<T>(string path, string typeHint = null) where T : class
+    internal static T Load<T>(string path) where T : class
     {
         if (_cache.TryGetValue(path, out var cached)) return (T)(object)cached;
         string file = ProjectSettings.GlobalizePath(path);
         if (!File.Exists(file))
         {
             Console.Error.WriteLine($"ERROR: Resource file not found: {path} (expected type: {typeof(T).Name})");
-            return null!;
+            return null;
         }
         Resource res = Path.GetExtension(file).ToLowerInvariant() switch
         {
@@ -65,9 +63,8 @@ public static class ResourceLoader
         if (res == null)
         {
             Console.Error.WriteLine($"ERROR: No loader found for resource: {path} (expected type: {typeof(T).Name})");
-            return null!;
+            return null;
         }
-        res.ResourcePath = path;
         _cache[path] = res;
         return (T)(object)res;
     }
@@ -94,8 +91,8 @@ public static class ProjectSettings
         return Directory.GetCurrentDirectory();
     });
 
-    /// <summary><c>user://</c>: <c>$XDG_DATA_HOME/godot/app_userdata/Zenratro</c>, created on first use.</summary>
-    private static readonly Lazy<string> _user = new(() =>
+    /// <summary><c>user://</c>: <c>$XDG_DATA_HOME/godot/app_userdata/Zenratro</c>, created on use.</summary>
+    private static string UserDir()
     {
         string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } xdg
             ? xdg
@@ -103,13 +100,13 @@ public static class ProjectSettings
         string dir = Path.Combine(data, "godot", "app_userdata", "Zenratro");
         Directory.CreateDirectory(dir);
         return dir;
-    });
+    }
 
     /// <summary>Turns a <c>res://</c> or <c>user://</c> path into an absolute file system path.</summary>
     public static string GlobalizePath(string path)
     {
         if (path.StartsWith("res://")) return Path.Combine(_res.Value, path["res://".Length..]);
-        if (path.StartsWith("user://")) return Path.Combine(_user.Value, path["user://".Length..]);
+        if (path.StartsWith("user://")) return Path.Combine(UserDir(), path["user://".Length..]);
         return path;
     }
 }

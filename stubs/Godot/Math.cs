@@ -11,44 +11,28 @@ public static class Mathf
     public const float Pi = 3.14159265358979323846f;
     public const float Tau = 6.28318530717958647692f;
 
-    public static int Abs(int s) => Math.Abs(s);
     public static float Abs(float s) => Math.Abs(s);
-    public static double Abs(double s) => Math.Abs(s);
 
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
 
     public static float Sin(float s) => MathF.Sin(s);
-    public static double Sin(double s) => Math.Sin(s);
     public static float Cos(float s) => MathF.Cos(s);
-    public static double Cos(double s) => Math.Cos(s);
 
     public static float DegToRad(float deg) => deg * (Pi / 180f);
-    public static double DegToRad(double deg) => deg * (Math.PI / 180.0);
 
     public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
-    public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
 
     /// <summary>Converts from linear energy to decibels (audio).</summary>
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
-    public static double LinearToDb(double linear) => Math.Log(linear) * 8.6858896380650365530225783783321;
 
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(float a, float b) => a > b ? a : b;
-    public static double Max(double a, double b) => a > b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static double Min(double a, double b) => a < b ? a : b;
 
     public static float MoveToward(float from, float to, float delta) =>
-        Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;
-    public static double MoveToward(double from, double to, double delta) =>
         Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;
 
     /// <summary>Rounds to the nearest whole number, halfway cases away from zero.</summary>
     public static float Round(float s) => MathF.Round(s, MidpointRounding.AwayFromZero);
-    public static double Round(double s) => Math.Round(s, MidpointRounding.AwayFromZero);
 
     internal static string Fmt(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
 }
@@ -63,16 +47,11 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 Zero => new(0, 0);
     public static Vector2 One => new(1, 1);
     public static Vector2 Up => new(0, -1);
-    public static Vector2 Down => new(0, 1);
-    public static Vector2 Left => new(-1, 0);
     public static Vector2 Right => new(1, 0);
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly float DistanceTo(Vector2 to) => (to - this).Length();
-    public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
-    public readonly float Angle() => MathF.Atan2(Y, X);
-    public readonly Vector2 Abs() => new(MathF.Abs(X), MathF.Abs(Y));
     public readonly Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
     public readonly Vector2 Round() => new(Mathf.Round(X), Mathf.Round(Y));
     public readonly Vector2 Lerp(Vector2 to, float weight) => new(Mathf.Lerp(X, to.X, weight), Mathf.Lerp(Y, to.Y, weight));
@@ -95,7 +74,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator -(Vector2 v) => new(-v.X, -v.Y);
     public static Vector2 operator *(Vector2 v, float s) => new(v.X * s, v.Y * s);
-    public static Vector2 operator *(float s, Vector2 v) => new(v.X * s, v.Y * s);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator /(Vector2 v, float s) => new(v.X / s, v.Y / s);
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
@@ -116,13 +94,9 @@ public struct Vector2I : IEquatable<Vector2I>
     public Vector2I(int x, int y) { X = x; Y = y; }
 
     public static Vector2I Zero => new(0, 0);
-    public static Vector2I One => new(1, 1);
 
     public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2I operator -(Vector2I v) => new(-v.X, -v.Y);
-    public static Vector2I operator *(Vector2I v, int s) => new(v.X * s, v.Y * s);
-    public static Vector2I operator /(Vector2I v, int s) => new(v.X / s, v.Y / s);
     public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
     public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
 
@@ -136,18 +110,13 @@ public struct Vector2I : IEquatable<Vector2I>
     public override readonly string ToString() => $"({X}, {Y})";
 }
 
-public struct Vector3 : IEquatable<Vector3>
+public struct Vector3
 {
     public float X;
     public float Y;
     public float Z;
 
     public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
-
-    public readonly bool Equals(Vector3 other) => X == other.X && Y == other.Y && Z == other.Z;
-    public override readonly bool Equals(object obj) => obj is Vector3 v && Equals(v);
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public override readonly string ToString() => $"({Mathf.Fmt(X)}, {Mathf.Fmt(Y)}, {Mathf.Fmt(Z)})";
 }
 
 public struct Rect2 : IEquatable<Rect2>
@@ -157,20 +126,12 @@ public struct Rect2 : IEquatable<Rect2>
 
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
     public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
-    public Rect2(Vector2 position, float width, float height) : this(position, new Vector2(width, height)) { }
-    public Rect2(float x, float y, Vector2 size) : this(new Vector2(x, y), size) { }
 
-    /// <summary>Ending corner, <c>Position + Size</c>; setting it changes the size.</summary>
-    public Vector2 End
-    {
-        readonly get => Position + Size;
-        set => Size = value - Position;
-    }
+    /// <summary>Ending corner, <c>Position + Size</c>.</summary>
+    public readonly Vector2 End => Position + Size;
 
-    public readonly float Area => Size.X * Size.Y;
     public readonly Vector2 GetCenter() => Position + Size * 0.5f;
     public readonly Rect2 Grow(float by) => new(Position.X - by, Position.Y - by, Size.X + by * 2, Size.Y + by * 2);
-    public readonly bool HasArea() => Size.X > 0 && Size.Y > 0;
 
     /// <summary>True if the point lies inside; the ending edges are outside, as in Godot.</summary>
     public readonly bool HasPoint(Vector2 point) =>
@@ -185,8 +146,6 @@ public struct Rect2 : IEquatable<Rect2>
             || Position.Y >= b.Position.Y + b.Size.Y || Position.Y + Size.Y <= b.Position.Y);
     }
 
-    public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
-    public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object obj) => obj is Rect2 r && Equals(r);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
@@ -201,13 +160,7 @@ public struct Rect2I : IEquatable<Rect2I>
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
     public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
 
-    public Vector2I End
-    {
-        readonly get => Position + Size;
-        set => Size = value - Position;
-    }
-
-    public readonly bool HasArea() => Size.X > 0 && Size.Y > 0;
+    public readonly Vector2I End => Position + Size;
 
     /// <summary>The overlap of both rectangles, or an empty Rect2I when they do not meet.</summary>
     public readonly Rect2I Intersection(Rect2I b)
@@ -238,12 +191,6 @@ public struct Transform2D : IEquatable<Transform2D>
 
     public Transform2D(Vector2 xAxis, Vector2 yAxis, Vector2 originPos) { X = xAxis; Y = yAxis; Origin = originPos; }
 
-    public Transform2D(float rotation, Vector2 origin)
-    {
-        float s = MathF.Sin(rotation), c = MathF.Cos(rotation);
-        X = new Vector2(c, s); Y = new Vector2(-s, c); Origin = origin;
-    }
-
     public static Transform2D Identity => new(new Vector2(1, 0), new Vector2(0, 1), Vector2.Zero);
 
     /// <summary>The length of each basis column (the sign of Y follows the determinant).</summary>
@@ -270,22 +217,6 @@ public struct Transform2D : IEquatable<Transform2D>
 
     public static Vector2 operator *(Transform2D t, Vector2 v) => t.BasisXform(v) + t.Origin;
 
-    /// <summary>Inverse-transforms the vector, assuming the basis is orthonormal (as Godot does).</summary>
-    public static Vector2 operator *(Vector2 v, Transform2D t)
-    {
-        Vector2 d = v - t.Origin;
-        return new Vector2(t.X.Dot(d), t.Y.Dot(d));
-    }
-
-    public static Rect2 operator *(Transform2D t, Rect2 r)
-    {
-        Vector2 a = t * r.Position, b = t * new Vector2(r.Position.X, r.End.Y);
-        Vector2 c = t * r.End, d = t * new Vector2(r.End.X, r.Position.Y);
-        float x0 = Math.Min(Math.Min(a.X, b.X), Math.Min(c.X, d.X)), x1 = Math.Max(Math.Max(a.X, b.X), Math.Max(c.X, d.X));
-        float y0 = Math.Min(Math.Min(a.Y, b.Y), Math.Min(c.Y, d.Y)), y1 = Math.Max(Math.Max(a.Y, b.Y), Math.Max(c.Y, d.Y));
-        return new Rect2(x0, y0, x1 - x0, y1 - y0);
-    }
-
     public static Transform2D operator *(Transform2D l, Transform2D r)
     {
         l.Origin = l * r.Origin;
@@ -294,8 +225,6 @@ public struct Transform2D : IEquatable<Transform2D>
         return l;
     }
 
-    public static bool operator ==(Transform2D a, Transform2D b) => a.Equals(b);
-    public static bool operator !=(Transform2D a, Transform2D b) => !a.Equals(b);
     public readonly bool Equals(Transform2D other) => X == other.X && Y == other.Y && Origin == other.Origin;
     public override readonly bool Equals(object obj) => obj is Transform2D t && Equals(t);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Origin);

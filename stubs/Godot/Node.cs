@@ -51,7 +51,7 @@ public class Node : GodotObject
             return;
         }
         if (node == this) return;
-        if (node.Name.IsEmpty) node.Name = $"@{node.GetType().Name}@{++_nameCounter}";
+        if (node.Name.IsEmpty) node.Name = $"@{node.ClassName()}@{++_nameCounter}";
         else if (_children.Any(c => c.Name == node.Name)) node.Name = $"@{node.Name}@{++_nameCounter}";
         _children.Add(node);
         node._parent = this;
@@ -80,6 +80,14 @@ public class Node : GodotObject
     }
 
     internal IReadOnlyList<Node> Children => _children;
+
+    /// <summary>The engine class of the node (a script's class is not one): the nearest Godot type.</summary>
+    internal string ClassName()
+    {
+        var t = GetType();
+        while (t.Assembly != typeof(Node).Assembly) t = t.BaseType!;
+        return t.Name;
+    }
 
     public Node GetParent() => _parent!;
 

@@ -122,10 +122,13 @@ public static class Time
 {
     private static readonly Stopwatch _clock = Stopwatch.StartNew();
 
-    /// <summary>Milliseconds since the program started.</summary>
+    /// <summary>Host only: the engine starts, so the ticks count from 0 again (a new SceneTree does this).</summary>
+    internal static void Restart() => _clock.Restart();
+
+    /// <summary>Milliseconds since the engine started.</summary>
     public static ulong GetTicksMsec() => (ulong)_clock.ElapsedMilliseconds;
 
-    /// <summary>Microseconds since the program started.</summary>
+    /// <summary>Microseconds since the engine started.</summary>
     public static ulong GetTicksUsec() => (ulong)(_clock.ElapsedTicks * 1_000_000.0 / Stopwatch.Frequency);
 }
 
@@ -140,10 +143,8 @@ public static class DisplayServer
     public enum WindowMode : long
     {
         Windowed = 0,
-        Minimized = 1,
         Maximized = 2,
         Fullscreen = 3,
-        ExclusiveFullscreen = 4,
     }
 
     private static WindowMode _mode = WindowMode.Windowed;
@@ -156,6 +157,4 @@ public static class DisplayServer
     public static Vector2I WindowGetPosition(int windowId = 0) => Vector2I.Zero;
 
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard;
-
-    public static string ClipboardGet() => _clipboard;
 }

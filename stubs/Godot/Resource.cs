@@ -9,14 +9,6 @@ public partial class RefCounted : GodotObject
 
 public partial class Resource : RefCounted
 {
-    /// <summary>The path the resource was loaded from (empty for one made in code).</summary>
-    public string ResourcePath { get; set; } = "";
-
     /// <summary>A copy of the resource with the same property values.</summary>
-    public virtual Resource Duplicate(bool subresources = false)
-    {
-        var copy = (Resource)MemberwiseClone();
-        copy.ResourcePath = "";
-        return copy;
-    }
+    public Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
 }

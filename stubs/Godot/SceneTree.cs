@@ -19,11 +19,12 @@ public class SceneTree : GodotObject
 
     /// <summary>
     /// Host only: creates the tree with its root window (1280x720) already inside it. Input state,
-    /// deferred calls and queued frees of an earlier tree are dropped.
+    /// deferred calls and queued frees of an earlier tree are dropped, and the engine's clock starts.
     /// </summary>
     public SceneTree()
     {
         Current = this;
+        Time.Restart();
         Input.Reset();
         MessageQueue.Clear();
         lock (_deleteQueue) _deleteQueue.Clear();

@@ -17,7 +17,6 @@ public partial struct Variant
         String = 4,
         Vector2 = 5,
         Color = 20,
-        Object = 24,
         PackedVector3Array = 36,
     }
 
@@ -28,18 +27,15 @@ public partial struct Variant
 
     public readonly Type VariantType => _type;
 
-    public readonly GodotObject Obj => _obj as GodotObject;
-
     public static implicit operator Variant(bool from) => new(Type.Bool, from);
     public static implicit operator Variant(int from) => new(Type.Int, (long)from);
     public static implicit operator Variant(long from) => new(Type.Int, from);
     public static implicit operator Variant(float from) => new(Type.Float, (double)from);
     public static implicit operator Variant(double from) => new(Type.Float, from);
-    public static implicit operator Variant(string from) => from == null ? default : new(Type.String, from);
+    public static implicit operator Variant(string from) => new(Type.String, from ?? "");
     public static implicit operator Variant(Vector2 from) => new(Type.Vector2, from);
     public static implicit operator Variant(Color from) => new(Type.Color, from);
     public static implicit operator Variant(Vector3[] from) => new(Type.PackedVector3Array, from.ToArray());
-    public static implicit operator Variant(GodotObject from) => from == null ? default : new(Type.Object, from);
 
     public static explicit operator bool(Variant from) => from._obj switch
     {
@@ -74,10 +70,6 @@ public partial struct Variant
     public static explicit operator float(Variant from) => (float)(double)from;
 
     public static explicit operator string(Variant from) => from.ToString();
-
-    public static explicit operator Vector2(Variant from) => from._obj is Vector2 v ? v : default;
-
-    public static explicit operator Color(Variant from) => from._obj is Color c ? c : default;
 
     /// <summary>The value as Godot prints it: <c>&lt;null&gt;</c>, <c>true</c>, <c>12</c>, <c>1.0</c>, the text itself, …</summary>
     public override readonly string ToString() => _obj switch

@@ -21,7 +21,7 @@ public sealed class Account
 }
 
 /// <summary>One character and everything the world sends about it.</summary>
-public sealed class Character
+public sealed partial class Character
 {
     public required int Id { get; init; }
     public required string Name { get; init; }
@@ -52,11 +52,17 @@ public sealed class Character
     public HashSet<string> Outfits { get; } = new();
     /// <summary>Bag windows as the client last reported them (OpenBags); null until it does.</summary>
     public List<(int Link, int Col, int Order)>? SavedBags { get; set; }
+    /// <summary>Backpack slot of the bag whose contents are page i+1 of Backpack (Items.cs keeps them).</summary>
+    public List<int> BagLinks { get; } = new();
     /// <summary>The house chest (opened with a click on it).</summary>
     public List<(ushort Id, ushort Count)> Storage { get; } = new();
     /// <summary>Kills per monster id, for the bestiary, and the monster ids tracked.</summary>
     public Dictionary<ushort, int> Kills { get; } = new();
     public List<ushort> Tracked { get; } = new();
+    /// <summary>Gold kept in the bank (market sales), level and tries per Rules.CraftSkills entry, quests taken (true once handed in).</summary>
+    public long Bank { get; set; }
+    public (int Level, double Tries)[] Crafts { get; } = new (int, double)[Rules.CraftSkills.Length];
+    public Dictionary<string, bool> Quests { get; } = new();
 }
 
 public sealed class Accounts

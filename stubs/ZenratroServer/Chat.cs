@@ -1,8 +1,8 @@
 /*
  * A plain stand-in of the game server, for running and testing the client: chat and the social
  * requests (C1–C5). Speech goes as a Say line to every player within GameConstants.SayRangeX/Y;
- * a line starting with "/" is a command (party, bestiary, outfit; the commands of features this
- * stand-in lacks, and unknown ones, get a System line). Private messages go to the online player
+ * a line starting with "/" is a command (party, bestiary, outfit here; the other features' commands
+ * in their own files; an unknown one gets a System line). Private messages go to the online player
  * of that name and back to the sender as its echo, or an error line on channel Private. The VIP
  * list is kept per character and sent again to its owner when a listed player comes or goes.
  * Parties live while their members are online; the first member leads.
@@ -31,6 +31,7 @@ internal sealed partial class Session
         string text = r.Str();
         if (_me is null || string.IsNullOrWhiteSpace(text)) return;
         if (text.TrimStart().StartsWith('/')) { Command(text.Trim()); return; }
+        if (CastSpoken(text)) return;
         foreach (var s in World.Sessions)
             if (s.Me is { } p && Math.Abs(p.X - _me.X) <= GameConstants.SayRangeX && Math.Abs(p.Y - _me.Y) <= GameConstants.SayRangeY)
                 s.Send(Packets.Chat(_me.Id, _me.Name, text, ChatChannel.Say));
@@ -53,9 +54,10 @@ internal sealed partial class Session
             case "/bestiariusz" when sub == "sledz": Track(rest); break;
             case "/bestiariusz": Send(Packets.Bestiary(_character!)); break;
             case "/wyglad": Outfit(sub); break;
-            case "/osiagniecia" or "/conowego" or "/reputacja" or "/podroz":
-                SystemLine("Tego ten serwer jeszcze nie obsługuje.");
-                break;
+            case "/osiagniecia": Achievements(); break;
+            case "/conowego": News(); break;
+            case "/reputacja": SendReputation(); break;
+            case "/podroz": Travel(sub); break;
             default: SystemLine($"Nieznane polecenie: {parts[0]}."); break;
         }
     }

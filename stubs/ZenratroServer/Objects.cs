@@ -52,7 +52,10 @@ internal sealed partial class Session
         if (Rules.Ores.ContainsKey(obj) || obj == "depleted_ore") { Mine(x, y, obj); return; }
         switch (obj)
         {
+            case var f when UseFeature(x, y, f): break;
             case "tree" or "pine": Chop(x, y, obj); break;
+            case "plot_sign" or "plot_stake": UsePlot(x, y); break;
+            case "beehive": UseHive(x, y); break;
             case "gate_closed" or "gate_open": SystemLine("Krata nie drgnie – porusza nią dźwignia."); break;
             case "bed":
                 Send(Packets.Logout($"{_character.Name} kładzie się spać. Do zobaczenia!"));
@@ -104,8 +107,8 @@ internal sealed partial class Session
         _character!.Equipment.Concat(_character.Backpack).Any(s => s.Id != 0 && GameData.Default.Item(s.Id) is { } d && what(d));
 
     /// <summary>
-    /// One hit at an ore vein: needs a pickaxe and the vein's mining level (characters have none yet,
-    /// so 0); yields OreMinPerHit..min(OreMaxPerHit, the vein's Max) of its material; after
+    /// One hit at an ore vein: needs a pickaxe and the vein's level of the "mining" craft skill;
+    /// yields OreMinPerHit..min(OreMaxPerHit, the vein's Max) of its material; after
     /// Rules.OreVeinUses hits the vein is spent and comes back after Rules.OreRespawnMs.
     /// </summary>
     private void Mine(int x, int y, string obj)
@@ -113,11 +116,12 @@ internal sealed partial class Session
         if (obj == "depleted_ore") { SystemLine("To złoże jest wyczerpane."); return; }
         if (!Carries(d => d.Tool == "pickaxe")) { SystemLine("Potrzebujesz kilofa."); return; }
         var (mat, mining, _, max) = Rules.Ores[obj];
-        if (mining > 0) { SystemLine($"To złoże wymaga poziomu górnictwa {mining}."); return; }
+        if (mining > _character!.Crafts[Rules.CraftIndex("mining")].Level) { SystemLine($"To złoże wymaga poziomu górnictwa {mining}."); return; }
         var item = GameData.Default.ItemsByKey[mat];
         int n = Random.Shared.Next(Rules.OreMinPerHit, Math.Min(Rules.OreMaxPerHit, max) + 1);
         if (n > 0 && !Give(item, n)) { SystemLine("Nie masz miejsca w plecaku."); return; }
         SystemLine(n > 0 ? $"Wydobywasz: {item.Describe(n)}." : "Tym razem nic nie odpadło.");
+        if (n > 0) CountGathered(item, n);
         int uses = World.Uses[(x, y)] = World.Uses.GetValueOrDefault((x, y)) + 1;
         if (uses < Rules.OreVeinUses) return;
         World.SetObject(x, y, World.Defs.ObjectId("depleted_ore"));
@@ -137,6 +141,7 @@ internal sealed partial class Session
         int n = Random.Shared.NextDouble() < Rules.BarrenTreeChance ? 0 : Random.Shared.Next(1, Rules.PlanksMaxPerChop + 1);
         if (n > 0 && !Give(plank, n)) { SystemLine("Nie masz miejsca w plecaku."); return; }
         SystemLine(n > 0 ? $"Ścinasz: {plank.Describe(n)}." : "Z tego cięcia nic nie będzie.");
+        if (n > 0) CountGathered(plank, n);
         int uses = World.Uses[(x, y)] = World.Uses.GetValueOrDefault((x, y)) + 1;
         if (uses < Rules.TreeMaxChops) return;
         World.SetObject(x, y, 0);

@@ -10,7 +10,7 @@ using Zenratro.Shared.World;
 
 namespace Zenratro.Server;
 
-public static class Packets
+public static partial class Packets
 {
     public static PacketWriter LoginOk(int myId, WorldMap map, int stepMs) =>
         new PacketWriter(ServerOp.LoginOk).I32(myId).U16((ushort)map.Width).U16((ushort)map.Height).U16((ushort)stepMs);
@@ -134,7 +134,7 @@ public static class Packets
             .I64(c.Exp).I64(Rules.ExpForLevel(level)).I64(Rules.ExpForLevel(level + 1))
             .U16((ushort)attack).U16((ushort)armor)
             .U16((ushort)c.Mana).U16((ushort)Rules.MaxMana(level, c.Vocation)).U8((byte)c.Vocation)
-            .U8((byte)(c.Promoted ? 1 : 0)).U16((ushort)Rules.TalentPoints(level, c.Promoted));
+            .U8((byte)(c.Promoted ? 1 : 0)).U16((ushort)c.FreeTalentPoints);
     }
 
     public static PacketWriter Skills(Character c)
@@ -151,7 +151,7 @@ public static class Packets
         return w;
     }
 
-    /// <summary>Backpack pages of 20, the 15 equipment slots, the pages, then the quiver.</summary>
+    /// <summary>Backpack pages of 20, the 15 equipment slots, the pages, then the quiver and the bag links.</summary>
     public static PacketWriter Inventory(Character c)
     {
         var w = new PacketWriter(ServerOp.Inventory, 256).U8((byte)(c.Backpack.Length / Rules.BackpackSize));
@@ -159,14 +159,16 @@ public static class Packets
         foreach (var (id, count) in c.Backpack) w.U16(id).U16(count);
         w.U8((byte)c.Quiver.Length);
         foreach (var (id, count) in c.Quiver) w.U16(id).U16(count);
+        w.U16((ushort)c.BagLinks.Count);
+        foreach (int link in c.BagLinks) w.I32(link);
         return w;
     }
 
-    /// <summary>Spells the character can use without buying them: free, its vocation, its level.</summary>
+    /// <summary>Spells the character's vocation and level allow (the stand-in teaches no spells, so none is bought).</summary>
     public static PacketWriter KnownSpells(Character c)
     {
         var known = GameData.Default.SpellList
-            .Where(s => s.Price == 0 && s.Level <= c.Level && Rules.VocationMatches(s.Voc, c.Vocation)).ToList();
+            .Where(s => s.Level <= c.Level && Rules.VocationMatches(s.Voc, c.Vocation)).ToList();
         var w = new PacketWriter(ServerOp.KnownSpells).U16((ushort)known.Count);
         foreach (var s in known) w.Str(s.Words);
         return w;
@@ -242,6 +244,7 @@ public static class Packets
     {
         var w = new PacketWriter(ServerOp.GroundItems).U16((ushort)x).U16((ushort)y).U8((byte)items.Count);
         foreach (var (id, count) in items) w.U16(id).U16(count);
+        if (items is CorpsePile corpse) w.U8(1).U8((byte)corpse.Kind).U16(corpse.Look).Str(corpse.Name);
         return w;
     }
 

@@ -50,6 +50,7 @@ public sealed class GameServer : IDisposable
     public GameServer(string? mapPath = null)
     {
         World = new World(mapPath ?? Path.Combine(AppContext.BaseDirectory, "map.json"));
+        Veteran.AddTo(Accounts);
     }
 
     /// <summary>Requests in arrival order: opcode and the payload after the opcode byte.</summary>

@@ -95,7 +95,23 @@ internal sealed partial class Session
             case ClientOp.Say: OnSay(ref r); break;
             case ClientOp.PrivateMessage: OnPrivateMessage(ref r); break;
             case ClientOp.Vip: OnVip(ref r); break;
-            case ClientOp.Logout: Close(); break;
+            case ClientOp.Market: OnMarket(ref r); break;
+            case ClientOp.Craft: OnCraft(ref r); break;
+            case ClientOp.QuestLog: OnQuestLog(); break;
+            case ClientOp.OutfitColors: OnOutfitColors(ref r); break;
+            case ClientOp.Inventory: OnInventory(ref r); break;
+            case ClientOp.PickUp: OnPickUp(ref r); break;
+            case ClientOp.OpenBag: OnOpenBag(ref r); break;
+            case ClientOp.Build: OnBuild(ref r); break;
+            case ClientOp.Beehive: OnBeehive(ref r); break;
+            case ClientOp.Talent: OnTalent(ref r); break;
+            case ClientOp.Weekly: OnWeekly(ref r); break;
+            case ClientOp.NpcTalk: OnNpcTalk(ref r); break;
+            case ClientOp.Attack: OnAttack(ref r); break;
+            case ClientOp.FightMode: OnFightMode(ref r); break;
+            case ClientOp.CastAt: OnCastAt(ref r); break;
+            case ClientOp.Respawn: OnRespawn(); break;
+            case ClientOp.Logout: OnLogout(); break;
         }
     }
 
@@ -231,6 +247,7 @@ internal sealed partial class Session
         World.Add(_me);
         Console.WriteLine($"{c.Name} wchodzi do gry na ({c.X},{c.Y}).");
 
+        if (c.Hp <= 0) Send(Packets.Death("Nie żyjesz. Odródź się, żeby wrócić do gry."));   // D10: left the game dead
         Send(Packets.LoginOk(_me.Id, map, Rules.PlayerStepMs(c.Level)));
         SendChunks();
         Send(Packets.EntityAdd(_me));
@@ -250,7 +267,7 @@ internal sealed partial class Session
         Send(Packets.VipList(c.Vip.Select(n => (n, World.Creatures.Values.Any(p => p.Character?.Name.Equals(n, StringComparison.OrdinalIgnoreCase) == true)))));
         Send(Packets.PartyList([]));              // parties come with the social jobs: nobody is in one yet
         Send(Packets.Outfits(c));
-        Send(Packets.QuestMarks(0, []));      // no quests yet, so no marks
+        SendQuestMarks();
         Send(Packets.Buildings(World.Houses));
         foreach (var (tile, items) in World.GroundItems)
             if (World.InView(c.X, c.Y, tile.X, tile.Y)) Send(Packets.GroundItems(tile.X, tile.Y, items));

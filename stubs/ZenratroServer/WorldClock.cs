@@ -56,6 +56,7 @@ public sealed partial class World
                 StartEvent(2, (int)Rules.EclipseMs, now, $"Zaćmienie! Nieumarli są silniejsi ({Rules.EclipseUndeadPercent}%).");
         }
 
+        Fight(now);
         foreach (var c in Creatures.Values.Where(c => c.Session is null).ToList())
             if (now >= c.NextMoveAt) Stroll(c, now);
 

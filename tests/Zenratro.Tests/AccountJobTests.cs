@@ -5,7 +5,7 @@ using Zenratro.Shared.Protocol;
 namespace Zenratro.Tests;
 
 // Login, account and entering the world (jobs A1–A11, B1) against the server stand-in.
-public class AccountJobTests
+public class AccountJobTests : ClientTest
 {
     private const string Password = "Haslo123!";
     private static bool AtCharacterSelect(SceneTree t) => ClientRun.Shows(t, "\"Utwórz postać\"");

@@ -2,7 +2,8 @@
  * Runs the client as its start command does: Main through the host loop of stubs/GodotHost, with
  * the client's own switches, optionally against the server stand-in started in-process on a free
  * port. Client runs share the stand-in engine's static state, so tests in this assembly run one at
- * a time, with user:// in a fresh temporary folder.
+ * a time; each test of a ClientTest class starts with user:// in a fresh temporary folder, so what
+ * one test's client saved (settings, key bindings, hotkeys) is not read by the next.
  */
 using System.Runtime.CompilerServices;
 using Godot;
@@ -50,4 +51,10 @@ public static class ClientRun
             if (Find(child, text) is { } found) return found;
         return null;
     }
+}
+
+/// <summary>Base of test classes that run the client: xunit makes one instance a test.</summary>
+public abstract class ClientTest
+{
+    protected ClientTest() => ClientRun.UseTemporaryUserFolder();
 }

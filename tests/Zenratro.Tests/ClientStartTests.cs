@@ -2,7 +2,7 @@
 namespace Zenratro.Tests;
 
 // The client starts through the host loop and shows its login screen (issue 8 jobs).
-public class ClientStartTests
+public class ClientStartTests : ClientTest
 {
     [Fact]
     public void Autologin_WithTooShortAName_StaysOnTheLoginFormWithTheClientsMessage()
