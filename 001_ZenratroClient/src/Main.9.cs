@@ -64,9 +64,9 @@ public partial class Main : Node2D
                         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = right ? MouseButton.Right : MouseButton.Left, Pressed = pressed, Position = p, GlobalPosition = p });
                 }
             }
-            // Fires only after the auto-walk steps are used up, and aims at the tile centre; for
-            // example, tile (3,5) becomes pixel (112,176).
-            if (_autoClick is { } ac && _autoWalk!.Length == 0) { _autoClick = null; ActionAt(new Vector2((ac.X + 0.5f) * 32, (ac.Y + 0.5f) * 32), true); }
+            // Fires only after the auto-walk steps are used up, and aims at the tile centre (lifted
+            // on a raised floor); for example, tile (3,5) becomes pixel (112,176).
+            if (_autoClick is { } ac && _autoWalk!.Length == 0) { _autoClick = null; ActionAt(new Vector2((ac.X + 0.5f) * 32, (ac.Y + 0.5f) * 32) + Entity.Lift(_world.Map?.ElevationAt(ac.X, ac.Y) ?? 0), true); }
             // While chat or any LineEdit has focus, keyboard directions are ignored but other
             // movement sources still run.
             if (_hud.Visible) HandleMovement(me, now, _chatInput.HasFocus() || GetViewport().GuiGetFocusOwner() is LineEdit);

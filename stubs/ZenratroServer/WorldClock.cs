@@ -3,8 +3,8 @@
  * server ticks it under its lock (GameServer.TickMs): day and night after Rules.DayMs/NightMs, the
  * weather every Rules.WeatherMinMs–WeatherMaxMs, the world events (a blood moon on
  * Rules.BloodMoonPercent of the nights, an eclipse at Rules.EclipsePermille per
- * Rules.WorldEventCheckMs), monsters and NPCs strolling around their spawn, and spent ore veins
- * and felled trees growing back.
+ * Rules.WorldEventCheckMs), monsters and NPCs noticing players and strolling around their spawn
+ * (Creatures.cs), and spent ore veins and felled trees growing back.
  */
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
@@ -57,6 +57,7 @@ public sealed partial class World
         }
 
         Fight(now);
+        Notice();
         foreach (var c in Creatures.Values.Where(c => c.Session is null).ToList())
             if (now >= c.NextMoveAt) Stroll(c, now);
 
@@ -86,6 +87,7 @@ public sealed partial class World
     private void Stroll(Creature c, long now)
     {
         c.NextMoveAt = now + Random.Shared.Next(Rules.NpcStrollMinMs, Rules.NpcStrollMaxMs);
+        if (BackHome(c)) return;
         var dir = (Direction)Random.Shared.Next(8);
         var (dx, dy) = dir.Offset();
         int tx = c.X + dx, ty = c.Y + dy;

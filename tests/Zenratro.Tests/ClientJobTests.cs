@@ -5,6 +5,8 @@ using Zenratro.Client.UI;
 using Zenratro.Server;
 using Zenratro.Shared.Protocol;
 
+using static Zenratro.Tests.ClientRun;
+
 namespace Zenratro.Tests;
 
 // The client's own jobs (G1–G11) through Main, and the rules under them. Files the client saves
@@ -43,7 +45,6 @@ public sealed class ClientJobTests : IDisposable
     /// <summary>What the stand-in's clipboard holds (it has no getter: the client never reads it).</summary>
     private static string Clipboard() =>
         (string)typeof(DisplayServer).GetField("_clipboard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-    private static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private static T One<T>(SceneTree t) where T : Node => All(t.Root).OfType<T>().First();
 
     private static Variant Saved(string file, string section, string key)

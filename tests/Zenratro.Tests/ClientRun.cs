@@ -34,6 +34,33 @@ public static class ClientRun
 
     public static bool Shows(SceneTree tree, string text) => Screen(tree).Contains(text);
 
+    /// <summary>The node and everything below it, in tree order.</summary>
+    public static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+
+    public static void Mouse(Vector2 at, MouseButton button, bool pressed, bool ctrl = false) =>
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, CtrlPressed = ctrl, Position = at, GlobalPosition = at });
+
+    /// <summary>
+    /// Runs the steps in turn, each once its condition has held for two frames (so what it clicks
+    /// has been laid out); done after the last.
+    /// </summary>
+    public static Func<SceneTree, bool> Steps(params (Func<SceneTree, bool> When, Action<SceneTree> Do)[] steps)
+    {
+        int step = 0;
+        bool held = false;
+        return t =>
+        {
+            bool now = step < steps.Length && steps[step].When(t);
+            if (now && held)
+            {
+                steps[step++].Do(t);
+                now = false;
+            }
+            held = now;
+            return step == steps.Length;
+        };
+    }
+
     /// <summary>A left click at the middle of the visible control showing exactly this text.</summary>
     public static void Click(SceneTree tree, string text)
     {

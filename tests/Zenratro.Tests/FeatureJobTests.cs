@@ -7,6 +7,8 @@ using Zenratro.Server;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
 
+using static Zenratro.Tests.ClientRun;
+
 namespace Zenratro.Tests;
 
 // Feature jobs F1–F7 (market, outfits, bestiary, achievements, quests, crafting, recipe book)
@@ -28,7 +30,6 @@ public class FeatureJobTests : ClientTest
 
     private static ushort Id(string key) => GameData.Default.ItemsByKey[key].Id;
     private static int Carried(Character c, string key) => c.Backpack.Where(s => s.Id == Id(key)).Sum(s => s.Count);
-    private static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private static T Find<T>(SceneTree t) where T : Node => All(t.Root).OfType<T>().First();
     private static bool Sent(GameServer s, ClientOp op, byte sub) => s.Received.Any(r => r.Op == op && r.Payload.Length > 0 && r.Payload[0] == sub);
 
@@ -52,27 +53,6 @@ public class FeatureJobTests : ClientTest
         for (int i = 1; i <= 6; i++)
             Input.ParseInputEvent(new InputEventMouseMotion { Position = a.Lerp(b, i / 6f), GlobalPosition = a.Lerp(b, i / 6f), ButtonMask = MouseButtonMask.Left, Relative = (b - a) / 6 });
         Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = b, GlobalPosition = b });
-    }
-
-    /// <summary>
-    /// Runs the steps in turn, each once its condition has held for two frames (so what it clicks
-    /// has been laid out); done after the last.
-    /// </summary>
-    private static Func<SceneTree, bool> Steps(params (Func<SceneTree, bool> When, Action<SceneTree> Do)[] steps)
-    {
-        int step = 0;
-        bool held = false;
-        return t =>
-        {
-            bool now = step < steps.Length && steps[step].When(t);
-            if (now && held)
-            {
-                steps[step++].Do(t);
-                now = false;
-            }
-            held = now;
-            return step == steps.Length;
-        };
     }
 
     private static (Func<SceneTree, bool>, Action<SceneTree>) Step(Func<SceneTree, bool> when, Action<SceneTree> act) => (when, act);

@@ -6,11 +6,13 @@ using Zenratro.Server;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
 
+using static Zenratro.Tests.ClientRun;
+
 namespace Zenratro.Tests;
 
 // Feature jobs F8–F15 (building, beehive, reputation and travel, talents, weekly, hunt analyzer,
 // NPC dialog, what's new) through Main against the server stand-in, and the rules under them.
-public class FeatureJobTests2
+public class FeatureJobTests2 : ClientTest
 {
     private const string Password = "Haslo123!";
     private static readonly string[] Janek = ["--name=jan@example.com", $"--password={Password}", "--autologin", "--charselect=0"];
@@ -24,7 +26,6 @@ public class FeatureJobTests2
     }
 
     private static bool InGame(SceneTree t) => ClientRun.Shows(t, "\"Analizator\"");
-    private static IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private static int Carried(Character c, string item) => c.Backpack.Where(s => s.Id == GameData.Default.ItemsByKey[item].Id).Sum(s => s.Count);
 
     /// <summary>A left click on the visible control with exactly this text inside the first node of type T.</summary>
