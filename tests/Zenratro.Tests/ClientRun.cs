@@ -61,6 +61,17 @@ public static class ClientRun
         };
     }
 
+    /// <summary>Item <paramref name="index"/> of <paramref name="count"/> in the open popup menu (inside its panel's margins).</summary>
+    public static void ClickMenuItem(SceneTree t, int index, int count)
+    {
+        var m = All(t.Root).OfType<PopupMenu>().First(p => p.Visible);
+        var panel = ThemeDB.GetDefaultTheme().GetStylebox("panel", "PopupMenu");
+        float top = Math.Max(0, panel?.ContentMarginTop ?? 0), rows = m.Size.Y - top - Math.Max(0, panel?.ContentMarginBottom ?? 0);
+        var at = new Vector2(m.Position.X + m.Size.X / 2f, m.Position.Y + top + rows * (index + 0.5f) / count);
+        Mouse(at, MouseButton.Left, true);
+        Mouse(at, MouseButton.Left, false);
+    }
+
     /// <summary>A left click at the middle of the visible control showing exactly this text.</summary>
     public static void Click(SceneTree tree, string text)
     {

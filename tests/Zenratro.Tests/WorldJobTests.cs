@@ -74,17 +74,6 @@ public class WorldJobTests : ClientTest
         Mouse(at, MouseButton.Right, false, ctrl: true);
     }
 
-    /// <summary>Item <paramref name="index"/> of <paramref name="count"/> in the open popup menu (inside its panel's margins).</summary>
-    private static void ClickMenuItem(SceneTree t, int index, int count)
-    {
-        var m = All(t.Root).OfType<PopupMenu>().First(p => p.Visible);
-        var panel = ThemeDB.GetDefaultTheme().GetStylebox("panel", "PopupMenu");
-        float top = Math.Max(0, panel?.ContentMarginTop ?? 0), rows = m.Size.Y - top - Math.Max(0, panel?.ContentMarginBottom ?? 0);
-        var at = new Vector2(m.Position.X + m.Size.X / 2f, m.Position.Y + top + rows * (index + 0.5f) / count);
-        Mouse(at, MouseButton.Left, true);
-        Mouse(at, MouseButton.Left, false);
-    }
-
     private static bool MenuOpen(SceneTree t) => All(t.Root).OfType<PopupMenu>().Any(p => p.Visible);
 
     private static readonly Action<SceneTree> Nothing = _ => { };
