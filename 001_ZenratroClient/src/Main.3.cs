@@ -307,8 +307,8 @@ public partial class Main : Node2D
         // Clearing the task here is what lets ProcessPackets start reading packets.
         _connectTask = null;
         // A missing _net counts as a failed connection too, because there is nothing left to send
-        // the login on.
-        if (task.IsFaulted || _net == null)
+        // the login on; so does a connect cancelled by its 5 s timeout.
+        if (!task.IsCompletedSuccessfully || _net == null)
         {
             var error = task.Exception?.InnerException?.Message ?? "nieznany błąd";
             _net?.Dispose();   // socket, który nie zdążył połączyć – bez tego zostaje do końca sesji gry

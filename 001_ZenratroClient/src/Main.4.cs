@@ -672,6 +672,8 @@ public partial class Main : Node2D
                 }
                 // The vocation is also copied into a static on HotkeyBar.
                 HotkeyBar.MyVocation = s.Vocation;
+                // odświeżanie doświadczenia tylko gdy analizator widoczny
+                if (_uiHuntOn) _hunt.SetExp(s.Exp, s.ExpNextLevel);
                 break;
 
             case ServerOp.Inventory:

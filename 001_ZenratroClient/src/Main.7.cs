@@ -408,9 +408,6 @@ public partial class Main : Node2D
         LayoutDocks(0, _inventory.OffsetTop + _inventory.Size.Y + 6, avail);
         LayoutDocks(1, ColTop(1), avail);
         LayoutDocks(2, ColTop(2), avail);
-
-        // odświeżanie doświadczenia tylko gdy analizator widoczny
-        if (_uiHuntOn) _hunt.SetExp(_world.Stats.Exp, _world.Stats.ExpNextLevel);
     }
 
     /// <summary>Dodaje okno do systemu docków: zapamiętana kolejność/wysokość/pasek, uchwyt

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Godot;
 using Zenratro.Server;
 using Zenratro.Shared.Protocol;
@@ -169,6 +171,16 @@ public class AccountJobTests : ClientTest
         int port;
         using (var probe = new GameServer()) { port = probe.Start(0); }
         var tree = ClientRun.Until(t => ClientRun.Shows(t, "Serwer jest niedostępny"), 8,
+            "--name=jan@example.com", $"--password={Password}", "--autologin", $"--port={port}");
+        Assert.Contains("Serwer jest niedostępny", ClientRun.Screen(tree));
+
+        // A listener that never accepts (its backlog is full): the connect times out after 5 s.
+        using var listener = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(0);
+        port = ((IPEndPoint)listener.LocalEndPoint!).Port;
+        using var queued = new TcpClient("127.0.0.1", port);
+        tree = ClientRun.Until(t => ClientRun.Shows(t, "Serwer jest niedostępny"), 8,
             "--name=jan@example.com", $"--password={Password}", "--autologin", $"--port={port}");
         Assert.Contains("Serwer jest niedostępny", ClientRun.Screen(tree));
     }

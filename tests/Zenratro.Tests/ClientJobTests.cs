@@ -346,6 +346,26 @@ public sealed class ClientJobTests : IDisposable
     }
 
     [Fact]
+    public void G1_TheLastPageOfAnUnevenSplitShowsOnlyTheFieldsUpTo40_AndItsCellsWork()
+    {
+        using var server = ServerWithJanek();
+        static Button[] Pages(SceneTree t) => All(One<HotkeyBar>(t)).OfType<Button>().Where(b => b.IsVisibleInTree()).ToArray();
+        static HotkeyBar.HotkeyCell[] Cells(SceneTree t) => All(One<HotkeyBar>(t)).OfType<HotkeyBar.HotkeyCell>().Where(c => c.IsVisibleInTree()).ToArray();
+        int per = 0, pages = 0, onLast = 0;
+        Steps(server, Janek,
+            (t => InGame(t) && Pages(t).Length > 1, t => { (per, pages) = (Cells(t).Length, Pages(t).Length); ClickAt(Center(Pages(t)[^1])); }),
+            (t => Pages(t)[^1].ButtonPressed, t =>
+            {
+                onLast = Cells(t).Length;
+                ClickAt(Center(Cells(t)[^1]));
+                ClickAt(Center(Cells(t)[^1]), MouseButton.WheelDown);
+            }),
+            (t => Pages(t)[0].ButtonPressed, Nothing));
+        Assert.NotEqual(0, HotkeyBar.Count % per);
+        Assert.Equal(HotkeyBar.Count - per * (pages - 1), onLast);
+    }
+
+    [Fact]
     public void Keybinds_AKeyBelongsToOneSlot_ShiftIsIgnoredAndCtrlKept()
     {
         Keybinds.ResetDefaults();

@@ -174,10 +174,14 @@ public class FeatureJobTests2 : ClientTest
         // Next to the rat's spawn, outside the town's protection zone, with a sword.
         (janek.X, janek.Y) = (35, 37);
         janek.Equipment[(int)EquipSlot.Weapon] = (GameData.Default.ItemsByKey["short_sword"].Id, 1);
+        // Experience from before the hunt is not counted as gained, whichever frame the first stats arrive in.
+        (janek.Level, janek.Exp) = (5, Rules.ExpForLevel(5));
+        long before = janek.Exp;
         var tree = ClientRun.WithServer(server, Steps(
             Step(InGame, t => ClientRun.Click(t, "Analizator")),
             Step(t => ClientRun.Shows(t, "\"  1× Szczur\""), _ => { })), 25, [.. Janek, "--autofight"]);
         Assert.Equal(1, janek.Kills[GameData.Default.MonstersByKey["rat"].Id]);
+        Assert.Equal(janek.Exp - before, long.Parse(Value(tree, "Doświadczenie:").Replace(" ", "")));
         // Damage dealt: at least the rat's health (the last blow may go beyond it), and 60× that an hour in the first minute.
         long damage = long.Parse(Value(tree, "Obrażenia:").Replace(" ", ""));
         Assert.True(damage >= GameData.Default.MonstersByKey["rat"].Hp);

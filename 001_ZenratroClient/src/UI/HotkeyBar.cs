@@ -302,11 +302,6 @@ public partial class HotkeyBar : VBoxContainer
             // reads 31–40.
             _pageButtons[i].TooltipText = $"Strona skrótów {page + 1} (pola {page * _per + 1}–{Math.Min(Count, (page + 1) * _per)})";
         }
-        for (int i = 0; i < _cells.Count; i++)
-        {
-            // Cells past the per-page count stay created but hidden.
-            _cells[i].Visible = i < _per;
-        }
         // Re-clamps the current page, since fewer pages may exist now.
         SetPage(Math.Min(_page, Pages - 1));
     }
@@ -500,6 +495,11 @@ public partial class HotkeyBar : VBoxContainer
             // Only the current page's button shows pressed; setting it without a signal keeps its
             // Pressed handler from calling SetPage again.
             _pageButtons[i].SetPressedNoSignal(i == _page);
+        }
+        for (int i = 0; i < _cells.Count; i++)
+        {
+            // Cells past the per-page count, or past field 40 on the last page, stay created but hidden.
+            _cells[i].Visible = i < _per && _page * _per + i < Count;
         }
         Redraw();
     }
