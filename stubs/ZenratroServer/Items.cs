@@ -211,14 +211,14 @@ internal sealed partial class Session
         {
             int i = r.U16();
             if (!NearChest()) { SystemLine("Podejdź do skrzyni domowej."); return; }
-            if (i >= _character.Storage.Count || Def(_character.Storage[i].Id) is not { Container: true }) return;
+            if (i >= _character.Storage.Count || !IsBag(_character.Storage[i].Id)) return;
             if (!World.ChestBags.TryGetValue((_character, i), out var bag)) World.ChestBags[(_character, i)] = bag = new Bag();
             _view = new View { Source = source, Index = i, Root = bag };
         }
         else if (source == ContainerSource.ViewedContainer)
         {
             int i = r.U16();
-            if (ViewBag(out _) is not { } bag || i >= bag.Slots.Length || Def(bag.Slots[i].Id) is not { Container: true }) return;
+            if (ViewBag(out _) is not { } bag || i >= bag.Slots.Length || !IsBag(bag.Slots[i].Id)) return;
             if (!bag.Inner.ContainsKey(i)) bag.Inner[i] = new Bag();
             _view!.Path.Add(i);
         }
@@ -227,7 +227,7 @@ internal sealed partial class Session
             int x = r.U16(), y = r.U16(), i = r.U8();
             if (!World.GroundItems.TryGetValue((x, y), out var pile) || i >= pile.Count) { World.TellGround(x, y); return; }
             if (!Near(x, y)) { SystemLine("Podejdź bliżej."); return; }
-            if (Def(pile[i].Id) is not { Container: true }) { SystemLine("To nie jest pojemnik."); return; }
+            if (!IsBag(pile[i].Id)) { SystemLine("To nie jest pojemnik."); return; }
             if (!World.GroundBags.TryGetValue((x, y, i), out var bag)) World.GroundBags[(x, y, i)] = bag = new Bag();
             _view = new View { Source = ContainerSource.Ground, X = x, Y = y, Index = i, Root = bag };
         }

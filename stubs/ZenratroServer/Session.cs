@@ -267,6 +267,7 @@ internal sealed partial class Session
         Send(Packets.VipList(c.Vip.Select(n => (n, World.Creatures.Values.Any(p => p.Character?.Name.Equals(n, StringComparison.OrdinalIgnoreCase) == true)))));
         Send(Packets.PartyList([]));              // parties come with the social jobs: nobody is in one yet
         Send(Packets.Outfits(c));
+        Send(Packets.BestiaryTrack(c));
         SendQuestMarks();
         Send(Packets.Buildings(World.Houses));
         foreach (var (tile, items) in World.GroundItems)
@@ -296,7 +297,7 @@ internal sealed partial class Session
         var (dx, dy) = ((Direction)dir).Offset();
         int tx = _me.X + dx, ty = _me.Y + dy;
         _me.Dir = dir;
-        if (!World.Map.CanStep(_me.X, _me.Y, tx, ty, World.Defs) || World.CreatureAt(tx, ty) is not null)
+        if (!Alive || !World.Map.CanStep(_me.X, _me.Y, tx, ty, World.Defs) || World.CreatureAt(tx, ty) is not null)
         {
             Send(Packets.MoveDenied(_me));
             return;

@@ -45,8 +45,7 @@ internal sealed partial class Session
     private List<Challenge> Pool()
     {
         var data = GameData.Default;
-        var monsters = World.Creatures.Values.Where(c => c.Kind == EntityKind.Monster).Select(c => data.Monster(c.Look)!)
-            .DistinctBy(m => m.Key).Select(m =>
+        var monsters = World.PlacedMonsters.DistinctBy(m => m.Key).Select(m =>
             {
                 int need = Math.Clamp(300 / Math.Max(1, m.Exp), 5, 50);
                 return new Challenge("kill:" + m.Key, "Łowy", $"Zabij {need} × {m.Name}", m, null, need, need * m.Exp / 20 + 5);

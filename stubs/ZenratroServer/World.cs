@@ -49,6 +49,8 @@ public sealed partial class World
     public Weather Weather { get; set; } = Weather.Clear;
     /// <summary>Tile → destination of the links read from the map file.</summary>
     public Dictionary<(int X, int Y), (int X, int Y)> Teleports { get; } = new();
+    /// <summary>The monsters the map file places, alive or waiting to respawn.</summary>
+    public List<MonsterDef> PlacedMonsters { get; } = new();
     private readonly long _startedAt = Environment.TickCount64;
     private int _nextId = 1000;
 
@@ -63,6 +65,7 @@ public sealed partial class World
         foreach (var m in extra.Monsters ?? [])
         {
             var def = data.MonstersByKey[m.Key];
+            PlacedMonsters.Add(def);
             Add(new Creature { Id = _nextId++, Kind = EntityKind.Monster, Look = def.Id, Name = def.Name, X = m.X, Y = m.Y, Hp = def.Hp, MaxHp = def.Hp,
                 Home = (m.X, m.Y), StepMs = def.StepMs });
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Sockets;
 using Godot;
 using Zenratro.Client.UI;
@@ -108,16 +109,20 @@ public class CombatJobTests : ClientTest
     [Fact]
     public void D1_ClickingAMonster_AttacksItUntilItDiesAndLeavesItsCorpse()
     {
-        var (server, me) = Arena(35, 38);
+        var (server, me) = Arena(42, 39);
         using var _ = server;
-        var rat = MonsterAt(server, 36, 38);
-        rat.Hp = 1;
+        // The map's only wolf, on this week's board: its kill counts there and the world goes on.
+        me.Week = ISOWeek.GetYear(DateTime.Now) * 100 + ISOWeek.GetWeekOfYear(DateTime.Now);
+        me.Challenges.Add(new ChallengeProgress { Key = "kill:wolf" });
+        var wolf = MonsterAt(server, 43, 39);
+        wolf.Hp = 1;
         // The click comes after a step there and back, when the creatures around have come in.
-        var tree = ClientRun.WithServer(server, t => ClientRun.Shows(t, "1× Szczur"), 15, [.. Play, "--walk=WE", "--click=36,38"]);
-        Assert.Equal([rat.Id], Attacks(server));
-        Assert.Contains("\"  1× Szczur\"", ClientRun.Screen(tree));
-        Assert.Equal(Rules.MonsterExp(GameData.Default.MonstersByKey["rat"].Exp), me.Exp);
-        Assert.IsType<CorpsePile>(server.World.GroundItems[(36, 38)]);
+        var tree = ClientRun.WithServer(server, t => ClientRun.Shows(t, "1× Wilk"), 15, [.. Play, "--walk=WE", "--click=43,39"]);
+        Assert.Equal([wolf.Id], Attacks(server));
+        Assert.Contains("\"  1× Wilk\"", ClientRun.Screen(tree));
+        Assert.Equal(Rules.MonsterExp(GameData.Default.MonstersByKey["wolf"].Exp), me.Exp);
+        Assert.IsType<CorpsePile>(server.World.GroundItems[(43, 39)]);
+        Assert.Equal(1, me.Challenges[0].Have);
     }
 
     [Fact]
@@ -312,6 +317,16 @@ public class CombatJobTests : ClientTest
         var tree = ClientRun.WithServer(server, t => ClientRun.Shows(t, "\"100/100\""), 10, [.. Play, "--say=@respawn"]);
         Assert.DoesNotContain("Nie żyjesz", ClientRun.Screen(tree));
         Assert.Equal((24, 24), (me.X, me.Y));
+    }
+
+    [Fact]
+    public void D10_ADeadPlayersSteps_AreRefused()
+    {
+        var (server, me) = Arena(35, 38);
+        using var _ = server;
+        me.Hp = 0;
+        ClientRun.WithServer(server, t => server.Received.Count(r => r.Op == ClientOp.Move) == 2, 10, [.. Play, "--walk=NN"]);
+        Assert.Equal((35, 38), (me.X, me.Y));
     }
 
     [Fact]

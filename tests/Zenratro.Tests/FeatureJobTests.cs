@@ -165,18 +165,19 @@ public class FeatureJobTests : ClientTest
     {
         var (server, janek) = ServerWithJanek();
         using var _ = server;
-        ushort rat = GameData.Default.MonstersByKey["rat"].Id;
+        ushort rat = GameData.Default.MonstersByKey["rat"].Id, spider = GameData.Default.MonstersByKey["spider"].Id;
         janek.Kills[rat] = 3;
+        janek.Tracked.Add(spider);   // tracked at an earlier login: the tracker shows it at this one
         bool tracked = false;
         var tree = ClientRun.WithServer(server, Steps(
-            Step(t => ClientRun.Shows(t, "\"Analizator\""), t => ClientRun.Click(t, "Bestiariusz")),
+            Step(t => All(Find<BestiaryTrackerPanel>(t)).OfType<Label>().Any(l => l.Text == "Pająk"), t => ClientRun.Click(t, "Bestiariusz")),
             Step(t => ClientRun.Shows(t, "\"Pokonano: 3\""), t => ClientRun.Click(t, "Śledź cel")),
             Step(t => ClientRun.Shows(t, "\"3 / 50\""), t => { tracked = janek.Tracked.Contains(rat); ClientRun.Click(t, "Nie śledź"); }),
             Until(t => ClientRun.Shows(t, "\"Śledź cel\""))), 20, Janek);
         Assert.True(tracked);
-        Assert.Empty(janek.Tracked);
+        Assert.Equal([spider], janek.Tracked);
         Assert.Contains("\"Szczur\"", ClientRun.Screen(tree));
-        Assert.Contains("Nic nie śledzisz.", ClientRun.Screen(tree));
+        Assert.DoesNotContain("\"3 / 50\"", ClientRun.Screen(tree));
     }
 
     // ===== F4 achievements =====

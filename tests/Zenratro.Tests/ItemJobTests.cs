@@ -263,6 +263,16 @@ public class ItemJobTests : ClientTest
     }
 
     [Fact]
+    public void E9_QuiverOnTheGround_IsNoBag()
+    {
+        var (server, _) = Player();
+        using var __ = server;
+        var tree = ClientRun.WithServer(server, t => ClientRun.Shows(t, "To nie jest pojemnik."), 10, [.. Play, "--walk=E", "--click=26,24"]);
+        Assert.True(Sent(server, ClientOp.OpenBag, (byte)ContainerSource.Ground, 26, 0, 24, 0, 0));
+        Assert.Contains("To nie jest pojemnik.", ClientRun.Screen(tree));
+    }
+
+    [Fact]
     public void E10_HouseChest_OpensOnUseAndGivesAnItemOnRightClick()
     {
         var (server, me) = Player();
