@@ -180,18 +180,18 @@ public class ItemJobTests : ClientTest
     }
 
     [Fact]
-    public void E6_Quiver_OpensItsDockTakesArrowsOutAndClosesWhenTakenOff()
+    public void E6_Quiver_OpensItsDockTakesArrowsInAndOutAndClosesWhenTakenOff()
     {
         var (server, me) = Player();
         using var _ = server;
         int quiver = 2000 + (int)EquipSlot.Tool2;
         me.Equipment[quiver - 2000] = (Id("quiver"), 1);
-        me.Quiver[0] = (Id("arrow"), 20);
+        me.Backpack[2] = (Id("arrow"), 20);
         bool opened = false;
         var tree = ClientRun.WithServer(server, Steps(t => me.Backpack[5].Id == Id("quiver") && !ClientRun.Shows(t, "Kołczan  "),
                 (t => Tip(t, quiver).Length > 0, t => ClickSlot(t, quiver)),
                 (t => ClientRun.Shows(t, "\"Kołczan  1/5\""), _ => opened = true)),
-            15, [.. Play, Drags("2100,2010;2007,5"), "--count=20"]);
+            20, [.. Play, Drags("2,2100;2100,2010;2007,5"), "--count=20"]);
         Assert.True(opened);
         Assert.Equal((Id("arrow"), (ushort)20), me.Equipment[(int)EquipSlot.Ammo]);
         Assert.StartsWith("strzała (20)", Tip(tree, 2000 + (int)EquipSlot.Ammo));
