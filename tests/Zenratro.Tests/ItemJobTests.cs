@@ -279,7 +279,8 @@ public class ItemJobTests : ClientTest
         using var _ = server;
         (me.X, me.Y) = (13, 10);   // beside the house chest at (14, 9)
         me.Storage.Add((Id("gold"), 30));
-        var tree = ClientRun.WithServer(server, Steps(t => Tip(t, 2).StartsWith("złota moneta (30)"),
+        // The backpack and the chest come in separate packets: the run waits for both.
+        var tree = ClientRun.WithServer(server, Steps(t => Tip(t, 2).StartsWith("złota moneta (30)") && ClientRun.Shows(t, "\"Skrzynia domowa (0/200)\""),
                 (t => ClientRun.Shows(t, "\"Skrzynia domowa (1/200)\""), t => ClickSlot(t, 3000))),
             10, [.. Play, "--click=14,9"]);
         Assert.Contains("\"Skrzynia domowa (0/200)\"", ClientRun.Screen(tree));
