@@ -48,15 +48,15 @@ internal sealed class Peer : IDisposable
         lock (_got) return _got.Where(d => d[0] == (byte)op).Select(d => d[1..]).ToList();
     }
 
-    /// <summary>The texts of the Chat lines that came on that channel.</summary>
-    public List<string> Lines(ChatChannel channel) => Got(ServerOp.Chat).Select(Line).Where(l => l.Channel == channel).Select(l => l.Text).ToList();
+    /// <summary>The texts of the Chat lines that came on that channel (from that speaker only, when one is named).</summary>
+    public List<string> Lines(ChatChannel channel, string? from = null) =>
+        Got(ServerOp.Chat).Select(Line).Where(l => l.Channel == channel && (from is null || l.From == from)).Select(l => l.Text).ToList();
 
-    private static (string Text, ChatChannel Channel) Line(byte[] payload)
+    private static (string From, string Text, ChatChannel Channel) Line(byte[] payload)
     {
         var r = new PacketReader(payload);
         r.I32();
-        r.Str();
-        return (r.Str(), (ChatChannel)r.U8());
+        return (r.Str(), r.Str(), (ChatChannel)r.U8());
     }
 
     public void Dispose() => _tcp.Dispose();
@@ -132,9 +132,10 @@ public class SocialJobTests : ClientTest
         var (server, _, ola) = JanekAndOla(26, 24);
         using var _s = server;
         using var peer = OlaOnline(server, ola, out var port);
-        var tree = ClientRun.Until(t => ClientRun.Shows(t, "Nieznane polecenie: /nieznane.") && peer.Lines(ChatChannel.Say).Count > 0, 10,
+        // NPCs nearby may greet Ola on the same channel.
+        var tree = ClientRun.Until(t => ClientRun.Shows(t, "Nieznane polecenie: /nieznane.") && peer.Lines(ChatChannel.Say, "Janek").Count > 0, 10,
             [.. Janek, "--say=Dzień dobry | /nieznane", port]);
-        Assert.Equal(["Dzień dobry"], peer.Lines(ChatChannel.Say));
+        Assert.Equal(["Dzień dobry"], peer.Lines(ChatChannel.Say, "Janek"));
         Assert.Contains("Janek:[/color] Dzień dobry", ClientRun.Screen(tree));
         Assert.Equal("Dzień dobry", WorldOf(tree).Me!.Speech);
     }
