@@ -46,10 +46,10 @@ internal sealed partial class Session
     {
         var data = GameData.Default;
         var monsters = World.PlacedMonsters.DistinctBy(m => m.Key).Select(m =>
-            {
-                int need = Math.Clamp(300 / Math.Max(1, m.Exp), 5, 50);
-                return new Challenge("kill:" + m.Key, "Łowy", $"Zabij {need} × {m.Name}", m, null, need, need * m.Exp / 20 + 5);
-            });
+        {
+            int need = Math.Clamp(300 / Math.Max(1, m.Exp), 5, 50);
+            return new Challenge("kill:" + m.Key, "Łowy", $"Zabij {need} × {m.Name}", m, null, need, need * m.Exp / 20 + 5);
+        });
         var objects = World.Map.Objects.Distinct().Select(o => World.Defs.Object(o)?.Name).ToHashSet();
         var sources = Rules.Ores.Where(o => objects.Contains(o.Key)).Select(o => (Item: o.Value.Mat, Need: 20)).ToList();
         if (objects.Contains("tree") || objects.Contains("pine")) sources.Add(("plank", 30));

@@ -168,11 +168,11 @@ public class AccountJobTests : ClientTest
     [Fact]
     public void A11_NoServer_ShowsThatTheServerIsUnavailable()
     {
+        static string LoginTo(int port) => ClientRun.Screen(ClientRun.Until(t => ClientRun.Shows(t, "Serwer jest niedostępny"), 8,
+            "--name=jan@example.com", $"--password={Password}", "--autologin", $"--port={port}"));
         int port;
         using (var probe = new GameServer()) { port = probe.Start(0); }
-        var tree = ClientRun.Until(t => ClientRun.Shows(t, "Serwer jest niedostępny"), 8,
-            "--name=jan@example.com", $"--password={Password}", "--autologin", $"--port={port}");
-        Assert.Contains("Serwer jest niedostępny", ClientRun.Screen(tree));
+        Assert.Contains("Serwer jest niedostępny", LoginTo(port));
 
         // A listener that never accepts (its backlog is full): the connect times out after 5 s.
         using var listener = new Socket(SocketType.Stream, ProtocolType.Tcp);
@@ -180,8 +180,6 @@ public class AccountJobTests : ClientTest
         listener.Listen(0);
         port = ((IPEndPoint)listener.LocalEndPoint!).Port;
         using var queued = new TcpClient("127.0.0.1", port);
-        tree = ClientRun.Until(t => ClientRun.Shows(t, "Serwer jest niedostępny"), 8,
-            "--name=jan@example.com", $"--password={Password}", "--autologin", $"--port={port}");
-        Assert.Contains("Serwer jest niedostępny", ClientRun.Screen(tree));
+        Assert.Contains("Serwer jest niedostępny", LoginTo(port));
     }
 }

@@ -111,7 +111,7 @@ public class CombatJobTests : ClientTest
     {
         var (server, me) = Arena(42, 39);
         using var _ = server;
-        // The map's only wolf, on this week's board: its kill counts there and the world goes on.
+        // The map's only wolf, on this week's board: its kill still counts there once none is alive.
         me.Week = ISOWeek.GetYear(DateTime.Now) * 100 + ISOWeek.GetWeekOfYear(DateTime.Now);
         me.Challenges.Add(new ChallengeProgress { Key = "kill:wolf" });
         var wolf = MonsterAt(server, 43, 39);

@@ -174,7 +174,7 @@ public class FeatureJobTests2 : ClientTest
         // Next to the rat's spawn, outside the town's protection zone, with a sword.
         (janek.X, janek.Y) = (35, 37);
         janek.Equipment[(int)EquipSlot.Weapon] = (GameData.Default.ItemsByKey["short_sword"].Id, 1);
-        // Experience from before the hunt is not counted as gained, whichever frame the first stats arrive in.
+        // Experience from before the hunt is not counted as gained.
         (janek.Level, janek.Exp) = (5, Rules.ExpForLevel(5));
         long before = janek.Exp;
         var tree = ClientRun.WithServer(server, Steps(
