@@ -8,11 +8,12 @@
  * 2000+EquipSlot, quiver 2100+, house chest 3000+ and the opened bag view 4000+.
  *
  * Sub-actions of ClientOp.Inventory follow InventoryAction: use a backpack item (eat, drink, put
- * on, read), take off, use a worn tool (a torch lights), move between slots (stacks split and
- * merge; equipment slots take what GameData says fits), throw onto the map, pick up or move a
- * ground item, and quick move between backpack and chest. ClientOp.PickUp takes from a pile (255:
- * all), ClientOp.OpenBag opens a bag lying on the ground or in the chest in the bag view (nested
- * bags, 3 = up, 4 = close). Ground piles and the chest need the player next to them.
+ * on, read; a rune goes at the target), take off, use a worn tool (a torch lights), move between
+ * slots (stacks split and merge; equipment slots take what GameData says fits), throw onto the
+ * map, pick up or move a ground item, and quick move between backpack and chest. ClientOp.PickUp
+ * takes from a pile (255: all), ClientOp.OpenBag opens a bag lying on the ground or in the chest
+ * in the bag view (nested bags, 3 = up, 4 = close). Ground piles and the chest need the player
+ * next to them.
  */
 using Zenratro.Shared;
 using Zenratro.Shared.Game;
@@ -255,7 +256,12 @@ internal sealed partial class Session
             Done();
             return;
         }
-        if (def.Rune is not null) { SystemLine("Runy używa się na cel."); return; }
+        if (def.Rune is not null)
+        {
+            // Without a tile it goes at the target, as a ranged spell said without one (Cast).
+            if ((World.Creatures.GetValueOrDefault(_targetId) is { } t ? UseAt(slot, t.X, t.Y) : "Najpierw wybierz cel.") is { } refusal) SystemLine(refusal);
+            return;
+        }
         if (IsBag(def.Id)) return;   // the client opens its window
         if (def.Slot is not { } to) { SystemLine($"{def.Name}: tego nie da się użyć."); return; }
         // A tool goes into a free tool slot, else in place of the first one.

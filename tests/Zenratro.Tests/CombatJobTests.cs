@@ -274,6 +274,20 @@ public class CombatJobTests : ClientTest
     }
 
     [Fact]
+    public void D7_RuneHotkeyOnAutomaticTarget_StrikesTheTargetAndUsesARune()
+    {
+        var (server, me) = Arena(33, 38);
+        using var _ = server;
+        me.Backpack[2] = (GameData.Default.ItemsByKey["fire_rune"].Id, 3);
+        using var key = Hotkey("item:fire_rune", aim: false);
+        var rat = MonsterAt(server, 36, 38);
+        // The first Escape lets the creatures come in; Tab targets the near rat, out of melee reach.
+        ClientRun.WithServer(server, _ => rat.Hp < rat.MaxHp, 10, [.. Play, "--press=Escape,Tab,1"]);
+        Assert.True(rat.Hp < rat.MaxHp);
+        Assert.Equal(2, me.Backpack[2].Count);
+    }
+
+    [Fact]
     public void D8_SpellCooldown_BlocksTheHotkeyWhileItRuns()
     {
         var (server, me) = Arena(24, 24);
