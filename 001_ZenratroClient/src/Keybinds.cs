@@ -121,10 +121,12 @@ public static class Keybinds
 
 	/// <summary>Która akcja jest przypisana danemu klawiszowi (null gdy żadna).</summary>
 	public static string? ActionFor(InputEventKey k) {
-		// Shift is masked out, so Shift+X gives the same code as X. Ctrl and Alt bits stay.
-		long code = (long)k.GetKeycodeWithModifiers() & ~(long)KeyModifierMask.MaskShift;
+		// A code bound with Shift (Shift+Tab) matches first; otherwise Shift is masked out, so
+		// Shift+X gives the same code as X. Ctrl and Alt bits stay.
+		long full = (long)k.GetKeycodeWithModifiers(), code = full & ~(long)KeyModifierMask.MaskShift;
 		// When several actions share a code, whichever one the dictionary yields first is
 		// returned.
+		foreach (var (act, cs) in _binds) if (cs.Contains(full)) return act;
 		foreach (var (act, cs) in _binds) if (cs.Contains(code)) return act;
 		return null;
 	}

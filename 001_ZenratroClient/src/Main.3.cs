@@ -215,7 +215,7 @@ public partial class Main : Node2D
                 case "--hotkeys": _showHotkeys = true; break;   // test okna skrótów klawiszy w panelu opcji
                 case "--questlog": _showQuestLog = true; break; // test okna dziennika zadań
                 case "--banner": _bannerTest = true; break;     // test ogłoszeń systemowych
-                case "--minimap-pan": var q = value.Split(','); _minimapPanTest = new Vector2(float.Parse(q[0]), float.Parse(q[1])); break; // test przesunięcia mapy
+                case "--minimap-pan": var q = value.Split(','); _minimapPanTest = new Vector2(float.Parse(q[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(q[1], System.Globalization.CultureInfo.InvariantCulture)); break; // test przesunięcia mapy
                 case "--pm": _openPm = value; break;    // test okna rozmowy prywatnej
                 case "--market-item": _autoMarketItem = ushort.Parse(value); break;
                 case "--cast": _autoCast = value; break;
@@ -241,7 +241,7 @@ public partial class Main : Node2D
                         // A leading 'r' marks a right click and is stripped before parsing. For
                         // example, "r10,20" queues a right click at (10,20).
                         bool right = c.StartsWith('r'); var v = c.TrimStart('r').Split(',');
-                        _uiClicks.Enqueue((new Vector2(float.Parse(v[0]), float.Parse(v[1])), right));
+                        _uiClicks.Enqueue((new Vector2(float.Parse(v[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(v[1], System.Globalization.CultureInfo.InvariantCulture)), right));
                     }
                     break;
                 case "--dockdrag": _dockDragTest = value.Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray(); break;

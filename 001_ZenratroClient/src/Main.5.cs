@@ -207,9 +207,9 @@ public partial class Main : Node2D
 		log.AppendText($"[color=#8a8f98]{time}[/color] [color={(mine ? "#9fd3ff" : "#ff9fd8")}]{from.Replace("[", "[lb]")}:[/color] {body}\n");
 		if (!mine)
 		{
-			// OpenPrivateTab above guarantees the tab exists, so ti is at least 1. The unread dot
-			// is added only when that tab is not the one shown.
-			int ti = PrivateTabIndex(partner) + 1;
+			// OpenPrivateTab above guarantees the tab exists under the trimmed plain name, so ti is
+			// at least 1. The unread dot is added only when that tab is not the one shown.
+			int ti = PrivateTabIndex(PlainName(partner.Trim())) + 1;
 			if (_chatTabs!.CurrentTab != ti) _chatTabs.SetTabTitle(ti, "● " + _pmTabs[ti - 1].Name);
 			// Long previews are cut. A 200-character message shows its first 117 characters plus
 			// "…".

@@ -128,6 +128,31 @@ public class AccountJobTests : ClientTest
     }
 
     [Fact]
+    public void A8_AskedAgainAfterAFailedAutoFill_TheUserTypesTheRepeat()
+    {
+        using var server = new GameServer();
+        server.Accounts.CreateCharacter("Stary", null, "x");
+        var handle = typeof(Client.Main).GetMethod("HandlePacket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        static Client.UI.EmailBindPanel Panel(SceneTree t) => ClientRun.All(t.Root).OfType<Client.UI.EmailBindPanel>().Single();
+        ClientRun.WithServer(server, ClientRun.Steps(
+            // The switch's address has no '@': the AutoFill is refused before it is sent.
+            (t => ClientRun.Shows(t, "\"Podaj poprawny adres e-mail.\""), t =>
+                handle.Invoke(ClientRun.All(t.Root).OfType<Client.Main>().Single(), [new PacketWriter(ServerOp.AskEmail).Str("Przypisz e-mail.").ToArray()])),
+            (t => ClientRun.Shows(t, "\"Przypisz e-mail.\""), t =>
+            {
+                var fields = ClientRun.All(Panel(t)).OfType<LineEdit>().ToArray();
+                (fields[0].Text, fields[1].Text) = ("stary@example.com", Password);
+                var at = ClientRun.All(Panel(t)).OfType<Button>().First(b => b.Text == "Zapisz").GetGlobalRect().GetCenter();
+                ClientRun.Mouse(at, MouseButton.Left, true);
+                ClientRun.Mouse(at, MouseButton.Left, false);
+            }),
+            (t => ClientRun.Shows(t, "\"Nie ma konta z tym adresem – powtórz hasło, żeby je założyć.\""), _ => { })), 10,
+            "--name=Stary", "--password=x", "--autologin", $"--bindemail=stary,{Password}");
+        Assert.Null(server.Accounts.Find("stary@example.com"));
+        Assert.Single(server.Received, r => r.Op == ClientOp.BindEmail);
+    }
+
+    [Fact]
     public void A9_TheLoginIsRememberedForTheNextStart()
     {
         using var server = new GameServer();

@@ -366,11 +366,14 @@ public sealed class ClientJobTests : IDisposable
     }
 
     [Fact]
-    public void Keybinds_AKeyBelongsToOneSlot_ShiftIsIgnoredAndCtrlKept()
+    public void Keybinds_AKeyBelongsToOneSlot_ShiftIsIgnoredUnlessBoundAndCtrlKept()
     {
         Keybinds.ResetDefaults();
         static string? For(Key k, bool shift = false, bool ctrl = false) => Keybinds.ActionFor(new InputEventKey { Keycode = k, ShiftPressed = shift, CtrlPressed = ctrl });
         Assert.Equal("loot", For(Key.E, shift: true));
+        // Shift+Tab is bound itself (previous field), so it does not fall back to Tab (target).
+        Assert.Equal("prev_field", For(Key.Tab, shift: true));
+        Assert.Equal("target", For(Key.Tab));
         Assert.Equal("settings", For(Key.K, ctrl: true));
         Assert.Null(For(Key.K));
         Keybinds.Set("vip", 1, (long)Key.E);

@@ -146,16 +146,17 @@ public class FeatureJobTests : ClientTest
     }
 
     [Fact]
-    public void F2_ResettingAllColours_SendsTheOriginalColoursToTheServer()
+    public void F2_ResettingAllColours_SendsTheOriginalColoursToTheServer_EvenWhenTheWindowIsClosedAtOnce()
     {
         var (server, janek) = ServerWithJanek();
         using var _ = server;
         int[] dyed = [0x1FF0000, 0x100FF00, 0x10000FF, 0x1FFFFFF];
         dyed.CopyTo(janek.Colors, 0);
-        ClientRun.WithServer(server, Steps(
-            Step(t => ClientRun.Shows(t, "\"Wszystko\""), t => ClientRun.Click(t, "Wszystko")),
+        var tree = ClientRun.WithServer(server, Steps(
+            Step(t => ClientRun.Shows(t, "\"Wszystko\""), t => { ClientRun.Click(t, "Wszystko"); Click(All(Find<OutfitPanel>(t)).OfType<Button>().First(b => b.Text == "×")); }),
             Until(_ => janek.Colors.All(c => c == 0))), 20, [.. Janek, "--outfits"]);
         Assert.Equal(new byte[16], server.Received.Single(r => r.Op == ClientOp.OutfitColors).Payload);
+        Assert.False(Find<OutfitPanel>(tree).Visible);
     }
 
     // ===== F3 bestiary and tracker =====

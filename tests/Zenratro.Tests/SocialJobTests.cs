@@ -301,4 +301,20 @@ public class SocialJobTests : ClientTest
         Assert.Equal("Krwawa noc!", Notices("_notices"));
         Assert.Equal("⚠ Nie ma gracza o nicku Nikt.|✉ Janek: psst", Notices("_pmNotices"));
     }
+
+    [Fact]
+    public void PrivateLine_FromANameWithAGuildTail_MarksItsOwnTabWhileAnotherTabIsShown()
+    {
+        var handle = typeof(Main).GetMethod("HandlePacket", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        static byte[] Pm(string name) => new PacketWriter(ServerOp.Chat).I32(0).Str(name).Str("hej").U8((byte)ChatChannel.PrivateReceive).ToArray();
+        int frame = 0;
+        var tree = ClientRun.Until(t =>
+        {
+            if (frame == 1) { handle.Invoke(Find<Main>(t), [Pm("Ola")]); Find<TabBar>(t).CurrentTab = 1; }
+            if (frame == 2) handle.Invoke(Find<Main>(t), [Pm("Zofia [Kupcy]")]);
+            return ++frame > 3;
+        }, 5);
+        // Zofia's tab is stored under her plain name and gets the unread dot; Ola's stays shown.
+        Assert.Equal(["Ogólny", "Ola", "● Zofia"], Tabs(tree));
+    }
 }

@@ -225,9 +225,10 @@ public partial class CharacterSelectPanel : CenterContainer
         btn.GuiInput += ev =>
         {
             // A left double-click or Enter/keypad Enter on a row selects it and enters the game at
-            // once, without going through the Play button.
-            if ((ev is InputEventMouseButton mb && mb.DoubleClick && mb.ButtonIndex == MouseButton.Left)
-                || (ev is InputEventKey k && k.Pressed && (k.Keycode == Key.Enter || k.Keycode == Key.KpEnter)))
+            // once, without going through the Play button; not while the panel is busy, and not
+            // again for a held key's echo.
+            if (!btn.Disabled && ((ev is InputEventMouseButton mb && mb.DoubleClick && mb.ButtonIndex == MouseButton.Left)
+                || (ev is InputEventKey k && k.Pressed && !k.Echo && (k.Keycode == Key.Enter || k.Keycode == Key.KpEnter))))
             {
                 Select(index);
                 Play?.Invoke(e.Id);

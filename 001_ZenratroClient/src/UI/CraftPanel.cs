@@ -244,14 +244,16 @@ public partial class CraftPanel : PanelContainer
         // This keeps the quantity from the previous card. If that spin box is already freed, for
         // example after an upgrade card, it falls back to 1.
         int qty = _qty != null && GodotObject.IsInstanceValid(_qty) ? (int)_qty.Value : 1;
-        foreach (var (it, need) in r.Ingredients)
-            _card.AddChild(CraftUi.IngredientRow(_items!, world, it, need, qty));
-
         // The number of batches the player can afford is the smallest have/need across
         // ingredients, and Need is floored at 1 to avoid dividing by zero. Holding 7 of a need of
         // 3 and 10 of a need of 2 gives min(2, 5) = 2.
         int max = r.Ingredients.Count == 0 ? 1 :
             r.Ingredients.Min(g => CraftUi.Have(world, g.Item) / Math.Max(1, g.Need));
+        // The rows show the quantity the spin box below will hold.
+        qty = Math.Clamp(qty, 1, Math.Clamp(max, 1, 100));
+        foreach (var (it, need) in r.Ingredients)
+            _card.AddChild(CraftUi.IngredientRow(_items!, world, it, need, qty));
+
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 8);
         row.AddChild(Ui.Label("Ile razy:"));

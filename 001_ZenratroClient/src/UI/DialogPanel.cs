@@ -111,8 +111,8 @@ public partial class DialogPanel : PanelContainer
                     OptionChosen?.Invoke(idx, (int)amount.Value, who.Text.Trim());
                 };
                 // Pressing Enter in the name field fires the send button's Pressed handler, the
-                // same as clicking it.
-                who.TextSubmitted += _ => send.EmitSignal(BaseButton.SignalName.Pressed);
+                // same as clicking it, and like a click does nothing while the button is disabled.
+                who.TextSubmitted += _ => { if (!send.Disabled) send.EmitSignal(BaseButton.SignalName.Pressed); };
                 prow.AddChild(Ui.Label("Komu:", 14));
                 prow.AddChild(who);
                 prow.AddChild(Ui.Label("Kwota:", 14));
@@ -283,15 +283,17 @@ public partial class DialogPanel : PanelContainer
         if (key == Key.Pagedown && _nav != null) { SetPage(_page + 1); return true; }
         // Key0 picks slot 9, the tenth row, and Key1..Key9 pick slots 0..8. Any other key gives a
         // slot outside 0..9.
-        int slot = key == Key.Key0 ? 9 : (int)key - (int)Key.Key1;
+        int slot = key == Key.Key0 ? 9 : key >= Key.Key1 && key <= Key.Key9 ? (int)key - (int)Key.Key1 : -1;
         if (key >= Key.Kp0 && key <= Key.Kp9) return false; // klawiatura numeryczna — tylko dokładne cyfry
         if (slot < 0 || slot >= 10) return false;
         // The slot is relative to the visible page. On page 1, key 3 selects option 12.
         int i = _page * 10 + slot;
         if (i >= _optionCount) return false;
-        // Reports the slider's current value, or 0 for rows without a slider. Transfer rows chosen
-        // by key therefore report quantity 0 and no recipient.
-        OptionChosen?.Invoke(i, i < _qty.Count && _qty[i] != null ? (int)_qty[i].Value : 0, "");
+        // Reports the slider's current value. A row without a slider presses its own option
+        // button, so it reports what a click reports; a transfer row then only focuses its name
+        // field and is sent by its send button.
+        if (i < _qty.Count && _qty[i] != null) OptionChosen?.Invoke(i, (int)_qty[i].Value, "");
+        else (_rows[i] as Button ?? _rows[i].GetChild<Button>(0)).EmitSignal(BaseButton.SignalName.Pressed);
         return true;
     }
 

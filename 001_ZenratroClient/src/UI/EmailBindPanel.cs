@@ -95,7 +95,9 @@ public partial class EmailBindPanel : PanelContainer
         _text.Text = text;
         _result.Text = "";
         // Each opening starts without the repeat step, so the first Submit carries an empty third
-        // argument until a status-2 reply asks for it.
+        // argument until a status-2 reply asks for it, and without the AutoFill flag of an earlier
+        // opening, so the user types the repeat.
+        _auto = false;
         _repeatLabel.Visible = _repeat.Visible = false;
         _repeat.Text = _password.Text = "";
         _save.Disabled = false;

@@ -313,9 +313,9 @@ public partial class OutfitPanel : PanelContainer
 
     public override void _Process(double delta)
     {
-        // While the window is hidden, nothing is redrawn or sent. A pending send waits until the
-        // window is shown again.
-        if (!Visible) return;
+        // While the window is hidden, only a pending send keeps it running, so a change made just
+        // before closing still goes out 450 ms after it.
+        if (!Visible && _sendAt < 0) return;
         double now = Time.GetTicksMsec();
         var me = Me();
         // Looks outside the outfit list are ignored here, as in SyncFromMe.

@@ -41,16 +41,20 @@ public sealed class GameData
         Items = items.Items.ToDictionary(i => i.Id);
         Sets = (items.Sets ?? []).ToDictionary(s => s.Key);
         ItemsByKey = items.Items.ToDictionary(i => i.Key);
-        // IconId points at the item whose key Icon names. A null or unknown Icon falls back to the
-        // item's own id.
+        // IconId points at the item whose key Icon names, followed on while that item borrows its
+        // icon too. A null or unknown Icon falls back to the item's own id.
         foreach (var it in items.Items)
-            it.IconId = it.Icon != null && ItemsByKey.TryGetValue(it.Icon, out var all) ? all.Id : it.Id;
-        // Rows are assigned in ascending id order, subtracting how many Icon-bearing items came
+        {
+            var src = it;
+            for (int hop = 0; hop < items.Items.Count && src.Icon != null && ItemsByKey.TryGetValue(src.Icon, out var all); hop++) src = all;
+            it.IconId = src.Id;
+        }
+        // Rows are assigned in ascending id order, subtracting how many borrowing items came
         // before. For example, ids 1, 2 and 3 with only 2 borrowing give rows 1 and 2 for ids 1
         // and 3.
         int own = 0;
         foreach (var it in items.Items.OrderBy(i => i.Id))
-            if (it.Icon != null) own++; else _iconRows[it.Id] = it.Id - own;
+            if (it.IconId != it.Id) own++; else _iconRows[it.Id] = it.Id - own;
         Monsters = monsters.Monsters.ToDictionary(m => m.Id);
         MonstersByKey = monsters.Monsters.ToDictionary(m => m.Key);
         Conditions = monsters.Conditions.ToDictionary(c => c.Type);
