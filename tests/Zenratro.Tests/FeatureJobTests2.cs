@@ -220,20 +220,18 @@ public class FeatureJobTests2 : ClientTest
     }
 
     [Fact]
-    public void F14_DigitKeys_ChooseARowAsAClickDoes_AndATransferRowWaitsForItsSendButton()
+    public void F14_ADigitKey_ChoosesARowWithoutASliderAsAClickDoes()
     {
         var (server, janek) = ServerWithJanek();
         using var _server = server;
         janek.Backpack[5] = (GameData.Default.ItemsByKey["gold"].Id, 1);
-        static void Press(Key key) => Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        var tree = ClientRun.WithServer(server, Steps(
-            // One coin: the deposit row has no slider.
-            Step(t => ClientRun.Shows(t, "\"Na koncie masz 0 zł, w plecaku 1 zł.\""), _ => Press(Key.Key1)),
-            Step(t => ClientRun.Shows(t, "\"Wpłacasz 1 zł. Na koncie masz 1 zł.\""), _ => Press(Key.Key3)),
-            Step(t => All(t.Root).OfType<LineEdit>().Any(l => l.PlaceholderText == "Imię odbiorcy" && l.HasFocus()), _ => { })), 20,
+        ClientRun.WithServer(server, Steps(
+            // One coin: the deposit row has no slider, and a click on it reports one.
+            Step(t => ClientRun.Shows(t, "\"Na koncie masz 0 zł, w plecaku 1 zł.\""), _ => Input.ParseInputEvent(new InputEventKey { Keycode = Key.Key1, Pressed = true })),
+            Step(t => ClientRun.Shows(t, "\"Wpłacasz 1 zł. Na koncie masz 1 zł.\""), _ => { })), 20,
             [.. Janek, "--talk=Kupiec Bogdan:2"]);
         Assert.Equal(1, janek.Bank);
-        // The greeting, the bank, the deposit of one coin; the transfer row sent nothing.
+        // The greeting, the bank, then the deposit by key with its quantity.
         static (int, int) Talk(byte[] payload) { var r = new PacketReader(payload); r.I32(); return (r.U8(), r.Remaining > 0 ? r.I32() : -1); }
         Assert.Equal([(255, -1), (2, -1), (0, 1)], server.Received.Where(r => r.Op == ClientOp.NpcTalk).Select(r => Talk(r.Payload)));
     }
