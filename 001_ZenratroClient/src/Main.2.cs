@@ -44,8 +44,8 @@ public partial class Main : Node2D
         _darkness.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         // Insets of 200 on the left, 212 on the right and BottomH at the bottom match the three
         // docks, so the shader covers only the game area.
-        _darkness.OffsetLeft = 200;
-        _darkness.OffsetRight = -212;
+        _darkness.OffsetLeft = LeftW;
+        _darkness.OffsetRight = -RightW;
         _darkness.OffsetBottom = -BottomH;
         layer.AddChild(_darkness);
         // Added after the darkness rect, so overlay drawings stay visible above the darkening.
@@ -62,7 +62,7 @@ public partial class Main : Node2D
         _dropZone = new WorldDropZone
         {
             AnchorRight = 1, AnchorBottom = 1,
-            OffsetLeft = 200, OffsetRight = -212, OffsetBottom = -BottomH,
+            OffsetLeft = LeftW, OffsetRight = -RightW, OffsetBottom = -BottomH,
         };
         // The drop zone is the first HUD child, so every dock and window added later lies above it
         // and receives input first where they overlap.
@@ -81,13 +81,13 @@ public partial class Main : Node2D
         // filter keeps clicks on it from reaching the world.
         _leftBg = new PanelContainer
         {
-            AnchorBottom = 1, OffsetRight = 200, OffsetBottom = -BottomH, MouseFilter = Control.MouseFilterEnum.Stop,
+            AnchorBottom = 1, OffsetRight = LeftW, OffsetBottom = -BottomH, MouseFilter = Control.MouseFilterEnum.Stop,
         };
         _leftBg.AddThemeStyleboxOverride("panel", SideStyle());
         _hud.AddChild(_leftBg);
         _rightBg = new PanelContainer
         {
-            AnchorLeft = 1, AnchorRight = 1, AnchorBottom = 1, OffsetLeft = -212, OffsetBottom = -BottomH,
+            AnchorLeft = 1, AnchorRight = 1, AnchorBottom = 1, OffsetLeft = -RightW, OffsetBottom = -BottomH,
         };
         _rightBg.AddThemeStyleboxOverride("panel", SideStyle());
         _hud.AddChild(_rightBg);
@@ -183,7 +183,7 @@ public partial class Main : Node2D
         };
         _hud.AddChild(_pmNotices);
         // The level banner spans the game area's width along the top and is 258 px tall.
-        _banner = new LevelBanner { AnchorRight = 1, OffsetLeft = 200, OffsetRight = -212, OffsetTop = 6, OffsetBottom = 264 };
+        _banner = new LevelBanner { AnchorRight = 1, OffsetLeft = LeftW, OffsetRight = -RightW, OffsetTop = 6, OffsetBottom = 264 };
         _hud.AddChild(_banner);
         // The VIP list starts 540 px down the right dock (358 + 182) and stretches to 6 px above
         // the bottom dock.
@@ -369,7 +369,7 @@ public partial class Main : Node2D
         _hotkeyDock = new Control
         {
             AnchorTop = 1, AnchorRight = 1, AnchorBottom = 1,
-            OffsetLeft = 200, OffsetRight = -212,
+            OffsetLeft = LeftW, OffsetRight = -RightW,
             OffsetTop = -BottomH - HotkeyDockH, OffsetBottom = -BottomH - 4,
             MouseFilter = Control.MouseFilterEnum.Ignore,
         };
