@@ -330,7 +330,7 @@ public partial class Main : Node2D
             if (free < 0) { AddChatLine(ChatChannel.System, "", "Plecak jest pełny."); return; }
             // The depot index is sent as 3000 + i, so slot 2 becomes 3002; the bag view uses 4000
             // + i, so the same index from the two sources gives different values.
-            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(3000 + i)).U16((ushort)free));
+            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(Rules.StorageRef + i)).U16((ushort)free));
         };
         _storage.QuickRequested += QuickMove;
         // Closing the depot only hides it and clears _world.Storage locally; nothing is sent,
@@ -352,7 +352,7 @@ public partial class Main : Node2D
             }
             int free = Array.FindIndex(_world.Backpack, s => s.IsEmpty);
             if (free < 0) { AddChatLine(ChatChannel.System, "", "Plecak jest pełny."); return; }
-            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(4000 + i)).U16((ushort)free));
+            _net?.Send(new PacketWriter(ClientOp.Inventory).U8(5).U16((ushort)(Rules.BagViewRef + i)).U16((ushort)free));
         };
         // Going up sends sub-code 3 and closing sends sub-code 4, both with no slot index.
         _bagView.UpRequested += () => _net?.Send(new PacketWriter(ClientOp.OpenBag).U8(3));
