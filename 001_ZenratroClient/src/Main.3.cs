@@ -107,7 +107,7 @@ public partial class Main : Node2D
             {
                 var cfg = new ConfigFile();
                 if (cfg.Load("res://serwer.cfg") == Error.Ok)
-                    address = $"{cfg.GetValue("serwer", "host", "")}:{cfg.GetValue("serwer", "port", 7300)}";
+                    address = $"{cfg.GetValue("serwer", "host", "")}:{cfg.GetValue("serwer", "port", GameConstants.DefaultPort)}";
             }
         }
         if (string.IsNullOrEmpty(address) || address!.StartsWith(':')) return;
@@ -320,7 +320,7 @@ public partial class Main : Node2D
         if (_pendingAccount)
         {
             var acc = new PacketWriter(_pendingCreate ? ClientOp.CreateAccount : ClientOp.AccountLogin, 64)
-                .U16(24).Str(_pendingName!).Str(_pendingPassword!);
+                .U16(GameConstants.ProtocolVersion).Str(_pendingName!).Str(_pendingPassword!);
             // The authenticator code is added only for an account login, and only when one was
             // entered; account creation never carries it.
             if (!_pendingCreate && _pendingCode!.Length > 0) acc.Str(_pendingCode);
@@ -330,7 +330,7 @@ public partial class Main : Node2D
         else
         {
             _net.Send(new PacketWriter(ClientOp.Login, 64)
-                .U16(24).Str(_pendingName!).Str(_pendingPassword!).U8((byte)(_pendingCreate ? 1 : 0)));
+                .U16(GameConstants.ProtocolVersion).Str(_pendingName!).Str(_pendingPassword!).U8((byte)(_pendingCreate ? 1 : 0)));
         }
         // The password is cleared after sending, so it is kept only from Connect to this point.
         _pendingPassword = "";
