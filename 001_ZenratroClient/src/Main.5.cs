@@ -460,7 +460,7 @@ public partial class Main : Node2D
 			return;
 		}
 		// Zasięg jak widoczna część mapy (rozmiar okna).
-		float sqm = 32f * Zoom;
+		float sqm = Entity.TileSize * Zoom;
 		// These are half-extents in tiles of the visible field. For example, a 1024-pixel-wide
 		// field at Zoom 1 gives 1024/32/2 = 16 tiles either side.
 		int hx = (int)Math.Ceiling((_hud.Size.X - FieldL - FieldR) / sqm / 2);
