@@ -18,6 +18,7 @@ using Godot;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
+using Zenratro.Shared;
 using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
 
@@ -456,7 +457,7 @@ public partial class Main : Node2D
         chatColumn.AddChild(_chatLogs);
         _chatLog = NewChatLog();
         _chatLogs.AddChild(_chatLog);
-        _chatInput = new LineEdit { PlaceholderText = "Enter – napisz wiadomość", MaxLength = 200 };
+        _chatInput = new LineEdit { PlaceholderText = "Enter – napisz wiadomość", MaxLength = GameConstants.MaxChatLength };
         _chatInput.TextSubmitted += OnChatSubmitted;
         chatColumn.AddChild(_chatInput);
         _dialog = new DialogPanel
@@ -725,11 +726,11 @@ public partial class Main : Node2D
         _nameEdit = new LineEdit { PlaceholderText = "np. gracz@poczta.example", MaxLength = 100 };
         box.AddChild(_nameEdit);
         box.AddChild(new Label { Text = "Hasło" });
-        _passwordEdit = new LineEdit { Secret = true, MaxLength = 64 };
+        _passwordEdit = new LineEdit { Secret = true, MaxLength = GameConstants.MaxPasswordLength };
         box.AddChild(_passwordEdit);
         _repeatLabel = new Label { Text = "Powtórz hasło" };
         box.AddChild(_repeatLabel);
-        _repeatEdit = new LineEdit { Secret = true, MaxLength = 64 };
+        _repeatEdit = new LineEdit { Secret = true, MaxLength = GameConstants.MaxPasswordLength };
         box.AddChild(_repeatEdit);
         // Kod weryfikacji dwuetapowej — pokazuje się dopiero po odpowiedzi serwera (2FA "on"),
         // ukrywa po zmianie e-maila. Enter w haśle zostawiam loginowi — kod jest opcjonalny.
