@@ -437,8 +437,7 @@ public partial class Main : Node2D
         // Karta czatu u dołu ekranu.
         var chatCard = new PanelContainer { SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         // ExpandFill lets the chat card take all the column's height.
-        var chatStyle = UiTheme.Box(new Color(1, 1, 1, 0.025f), UiTheme.Line, 10, 1, 6);
-        chatCard.AddThemeStyleboxOverride("panel", chatStyle);
+        chatCard.AddThemeStyleboxOverride("panel", UiTheme.Box(new Color(1, 1, 1, 0.025f), UiTheme.Line, 10, 1, 6));
         bottom.AddChild(chatCard);
         var chatColumn = new VBoxContainer();
         chatColumn.AddThemeConstantOverride("separation", 2);
