@@ -47,8 +47,8 @@ public partial class Main : Node2D
                     // which makes it the step time in ms until the first own EntityMove replaces
                     // it.
                     int myId = r.I32();
-                    ushort w = r.U16(), h = r.U16(), tile = r.U16();
-                    _world.Reset(myId, w, h, tile);
+                    ushort w = r.U16(), h = r.U16(), stepMs = r.U16();
+                    _world.Reset(myId, w, h, stepMs);
                     // Open bag windows belong to the previous session: close them.
                     foreach (var old in _bags.ToArray())
                     {
@@ -79,14 +79,14 @@ public partial class Main : Node2D
                     // first moves.
                     _awaitingMove = false;
                     _predicted.Clear();
-                    _predStepMs = tile;
+                    _predStepMs = stepMs;
                     _passwordEdit.Text = "";
                     if (_screenshotPath is not null)
                     {
                         // The screenshot waits for the configured delay plus one step time for
                         // each queued auto-walk step. Example: _screenshotDelay 2, _autoWalk of
-                        // length 5, tile 200 gives now + 2000 + 1000.
-                        _screenshotAt = now + _screenshotDelay * 1000 + _autoWalk.Length * tile;
+                        // length 5, stepMs 200 gives now + 2000 + 1000.
+                        _screenshotAt = now + _screenshotDelay * 1000 + _autoWalk.Length * stepMs;
                     }
                     if (_openFurs)
                     {
@@ -170,28 +170,28 @@ public partial class Main : Node2D
                     break;
                 }
 
-            // CharacterList layout: account string, bind string, a U8 count, then per character an
-            // id, name, look, vocation, backpack and four I32 colors. The count is a byte, so at
+            // CharacterList layout: account string, notice string, a U8 count, then per character an
+            // id, name, level, vocation, look and four I32 colors. The count is a byte, so at
             // most 255 entries are read.
             case ServerOp.CharacterList:
                 {
                     string acct = r.Str();
-                    string bind = r.Str();
+                    string notice = r.Str();
                     int count = r.U8();
                     var entries = new List<CharacterSelectPanel.Entry>();
                     for (int i = 0; i < count; i++)
                     {
                         int id = r.I32();
                         string name = r.Str();
-                        ushort look = r.U16();
+                        ushort level = r.U16();
                         byte vocation = r.U8();
-                        ushort backpack = r.U16();
+                        ushort look = r.U16();
                         int[] colors = new int[4];
                         for (int j = 0; j < 4; j++)
                         {
                             colors[j] = r.I32();
                         }
-                        entries.Add(new CharacterSelectPanel.Entry(id, name, look, vocation, backpack, colors));
+                        entries.Add(new CharacterSelectPanel.Entry(id, name, level, vocation, look, colors));
                     }
                     // The list is kept in _charEntries and handed to the select panel. The login
                     // and create buttons are re-enabled because the request they started has now
@@ -210,7 +210,7 @@ public partial class Main : Node2D
                     }
                     // _lastCharacter lets the panel preselect the character last played (see
                     // LoginOk).
-                    _charSelect.SetCharacters(acct, entries, bind, _lastCharacter);
+                    _charSelect.SetCharacters(acct, entries, notice, _lastCharacter);
                     // The one-shot hooks take priority in this order: _newCharTest immediately
                     // requests a character with that name, and is remembered as _pendingName so
                     // LoginOk can adopt it. Only if it is unset does _charSelectTest pick an
@@ -221,7 +221,7 @@ public partial class Main : Node2D
                         _newCharTest = null;
                         _net?.Send(new PacketWriter(ClientOp.CreateCharacter, 64).Str(_pendingName));
                     }
-                    else if (_charSelectTest >= 0 && bind.Length == 0)
+                    else if (_charSelectTest >= 0 && notice.Length == 0)
                     {
                         int q = _charSelectTest;
                         _charSelectTest = -1;
@@ -489,7 +489,7 @@ public partial class Main : Node2D
 
             case ServerOp.MoveDenied:
                 {
-                    int rx = r.U16(), rry = r.U16();
+                    int rx = r.U16(), ry = r.U16();
                     var rdir = (Direction)r.U8();
                     // A rejected own step clears all predictions and marks the server's tile as
                     // confirmed. If the avatar is already there it just snaps and turns; otherwise
@@ -498,14 +498,14 @@ public partial class Main : Node2D
                     {
                         _predicted.Clear();
                         _awaitingMove = false;
-                        _confirmedPos = (rx, rry);
-                        if (me.X == rx && me.Y == rry)
+                        _confirmedPos = (rx, ry);
+                        if (me.X == rx && me.Y == ry)
                         {
-                            me.Teleport(rx, rry, rdir);
+                            me.Teleport(rx, ry, rdir);
                         }
                         else
                         {
-                            me.StartMove(rx, rry, rdir, 120, now);
+                            me.StartMove(rx, ry, rdir, 120, now);
                         }
                         // For 150 ms after a rejection new steps stay blocked, so a late teleport
                         // echo cannot release the next step too early.
@@ -631,21 +631,21 @@ public partial class Main : Node2D
                 {
                     int hitId = r.I32();
                     int dmg = r.I32();
-                    var amount = (HitKind)r.U8();
+                    var kind = (HitKind)r.U8();
                     if (_world.Entities.TryGetValue(hitId, out Entity? struck))
                     {
-                        _overlay.ShowHit(struck, dmg, amount);
-                        _audio.OnHit(struck, dmg, amount);
+                        _overlay.ShowHit(struck, dmg, kind);
+                        _audio.OnHit(struck, dmg, kind);
                         // Blood is only placed for positive blood-kind damage on monsters, players
                         // or NPCs. The pool sits on the struck entity's current tile.
-                        if (amount == HitKind.Physical && dmg > 0 && struck.Kind is EntityKind.Monster
+                        if (kind == HitKind.Physical && dmg > 0 && struck.Kind is EntityKind.Monster
                             or EntityKind.Player or EntityKind.Npc)
                         {
                             _world.AddBlood(struck.X, struck.Y, false, Godot.Time.GetTicksMsec());
                         }
                         // With _autoFight on, poison damage to monsters is also written to the
                         // Godot output.
-                        if (_autoFight && amount == HitKind.Poison && struck.Kind == EntityKind.Monster)
+                        if (_autoFight && kind == HitKind.Poison && struck.Kind == EntityKind.Monster)
                         {
                             GD.Print($"Jad: {struck.Name} -{dmg}");
                         }
@@ -1575,18 +1575,18 @@ public partial class Main : Node2D
                     }
                     else
                     {
-                        // The bag's x travels as U16 and y as a single byte.
-                        int gx = r.U16(), gy = r.U8();
+                        // The bag's id travels as U16 and its depth as a single byte.
+                        int bagId = r.U16(), depth = r.U8();
                         int n = r.U16();
-                        var tile = new ItemSlotData[n];
+                        var items = new ItemSlotData[n];
                         for (int i = 0; i < n; i++)
                         {
-                            tile[i] = new ItemSlotData { Id = r.U16(), Count = r.U16() };
+                            items[i] = new ItemSlotData { Id = r.U16(), Count = r.U16() };
                         }
                         // The bag view is placed 8 pixels to the right of the storage panel when
                         // that is visible, and otherwise at the storage panel's left edge.
                         _bagView.OffsetLeft = _storage.OffsetLeft + (_storage.Visible ? _storage.Size.X + 8 : 0);
-                        _bagView.Show(gx, gy, tile);
+                        _bagView.Show(bagId, depth, items);
                     }
                     break;
                 }
