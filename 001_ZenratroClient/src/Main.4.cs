@@ -1082,27 +1082,27 @@ public partial class Main : Node2D
                     // All stages are read even when the flag says closed, because the packet
                     // always carries them. Closing just hides the panel.
                     bool open = r.U8() == 1;
-                    string base_ = r.Str();
+                    string plot = r.Str();
                     int stage = r.U8();
                     int stages = r.U8();
-                    int cap = r.U16();
+                    int skill = r.U16();
                     var all = new List<BuildStage>(stages);
                     for (int i = 0; i < stages; i++)
                     {
                         string label = r.Str();
-                        // Each stage has a label, a U16 gold amount and a U8 count of needs, each
+                        // Each stage has a label, a U16 level and a U8 count of needs, each
                         // of three U16 values.
-                        int gold = r.U16(), netN = r.U8();
-                        var need = new List<(ushort, int, int)>(netN);
-                        for (int j = 0; j < netN; j++)
+                        int level = r.U16(), needN = r.U8();
+                        var need = new List<(ushort, int, int)>(needN);
+                        for (int j = 0; j < needN; j++)
                         {
                             need.Add((r.U16(), r.U16(), r.U16()));
                         }
-                        all.Add(new BuildStage(label, gold, need));
+                        all.Add(new BuildStage(label, level, need));
                     }
                     if (open)
                     {
-                        _build.Open(base_, stage, cap, all);
+                        _build.Open(plot, stage, skill, all);
                     }
                     else
                     {
@@ -1116,16 +1116,16 @@ public partial class Main : Node2D
                     bool devOpen = r.U8() == 1;
                     int devX = r.U16();
                     int devY = r.U16();
-                    int devLvl = r.U8();
-                    int devRole = r.U8();
-                    int devState = r.U8();
-                    int devLeft = r.U8();
-                    int devOwner = r.U8();
+                    int devBees = r.U8();
+                    int devNeedBees = r.U8();
+                    int devHoney = r.U8();
+                    int devCap = r.U8();
+                    int devWax = r.U8();
                     int devSec = r.U16();
                     // All fields are always present; a closed flag only hides the panel.
                     if (devOpen)
                     {
-                        _beehive.Open(devX, devY, devLvl, devRole, devState, devLeft, devOwner, devSec);
+                        _beehive.Open(devX, devY, devBees, devNeedBees, devHoney, devCap, devWax, devSec);
                     }
                     else
                     {
@@ -1136,50 +1136,50 @@ public partial class Main : Node2D
 
             case ServerOp.CraftWindow:
                 {
-                    // The CraftWindow packet's header mode and the RecipeBook packet's per-recipe
-                    // profession share the same CraftRecipe slot, so every recipe here gets cMode.
-                    int cMode = r.U8();
-                    int cQty = r.U16();
-                    int cBase = r.U8();
+                    // The CraftWindow packet's header skill and the RecipeBook packet's per-recipe
+                    // profession share the same CraftRecipe slot, so every recipe here gets cSkill.
+                    int cSkill = r.U8();
+                    int cLevel = r.U16();
+                    int cPct = r.U8();
                     int cN = r.U8();
                     var cRecipes = new List<CraftRecipe>(cN);
                     for (int i = 0; i < cN; i++)
                     {
-                        string cTitle = r.Str();
+                        string cKey = r.Str();
                         ushort out_ = r.U16();
-                        int outN = r.U16(), price = r.U16();
-                        int bonus = r.U8();
-                        int mana = r.U8();
+                        int outN = r.U16(), level = r.U16();
+                        int failPct = r.U8();
+                        int qualityPct = r.U8();
                         int ingN = r.U8();
                         var ing = new List<(ushort, int)>(ingN);
                         for (int j = 0; j < ingN; j++)
                         {
                             ing.Add((r.U16(), r.U16()));
                         }
-                        // These recipes are always marked available with no facility. The price
+                        // These recipes are always marked available with no facility. The level
                         // goes into the argument position that the RecipeBook case fills with the
                         // minimum skill.
-                        cRecipes.Add(new CraftRecipe(cTitle, cMode, true, out_, outN, price, bonus, mana, "", ing));
+                        cRecipes.Add(new CraftRecipe(cKey, cSkill, true, out_, outN, level, failPct, qualityPct, "", ing));
                     }
                     // Upgrade list.
                     int uN = r.U8();
                     var ups = new List<CraftUpgrade>(uN);
                     for (int i = 0; i < uN; i++)
                     {
-                        int uBase = r.U16();
-                        ushort uBtn = r.U16();
+                        int uSlot = r.U16();
+                        ushort uFrom = r.U16();
                         ushort uOut = r.U16();
-                        int uFee = r.U16(), uLvl = r.U8();
-                        int uMax = r.I32();
-                        int uN2 = r.U8();
-                        var uIng = new List<(ushort, int)>(uN2);
-                        for (int j = 0; j < uN2; j++) { uIng.Add((r.U16(), r.U16())); }
-                        ups.Add(new CraftUpgrade(uBase, uBtn, uOut, uFee, uLvl, uMax, uIng));
+                        int uLevel = r.U16(), uFailPct = r.U8();
+                        int uGold = r.I32();
+                        int uIngN = r.U8();
+                        var uIng = new List<(ushort, int)>(uIngN);
+                        for (int j = 0; j < uIngN; j++) { uIng.Add((r.U16(), r.U16())); }
+                        ups.Add(new CraftUpgrade(uSlot, uFrom, uOut, uLevel, uFailPct, uGold, uIng));
                     }
                     // The facility name is read only if bytes remain; otherwise an empty string is
                     // used.
                     string cFacility = r.Remaining > 0 ? r.Str() : "";
-                    _craft.Open(cMode, cQty, cBase, cRecipes, ups, cFacility);
+                    _craft.Open(cSkill, cLevel, cPct, cRecipes, ups, cFacility);
                     break;
                 }
 
@@ -1306,12 +1306,12 @@ public partial class Main : Node2D
                 var recipes = new List<CraftRecipe>(n);
                 for (int i = 0; i < n; i++)
                 {
-                    string desc = r.Str();
+                    string key = r.Str();
                     int prof = r.U8();
                     bool have = r.U8() == 1;
                     ushort recipeOut = r.U16();
                     int outAmt = r.U16(), minSkill = r.U16();
-                    int mana = r.U8();
+                    int qualityPct = r.U8();
                     string facility = r.Str();
                     int ingN = r.U8();
                     var ing = new List<(ushort, int)>(ingN);
@@ -1320,8 +1320,8 @@ public partial class Main : Node2D
                         ing.Add((r.U16(), r.U16()));
                     }
                     // Book recipes take their profession, ownership and minimum skill from the
-                    // packet, with 0 in the bonus position.
-                    recipes.Add(new CraftRecipe(desc, prof, have, recipeOut, outAmt, minSkill, 0, mana, facility, ing));
+                    // packet, with 0 in the fail-percent position.
+                    recipes.Add(new CraftRecipe(key, prof, have, recipeOut, outAmt, minSkill, 0, qualityPct, facility, ing));
                 }
                 _recipeBook.Open(skills, recipes);
                 break;
