@@ -677,7 +677,7 @@ public partial class Main : Node2D
                 break;
 
             case ServerOp.Inventory:
-                int newSlots = r.U8();
+                int pages = r.U8();
                 // The old equipment ids are captured before being overwritten, so the equip sound
                 // check below can compare them.
                 var oldEquip = Array.ConvertAll(_world.Equipment, slot => slot.Id);
@@ -687,11 +687,11 @@ public partial class Main : Node2D
                 {
                     _world.Equipment[i] = new ItemSlotData { Id = r.U16(), Count = r.U16() };
                 }
-                // The backpack array is reallocated only when the slot count changes. Each slot
-                // unit is 20 entries, so newSlots 3 gives 60 id/count pairs read.
-                if (_world.Backpack.Length != newSlots * 20)
+                // The backpack array is reallocated only when the slot count changes. Each page
+                // is 20 entries, so pages 3 gives 60 id/count pairs read.
+                if (_world.Backpack.Length != pages * 20)
                 {
-                    _world.Backpack = new ItemSlotData[newSlots * 20];
+                    _world.Backpack = new ItemSlotData[pages * 20];
                 }
                 for (int i = 0; i < _world.Backpack.Length; i++)
                 {
@@ -844,9 +844,9 @@ public partial class Main : Node2D
                     for (int i = 0; i < count; i++)
                     {
                         string verDate = r.Str(), title = r.Str();
-                        int lines_ = r.U8();
+                        int lineCount = r.U8();
                         var lines = new List<string>();
-                        for (int j = 0; j < lines_; j++)
+                        for (int j = 0; j < lineCount; j++)
                         {
                             lines.Add(r.Str());
                         }
@@ -864,11 +864,11 @@ public partial class Main : Node2D
                     }
                     // The trailing flag is read only if a byte remains, and counts as true only
                     // for the value 1.
-                    bool installed = r.Remaining >= 1 && r.U8() == 1;
+                    bool history = r.Remaining >= 1 && r.U8() == 1;
                     // An empty list does not open the window.
                     if (entries.Count > 0)
                     {
-                        _whatsNew.Show(entries, installed);
+                        _whatsNew.Show(entries, history);
                     }
                     break;
                 }
@@ -881,10 +881,10 @@ public partial class Main : Node2D
                     {
                         string qName = r.Str();
                         // Each quest sends two separate status bytes: the first means done when it
-                        // equals 2, and the second means started when it equals 1.
+                        // equals 2, and the second means ready when it equals 1.
                         bool done = r.U8() == 2;
-                        bool started = r.U8() == 1;
-                        string qGiver = r.Str(), qLoc = r.Str();
+                        bool ready = r.U8() == 1;
+                        string qGiver = r.Str(), qDesc = r.Str();
                         int sCount = r.U8();
                         var stages = new List<QuestLogPanel.Line>(sCount);
                         for (int j = 0; j < sCount; j++)
@@ -893,7 +893,7 @@ public partial class Main : Node2D
                             // arguments, matching the wire order.
                             stages.Add(new QuestLogPanel.Line(r.Str(), r.I32(), r.I32()));
                         }
-                        quests.Add(new QuestLogPanel.Entry(qName, done, started, qGiver, qLoc, stages));
+                        quests.Add(new QuestLogPanel.Entry(qName, done, ready, qGiver, qDesc, stages));
                     }
                     _questLog.SetEntries(quests);
                     break;
@@ -1214,27 +1214,27 @@ public partial class Main : Node2D
 
             case ServerOp.Weekly:
             {
-                bool weekly = r.U8() == 1;
-                int rank = r.U8();
-                string date = r.Str(), rival = r.Str();
-                int me = r.U8(), rivPts = r.I32();
+                bool open = r.U8() == 1;
+                int tab = r.U8();
+                string daily = r.Str(), until = r.Str();
+                int rerolls = r.U8(), badges = r.I32();
                 int n = r.U8();
                 var challenges = new List<WeeklyChallenge>(n);
                 for (int i = 0; i < n; i++)
                 {
-                    string id = r.Str(), title = r.Str(), profession = r.Str();
-                    int done = r.I32(), target = r.I32();
-                    int opCount = r.U8();
-                    bool allOptional = r.U8() == 1;
-                    challenges.Add(new WeeklyChallenge(id, title, profession, done, target, opCount, allOptional));
+                    string id = r.Str(), kind = r.Str(), name = r.Str();
+                    int have = r.I32(), need = r.I32();
+                    int badgeReward = r.U8();
+                    bool done = r.U8() == 1;
+                    challenges.Add(new WeeklyChallenge(id, kind, name, have, need, badgeReward, done));
                 }
-                bool extra = r.U8() == 1;
-                int cycKills = r.I32();
-                // The full packet is always read, but the panel is updated only when the weekly
+                bool bonusDone = r.U8() == 1;
+                int bonusBadges = r.I32();
+                // The full packet is always read, but the panel is updated only when the open
                 // flag is set or the panel is already visible.
-                if (weekly || _weekly.Visible)
+                if (open || _weekly.Visible)
                 {
-                    _weekly.Apply(weekly, rank, date, rival, me, rivPts, challenges, extra, cycKills);
+                    _weekly.Apply(open, tab, daily, until, rerolls, badges, challenges, bonusDone, bonusBadges);
                 }
                 break;
             }
@@ -1242,10 +1242,10 @@ public partial class Main : Node2D
             case ServerOp.SpellCooldown:
             {
                 string name = r.Str();
-                int lastSec = r.I32();
+                int cooldownMs = r.I32();
                 // Each ability name keeps one entry. A new packet overwrites it with (now +
-                // lastSec, lastSec).
-                _world.SpellReady[name] = (now + lastSec, lastSec);
+                // cooldownMs, cooldownMs).
+                _world.SpellReady[name] = (now + cooldownMs, cooldownMs);
                 break;
             }
 
@@ -1257,9 +1257,9 @@ public partial class Main : Node2D
             {
                 // Talents: mode flag, two U16 values, an I32, then a U8-counted list of id, name,
                 // description, rank and maximum.
-                bool intensive = r.U8() == 1;
-                int freeFix = r.U16(), intFix = r.U16();
-                int used = r.I32();
+                bool promoted = r.U8() == 1;
+                int free = r.U16(), total = r.U16();
+                int resetCost = r.I32();
                 int n = r.U8();
                 var list = new List<TalentInfo>(n);
                 for (int i = 0; i < n; i++)
@@ -1268,7 +1268,7 @@ public partial class Main : Node2D
                     int rank = r.U8(), max = r.U8();
                     list.Add(new TalentInfo(id, name, desc, rank, max));
                 }
-                _talents.Open(intensive, freeFix, intFix, used, list);
+                _talents.Open(promoted, free, total, resetCost, list);
                 break;
             }
 
@@ -1278,16 +1278,16 @@ public partial class Main : Node2D
                 var factions = new List<FactionRep>(n);
                 for (int i = 0; i < n; i++)
                 {
-                    string fid = r.Str(), fname = r.Str(), color = r.Str(), plural = r.Str();
+                    string fid = r.Str(), fname = r.Str(), color = r.Str(), heraldry = r.Str();
                     int score = r.I32();
                     int level = r.U8();
                     string title = r.Str();
                     int cur = r.I32(), next = r.I32();
-                    string inRange = r.Str(), outRange = r.Str();
-                    string other = r.Str(), crime = r.Str();
+                    string reward = r.Str(), representative = r.Str();
+                    string city = r.Str(), rival = r.Str();
                     // The color string is parsed by Godot's Color constructor.
-                    factions.Add(new FactionRep(fid, fname, new Color(color), plural, score, level,
-                        title, cur, next, inRange, outRange, other, crime));
+                    factions.Add(new FactionRep(fid, fname, new Color(color), heraldry, score, level,
+                        title, cur, next, reward, representative, city, rival));
                 }
                 // A final U16 follows the faction list and is read as the second argument to Open.
                 _reputation.Open(factions, r.U16());
@@ -1376,9 +1376,9 @@ public partial class Main : Node2D
 
             case ServerOp.ShowText:
             {
-                string itemName = r.Str();
+                string title = r.Str();
                 string body = r.Str();
-                _textPanel.Show(itemName, body);
+                _textPanel.Show(title, body);
                 break;
             }
 
@@ -1449,20 +1449,20 @@ public partial class Main : Node2D
                 var actions = new List<(int, int, int, int)>(btnCount);
                 // Each action is three I32 values plus a U8, which is 13 bytes per button, so 3
                 // buttons need 39 bytes. Otherwise the actions list stays empty.
-                if (r.Remaining >= btnCount * 13) // older servers omit actions + colors
+                if (r.Remaining >= btnCount * 13) // older servers omit actions + marks
                 {
                     for (int i = 0; i < btnCount; i++)
                     {
                         actions.Add((r.I32(), r.I32(), r.I32(), r.U8()));
                     }
                 }
-                var colors = new List<int>(btnCount);
-                // Colors are one byte per button. If they are absent, the colors list stays empty.
-                if (r.Remaining >= btnCount) // older servers omit colors
+                var marks = new List<int>(btnCount);
+                // Marks are one byte per button. If they are absent, the marks list stays empty.
+                if (r.Remaining >= btnCount) // older servers omit marks
                 {
                     for (int i = 0; i < btnCount; i++)
                     {
-                        colors.Add(r.U8());
+                        marks.Add(r.U8());
                     }
                 }
                 if (dialogClose)
@@ -1476,7 +1476,7 @@ public partial class Main : Node2D
                 }
                 else
                 {
-                    _dialog.ShowDialog(npcId, npcName, intro, buttons, actions, colors);
+                    _dialog.ShowDialog(npcId, npcName, intro, buttons, actions, marks);
                     AddChatLine(ChatChannel.Say, npcName, intro); // appears in the chat log once
                 }
                 break;
