@@ -689,9 +689,9 @@ public partial class Main : Node2D
                 }
                 // The backpack array is reallocated only when the slot count changes. Each page
                 // is 20 entries, so pages 3 gives 60 id/count pairs read.
-                if (_world.Backpack.Length != pages * 20)
+                if (_world.Backpack.Length != pages * Rules.BackpackSize)
                 {
-                    _world.Backpack = new ItemSlotData[pages * 20];
+                    _world.Backpack = new ItemSlotData[pages * Rules.BackpackSize];
                 }
                 for (int i = 0; i < _world.Backpack.Length; i++)
                 {
@@ -1389,7 +1389,7 @@ public partial class Main : Node2D
                 // The effect is placed at tile * 32 pixels, lifted by the tile's elevation.
                 // Without a map the elevation is 0.
                 var fxZ = _world.Map?.ElevationAt(sx, sy) ?? 0;
-                var fxPos = new Vector2(sx, sy) * 32f + Entity.Lift(fxZ);
+                var fxPos = new Vector2(sx, sy) * Entity.TileSize + Entity.Lift(fxZ);
                 _world.SpellEffects.Add((0, kind, now, fxPos));
                 _audio.OnSpellFx(kind, sx, sy);
                 break;
