@@ -457,8 +457,8 @@ public partial class Main : Node2D
         }
         // Example: from 2003 reads Equipment[3], 2101 reads Quiver[1]. Any ref outside these
         // ranges gives an empty slot and nothing happens.
-        var it = from >= 2100 && from < 2105 ? _world.Quiver[from - 2100]
-            : from >= 2000 && from < 2015 ? _world.Equipment[from - 2000]
+        var it = from >= Rules.QuiverRef && from < Rules.QuiverRef + Rules.QuiverSize ? _world.Quiver[from - Rules.QuiverRef]
+            : from >= Rules.EquipRef && from < Rules.EquipRef + Rules.EquipSlotCount ? _world.Equipment[from - Rules.EquipRef]
             : from < _world.Backpack.Length ? _world.Backpack[from] : default;
         if (it.IsEmpty) return;
         // A single item or an unsplittable stack is sent at once with its full count.
@@ -485,10 +485,10 @@ public partial class Main : Node2D
             var (x, y, i) = Zenratro.Client.UI.ItemSlot.FromGround(r);
             return _world.Ground.TryGetValue((x, y), out var s) && i < s.Count ? s[i] : default;
         }
-        return r >= 4000 ? r - 4000 < _bagView.Items.Length ? _bagView.Items[r - 4000] : default
-            : r >= 3000 ? _world.Storage is { } st && r - 3000 < st.Length ? st[r - 3000] : default
-            : r >= 2100 ? r - 2100 < _world.Quiver.Length ? _world.Quiver[r - 2100] : default
-            : r >= 2000 ? r - 2000 < _world.Equipment.Length ? _world.Equipment[r - 2000] : default
+        return r >= Rules.BagViewRef ? r - Rules.BagViewRef < _bagView.Items.Length ? _bagView.Items[r - Rules.BagViewRef] : default
+            : r >= Rules.StorageRef ? _world.Storage is { } st && r - Rules.StorageRef < st.Length ? st[r - Rules.StorageRef] : default
+            : r >= Rules.QuiverRef ? r - Rules.QuiverRef < _world.Quiver.Length ? _world.Quiver[r - Rules.QuiverRef] : default
+            : r >= Rules.EquipRef ? r - Rules.EquipRef < _world.Equipment.Length ? _world.Equipment[r - Rules.EquipRef] : default
             : r >= 0 && r < _world.Backpack.Length ? _world.Backpack[r] : default;
     }
 
