@@ -200,8 +200,8 @@ public partial class Main : Node2D
     private static string PlainName(string display)
     {
         // Drop the " «…»" and " […]" tails so only the name itself is left.
-        int sum = display.IndexOf(" «", System.StringComparison.Ordinal);
-        if (sum > 0) display = display[..sum];
+        int quote = display.IndexOf(" «", System.StringComparison.Ordinal);
+        if (quote > 0) display = display[..quote];
         int guild = display.IndexOf(" [", System.StringComparison.Ordinal);
         return guild > 0 ? display[..guild] : display;
     }
@@ -462,10 +462,10 @@ public partial class Main : Node2D
             : from < _world.Backpack.Length ? _world.Backpack[from] : default;
         if (it.IsEmpty) return;
         // A single item or an unsplittable stack is sent at once with its full count.
-        if (it.Count > 1 && GameData.Default.Item(it.Id) is { OnePiece: false } same)
+        if (it.Count > 1 && GameData.Default.Item(it.Id) is { OnePiece: false } itemDef)
         {
             _pendingThrow = (from, tx, ty);
-            _countDialog.Ask(same.Name, it.Count, "Ile wyrzucić");
+            _countDialog.Ask(itemDef.Name, it.Count, "Ile wyrzucić");
         }
         else _net?.Send(new PacketWriter(ClientOp.Inventory, 64)
             .U8((byte)InventoryAction.Throw).U16((ushort)from).U16((ushort)tx).U16((ushort)ty).U16(it.Count));
