@@ -57,7 +57,7 @@ public partial class Main : Node2D
     /// <summary>
     /// Fixed-size buffer of 48 entries allocated once, so filling it does not allocate each time.
     /// </summary>
-    private readonly Vector3[] _lightData = new Vector3[48];
+    private readonly Vector3[] _lightData = new Vector3[MaxLights];
     private string _host = "";
     private readonly List<BagWindow> _bags = new();
     private readonly List<CorpsePanel> _corpses = new();
@@ -102,7 +102,7 @@ public partial class Main : Node2D
     /// Height of the strip along the bottom of the window; GroundScreenPos subtracts it from the
     /// viewport height before centring vertically, so the playfield centre sits above this strip.
     /// </summary>
-    private static int BottomH = 196;
+    private static int BottomH = DefaultBottomH;
 
     /// <summary>
     /// Partial phrases, not full sentences; "wymaga" appears twice, which is harmless for a

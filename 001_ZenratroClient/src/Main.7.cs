@@ -359,13 +359,13 @@ public partial class Main : Node2D
 
         _hChat = new ResizeHandle
         {
-            AnchorTop = 1, AnchorBottom = 1, AnchorRight = 1, OffsetLeft = 200, OffsetRight = -212,
+            AnchorTop = 1, AnchorBottom = 1, AnchorRight = 1, OffsetLeft = LeftW, OffsetRight = -RightW,
         };
         _hChat.TooltipText = "Przeciągnij, by zmienić wysokość czatu (i pola gry). Dwuklik – domyślnie.";
         _hChat.DragStarted += () => _dragBase = BottomH;
         // Dragging up (negative dy) grows the chat. With a HUD 700 high, the limit is min(520,
         // 420) = 420; base 200 with dy -50 gives 250. The floor is 84.
-        _hChat.Dragged += dy => BottomH = (int)Math.Clamp(_dragBase - dy, 84, Math.Min(520, _hud.Size.Y * 0.6f));
+        _hChat.Dragged += dy => BottomH = (int)Math.Clamp(_dragBase - dy, MinBottomH, Math.Min(MaxBottomH, _hud.Size.Y * 0.6f));
         _hChat.DragEnded += SaveUiCfg;
         _hChat.DoubleClicked += () => { BottomH = DefaultBottomH; SaveUiCfg(); };
         _hud.AddChild(_hChat);

@@ -137,8 +137,8 @@ public partial class Main : Node2D
     {
         0 => (6, 188),
         1 => (205, 189),
-        2 => (_hud.Size.X - 212 - 200 + 6, 189),
-        _ => (_hud.Size.X - 212 + 10, 192),
+        2 => (_hud.Size.X - RightW - ExtraW + 6, 189),
+        _ => (_hud.Size.X - RightW + 10, 192),
     };
     /// <summary>
     /// Columns 1 and 2 start near the top. Columns 0 and 3 start 6 px below _inventory and
@@ -415,7 +415,7 @@ public partial class Main : Node2D
         // visible rect gives phys = 2 and target = 4.
         float phys = Math.Min((float)winSize.X / vis.X, (float)winSize.Y / vis.Y);
         float target = Math.Max(1f, MathF.Round(2f * phys));
-        float gameW = vis.X - 200 - 212;        // zoom wg głównego panelu
+        float gameW = vis.X - LeftW - RightW;   // zoom wg głównego panelu
         float fieldW = vis.X - FieldL - FieldR;  // pole gry po włączeniu pasków 2
         // When the field is narrower than vis.X − 412, target shrinks in proportion. Example:
         // gameW = 548 and fieldW = 360 give target ≈ 2.63 and zoom ≈ 1.31.
