@@ -138,7 +138,7 @@ namespace Zenratro.Client
             // NPC talk starts from up to 3 tiles away, unlike the one-tile range used for ground
             // and pile actions.
             int d = Math.Max(Math.Abs(npcE.X - me.X), Math.Abs(npcE.Y - me.Y));
-            if (d <= 3 && me.Remaining(now) <= 0)
+            if (d <= Rules.NpcTalkRange && me.Remaining(now) <= 0)
             {
                 StopWalking();
                 _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(npcE.Id).U8(0xFF));
@@ -253,7 +253,7 @@ namespace Zenratro.Client
             var wpn = GameData.Default.Item(_world.Equipment[(int)EquipSlot.Weapon].Id);
             // Attack range: wands reach at least 4, ranged weapons use their range, anything else
             // is melee 1. Example: a wand with range 2 gives 4.
-            int have = wpn != null && wpn.IsWand ? Math.Max(wpn.Range, 4) : wpn != null && wpn.IsRanged ? wpn.Range : 1;
+            int have = wpn != null && wpn.IsWand ? Math.Max(wpn.Range, Rules.WandRange) : wpn != null && wpn.IsRanged ? wpn.Range : 1;
             // Stands still only when in range and on the same elevation; otherwise it closes in.
             if (Math.Max(Math.Abs(target.X - me.X), Math.Abs(target.Y - me.Y)) <= have
                 && (walls == null || walls.ElevationAt(me.X, me.Y) == walls.ElevationAt(target.X, target.Y))) return null;
@@ -295,7 +295,7 @@ namespace Zenratro.Client
             var wpn = GameData.Default.Item(_world.Equipment[(int)EquipSlot.Weapon].Id);
             // Keeps one tile inside attack range, never less than 1. Example: ranged weapon with
             // range 5 keeps 4; wand with range 2 keeps max(2,4)-1=3.
-            int keep = wpn != null && wpn.IsWand ? Math.Max(1, Math.Max(wpn.Range, 4) - 1) : wpn != null && wpn.IsRanged ? Math.Max(1, wpn.Range - 1) : 1;
+            int keep = wpn != null && wpn.IsWand ? Math.Max(1, Math.Max(wpn.Range, Rules.WandRange) - 1) : wpn != null && wpn.IsRanged ? Math.Max(1, wpn.Range - 1) : 1;
             if (Math.Max(Math.Abs(target.X - me.X), Math.Abs(target.Y - me.Y)) <= keep) return null;
             return FirstStepTowards(me, target);
         }

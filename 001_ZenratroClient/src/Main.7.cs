@@ -104,7 +104,7 @@ public partial class Main : Node2D
             _mineTarget = ore;                                  // podejdź (rozbijanie u celu)
             // Distance is Chebyshev: from (10,10), water at (14,12) gives max(4,2) = 4, which is
             // not above 4, so no walk is issued.
-            int stopAt = IsFishingWater(ore.Item1, ore.Item2) ? 4 : 1;
+            int stopAt = IsFishingWater(ore.Item1, ore.Item2) ? Rules.FishRange : 1;
             if (_world.Me is { } pme && Math.Max(Math.Abs(pme.X - ore.Item1), Math.Abs(pme.Y - ore.Item2)) > stopAt)
                 WalkTo(ore.Item1, ore.Item2);
         }

@@ -332,7 +332,7 @@ public partial class Main : Node2D
     {
         var me = _world.Me;
         if (me is null) return;
-        if (Math.Max(Math.Abs(npc.X - me.X), Math.Abs(npc.Y - me.Y)) <= 3)
+        if (Math.Max(Math.Abs(npc.X - me.X), Math.Abs(npc.Y - me.Y)) <= Rules.NpcTalkRange)
             _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(npc.Id).U8(0xFF));
         else { _pendingTalkId = npc.Id; WalkTo(npc.X, npc.Y); }
     }
@@ -374,7 +374,7 @@ public partial class Main : Node2D
     private void UpdateMining(Entity me, double now)
     {
         if (_mineTarget is not (var mx, var my)) return;
-        var reach = IsFishingWater(mx, my) ? 4 : 1;
+        var reach = IsFishingWater(mx, my) ? Rules.FishRange : 1;
         if (Math.Max(Math.Abs(me.X - mx), Math.Abs(me.Y - my)) > reach)
         {
             if (_walkGoal is null && me.Remaining(now) <= 0) _mineTarget = null; // nie da się dojść do celu
@@ -385,8 +385,8 @@ public partial class Main : Node2D
         if (IsFishingWater(mx, my))
         {
             _net?.Send(new PacketWriter(ClientOp.UseTile).U16((ushort)mx).U16((ushort)my));
-            _nextMineAt = now + 3000 + 100;
-            _overlay.StartCooldown(3000);
+            _nextMineAt = now + Rules.FishCooldownMs + 100;
+            _overlay.StartCooldown(Rules.FishCooldownMs);
             return;
         }
         var obj = ObjectName(mx, my);
