@@ -368,7 +368,7 @@ namespace Zenratro.Client
                 if (e.X == x && e.Y == y) return e.PixelPos(now);
             // With no entity there, uses 32-pixel tiles plus the lift for the tile's elevation (0
             // when there is no map).
-            return new Godot.Vector2(x, y) * 32 + Entity.Lift(_world.Map?.ElevationAt(x, y) ?? 0);
+            return new Godot.Vector2(x, y) * Entity.TileSize + Entity.Lift(_world.Map?.ElevationAt(x, y) ?? 0);
         }
     }
 }

@@ -67,7 +67,7 @@ public partial class Main : Node2D
     /// Tile coordinate pairs kept in FIFO order, so the oldest pair comes out first.
     /// </summary>
     private readonly Queue<(int, int)> _predicted = new();
-    private double _predStepMs = 260d;
+    private double _predStepMs = Zenratro.Shared.GameConstants.StepMs;
     private double _screenshotAt = -1d;
     private double _screenshotDelay = 3.5;
     private double _quitAt = -1d;
@@ -275,7 +275,7 @@ public partial class Main : Node2D
         int tx = me.X + dx, ty = me.Y + dy;
         // Tiles are 32 pixels, so the +0.5 targets the tile centre. Example: player at (10, 5)
         // with code -1 gives tile (12, 5) and centre (400, 176).
-        var tileCenter = new Vector2((tx + 0.5f) * 32f, (ty + 0.5f) * 32f);
+        var tileCenter = new Vector2((tx + 0.5f) * Entity.TileSize, (ty + 0.5f) * Entity.TileSize);
         var view = GetViewport().GetVisibleRect().Size;
         // Horizontal centre is the midpoint between FieldL and the view width minus FieldR;
         // vertical centre is half of the height left above BottomH.

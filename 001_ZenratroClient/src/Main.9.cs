@@ -66,7 +66,7 @@ public partial class Main : Node2D
             }
             // Fires only after the auto-walk steps are used up, and aims at the tile centre (lifted
             // on a raised floor); for example, tile (3,5) becomes pixel (112,176).
-            if (_autoClick is { } ac && _autoWalk!.Length == 0) { _autoClick = null; ActionAt(new Vector2((ac.X + 0.5f) * 32, (ac.Y + 0.5f) * 32) + Entity.Lift(_world.Map?.ElevationAt(ac.X, ac.Y) ?? 0), true); }
+            if (_autoClick is { } ac && _autoWalk!.Length == 0) { _autoClick = null; ActionAt(new Vector2((ac.X + 0.5f) * Entity.TileSize, (ac.Y + 0.5f) * Entity.TileSize) + Entity.Lift(_world.Map?.ElevationAt(ac.X, ac.Y) ?? 0), true); }
             // While chat or any LineEdit has focus, keyboard directions are ignored but other
             // movement sources still run.
             if (_hud.Visible) HandleMovement(me, now, _chatInput.HasFocus() || GetViewport().GuiGetFocusOwner() is LineEdit);
@@ -221,7 +221,7 @@ public partial class Main : Node2D
         var i = 0;
         foreach (var fx in Enum.GetValues<SpellFx>())
         {
-            var offset = new Vector2((i % 4 - 1.5f) * 3.2f, (i / 4 - 1) * 3f) * 32;
+            var offset = new Vector2((i % 4 - 1.5f) * 3.2f, (i / 4 - 1) * 3f) * Entity.TileSize;
             _world.SpellEffects.RemoveAll(e => e.Item1 == -100 - i);
             _world.SpellEffects.Add((-100 - i, fx, now - WorldRenderer.FxDuration(fx) * 0.4, center + offset));
             i++;
