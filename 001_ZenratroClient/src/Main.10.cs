@@ -249,14 +249,14 @@ namespace Zenratro.Client
                 }
                 return null;
             }
-            var walls = _world.Map;
+            var map = _world.Map;
             var wpn = GameData.Default.Item(_world.Equipment[(int)EquipSlot.Weapon].Id);
             // Attack range: wands reach at least 4, ranged weapons use their range, anything else
             // is melee 1. Example: a wand with range 2 gives 4.
-            int have = wpn != null && wpn.IsWand ? Math.Max(wpn.Range, Rules.WandRange) : wpn != null && wpn.IsRanged ? wpn.Range : 1;
+            int reach = wpn != null && wpn.IsWand ? Math.Max(wpn.Range, Rules.WandRange) : wpn != null && wpn.IsRanged ? wpn.Range : 1;
             // Stands still only when in range and on the same elevation; otherwise it closes in.
-            if (Math.Max(Math.Abs(target.X - me.X), Math.Abs(target.Y - me.Y)) <= have
-                && (walls == null || walls.ElevationAt(me.X, me.Y) == walls.ElevationAt(target.X, target.Y))) return null;
+            if (Math.Max(Math.Abs(target.X - me.X), Math.Abs(target.Y - me.Y)) <= reach
+                && (map == null || map.ElevationAt(me.X, me.Y) == map.ElevationAt(target.X, target.Y))) return null;
             return FirstStepTowards(me, target);
         }
 

@@ -511,8 +511,8 @@ public partial class Main : Node2D
         w.Closed += bw => { _bags.Remove(bw); RemoveDock(dock); BagsChanged(); };
         _bags.Add(w);
         // Orders 0, 2, 2.5, 3 in this column become 0, 1, 2, 3.
-        var col1 = _docks.Where(o => EffCol(o) == EffCol(dock)).OrderBy(d => d.Order).ToList();   // okna z tego samego paska
-        for (int i = 0; i < col1.Count; i++) col1[i].Order = i;   // domknij luki po zamkniętych plecakach
+        var column = _docks.Where(o => EffCol(o) == EffCol(dock)).OrderBy(d => d.Order).ToList();   // okna z tego samego paska
+        for (int i = 0; i < column.Count; i++) column[i].Order = i;   // domknij luki po zamkniętych plecakach
         // A false Refresh closes the window at once through the Closed handler above.
         if (!w.Refresh(_world)) w.Close();                    // kontener zniknął pomiędzy żądaniami
         BagsChanged();
