@@ -137,8 +137,7 @@ namespace Zenratro.Client
             }
             // NPC talk starts from up to 3 tiles away, unlike the one-tile range used for ground
             // and pile actions.
-            int d = Math.Max(Math.Abs(npcE.X - me.X), Math.Abs(npcE.Y - me.Y));
-            if (d <= Rules.NpcTalkRange && me.Remaining(now) <= 0)
+            if (Math.Max(Math.Abs(npcE.X - me.X), Math.Abs(npcE.Y - me.Y)) <= Rules.NpcTalkRange && me.Remaining(now) <= 0)
             {
                 StopWalking();
                 _net?.Send(new PacketWriter(ClientOp.NpcTalk).I32(npcE.Id).U8(0xFF));

@@ -117,8 +117,7 @@ public partial class Main : Node2D
         // Otoczenie: dzień mętnieje, noc znika, nadciągająca zmiana zaciera granicę (ok. 4 s)
         if (_hud.Visible)
         {
-            var current = _world.CurrentArea;
-            var dark = current?.Dark ?? false;
+            var dark = _world.CurrentArea?.Dark ?? false;
             var upper = !dark && _world.Areas.Count > 0 && _world.CurrentArea == _world.Areas[0];
             var msToChange = Math.Max(0, _nightChangeAt - now);
             _dayClock.Night = _world.Night;
