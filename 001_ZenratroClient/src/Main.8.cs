@@ -13,6 +13,7 @@ using Godot;
 using Zenratro.Client.Net;
 using Zenratro.Client.UI;
 using Zenratro.Client.World;
+using Zenratro.Shared.Game;
 using Zenratro.Shared.Protocol;
 using static Godot.Key;
 
@@ -51,7 +52,7 @@ public partial class Main : Node2D
     {
         // The check runs only until equipment slot 14 first holds an item. After that, _bagsOpened
         // stops any further automatic opening.
-        if (!_bagsOpened && !_world.Equipment[14].IsEmpty)
+        if (!_bagsOpened && !_world.Equipment[(int)EquipSlot.Backpack].IsEmpty)
         {
             _bagsOpened = true;
             if (_savedBags == null) OpenBag(-1, null);
