@@ -200,7 +200,7 @@ namespace Zenratro.Client.World
             var rp = (at + m.Saddle[dir] - rider.Seat[dir] + new Vector2(0, -bob)).Round();
             // e.Look must be a valid index into Rules.Outfits; the rider texture name is that
             // outfit's name plus "_ride".
-            var outfit = Rules.Outfits[e.Look].Item1 + "_ride";
+            var outfit = Rules.Outfits[e.Look].Key + "_ride";
             var rt = OutfitDye.Tinted(outfit, rider, e.Colors);
             // The rider always uses column 0 of its facing row and has no walk frames of its own.
             DrawTextureRectRegion(rt, new Rect2(rp, new Vector2(rider.Cell, rider.Cell)),
@@ -241,7 +241,7 @@ namespace Zenratro.Client.World
         /// </summary>
         private void DrawProjectiles(double now)
         {
-            World.Projectiles.RemoveAll(p => now - p.Item3 > 320);
+            World.Projectiles.RemoveAll(p => now - p.T0 > 320);
             foreach (var (a, b, start, kind) in World.Projectiles)
             {
                 float t = (float)((now - start) / 320.0);
@@ -376,7 +376,7 @@ namespace Zenratro.Client.World
         private void DrawSpellEffects(double now)
         {
             var effects = World.SpellEffects;
-            effects.RemoveAll(e => now - e.Item3 > FxDuration(e.Item2));
+            effects.RemoveAll(e => now - e.T0 > FxDuration(e.Fx));
             for (int n = 0; n < effects.Count; n++)
             {
                 var (id, fx, start, at) = effects[n];
@@ -405,10 +405,10 @@ namespace Zenratro.Client.World
                     // 150 < 200 stops there. The last frame caps the walk.
                     double ms = (now - start) % System.Math.Max(1, anim.TotalMs);
                     int frame = 0;
-                    double end = anim.Frames[0].Item2;
+                    double end = anim.Frames[0].Ms;
                     while (frame < anim.Frames.Count - 1 && ms >= end)
-                        end += anim.Frames[++frame].Item2;
-                    Rect2 src = anim.Frames[frame].Item1;
+                        end += anim.Frames[++frame].Ms;
+                    Rect2 src = anim.Frames[frame].Rect;
                     // Bottom centres on the feet with the image's bottom 8 px below them. Feet
                     // centres on the feet. Head centres 11.2 px above the tile's top. Anything
                     // else centres on the chest.

@@ -64,7 +64,7 @@ public partial class WorldRenderer : Node2D {
 		ushort o = map.ObjectAt(x, y);
 		// The cached entry also keeps the tile's object id, so replacing the object at a tile
 		// makes the stored height stale and forces a recompute.
-		if (_rockH.TryGetValue((x, y), out var cached) && cached.Item1 == o) return cached.Item2;
+		if (_rockH.TryGetValue((x, y), out var cached) && cached.Obj == o) return cached.Height;
 		int height;
 		if ((kind is 1 or 2 or 10) && _cliffs != null) {
 			int level = RawMountainLevel(map, x, y);
@@ -199,7 +199,7 @@ public partial class WorldRenderer : Node2D {
 		// ground wins, and its index becomes the sprite variant; with no such side the result is
 		// 0.
 		foreach (int d in new[] { 0, 1, 3, 2 }) {
-			int nx = x + Sides[d].Item1, ny = y + Sides[d].Item2;
+			int nx = x + Sides[d].dx, ny = y + Sides[d].dy;
 			if (IsBlock(map, nx, ny, out _) || map.ElevationAt(nx, ny) > elev) return d;
 		}
 		return 0;
