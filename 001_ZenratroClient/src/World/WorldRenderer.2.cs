@@ -307,7 +307,7 @@ public partial class WorldRenderer : Node2D
                 if (map.ElevationAt(x, y - 1) == floor && floor < elev)
                     DrawCliffCell(x, y, elev - 1, snow, 16 + CliffVariant(x, y, 5));
                 if (map.ElevationAt(x - 1, y) == floor && floor < elev)
-                    DrawCliffCell(x, y, elev - 1, snow, TerraceH + CliffVariant(x, y, 6));
+                    DrawCliffCell(x, y, elev - 1, snow, 20 + CliffVariant(x, y, 6));
             }
         }
         if (!south && !east) return;

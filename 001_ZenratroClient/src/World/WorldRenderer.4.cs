@@ -577,8 +577,8 @@ namespace Zenratro.Client.World
                     case SpellFx.Shield:
                         // The outer ring stays at radius 20, while the inner ring pulls in by up
                         // to 4 px at mid-life and returns.
-                        DrawArc(chest, 20, 0, Mathf.Tau, T, new Color(0.45f, 0.65f, 1, fade), 3);
-                        DrawArc(chest, 20 - 4 * Mathf.Sin(t * Mathf.Pi), 0, Mathf.Tau, T,
+                        DrawArc(chest, 20, 0, Mathf.Tau, 32, new Color(0.45f, 0.65f, 1, fade), 3);
+                        DrawArc(chest, 20 - 4 * Mathf.Sin(t * Mathf.Pi), 0, Mathf.Tau, 32,
                                 new Color(0.75f, 0.85f, 1, fade * 0.6f), 2);
                         DrawCircle(chest, 19, new Color(0.4f, 0.6f, 1, fade * 0.15f));
                         break;
@@ -603,10 +603,10 @@ namespace Zenratro.Client.World
         /// <summary>A flattened ring on the ground.</summary>
         private void Ellipse(Vector2 center, float radius, Color color, float width)
         {
-            // T + 1 points, with angles stepping a 32nd of a turn and the vertical radius 0.55 of
+            // 33 points, with angles stepping a 32nd of a turn and the vertical radius 0.55 of
             // the horizontal, so the ring reads as lying on the ground.
-            var points = new Vector2[T + 1];
-            for (int k = 0; k <= T; k++)
+            var points = new Vector2[33];
+            for (int k = 0; k <= 32; k++)
             {
                 float angle = k * Mathf.Tau / 32;
                 points[k] = center + new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius * 0.55f);

@@ -110,11 +110,10 @@ public partial class WorldRenderer : Node2D
     /// <summary>Width of a cliff, tomb or pyramid sheet cell; the cells are 112 px tall.</summary>
     private const int CliffW = 96;
     /// <summary>
-    /// Border sheet columns per set. Cliff cells come in groups of four variants, so column 36 is the
-    /// cliff sheet's tile 9 (landNWE) that DrawMountainTop asks for.
+    /// Border sheet columns per set.
     /// </summary>
     private const int BorderCols = 36;
-    /// <summary>Height of one terrace step of a non-mountain block (RockHeight); also the first west-drop cliff cell.</summary>
+    /// <summary>Height of one terrace step of a non-mountain block (RockHeight).</summary>
     private const int TerraceH = 20;
     /// <summary>How long a footprint stays on the ground, in ms.</summary>
     private const double FootprintMs = 20000;

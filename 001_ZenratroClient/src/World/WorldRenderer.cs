@@ -387,7 +387,7 @@ public partial class WorldRenderer : Node2D {
 				int S = RH(x, y + 1), E = RH(x + 1, y), N = RH(x, y - 1), W = RH(x - 1, y);
 				// East faces use variant columns from 4 and south faces from 0. A face is drawn
 				// wherever the neighbour does not reach past level h.
-				if (E / step <= h) DrawCliffCell(x, y, h, mt, 4 + CliffVariant(x, y, h + KSandstone));
+				if (E / step <= h) DrawCliffCell(x, y, h, mt, 4 + CliffVariant(x, y, h + 4));
 				if (S / step <= h) DrawCliffCell(x, y, h, mt, CliffVariant(x, y, h + 13));
 				// Krawędzie szczytu (landWN, landWE) — tylko na najwyższym poziomie.
 				bool alone = rh == step && N == 0 && W == 0 && S == 0 && E == 0;   // osobny słupek → bez krawędzi
@@ -424,7 +424,7 @@ public partial class WorldRenderer : Node2D {
 		// below.
 		if (h == T && N == 0 && W == 0 && S == 0 && e == 0) {   // osobny słupek: płaski kafel + landNWE(9)
 			DrawTextureRect(arr[0], new Rect2(new Vector2(x * T, y * T) + Up(h), new Vector2(T, T)), false);
-			DrawCliffCellAt(x, y, h, mt, BorderCols + CliffVariant(x, y, 9));   // landNWE — JAWNIE tile 9
+			DrawCliffCellAt(x, y, h, mt, 36 + CliffVariant(x, y, 9));   // landNWE — JAWNIE tile 9
 			return;
 		}
 		// Obcięcie rogów, przy których oba sąsiednie boki są niższe.
