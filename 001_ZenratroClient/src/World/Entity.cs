@@ -57,7 +57,7 @@ public sealed class Entity
     public static double Now => FrameMs > 0 ? FrameMs : Godot.Time.GetTicksMsec();
     /// <summary>One tile, in pixels.</summary>
     public const int TileSize = Zenratro.Shared.GameConstants.TileSize;
-    public Vector2 TilePixel => new(X * 32, Y * 32);
+    public Vector2 TilePixel => new(X * TileSize, Y * TileSize);
 
     /// <summary>Snap every drawn position to this many points per pixel.</summary>
     public static float PixelSnap = 2f;

@@ -120,7 +120,7 @@ public partial class WorldRenderer : Node2D
             // A door runs vertically when a wall joins it from the north or south; a door with no
             // wall neighbours lies horizontal.
             bool vertical = n == 1 || s == 1;
-            Rect2 leaf = vertical ? new Rect2(X + off, Y, 8, 32) : new Rect2(X, Y + offY, 32, 8);
+            Rect2 leaf = vertical ? new Rect2(X + off, Y, 8, T) : new Rect2(X, Y + offY, T, 8);
             // A vertical leaf passes h as its south-neighbour height and a horizontal leaf passes
             // it as its east height, matching how the wall arms join.
             DrawPrism(leaf, h, vertical ? h : 0, vertical ? 0 : h, door[0], door[1], door[2],
@@ -164,9 +164,9 @@ public partial class WorldRenderer : Node2D
         // A vertical gate raises its south join only when a wall continues south, and a horizontal
         // gate does the same for the east.
         if (vertical)
-            DrawPrism(new Rect2(X + ox, Y, 8, 32), wh, s ? wh : 0, 0, bs[0], bs[1], bs[2], _wallTint);
+            DrawPrism(new Rect2(X + ox, Y, 8, T), wh, s ? wh : 0, 0, bs[0], bs[1], bs[2], _wallTint);
         else
-            DrawPrism(new Rect2(X, Y + oy, 32, 8), wh, 0, e ? wh : 0, bs[0], bs[1], bs[2], _wallTint);
+            DrawPrism(new Rect2(X, Y + oy, T, 8), wh, 0, e ? wh : 0, bs[0], bs[1], bs[2], _wallTint);
 
         // Facing block: a dark rim, the stone arch and its joints.
         DrawPoly(GateBlock(half + 3, 0), Ncol(0.20f, 0.18f, 0.16f));
@@ -251,20 +251,20 @@ public partial class WorldRenderer : Node2D
         {
             // North and west rails share a post in the top-left corner, and east and south rails
             // share one in the bottom-right.
-            Post(px0 + 1, py0 + 1); Rail(new Rect2(px0, py0 + 2, 32, 2));
+            Post(px0 + 1, py0 + 1); Rail(new Rect2(px0, py0 + 2, T, 2));
         }
         if (Water(x - 1, y))
         {
-            Post(px0 + 1, py0 + 1); Rail(new Rect2(px0 + 2, py0, 2, 32));
+            Post(px0 + 1, py0 + 1); Rail(new Rect2(px0 + 2, py0, 2, T));
         }
         if (Water(x + 1, y))
         {
             // Rails are 2px thick. The east one sits T - 4 in, lined up with its 3px post.
-            Post(px0 + T - 4, py0 + T - 4); Rail(new Rect2(px0 + T - 4, py0, 2, 32));
+            Post(px0 + T - 4, py0 + T - 4); Rail(new Rect2(px0 + T - 4, py0, 2, T));
         }
         if (Water(x, y + 1))
         {
-            Post(px0 + T - 4, py0 + T - 4); Rail(new Rect2(px0, py0 + T - 4, 32, 2));
+            Post(px0 + T - 4, py0 + T - 4); Rail(new Rect2(px0, py0 + T - 4, T, 2));
         }
     }
 
@@ -312,7 +312,7 @@ public partial class WorldRenderer : Node2D
         }
         if (!south && !east) return;
 
-        float top = elev * 32f, southTop = eSouth * 32f, eastTop = eEast * 32f;
+        float top = elev * Entity.ElevH, southTop = eSouth * Entity.ElevH, eastTop = eEast * Entity.ElevH;
         ushort ground = map.GroundAt(x, y);
         // Decks draw neither faces nor shadows.
         if (ground == _deckId) return;
@@ -357,7 +357,7 @@ public partial class WorldRenderer : Node2D
                 int cell = s && e ? 8 + variant : s ? variant : 4 + variant;
                 // Pyramid frames share the 96×112 size and the -40, -56 placement of the tomb
                 // walls, raised by 32 per level.
-                Vector2 at = new Vector2(x * T - 40, y * T - 56) + Up(lv * 32f);
+                Vector2 at = new Vector2(x * T - 40, y * T - 56) + Up(lv * Entity.ElevH);
                 DrawTextureRectRegion(_pyramid, new Rect2(at, new Vector2(96, 112)),
                     new Rect2(cell * CliffW, 0, 96, 112), null, false, true);
             }
@@ -378,7 +378,7 @@ public partial class WorldRenderer : Node2D
 
     void DrawTerraceTop(WorldMap map, int x, int y, int elev)
     {
-        float lift = elev * 32f;
+        float lift = elev * Entity.ElevH;
         bool southDrop = map.ElevationAt(x, y + 1) < elev;
         bool eastDrop = map.ElevationAt(x + 1, y) < elev;
         ushort ground = map.GroundAt(x, y);

@@ -42,7 +42,7 @@ public partial class WorldRenderer : Node2D
             // The generator is rebuilt from the stain's seed every frame, so the same draws give
             // the same spots; changing the order or number of rng calls reshapes every stain.
             var rng = new Random(c.Seed);
-            var p0 = new Vector2(c.X * 32 + 16, c.Y * 32 + 16 + (c.Pool ? 6 : 4)) + lift;
+            var p0 = new Vector2(c.X * T + 16, c.Y * T + 16 + (c.Pool ? 6 : 4)) + lift;
             // Only splashes get a per-stain jitter (-7..7 by -5..5); pools stay centred.
             if (!c.Pool)
                 p0 += new Vector2(rng.Next(-7, 8), rng.Next(-5, 6));
@@ -200,10 +200,10 @@ public partial class WorldRenderer : Node2D
             var start = i / 4f;
             Rect2 slice = (cliff, up) switch
             {
-                (-1, 0) => new Rect2(x * 32, y * 32, 32 * (1 - start), 32),
-                (0, -1) => new Rect2(x * 32, y * 32, 32, 32 * (1 - start)),
-                (0, 1) => new Rect2(x * 32, y * 32 + 32 * start, 32, 32 * (1 - start)),
-                _ => new Rect2(x * 32 + 32 * start, y * 32, 32 * (1 - start), 32),
+                (-1, 0) => new Rect2(x * T, y * T, T * (1 - start), T),
+                (0, -1) => new Rect2(x * T, y * T, T, T * (1 - start)),
+                (0, 1) => new Rect2(x * T, y * T + T * start, T, T * (1 - start)),
+                _ => new Rect2(x * T + T * start, y * T, T * (1 - start), T),
             };
             DrawPrism(slice, wallH * (i + 1), wallH * i, wallH * i,
                 tx[0], tx[1], tx[2], Colors.White);
@@ -444,7 +444,7 @@ public partial class WorldRenderer : Node2D
             var (ox, oy) = Corners[c];
             // Outer corners use the same rule as DrawEdgePieces, drawn as full square pieces.
             if (match(x + ox, y + oy) && !match(x + Sides[c].dx, y + Sides[c].dy) && !match(x + Sides[(c + 1) % 4].dx, y + Sides[(c + 1) % 4].dy))
-                DrawBorderPiece(new Rect2(x * T, y * T, 32, 32), _cliffEdge, x, y, 4 + c, 0);
+                DrawBorderPiece(new Rect2(x * T, y * T, T, T), _cliffEdge, x, y, 4 + c, 0);
         }
 
         // Дуги скруглённых углов — из текстуры земли.

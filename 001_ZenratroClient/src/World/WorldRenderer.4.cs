@@ -55,14 +55,14 @@ namespace Zenratro.Client.World
             // NPCs use column 0 of row e.Look in _npcs, with no animation or facing.
             if (e.Kind == EntityKind.Npc)
             {
-                DrawTextureRectRegion(_npcs, rect, new Rect2(0, e.Look * T, 32, 32), tint);
+                DrawTextureRectRegion(_npcs, rect, new Rect2(0, e.Look * T, T, T), tint);
                 return;
             }
             // Look 0 takes its column from the animation frame and its row from the facing value.
             if (e.Look == 0)
             {
                 // The player knight, rows by facing.
-                var src = new Rect2(e.AnimFrame(now) * T, (int)e.Facing * T, 32, 32);
+                var src = new Rect2(e.AnimFrame(now) * T, (int)e.Facing * T, T, T);
                 DrawTextureRectRegion(_knight, rect, src, tint);
             }
             else if (GameData.Default.Monster(e.Look)?.SpriteSize == 2)
@@ -85,12 +85,12 @@ namespace Zenratro.Client.World
             else
             {
                 // 32×32 creature sheet: rows by look.
-                var src = new Rect2(e.AnimFrame(now) * T, e.Look * T, 32, 32);
+                var src = new Rect2(e.AnimFrame(now) * T, e.Look * T, T, T);
                 if (e.FacingLeft)
                 {
                     // Same mirroring for the 32-pixel cell, about pos.X + 32.
-                    DrawSetTransform(pos + new Vector2(32, 0), 0, new Vector2(-1, 1));
-                    DrawTextureRectRegion(_creatures, new Rect2(0, 0, 32, 32), src, tint);
+                    DrawSetTransform(pos + new Vector2(T, 0), 0, new Vector2(-1, 1));
+                    DrawTextureRectRegion(_creatures, new Rect2(0, 0, T, T), src, tint);
                     DrawSetTransform(Vector2.Zero, 0, Vector2.One);
                 }
                 else DrawTextureRectRegion(_creatures, rect, src, tint);
