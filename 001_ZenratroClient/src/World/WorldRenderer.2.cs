@@ -51,7 +51,7 @@ public partial class WorldRenderer : Node2D
             // A 96×112 frame, cliff-sized; faded while the wall covers us.
             DrawTextureRectRegion(_tombWalls, new Rect2(new Vector2(x * T - 40, y * T - 56), new Vector2(96, 112)),
                 new Rect2((n * 3 + variant) * CliffW, 0, 96, 112),
-                WallCoversMe(x, y) ? new Color(1, 1, 1, 0.55f) : Colors.White, false, true);
+                WallCoversWatched(x, y) ? new Color(1, 1, 1, 0.55f) : Colors.White, false, true);
             // One section in eleven with an open south side gets a torch, never the third variant.
             if ((n & 4) != 0 && variant != 2 && h32 % 11 == 3) DrawWallTorch(x, y);
             // Sheet-drawn sandstone skips the prism below.

@@ -109,7 +109,7 @@ public partial class WorldRenderer : Node2D {
 		DrawTextureRectRegion(_objects, target, ObjSrc(o, Variant(x, y)), tint);
 	}
 	// Czy ściana zasłania kogoś z obserwowanych (stojącego za nią).
-	bool WallCoversMe(int x, int y) {
+	bool WallCoversWatched(int x, int y) {
 		// The loop does not stop at the first match, so every watched entity this wall hides is
 		// added to _covered. Counted walls lie after the entity in row order, up to 3 rows below.
 		// For example, an entity at (5,10) and a wall at (4,11) qualify if the rectangles overlap.
@@ -132,7 +132,7 @@ public partial class WorldRenderer : Node2D {
 		if (IsThinWall(map, x, y)) {
 			// _wallTint is set only around DrawThinWall and reset right after, so later draws are
 			// not faded.
-			_wallTint = WallCoversMe(x, y) ? new Color(1, 1, 1, 0.45f) : Colors.White;
+			_wallTint = WallCoversWatched(x, y) ? new Color(1, 1, 1, 0.45f) : Colors.White;
 			DrawThinWall(map, x, y, o);
 			_wallTint = Colors.White;
 			TileDefs defs = TileDefs.Default;
@@ -157,7 +157,7 @@ public partial class WorldRenderer : Node2D {
 			// strip.
 			DrawTextureRectRegion(_tombWalls, new Rect2(new Vector2(x * T - 40, y * T - 56), new Vector2(CliffW, 112)),
 				new Rect2((o == _gateClosed ? 48 : 49) * CliffW, 0, CliffW, 112),
-				WallCoversMe(x, y) ? new Color(1, 1, 1, 0.55f) : Colors.White);
+				WallCoversWatched(x, y) ? new Color(1, 1, 1, 0.55f) : Colors.White);
 			return;
 		}
 
