@@ -200,13 +200,13 @@ public partial class WorldRenderer : Node2D
         {
             // Each bar's top comes from PiersY at the bar's offset from the centre, minus half a
             // pixel.
-            float tpX = PiersY(b - mid) - .5f;
+            float top = PiersY(b - mid) - .5f;
             // An open gate raises the bar's foot to 6px below its top, but never lower than 16. A
             // bar whose top is not above 16 therefore ends up empty and is skipped.
-            float bot = open ? System.Math.Max(tpX - 6, 16) : 0;
-            if (tpX <= bot) continue;
-            DrawLine(Up(b, bot, 1.5f), Up(b, tpX, 1.5f), iron, 1.3f);
-            DrawLine(Up(b + .6f, bot, 1.5f), Up(b + .6f, tpX, 1.5f), shine, .5f);
+            float bot = open ? System.Math.Max(top - 6, 16) : 0;
+            if (top <= bot) continue;
+            DrawLine(Up(b, bot, 1.5f), Up(b, top, 1.5f), iron, 1.3f);
+            DrawLine(Up(b + .6f, bot, 1.5f), Up(b + .6f, top, 1.5f), shine, .5f);
             // The bar's tip.
             DrawLine(Up(b, bot, 1.5f), Up(b, bot - 2.5f, 1.5f), iron, 1.2f);
         }

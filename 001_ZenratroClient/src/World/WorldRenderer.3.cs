@@ -172,16 +172,16 @@ public partial class WorldRenderer : Node2D
     {
         var e = map.ElevationAt(x, y);
         // With no such neighbour the pair stays (0,-1), so the tile is drawn as rising north.
-        var cliff = 0; var up = -1;
+        var riseX = 0; var riseY = -1;
         foreach (var (dx, dy) in Sides)
-            if (map.ElevationAt(x + dx, y + dy) == e + 1) { (cliff, up) = (dx, dy); break; }
+            if (map.ElevationAt(x + dx, y + dy) == e + 1) { (riseX, riseY) = (dx, dy); break; }
         var gt = map.GroundAt(x, y);
         // Пирамида Тира: у её подножия — она, не пандус.
         if (_pyramid != null)
         {
             // Only a ramp rising west whose west neighbour is pyramid ground draws the whole
             // pyramid sprite instead, and then skips the ramp.
-            if (cliff == -1 && up == 0 && map.GroundAt(x - 1, y) == _pyramidId)  // западный сосед — пирамида: рисуем её целиком
+            if (riseX == -1 && riseY == 0 && map.GroundAt(x - 1, y) == _pyramidId)  // западный сосед — пирамида: рисуем её целиком
             {
                 DrawTextureRectRegion(_pyramid, new Rect2(new Vector2(x * T - 40, y * T - 56), new Vector2(96, 112)),
                     new Rect2(36 * T, 0, 96, 112));
@@ -198,7 +198,7 @@ public partial class WorldRenderer : Node2D
         for (var i = 0; i < 4; i++)   // брусочки срезают уступами, не плоскостью
         {
             var start = i / 4f;
-            Rect2 slice = (cliff, up) switch
+            Rect2 slice = (riseX, riseY) switch
             {
                 (-1, 0) => new Rect2(x * T, y * T, T * (1 - start), T),
                 (0, -1) => new Rect2(x * T, y * T, T, T * (1 - start)),
@@ -319,7 +319,7 @@ public partial class WorldRenderer : Node2D
         // Запасная крыша — призма с тайлами сверху.
         var tex = _roofTex![b.Roof % 3];
         // Middle row by integer division: Y0 = 4, Y1 = 7 gives 5.
-        var cxMid = (b.Y0 + b.Y1) / 2;              // конёк — средний ряд
+        var ridgeRow = (b.Y0 + b.Y1) / 2;           // конёк — средний ряд
         const float roofH = 52;
         var rect = new Rect2(x0, y0, x1 - x0, y1 - y0);
         var tint = new Color(0.55f, 0.48f, 0.45f, alpha);
@@ -331,7 +331,7 @@ public partial class WorldRenderer : Node2D
             {
                 // Rows north of the ridge are lit at 1.08, the ridge row at 1, rows south of it
                 // darkened to 0.84.
-                var shade = cy < cxMid ? 1.08f : cy == cxMid ? 1f : 0.84f;
+                var shade = cy < ridgeRow ? 1.08f : cy == ridgeRow ? 1f : 0.84f;
                 DrawTextureRect(tex, new Rect2(new Vector2(cx * T, cy * T) + Up(roofH), new Vector2(T, T)), false,
                     new Color(shade, shade, shade, alpha));
             }
@@ -343,7 +343,7 @@ public partial class WorldRenderer : Node2D
         var fx1 = x1 + lift.X;
         // The eave line runs through the middle of the ridge row, shifted by the same lift as the
         // roof tiles.
-        var roofLine = cxMid * T + 16 + lift.Y;
+        var roofLine = ridgeRow * T + 16 + lift.Y;
         DrawRect(new Rect2(fx0, roofLine - 2, fx1 - fx0, 4), new Color(0.3f, 0.2f, 0.16f, alpha));
         DrawRect(new Rect2(fx0, roofLine - 3, fx1 - fx0, 1), new Color(1, 1, 1, 0.25f * alpha));   // свет на карнизе
         // X0 * 7 % 5 gives 0..4, placing the chimney between a quarter and three quarters of the
@@ -452,7 +452,7 @@ public partial class WorldRenderer : Node2D
         // The arc shading samples the ground texture at the tile's variant column on the
         // cliff-edge row.
         var ov = new Vector2(Variant(x, y) * T, _cliffEdge * T);
-        var cellG = _ground!.GetSize();
+        var groundSize = _ground!.GetSize();
         for (var c = 0; c < 4; c++)
         {
             if (!round[c])
@@ -478,7 +478,7 @@ public partial class WorldRenderer : Node2D
             {
                 // UVs are taken before the tile origin is added, so the texture is sampled in
                 // tile-local pixels.
-                uvs[i] = (ov + pts[i]) / cellG;
+                uvs[i] = (ov + pts[i]) / groundSize;
                 pts[i] += o;
                 cols[i] = Colors.White;
             }
@@ -516,7 +516,7 @@ public partial class WorldRenderer : Node2D
         if (file == null)
             return;
         using var doc = System.Text.Json.JsonDocument.Parse(file.GetAsText());
-        var ids = TileDefs.Default;
+        var defs = TileDefs.Default;
         foreach (var prop in doc.RootElement.EnumerateObject())
         {
             // The "_sway" key lists decor indices that get drawn swaying.
@@ -530,7 +530,7 @@ public partial class WorldRenderer : Node2D
             // Other keys are ground names; "forest" goes into slot 255, and names with no matching
             // ground are skipped.
             var g = prop.Name == "forest" ? (ushort)255
-                : ids.Ground.Values.FirstOrDefault(t => t.Name == prop.Name)?.Id ?? (ushort)0;
+                : defs.Ground.Values.FirstOrDefault(t => t.Name == prop.Name)?.Id ?? (ushort)0;
             if (g == 0)
                 continue;
             _decorDensity[g] = prop.Value.GetProperty("density").GetSingle();
