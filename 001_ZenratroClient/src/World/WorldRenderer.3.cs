@@ -159,7 +159,7 @@ public partial class WorldRenderer : Node2D
             // Drawn bottom first so the top item ends up over the others; offsets run (4,4),
             // (2,2), (0,0).
             var item = stack[stack.Count - show + i];
-            var pos = new Vector2((float)(gx * T), (float)(gy * T)) + new Vector2(4 - i * 2, 4 - i * 2);   // выше и левее
+            var pos = new Vector2(gx * T, gy * T) + new Vector2(4 - i * 2, 4 - i * 2);   // выше и левее
             // Icon source comes from UI.ItemIcons by item id; each icon is drawn at 24 by 24.
             DrawTextureRectRegion(_items!, new Rect2(pos, new Vector2(24, 24)), UI.ItemIcons.Src(item.Id));
         }
@@ -281,9 +281,7 @@ public partial class WorldRenderer : Node2D
         // Фасад нарисован в спрайте — дом в полный рост, не призма из трёх плит.
         if (_townRoofs != null && _roofOf.TryGetValue((b.X0, b.Y0, b.X1, b.Y1), out var art))
         {
-            var pos = art.Pos;
-            var src = art.Src;
-            var dst = new Rect2(pos, src.Size);
+            var dst = new Rect2(art.Pos, art.Src.Size);
             var me = World!.Me;
             if (me != null)
             {
