@@ -177,7 +177,7 @@ public partial class WorldRenderer : Node2D {
 		if (o == _stairsUp && IsCaveMouth(map, x, y)) return;      // dziura w stoku = schodki W GÓRĘ → grota
 		int variant = o == _stairsUp ? StairsUpDir(map, x, y) : o == _pewId ? JoinedCol(map, x, y, o) : Variant(x, y);
 		Rect2 src = ObjSrc(o, variant);
-		// Cień rzutowany: TYLKO wysokie roślinki (user) — niskie/płaskie/skały i budowle nie.
+		// Cień rzutowany: TYLKO wysokie roślinki — niskie/płaskie/skały i budowle nie.
 		// Tylko na poziomie gruntu (pływające na platformach nie rzucają cienia).
 		if (_tallPlants.Contains(o) && map.ElevationAt(x, y) == 0)
 			DrawCastShadow(_objects, src, target.Position, T * 2, T * 2 - 4, 0.9f);
@@ -285,7 +285,7 @@ public partial class WorldRenderer : Node2D {
 		}
 		Vector2 pos; float size;
 		// When neither wall orientation holds, nothing is drawn and no light is registered.
-		if (wall) { pos = new Vector2(x * T + T / 2f, y * T + 8) + Up(24); size = T + 2; }   // wyżej, mniejszy (user)
+		if (wall) { pos = new Vector2(x * T + T / 2f, y * T + 8) + Up(24); size = T + 2; }   // wyżej, mniejszy
 		else return;
 		DrawTextureRectRegion(_objects, new Rect2(pos.X - size / 2, pos.Y - size * 0.75f, size, size),
 			ObjSrc(o, Variant(x, y)));
