@@ -90,20 +90,20 @@ public partial class BagViewPanel : PanelContainer
     {
         Items = items;
         ItemDef bagDef = GameData.Default.Item((ushort)bagId);
-        int free = 0;
+        int used = 0;
         for (int i = 0; i < _slots.Length; i++)
         {
             // Missing entries become default, and entries past the twentieth are never shown;
             // items must not be null, since its Length is read here.
             ItemSlotData it = i < items.Length ? items[i] : default;
-            if (!it.IsEmpty) free++;
+            if (!it.IsEmpty) used++;
             // A missing definition counts as not a container.
             bool isContainer = !it.IsEmpty && GameData.Default.Item(it.Id)?.Container == true;
             _slots[i].SetItem(it, isContainer ? "Prawy klik – otwórz." : "Prawy klik – weź do plecaka.");
         }
         // The count is of non-empty entries, so seven items give the bag's name followed by 7/20;
         // an unknown bagId shows Plecak.
-        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {free}/{20}";
+        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{20}";
         _icon.Texture = bagDef == null ? null : new AtlasTexture
         {
             Atlas = _atlas,

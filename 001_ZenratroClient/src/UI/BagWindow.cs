@@ -159,11 +159,11 @@ public partial class BagWindow : PanelContainer
         ItemDef bagDef = bag.IsEmpty ? null : GameData.Default.Item(bag.Id);
         // Counts non-empty entries on this page, stopping early if Backpack ends first; the title
         // shows that count over 20.
-        int free = 0;
+        int used = 0;
         // Ile slotów plecaka jest zajętych.
         for (int i = Page * 20; i < (Page + 1) * 20 && i < world.Backpack.Length; i++)
-            if (!world.Backpack[i].IsEmpty) free++;
-        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {free}/{20}";
+            if (!world.Backpack[i].IsEmpty) used++;
+        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{20}";
         _title.TooltipText = _title.Text;  // nazwa bywa przycięta w wąskim oknie
         _icon.Texture = bagDef == null ? null : new AtlasTexture
         {
