@@ -35,7 +35,7 @@ public partial class BagViewPanel : PanelContainer
     private Button _up;
 
     // Siatka 4x5 — okno mieści cały plecak.
-    private readonly ItemSlot[] _slots = new ItemSlot[20];
+    private readonly ItemSlot[] _slots = new ItemSlot[Rules.BackpackSize];
     private Texture2D _atlas;
 
     public override void _Ready()
@@ -75,7 +75,7 @@ public partial class BagViewPanel : PanelContainer
             // Copied on each pass so each handler reports its own index, 0 to 19, not the loop's
             // final value.
             int index = i;
-            var slot = new ItemSlot(_atlas) { SlotRef = 4000 + i };
+            var slot = new ItemSlot(_atlas) { SlotRef = Rules.BagViewRef + i };
             // The slot's own argument is dropped in favour of its grid position.
             slot.Clicked += (_) => SlotClicked?.Invoke(index);
             slot.Moved += (from, to) => MoveRequested?.Invoke(from, to);
@@ -103,7 +103,7 @@ public partial class BagViewPanel : PanelContainer
         }
         // The count is of non-empty entries, so seven items give the bag's name followed by 7/20;
         // an unknown bagId shows Plecak.
-        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{20}";
+        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{Rules.BackpackSize}";
         _icon.Texture = bagDef == null ? null : new AtlasTexture
         {
             Atlas = _atlas,

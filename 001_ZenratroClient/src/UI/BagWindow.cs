@@ -37,7 +37,7 @@ public partial class BagWindow : PanelContainer
 
     // Link = plecak w Backpack, którego zawartość pokazuje okno; -1 = plecak noszony na ciele.
     public int Link { get; private set; }
-    private readonly ItemSlot[] _slots = new ItemSlot[20];
+    private readonly ItemSlot[] _slots = new ItemSlot[Rules.BackpackSize];
     private Texture2D _atlas;
     // Strona w Backpack: 0 = plecak noszony na ciele, dalej plecaki w środku.
     // Ustawiana w Refresh.
@@ -83,7 +83,7 @@ public partial class BagWindow : PanelContainer
             // dividing by 20 gives the page that bag lies on. Example: Page 3 with BagLinks[2] =
             // 27 gives parent 1 and Link = BagLinks[0], while BagLinks[2] = 5 gives parent 0 and
             // Link = -1, the worn bag.
-            int parent = _world.BagLinks[Page - 1] / 20;
+            int parent = _world.BagLinks[Page - 1] / Rules.BackpackSize;
             Link = parent == 0 ? -1 : _world.BagLinks[parent - 1];
             // Refresh recomputes Page from the new Link before listeners hear of the change.
             Refresh(_world);
@@ -117,7 +117,7 @@ public partial class BagWindow : PanelContainer
             {
                 // Page is read at click time, so later refreshes need no rewiring of these
                 // handlers.
-                int absolute = Page * 20 + index;
+                int absolute = Page * Rules.BackpackSize + index;
                 // plecak w plecaku: PPM otwiera jego okno; inaczej użyj/załóż
                 if (_world != null && _world.ChildPage(absolute) > 0)
                     BagClicked?.Invoke(absolute);
@@ -151,19 +151,19 @@ public partial class BagWindow : PanelContainer
         int page = Link < 0 ? 0 : world.ChildPage(Link);
         if (page <= 0 && Link >= 0) return false;
         // okno główne (Page 0) żyje póki plecak jest na ciele
-        if (Link < 0 && world.Equipment[14].IsEmpty) return false;
+        if (Link < 0 && world.Equipment[(int)EquipSlot.Backpack].IsEmpty) return false;
         Page = page;
         // Page 0 takes its name and icon from Equipment[14], and other pages take them from the
         // bag at Link.
-        ItemSlotData bag = Page == 0 ? world.Equipment[14] : world.Backpack[Link];
+        ItemSlotData bag = Page == 0 ? world.Equipment[(int)EquipSlot.Backpack] : world.Backpack[Link];
         ItemDef bagDef = bag.IsEmpty ? null : GameData.Default.Item(bag.Id);
         // Counts non-empty entries on this page, stopping early if Backpack ends first; the title
         // shows that count over 20.
         int used = 0;
         // Ile slotów plecaka jest zajętych.
-        for (int i = Page * 20; i < (Page + 1) * 20 && i < world.Backpack.Length; i++)
+        for (int i = Page * Rules.BackpackSize; i < (Page + 1) * Rules.BackpackSize && i < world.Backpack.Length; i++)
             if (!world.Backpack[i].IsEmpty) used++;
-        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{20}";
+        _title.Text = $"{bagDef?.Name ?? "Plecak"}  {used}/{Rules.BackpackSize}";
         _title.TooltipText = _title.Text;  // nazwa bywa przycięta w wąskim oknie
         _icon.Texture = bagDef == null ? null : new AtlasTexture
         {
@@ -173,7 +173,7 @@ public partial class BagWindow : PanelContainer
         _up.Visible = Page > 0;
         for (int i = 0; i < _slots.Length; i++)
         {
-            int absolute = Page * 20 + i;
+            int absolute = Page * Rules.BackpackSize + i;
             // Reassigned on every refresh so each slot carries the address of its place on the
             // current page; Page 2, slot 3 gives 43.
             _slots[i].SlotRef = absolute;

@@ -359,13 +359,13 @@ public partial class HotkeyBar : VBoxContainer
         {
             return World.Backpack[r];
         }
-        if (r is >= 2000 and < 2015)
+        if (r is >= Rules.EquipRef and < Rules.EquipRef + Rules.EquipSlotCount)
         {
-            return World.Equipment[r - 2000];
+            return World.Equipment[r - Rules.EquipRef];
         }
-        if (r is >= 2100 and < 2105)
+        if (r is >= Rules.QuiverRef and < Rules.QuiverRef + Rules.QuiverSize)
         {
-            return World.Quiver[r - 2100];
+            return World.Quiver[r - Rules.QuiverRef];
         }
         return null;
     }
