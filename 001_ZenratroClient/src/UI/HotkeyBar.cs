@@ -894,7 +894,7 @@ public partial class HotkeyBar : VBoxContainer
         // shows tenths with a comma, so 450 gives 0,5.
         string label = left >= 1000 ? ((int)Math.Ceiling(left / 1000.0)).ToString() : $"{left / 1000.0:0.0}".Replace('.', ',');
         // 18 px text when the cell is 40 or 46 px, 15 px at 34.
-        int fs = Cell >= Count ? 18 : 15;   // wieksze pole – wiekszy licznik
+        int fs = Cell >= 40 ? 18 : 15;   // wieksze pole – wiekszy licznik
         Vector2 size = font.GetStringSize(label, HorizontalAlignment.Left, -1, fs);
         Vector2 origin = new((Cell - size.X) / 2f, (Cell + size.Y) / 2f - 3);
         cell.DrawStringOutline(font, origin, label, HorizontalAlignment.Left, -1, fs, 4, Colors.Black);
@@ -934,11 +934,11 @@ public partial class HotkeyBar : VBoxContainer
                     // item.
                     count = World?.Backpack.Count(s => s.Id == def.Id) ?? 0;   // do podpowiedzi: ile sztuk w plecaku (napoj nie sklada sie)
                 }
-                // The font size passed is PageSize, 10, and the number sits 2 px in from the
+                // The font size passed is 10, and the number sits 2 px in from the
                 // bottom-right corner.
-                Vector2 size = font.GetStringSize(sub, HorizontalAlignment.Left, -1, PageSize);
-                cell.DrawStringOutline(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, PageSize, 3, Colors.Black);
-                cell.DrawString(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, PageSize, Colors.White);
+                Vector2 size = font.GetStringSize(sub, HorizontalAlignment.Left, -1, 10);
+                cell.DrawStringOutline(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, 10, 3, Colors.Black);
+                cell.DrawString(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, 10, Colors.White);
                 cell.TooltipText = $"{def.Name} ({count} w plecaku)";
             }
         }
@@ -965,9 +965,9 @@ public partial class HotkeyBar : VBoxContainer
                 cell.DrawLine(d - new Vector2(3.5f, 0), d + new Vector2(3.5f, 0), ring, 1.6f);
                 cell.DrawLine(d - new Vector2(0, 3.5f), d + new Vector2(0, 3.5f), ring, 1.6f);
                 string sub = n.ToString();
-                Vector2 size = font.GetStringSize(sub, HorizontalAlignment.Left, -1, PageSize);
-                cell.DrawStringOutline(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, PageSize, 3, Colors.Black);
-                cell.DrawString(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, PageSize, Colors.White);
+                Vector2 size = font.GetStringSize(sub, HorizontalAlignment.Left, -1, 10);
+                cell.DrawStringOutline(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, 10, 3, Colors.Black);
+                cell.DrawString(font, new Vector2(Cell - size.X - 2, Cell - 2), sub, HorizontalAlignment.Left, -1, 10, Colors.White);
                 cell.TooltipText = $"{spell.Name} – {spell.Mana} many\n{spell.Desc}\nKamienie runiczne w plecaku: {n}";
             }
             else
@@ -978,9 +978,9 @@ public partial class HotkeyBar : VBoxContainer
                 // Names of up to 6 characters are shown whole; longer ones keep the first two
                 // words cut to 3 letters, so Magic Shield becomes Mag Shi.
                 string text = label.Length <= 6 ? label : string.Join(' ', label.Split(' ').Take(2).Select(w => w.Length > 3 ? w[..3] : w));
-                Vector2 size = font.GetStringSize(text, HorizontalAlignment.Left, -1, PageSize);
-                cell.DrawStringOutline(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), text, HorizontalAlignment.Left, -1, PageSize, 3, Colors.Black);
-                cell.DrawString(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), text, HorizontalAlignment.Left, -1, PageSize, ring);
+                Vector2 size = font.GetStringSize(text, HorizontalAlignment.Left, -1, 10);
+                cell.DrawStringOutline(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), text, HorizontalAlignment.Left, -1, 10, 3, Colors.Black);
+                cell.DrawString(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), text, HorizontalAlignment.Left, -1, 10, ring);
                 cell.TooltipText = spell == null ? "Zaklęcie " + text : $"{spell.Name} – {spell.Mana} many\n{spell.Desc}";
             }
         }
@@ -990,9 +990,9 @@ public partial class HotkeyBar : VBoxContainer
             cell.DrawCircle(new Vector2(Cell / 2f, Cell / 2f + 3), Cell * 0.3f, new Color(0.6f, 0.8f, 1f, 0.18f));
             // Texts over 6 characters keep 5 and an ellipsis, so hello world becomes hello….
             string shown = txt.Length <= 6 ? txt : txt[..5] + "…";
-            Vector2 size = font.GetStringSize(shown, HorizontalAlignment.Left, -1, PageSize);
-            cell.DrawStringOutline(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), shown, HorizontalAlignment.Left, -1, PageSize, 3, Colors.Black);
-            cell.DrawString(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), shown, HorizontalAlignment.Left, -1, PageSize, new Color("bfe0ff"));
+            Vector2 size = font.GetStringSize(shown, HorizontalAlignment.Left, -1, 10);
+            cell.DrawStringOutline(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), shown, HorizontalAlignment.Left, -1, 10, 3, Colors.Black);
+            cell.DrawString(font, new Vector2((Cell - size.X) / 2f, Cell / 2f + 8), shown, HorizontalAlignment.Left, -1, 10, new Color("bfe0ff"));
             cell.TooltipText = "„" + txt + "”\nWysyłane na czat (słowa czaru z imieniem gracza rzucają czar).";
         }
         else
@@ -1025,8 +1025,8 @@ public partial class HotkeyBar : VBoxContainer
             {
                 key = key[..5];
             }
-            cell.DrawStringOutline(font, new Vector2(3, 11), key, HorizontalAlignment.Left, -1, PageSize, 3, Colors.Black);
-            cell.DrawString(font, new Vector2(3, 11), key, HorizontalAlignment.Left, -1, PageSize, new Color("f2d16b"));
+            cell.DrawStringOutline(font, new Vector2(3, 11), key, HorizontalAlignment.Left, -1, 10, 3, Colors.Black);
+            cell.DrawString(font, new Vector2(3, 11), key, HorizontalAlignment.Left, -1, 10, new Color("f2d16b"));
         }
     }
 
