@@ -8,6 +8,7 @@
  */
 using Godot;
 using System.Collections.Generic;
+using Zenratro.Shared.Game;
 
 namespace Zenratro.Client.UI;
 
@@ -207,7 +208,7 @@ public partial class DialogPanel : PanelContainer
         // Paginacja przy >10 opcjach: Page Up/Page Down zmieniają stronę tylko przy włączonej paginacji.
         _nav = null;
         // The navigation bar goes after all the rows and before the close button.
-        if (options.Count > 10)
+        if (options.Count > Rules.DialogOptionsPerPage)
         {
             _nav = new HBoxContainer();
             _nav.AddThemeConstantOverride("separation", 8);
@@ -244,7 +245,7 @@ public partial class DialogPanel : PanelContainer
     /// This is ceiling division with a minimum of one page. For example, 23 options give (23+9)/10
     /// = 3 pages, and 0 options give 1 page.
     /// </summary>
-    private int Pages => System.Math.Max(1, (_optionCount + 10 - 1) / 10);
+    private int Pages => System.Math.Max(1, (_optionCount + Rules.DialogOptionsPerPage - 1) / Rules.DialogOptionsPerPage);
 
     /// <summary>
     /// Maps an option index to its digit key label. Indices 0..8 become 1..9, index 9 becomes 0,
@@ -258,7 +259,7 @@ public partial class DialogPanel : PanelContainer
         // Out-of-range requests, such as Prev on page 0, are clamped rather than rejected.
         _page = System.Math.Clamp(page, 0, Pages - 1);
         for (int i = 0; i < _rows.Count; i++)
-            _rows[i].Visible = i / 10 == _page;
+            _rows[i].Visible = i / Rules.DialogOptionsPerPage == _page;
         if (_nav != null)
         {
             // _prev, _next and _pageLabel are only touched when _nav exists, and ShowDialog
@@ -287,7 +288,7 @@ public partial class DialogPanel : PanelContainer
         if (key >= Key.Kp0 && key <= Key.Kp9) return false; // klawiatura numeryczna — tylko dokładne cyfry
         if (slot < 0 || slot >= 10) return false;
         // The slot is relative to the visible page. On page 1, key 3 selects option 12.
-        int i = _page * 10 + slot;
+        int i = _page * Rules.DialogOptionsPerPage + slot;
         if (i >= _optionCount) return false;
         // Reports the slider's current value. A row without a slider presses its own option
         // button, so it reports what a click reports; a transfer row then only focuses its name
