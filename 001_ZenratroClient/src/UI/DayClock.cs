@@ -5,6 +5,7 @@
  * _Process redraws the clock every frame and rebuilds the tooltip text through Describe.
  */
 using Godot;
+using Zenratro.Shared.Game;
 
 namespace Zenratro.Client.UI;
 
@@ -46,7 +47,7 @@ public partial class DayClock : Control
     {
         // Full cycle: 2,400,000 ms (30 min of day plus 10 min of night). Day covers fractions 0 to
         // 0.75 and night covers 0.75 to 1.
-        double day = 1_800_000, night = 600_000, full = day + night;
+        double day = Rules.DayMs, night = Rules.NightMs, full = day + night;
         if (MsToChange < 0)
             return Night ? (day + night / 2) / full : (day / 2) / full;
         double left = System.Math.Max(0, MsToChange);
@@ -90,8 +91,8 @@ public partial class DayClock : Control
     public override void _Draw()
     {
         Vector2 c = new(Dim / 2f, Dim / 2f);
-        double full = 2_400_000;
-        float split = (float)(1_800_000d / full * Mathf.Tau);
+        double full = Rules.DayMs + Rules.NightMs;
+        float split = (float)(Rules.DayMs / full * Mathf.Tau);
         // An angle of Pi points left, and Godot's y axis points down, so larger angles run
         // clockwise on screen from there.
         float top = Mathf.Pi;
