@@ -36,7 +36,7 @@ public partial class DayClock : Control
     {
         QueueRedraw(); // odliczanie i wskazowka aktualizuja sie ruchem
         double now = Time.GetTicksMsec();
-        // _Lastoip starts at 0, so the tooltip text is rebuilt at most once per second instead of
+        // _lastTip starts at 0, so the tooltip text is rebuilt at most once per second instead of
         // every frame.
         if (now - _lastTip > 1000) { _lastTip = now; TooltipText = Describe(); }
     }
