@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
+using Zenratro.Shared;
 using Zenratro.Shared.Game;
 
 namespace Zenratro.Client.UI;
@@ -90,7 +91,7 @@ public partial class CharacterSelectPanel : CenterContainer
         col.AddChild(Ui.Label("Nowa postać", 14, UiTheme.Accent));
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 8);
-        _newName = new LineEdit { PlaceholderText = $"Nazwa postaci, np. Rycerz Zbigniew", MaxLength = 20, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _newName = new LineEdit { PlaceholderText = $"Nazwa postaci, np. Rycerz Zbigniew", MaxLength = GameConstants.MaxNameLength, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         // Pressing Enter in the name field follows the same validation path as the button.
         _newName.TextSubmitted += _ => Create();
         row.AddChild(_newName);
@@ -114,7 +115,7 @@ public partial class CharacterSelectPanel : CenterContainer
         var name = _newName.Text.Trim();
         // For example, "  Al  " trims to "Al", which has length 2, so it is rejected here without
         // entering the busy state.
-        if (name.Length < 3)
+        if (name.Length < GameConstants.MinNameLength)
         {
             _error.Text = "Nazwa musi mieć co najmniej 3 litery.";
             return;

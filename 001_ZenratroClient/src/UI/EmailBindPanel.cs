@@ -59,11 +59,11 @@ public partial class EmailBindPanel : PanelContainer
         _email = new LineEdit { PlaceholderText = "np. ktos@mail.example", MaxLength = 100 };
         all.AddChild(_email);
         all.AddChild(Ui.Label("Hasło konta", 13));
-        _password = new LineEdit { Secret = true, MaxLength = 64 };
+        _password = new LineEdit { Secret = true, MaxLength = GameConstants.MaxPasswordLength };
         all.AddChild(_password);
         _repeatLabel = Ui.Label("Powtórz hasło (nowe konto)", 13);
         all.AddChild(_repeatLabel);
-        _repeat = new LineEdit { Secret = true, MaxLength = 64 };
+        _repeat = new LineEdit { Secret = true, MaxLength = GameConstants.MaxPasswordLength };
         all.AddChild(_repeat);
         // Enter przechodzi dalej (i na końcu zapisuje).
         _email.TextSubmitted    += _ => _password.GrabFocus();
