@@ -70,7 +70,7 @@ public partial class ControlsPage : ScrollContainer
             var name = Ui.Label(def.Name, 13);
             name.CustomMinimumSize = new Vector2(240, 0);
             row.AddChild(name);
-            for (var slot = 0; slot < 3; slot++)
+            for (var slot = 0; slot < Keybinds.Slots; slot++)
             {
                 // A per-iteration copy, because every lambda would otherwise share the loop
                 // variable and see 3 after the loop ends.
