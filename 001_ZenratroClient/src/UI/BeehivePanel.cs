@@ -52,12 +52,12 @@ public partial class BeehivePanel : PanelContainer
         var title = Ui.Label("Ul", 17, CraftUi.Gold);
         title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         head.AddChild(title);
-        var x = new Button { Text = "×", FocusMode = FocusModeEnum.None,
+        var close = new Button { Text = "×", FocusMode = FocusModeEnum.None,
                              CustomMinimumSize = new Vector2(28, 26) };
         // Closing only hides the panel; the stored coordinates and the built slots stay until the
         // next Open.
-        x.Pressed += () => Visible = false;
-        head.AddChild(x);
+        close.Pressed += () => Visible = false;
+        head.AddChild(close);
         lay.AddChild(head);
 
         _bees = Ui.Label("", 14, CraftUi.Gold);

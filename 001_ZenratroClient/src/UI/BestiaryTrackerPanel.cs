@@ -44,10 +44,10 @@ public partial class BestiaryTrackerPanel : PanelContainer
         open.AddThemeFontSizeOverride("font_size", 11);
         open.Pressed += () => OpenBestiary?.Invoke();
         head.AddChild(open);
-        var x = Ui.HeadButton(new Button { Text = "×", FocusMode = FocusModeEnum.None, CustomMinimumSize = new Vector2(18, 18),
+        var close = Ui.HeadButton(new Button { Text = "×", FocusMode = FocusModeEnum.None, CustomMinimumSize = new Vector2(18, 18),
             TooltipText = "Zamknij okno (włączysz je ikoną w tabeli postaci)" });
-        x.Pressed += () => CloseRequested?.Invoke();
-        head.AddChild(x);
+        close.Pressed += () => CloseRequested?.Invoke();
+        head.AddChild(close);
         v.AddChild(head);
         var scroll = new ScrollContainer { SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
         _rows = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
