@@ -99,8 +99,7 @@ public partial class BattlePanel : PanelContainer
         // Builds a toggle whose new state is written back through set before FiltersChanged fires.
         Button Filter(string text, string tip, bool on, Action<bool> set)
         {
-            var c = new Button { Text = text, ToggleMode = true, ButtonPressed = on, FocusMode = FocusModeEnum.None, TooltipText = tip };
-            var b = Ui.HeadButton(c);
+            var b = Ui.HeadButton(new Button { Text = text, ToggleMode = true, ButtonPressed = on, FocusMode = FocusModeEnum.None, TooltipText = tip });
             b.Toggled += v =>
             {
                 set(v);

@@ -87,10 +87,9 @@ public partial class BeehivePanel : PanelContainer
 
     private TextureRect IconRect(string key, float size)
     {
-        GameData data = GameData.Default;
         // An unknown key falls back to id 0 rather than throwing.
-        ushort id = data.ItemsByKey.TryGetValue(key, out ItemDef? def) ? def.Id : (ushort)0;
-        var tex = new TextureRect
+        ushort id = GameData.Default.ItemsByKey.TryGetValue(key, out ItemDef? def) ? def.Id : (ushort)0;
+        return new TextureRect
         {
             Texture = CraftUi.Icon(_items, id), CustomMinimumSize = new Vector2(size, size),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,
@@ -98,7 +97,6 @@ public partial class BeehivePanel : PanelContainer
             TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
             MouseFilter = MouseFilterEnum.Ignore,
         };
-        return tex;
     }
 
     public void Open(int x, int y, int bees, int needBees, int honey, int cap, int wax, int secs)
