@@ -105,9 +105,9 @@ public partial class CharacterSelectPanel : CenterContainer
         col.AddChild(_error);
 
         // With focus disabled, keyboard navigation stays on the rows and the name field.
-        var quit = new LinkButton { Text = "Wyloguj z konta", SizeFlagsHorizontal = SizeFlags.ShrinkCenter, FocusMode = Control.FocusModeEnum.None };
-        quit.Pressed += () => LogoutRequested?.Invoke();
-        col.AddChild(quit);
+        var logout = new LinkButton { Text = "Wyloguj z konta", SizeFlagsHorizontal = SizeFlags.ShrinkCenter, FocusMode = Control.FocusModeEnum.None };
+        logout.Pressed += () => LogoutRequested?.Invoke();
+        col.AddChild(logout);
     }
 
     void Create()
