@@ -197,7 +197,7 @@ public partial class HuntPanel : PanelContainer
         long profit = _loot - _supplies;
         // The hourly balance is truncated toward zero by the cast, the same as the other rates.
         _values["balance"].Text = Fmt(profit) + " zł (" + Fmt((long)(profit / hours)) + "/h)";
-        ((Control)_values["balance"]).AddThemeColorOverride("font_color", profit >= 0 ? new Color(0.45f, 0.95f, 0.45f) : new Color(1f, 0.45f, 0.4f));
+        _values["balance"].AddThemeColorOverride("font_color", profit >= 0 ? new Color(0.45f, 0.95f, 0.45f) : new Color(1f, 0.45f, 0.4f));
         _values["dmg"].Text = Fmt(_damage);
         _values["dmgh"].Text = Fmt((long)(_damage / hours));
         _values["heal"].Text = Fmt(_healing);

@@ -64,7 +64,7 @@ public partial class ReputationPanel : PanelContainer
         // QueueFree deletes at the end of the frame, so the old cards leave the screen together
         // with the rebuild and are never shown twice.
         foreach (var child in _rows.GetChildren())
-            ((Node)child).QueueFree();
+            child.QueueFree();
 
         foreach (var f in factions)
             _rows.AddChild(Row(f, travelWaitMin));

@@ -127,7 +127,7 @@ public partial class WeeklyPanel : PanelContainer
         _rerolls = rerolls;
         // QueueFree removes the old cards only at the end of the frame, so until then _rows holds
         // them next to the new ones.
-        foreach (var child in _rows.GetChildren()) ((Node)child).QueueFree();
+        foreach (var child in _rows.GetChildren()) child.QueueFree();
         foreach (var c in list) _rows.AddChild(Row(c));
 
         int done = 0;
