@@ -154,7 +154,7 @@ public partial class ItemSlot : Control
                 // star.
                 if (def!.Quality > 0) { string q = def.Quality == 2 ? "★★" : "★"; var qc = def.Quality == 2 ? new Color("d38cff") : new Color("ffd24a"); DrawStringOutline(font, new Vector2(3, 15), q, HorizontalAlignment.Left, -1, 11, 3, Colors.Black); DrawString(font, new Vector2(3, 15), q, HorizontalAlignment.Left, -1, 11, qc); }
                 // Right-aligned 3 pixels from the edge, opposite the stars.
-                if (def.Upgrade > 0) { const string p = "+"; string u = p + def.Upgrade; var uSz = font.GetStringSize(u, HorizontalAlignment.Left, -1, 11); DrawStringOutline(font, new Vector2(SlotSize - uSz.X - 3, 15), u, HorizontalAlignment.Left, -1, 11, 3, Colors.Black); DrawString(font, new Vector2(SlotSize - uSz.X - 3, 15), u, HorizontalAlignment.Left, -1, 11, new Color("7fe0ff")); }
+                if (def.Upgrade > 0) { string u = "+" + def.Upgrade; var uSz = font.GetStringSize(u, HorizontalAlignment.Left, -1, 11); DrawStringOutline(font, new Vector2(SlotSize - uSz.X - 3, 15), u, HorizontalAlignment.Left, -1, 11, 3, Colors.Black); DrawString(font, new Vector2(SlotSize - uSz.X - 3, 15), u, HorizontalAlignment.Left, -1, 11, new Color("7fe0ff")); }
             }
             // Shown for stacks above one that are not containers, and always when BurnSec is
             // positive, even at count 1.

@@ -291,8 +291,8 @@ public partial class StatusPanel : PanelContainer
         long have = Math.Clamp(s.Exp - s.ExpThisLevel, 0, span);
         Set("Poziom", s.Level.ToString(), have, span);
         _rows["Poziom"].bar.TooltipText = $"Doświadczenie {s.Exp} / {s.ExpNextLevel} ({have * 100 / span}%)";
-        string hpRow = "Życie"; Set(hpRow, $"{s.Hp}/{s.MaxHp}", s.Hp, s.MaxHp);
-        string manaRow = "Mana"; Set(manaRow, $"{s.Mana}/{s.MaxMana}", s.Mana, s.MaxMana);
+        Set("Życie", $"{s.Hp}/{s.MaxHp}", s.Hp, s.MaxHp);
+        Set("Mana", $"{s.Mana}/{s.MaxMana}", s.Mana, s.MaxMana);
         var sk = world.Skills;
         void Bonused(string row, Zenratro.Shared.Game.SkillType t)
         {

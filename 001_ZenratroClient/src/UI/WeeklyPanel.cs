@@ -194,8 +194,7 @@ public partial class WeeklyPanel : PanelContainer
         v.AddChild(prog);
 
         // The raw Kind text is shown under the bar even when the icon fell back to a bullet.
-        var kind = Ui.Label(c.Kind, 11, CraftUi.Dim);
-        v.AddChild(kind);
+        v.AddChild(Ui.Label(c.Kind, 11, CraftUi.Dim));
         return card;
     }
 }
