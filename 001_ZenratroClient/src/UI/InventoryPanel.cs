@@ -37,7 +37,7 @@ public partial class InventoryPanel : PanelContainer
     /// Indexed by the EquipSlot value cast to int and filled by EquipSlotControl. Refresh reads
     /// every index, so _Ready is expected to have filled each one first.
     /// </summary>
-    readonly ItemSlot[] _equipment = new ItemSlot[15];
+    readonly ItemSlot[] _equipment = new ItemSlot[Rules.EquipSlotCount];
     Button? _furButton;
     Button? _followButton;
     PanelContainer? _furWindow;
@@ -45,7 +45,7 @@ public partial class InventoryPanel : PanelContainer
     Label? _quiverTitle;
 
     /// The cells of the quiver's window, with a running count in its title.
-    readonly ItemSlot[] _quiver = new ItemSlot[5];
+    readonly ItemSlot[] _quiver = new ItemSlot[Rules.QuiverSize];
 
     /// <summary>
     /// EquipSlotControl looks a slot up here, so a slot with no entry throws KeyNotFoundException.
@@ -87,7 +87,7 @@ public partial class InventoryPanel : PanelContainer
         // _atlas is loaded in _Ready, so this works only after that load.
         var cell = new ItemSlot(_atlas!, label)
         {
-            SlotRef = 2000 + (int)es,
+            SlotRef = Rules.EquipRef + (int)es,
             EmptyIcon = UiIcons.Get(SlotIcons[es]),
         };
         cell.Looked += t => LookRequested?.Invoke(t);
@@ -290,11 +290,11 @@ public partial class InventoryPanel : PanelContainer
         var row = new GridContainer { Columns = 5 };
         row.AddThemeConstantOverride("h_separation", 2);
         row.TooltipText = "Przeci\u0105gnij tu strza\u0142y albo be\u0142ty. Gdy zabraknie ich w miejscu na amunicj\u0119, \u0142uk bierze je st\u0105d.";
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < Rules.QuiverSize; i++)
         {
             // The five cells get SlotRef 2100 through 2104, apart from the 2000-based equipment
             // refs. They get look and move handlers but no click handler.
-            var cell = new ItemSlot(atlas, "Strza\u0142y albo be\u0142ty") { SlotRef = 2100 + i, EmptyIcon = UiIcons.Get("slot_ammo") };
+            var cell = new ItemSlot(atlas, "Strza\u0142y albo be\u0142ty") { SlotRef = Rules.QuiverRef + i, EmptyIcon = UiIcons.Get("slot_ammo") };
             cell.Looked += t => LookRequested?.Invoke(t);
             cell.Moved += (from, to) => MoveRequested?.Invoke(from, to);
             _quiver[i] = cell;

@@ -265,7 +265,7 @@ public partial class RecipeBookPanel : PanelContainer
         var pick = new OptionButton { FocusMode = FocusModeEnum.None, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         pick.AddThemeFontSizeOverride("font_size", 12);
         // Forty slots, added in order, so the selected item index equals the slot number.
-        for (int k = 0; k < 40; k++) pick.AddItem(bar.SlotLabel(k), k);
+        for (int k = 0; k < HotkeyBar.Count; k++) pick.AddItem(bar.SlotLabel(k), k);
         int free = bar.FirstFree();
         // Preselects the spell's current slot, else the first free slot, else slot 0.
         pick.Selected = cur >= 0 ? cur : (free >= 0 ? free : 0);

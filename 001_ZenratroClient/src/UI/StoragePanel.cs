@@ -26,7 +26,7 @@ public partial class StoragePanel : PanelContainer
     /// <summary>
     /// Base for slot references: chest slot i gets Ref + i, so slot 5 carries 3005.
     /// </summary>
-    public const int Ref = 3000;
+    public const int Ref = Zenratro.Shared.Game.Rules.StorageRef;
     public const int SlotCount = 200;
 
     private readonly ItemSlot[] _slots = new ItemSlot[SlotCount];

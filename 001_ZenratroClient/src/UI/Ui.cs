@@ -366,7 +366,7 @@ public partial class WorldDropZone : Control
     /// accepts.
     /// </summary>
     public override bool _CanDropData(Vector2 atPosition, Variant data) =>
-        data.VariantType == Variant.Type.Int && ((int)data < 3000 || ItemSlot.IsGround((int)data));
+        data.VariantType == Variant.Type.Int && ((int)data < Rules.StorageRef || ItemSlot.IsGround((int)data));
 
     /// <summary>
     /// The drop position is local to this control; multiplying by the canvas transform turns it
