@@ -98,9 +98,9 @@ public partial class InventoryPanel : PanelContainer
 
     public override void _Ready()
     {
-        var pscb = Ui.PanelStyle(0.9f);
-        pscb.SetContentMarginAll(5);
-        AddThemeStyleboxOverride("panel", pscb);
+        var style = Ui.PanelStyle(0.9f);
+        style.SetContentMarginAll(5);
+        AddThemeStyleboxOverride("panel", style);
         // The atlas must be loaded before the windows and doll cells below are built, since they
         // all draw from it.
         _atlas = GD.Load<Texture2D>("res://assets/items.png");
@@ -314,10 +314,10 @@ public partial class InventoryPanel : PanelContainer
         for (var i = 0; i < _equipment.Length; i++)
         {
             // An empty slot gets no item data, so only the slot-based tooltips can apply.
-            var tabDef = world.Equipment[i].IsEmpty ? null : GameData.Default.Item(world.Equipment[i].Id);
+            var def = world.Equipment[i].IsEmpty ? null : GameData.Default.Item(world.Equipment[i].Id);
             // Tooltips are chosen in this order: torch item, then tool slot, then backpack slot,
             // then the remove hint for every other slot.
-            var slotTip = tabDef?.Key == "torch"
+            var slotTip = def?.Key == "torch"
                 ? "Prawy klik \u2013 zapal. Przeci\u0105gnij do plecaka, \u017ceby zdj\u0105\u0107."
                 : i is (int)EquipSlot.Tool1 or (int)EquipSlot.Tool2
                     ? "Przeci\u0105gnij do plecaka, \u017ceby zdj\u0105\u0107."
@@ -325,7 +325,7 @@ public partial class InventoryPanel : PanelContainer
                         ? "G\u0142\u00f3wny plecak \u2013 prawy klik otwiera jego okno. Upu\u015B\u0107 na nim przedmiot, \u017ceby go w\u0142o\u017cy\u0107.\nPrzeci\u0105gnij go na inny plecak, \u017ceby si\u0119 nimi zamieni\u0107."
                         : "Prawy klik \u2013 zdejmij.";
             // A quiver overrides any tooltip chosen above, whichever slot it sits in.
-            if (tabDef?.Tool == "quiver")
+            if (def?.Tool == "quiver")
                 slotTip = "Prawy klik \u2013 otw\u00f3rz ko\u0142czan. Przeci\u0105gnij do plecaka, \u017ceby zdj\u0105\u0107 (pusty).";
             _equipment[i].SetItem(world.Equipment[i], slotTip);
         }

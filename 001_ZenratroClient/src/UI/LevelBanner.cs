@@ -81,11 +81,11 @@ public partial class LevelBanner : Control
         {
             // Radii shrink from full to 1/14, so overlapping translucent layers brighten the
             // centre. The four innermost layers use a paler colour.
-            float nn = 1f - k / (float)steps;
+            float frac = 1f - k / (float)steps;
             var col = k < 10
                 ? new Color(1f, 0.70f, 0.22f, strength * 0.07f)
                 : new Color(1f, 0.93f, 0.62f, strength * 0.10f);
-            DrawCircle(Vector2.Zero, ry * nn, col);
+            DrawCircle(Vector2.Zero, ry * frac, col);
         }
         DrawSetTransform(Vector2.Zero, 0f, Vector2.One);
     }

@@ -399,7 +399,7 @@ public partial class WorldOverlay : Godot.Control
     {
         // The local function captures center, so rounding it on the next line takes effect before
         // any of the polygons is built.
-        Vector2[] tt(float k) => // tarcza 12×14 px, skalowana o k
+        Vector2[] ShieldPoints(float k) => // tarcza 12×14 px, skalowana o k
         [
             center + new Vector2(-6, -7) * k, center + new Vector2(6, -7) * k, center + new Vector2(6, 0) * k,
             center + new Vector2(3.5f, 4.5f) * k, center + new Vector2(0, 7) * k,
@@ -408,9 +408,9 @@ public partial class WorldOverlay : Godot.Control
         center = new Vector2(Mathf.Round(center.X), Mathf.Round(center.Y));
         // Three nested scales make a black edge, a light rim and the fill. Leaders get gold and a
         // cross; others get blue and a single bar.
-        DrawColoredPolygon(tt(1.25f), Colors.Black);
-        DrawColoredPolygon(tt(1.05f), ShieldRim);
-        DrawColoredPolygon(tt(0.85f), leader ? ShieldGold : ShieldBlue);
+        DrawColoredPolygon(ShieldPoints(1.25f), Colors.Black);
+        DrawColoredPolygon(ShieldPoints(1.05f), ShieldRim);
+        DrawColoredPolygon(ShieldPoints(0.85f), leader ? ShieldGold : ShieldBlue);
         DrawRect(new Rect2(center.X - 1, center.Y - 5, 2, 10), leader ? new Color("fff3c0") : new Color("9cc4ff"));
         if (leader) DrawRect(new Rect2(center.X - 4, center.Y - 2, 8, 2), new Color("fff3c0"));
     }
