@@ -46,15 +46,15 @@ public sealed class GameData
         foreach (var it in items.Items)
         {
             var src = it;
-            for (int hop = 0; hop < items.Items.Count && src.Icon != null && ItemsByKey.TryGetValue(src.Icon, out var all); hop++) src = all;
+            for (int hop = 0; hop < items.Items.Count && src.Icon != null && ItemsByKey.TryGetValue(src.Icon, out var next); hop++) src = next;
             it.IconId = src.Id;
         }
         // Rows are assigned in ascending id order, subtracting how many borrowing items came
         // before. For example, ids 1, 2 and 3 with only 2 borrowing give rows 1 and 2 for ids 1
         // and 3.
-        int own = 0;
+        int borrowed = 0;
         foreach (var it in items.Items.OrderBy(i => i.Id))
-            if (it.IconId != it.Id) own++; else _iconRows[it.Id] = it.Id - own;
+            if (it.IconId != it.Id) borrowed++; else _iconRows[it.Id] = it.Id - borrowed;
         Monsters = monsters.Monsters.ToDictionary(m => m.Id);
         MonstersByKey = monsters.Monsters.ToDictionary(m => m.Key);
         Conditions = monsters.Conditions.ToDictionary(c => c.Type);
