@@ -58,12 +58,12 @@ public sealed class WorldMap
         Areas.FirstOrDefault(a => a.Contains(x, y));
 
     // Liczba segmentow 16x16 w poziomie i pionie.
-    public int ChunksX => (Width + 16 - 1) / 16;
+    public int ChunksX => (Width + GameConstants.ChunkSize - 1) / GameConstants.ChunkSize;
     /// <summary>
     /// Both counts round up, so a partial strip still counts as a chunk: a height of 33 gives
     /// (33+15)/16 = 3.
     /// </summary>
-    public int ChunksY => (Height + 16 - 1) / 16;
+    public int ChunksY => (Height + GameConstants.ChunkSize - 1) / GameConstants.ChunkSize;
 
     public bool InBounds(int x, int y) => x >= 0 && y >= 0 && x < Width && y < Height;
     /// <summary>
