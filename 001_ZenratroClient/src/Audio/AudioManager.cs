@@ -284,7 +284,7 @@ public partial class AudioManager : Node
         // Without a local entity the sound plays at full requested volume with no distance
         // falloff.
         if (me is null) { Play(name, volume, 0.06f, minGapMs); return; }
-        float d = MathF.Sqrt((float)((x - me.X) * (x - me.X) + (y - me.Y) * (y - me.Y)));
+        float d = MathF.Sqrt((x - me.X) * (x - me.X) + (y - me.Y) * (y - me.Y));
         // Distance is measured in tiles and falls off to silence at 13, and the factor is squared:
         // at 6.5 tiles near is 0.5 and volume is scaled by 0.25.
         float near = Math.Clamp(1f - d / 13f, 0f, 1f);
@@ -628,9 +628,8 @@ public partial class AudioManager : Node
             else if (now >= _nextTrackAt) StartTrack();
         }
 
-        bool inGame = InGame;
         Entity? me = _world?.Me;
-        if (!inGame || me is null)
+        if (!InGame || me is null)
         {
             SetMood("title");
             SetAmbient("");
@@ -787,9 +786,8 @@ public partial class AudioManager : Node
         // Weather is quieter indoors, 0.35 instead of 0.9.
         _weatherTarget = weather == "" ? 0 : (indoor ? 0.35f : 0.9f);
 
-        const string fire = "fire";
         // The fire loop is loaded and started once and keeps running; only its volume changes.
-        SetLoop(_fire, fire, ref _fireName);
+        SetLoop(_fire, "fire", ref _fireName);
         // Fire volume falls off linearly to 0 at 7 tiles and peaks at 0.9; at 3.5 tiles it is
         // 0.45.
         _fireTarget = nearFire < 7f ? Math.Clamp(1f - nearFire / 7f, 0f, 1f) * 0.9f : 0f;
