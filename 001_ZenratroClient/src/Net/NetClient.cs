@@ -25,8 +25,7 @@ public sealed class NetClient : IDisposable
         _stream = _tcp.GetStream();
         // Set before the thread starts so the read loop runs at least once.
         _connected = true;
-        var t = new Thread(ReadLoop) { IsBackground = true, Name = "Zenratro.Net" };
-        t.Start();
+        new Thread(ReadLoop) { IsBackground = true, Name = "Zenratro.Net" }.Start();
     }
 
     private void ReadLoop()
