@@ -1,7 +1,7 @@
 /*
  * A plain stand-in of the game server, for running and testing the client: the writers of the
  * messages the client reads, one method per message, each in the field order of the client's
- * reader (Main.4.cs HandlePacket) and computed from the state handed in.
+ * reader (Main.Packets.cs HandlePacket) and computed from the state handed in.
  */
 using Zenratro.Shared;
 using Zenratro.Shared.Game;
