@@ -1,1 +1,0 @@
-namespace Zenratro.Shared.Protocol;
