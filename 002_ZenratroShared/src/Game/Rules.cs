@@ -365,7 +365,7 @@ public static class Rules
     /// <summary>
     /// Build stages in order. The second field rises from 0 to 17 along the sequence.
     /// </summary>
-    public static readonly (string Key, int Mining)[] BuildStages =
+    public static readonly (string Name, int Level)[] BuildStages =
     {
         ("Fundamenty", 0), ("Mury", 4), ("Dach", 8),
         ("Okna", 11), ("Drzwi", 14), ("Wystrój", 17),
